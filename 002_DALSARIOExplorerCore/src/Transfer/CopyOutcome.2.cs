@@ -1,0 +1,5 @@
+namespace DALSARIO.Explorer.Core.Transfer;
+
+/// <summary>How a file got to where it is now. Disjoint, so the dialog can say what the
+/// user sees as changed against a result that wrote nothing.</summary>
+public enum CopyOutcome { Copied, Renamed, AlreadyThere, Failed }

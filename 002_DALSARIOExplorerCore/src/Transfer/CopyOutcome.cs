@@ -1,0 +1,15 @@
+namespace DALSARIO.Explorer.Core.Transfer;
+
+/// <summary>Final status of one copying unit.</summary>
+public enum CopyOutcome
+{
+    /// <summary>Copied.</summary>
+    Done,
+    /// <summary>
+    /// NoInn has the underlying value 1, because Done, the first member, is 0.
+    /// </summary>
+    NoInn
+}
+
+/// <summary>Copying unit result: the source entry, the target path, the outcome and an error text, if any.</summary>
+public sealed record CopyResult(TransferEntry Entry, string? Target, CopyOutcome Outcome, string? Error);

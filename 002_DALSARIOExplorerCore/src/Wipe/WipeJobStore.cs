@@ -1,0 +1,80 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace DALSARIO.Explorer.Core.Wipe;
+
+/// <summary>The shared "auftraege.json" in the device data directory.</summary>
+public sealed class WipeJobStore(string path)
+{
+    internal static readonly JsonSerializerOptions Json = new()
+    {
+        WriteIndented = true,
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    /// <summary>The path an installation uses for the job file by default.</summary>
+    public static string DefaultPath { get; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DALSARIO", "Explorer", "auftraege.json");
+
+    public string Path { get; } = path;
+
+    public WipeJobData Load()
+    {
+        try
+        {
+            // Change holds the file open for writing, so reading must share ReadWrite or it fails
+            // while another installation saves.
+            using var stream = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var data = JsonSerializer.Deserialize<WipeJobData>(stream, Json);
+            return new(data?.Customers ?? [], data?.Jobs ?? []);
+        }
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
+        {
+            return new([], []);
+        }
+    }
+
+    /// <summary>Change under an exclusive lock: other installations may save jobs at the same time.</summary>
+    public WipeJobData Change(Action<WipeJobData> change)
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
+        // A busy file raises IOException. It is retried 20 times at 100 ms, about two seconds, and
+        // the 21st failure is thrown.
+        for (var attempt = 0; ; attempt++)
+        {
+            try
+            {
+                // Sharing only Read keeps other writers out for the whole read-change-write, while
+                // Load can still read.
+                using var stream = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                // A freshly created file is empty and cannot be parsed.
+                var current = stream.Length == 0 ? null : JsonSerializer.Deserialize<WipeJobData>(stream, Json);
+                var data = new WipeJobData(current?.Customers ?? [], current?.Jobs ?? []);
+                change(data);
+                // Truncating also resets the position to 0, so shorter JSON leaves no old tail. If
+                // change throws, the file stays as it was.
+                stream.SetLength(0);
+                JsonSerializer.Serialize(stream, data, Json);
+                return data;
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                Thread.Sleep(100); // data directory lock busy: let the other process finish
+            }
+        }
+    }
+
+    /// <summary>Adds the customer, matched by name: writing the same customer again overwrites its data.</summary>
+    public static Guid Upsert(WipeJobData data, string name, string address, string contact)
+    {
+        if (data.CustomerByName(name) is { } customer)
+        {
+            var index = data.Customers.IndexOf(customer);
+            data.Customers[index] = customer with { Name = name.Trim(), Address = address.Trim(), Contact = contact.Trim() };
+            return customer.Id;
+        }
+
+        customer = new(Guid.NewGuid(), name.Trim(), address.Trim(), contact.Trim());
+        data.Customers.Add(customer);
+        return customer.Id;
+    }
+}
