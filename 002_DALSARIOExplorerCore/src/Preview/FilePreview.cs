@@ -78,6 +78,9 @@ public static partial class FilePreview
         return new TextPreview(text, truncated, encoding.WebName);
     }
 
+    /// <summary>True, wenn <see cref="ReadText"/> die Datei als Text liest.</summary>
+    private static bool LooksLikeText(string path) => ReadText(path) is not null;
+
     /// <summary>
     /// True, wenn die vollständigen Zeichen vor dem eventuell angebrochenen Endzeichen
     /// UTF-8 sind.

@@ -179,7 +179,7 @@ public static class SmartRules
         // field, not attribute 194 directly.
         if (report.Temperature is int t && t >= TemperatureWarning)
         {
-            issues.Add(new SmartIssue(SmartFinding.Temperature, t, SmartAssessment.Warning));
+            issues.Add(new SmartIssue(SmartFinding.TemperatureHigh, t, SmartAssessment.Warning));
         }
 
         return issues;

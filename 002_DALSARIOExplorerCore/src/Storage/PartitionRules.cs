@@ -78,8 +78,7 @@ public static class PartitionRules
     /// assignment, format, or deletion.
     /// </summary>
     private static bool IsSystemRole(PartitionInfo partition) => partition.Role is
-        PartitionRole.Efi or PartitionRole.Reserved or PartitionRole.Recovery
-        or PartitionRole.MicrosoftReserved;
+        PartitionRole.EfiSystem or PartitionRole.Reserved or PartitionRole.Recovery;
 
     /// <summary>
     /// The running Windows volume: the boot flag, or the given Windows root

@@ -50,8 +50,8 @@ public static class StorageTaskCodec
             b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
             var json = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(b64));
             var task = JsonSerializer.Deserialize<StorageTask>(json, Options);
-            // Rejects a JSON null, numeric kinds outside the enum, and None.
-            return task is null || !Enum.IsDefined(task.Kind) || task.Kind == StorageTaskKind.None
+            // Rejects a JSON null, numeric kinds outside the enum, and Unknown.
+            return task is null || !Enum.IsDefined(task.Kind) || task.Kind == StorageTaskKind.Unknown
                 ? throw new FormatException("Unbekannter Auftrag.")
                 : task;
         }
