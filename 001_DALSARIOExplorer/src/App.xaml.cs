@@ -1,4 +1,5 @@
 using System.Windows;
+using Dalsario.Design;
 
 namespace DALSARIO.Explorer;
 
@@ -8,5 +9,9 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+
+        var settings = UserSettings.Load();
+        DalsarioTexts.Instance.SetLanguage(settings.Language);
+        DalsarioTheme.Apply(settings.Theme);
     }
 }

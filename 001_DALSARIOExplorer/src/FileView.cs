@@ -1,0 +1,8 @@
+namespace DALSARIO.Explorer;
+
+/// <summary>Wie die Dateiliste Dateien zeigt.</summary>
+public enum FileView
+{
+    Details,
+    Thumbnails,
+}

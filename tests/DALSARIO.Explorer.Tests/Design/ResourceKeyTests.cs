@@ -1,0 +1,65 @@
+using System.Text.RegularExpressions;
+
+namespace DALSARIO.Explorer.Tests.Design;
+
+/// <summary>
+/// Every resource key that a compiled XAML file or its code looks up is defined, in App.xaml, its
+/// theme dictionaries or that window itself: FindResource throws on a missing key, and a missing
+/// StaticResource stops a window from opening.
+/// </summary>
+public class ResourceKeyTests
+{
+    private static readonly Regex XamlUse = new(@"\{(?:Static|Dynamic)Resource (?:ResourceKey=)?([^}{\s,]+)\}|ResourceKey=""([^""]+)""");
+    private static readonly Regex CodeUse = new(
+        @"(?:FindResource|TryFindResource)\(""([^""]+)""\)|SetResourceReference\([^,]+,\s*""([^""]+)""\)|""(Dalsario\.(?!Design\b|Ui\b)[A-Z][A-Za-z.]*)""");
+    private static readonly Regex Defined = new(@"x:Key=""([^""]+)""|Resources\[""([^""]+)""\]\s*=|Resources\.Add\(""([^""]+)""");
+    private static readonly Regex ImplicitStyle = new(@"<Style\s+TargetType=""(?:\{x:Type\s+)?(?:\w+:)?(\w+)\}?""\s*>");
+
+    [Fact]
+    public void EveryKeyThatIsLookedUpIsDefined()
+    {
+        var shared = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var file in new[] { "src/App.xaml", "src/Themes/Light.xaml", "src/Themes/Dark.xaml" })
+        {
+            var text = ProgramSources.Read(file);
+            AddDefined(shared, text);
+            foreach (Match m in ImplicitStyle.Matches(text)) shared.Add("{x:Type " + m.Groups[1].Value);
+        }
+
+        var missing = new List<string>();
+        foreach (var xaml in ProgramSources.Files(".xaml"))
+        {
+            var text = ProgramSources.Read(xaml);
+            var code = File.Exists(Path.Combine(ProgramSources.ProgramFolder, xaml + ".cs")) ? ProgramSources.Read(xaml + ".cs") : "";
+            var own = new HashSet<string>(shared, StringComparer.Ordinal);
+            AddDefined(own, text + code);
+            foreach (Match m in XamlUse.Matches(text))
+            {
+                var key = First(m);
+                if (key.StartsWith("{x:Static", StringComparison.Ordinal)) continue;
+                if (!own.Contains(key)) missing.Add($"{xaml}: {key}");
+            }
+        }
+        foreach (var cs in ProgramSources.Files(".cs"))
+        {
+            var text = ProgramSources.Read(cs);
+            var own = new HashSet<string>(shared, StringComparer.Ordinal);
+            AddDefined(own, text);
+            var window = Regex.Replace(cs, @"(\.xaml)?\.cs$", ".xaml");
+            if (File.Exists(Path.Combine(ProgramSources.ProgramFolder, window))) AddDefined(own, ProgramSources.Read(window));
+            foreach (Match m in CodeUse.Matches(text))
+            {
+                var key = First(m);
+                if (!own.Contains(key)) missing.Add($"{cs}: {key}");
+            }
+        }
+        Assert.Empty(missing);
+    }
+
+    private static void AddDefined(HashSet<string> keys, string text)
+    {
+        foreach (Match m in Defined.Matches(text)) keys.Add(First(m));
+    }
+
+    private static string First(Match m) => m.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value;
+}
