@@ -1,4 +1,8 @@
+using System.ComponentModel;
+using System.Globalization;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Dalsario.Design;
 using DALSARIO.Explorer.Core.FileSystem;
 using DALSARIO.Explorer.Core.Remote;
@@ -53,7 +57,7 @@ public partial class MainWindow
             {
                 entries = await session.ListAsync(path);
             }
-            catch (RemoteException ex) when (ex.Error == RemoteError.SessionLost)
+            catch (RemoteException ex) when (ex.Error == RemoteError.Disconnected)
             {
                 // Verbindung verloren: neu anmelden und noch einmal versuchen.
                 DropSession(connection.Id);
@@ -124,7 +128,7 @@ public partial class MainWindow
     private void ShowLogin(RemoteConnection connection, RemoteError kind, string? error)
     {
         DalsarioTexts t = DalsarioTexts.Instance;
-        bool passphrase = kind == RemoteError.PassphraseRequired;
+        bool passphrase = kind == RemoteError.NeedPassphrase;
         RemoteLoginTitle.Text = t[passphrase ? "Netz.LoginPassphraseTitel" : "Netz.LoginPasswortTitel"];
         RemoteLoginText.Text = passphrase
             ? t.Format("Netz.LoginPassphrase", Path.GetFileName(connection.KeyFile ?? ""))
@@ -234,7 +238,7 @@ public partial class MainWindow
         // The row is found from the clicked element, so a double-click on the header or on empty
         // space opens nothing.
         if (e.OriginalSource is DependencyObject source
-            && FindParent<DataGridRow>(source)?.Item is RemoteRow row)
+            && FindAncestor<DataGridRow>(source)?.Item is RemoteRow row)
             OpenRemote(row);
     }
 
@@ -267,7 +271,7 @@ public partial class MainWindow
         if (row.Entry.IsDirectory)
         {
             Navigate(new Location(NavigationKind.Remote, row.Entry.FullPath, _location.Connection),
-                push: true);
+                addToHistory: true);
             return;
         }
         // 8L * 1024 * 1024 = 8,388,608 bytes. Text-like names up to and including this size open
@@ -327,7 +331,7 @@ public partial class MainWindow
         // The folder being left is passed for selection, so it is highlighted in the parent
         // listing.
         Navigate(new Location(NavigationKind.Remote, RemotePath.Parent(path),
-            _location.Connection), push: true, select: RemotePath.Name(path));
+            _location.Connection), addToHistory: true, selectName: RemotePath.Name(path));
     }
 
     /// Eine Datei in einen eigenen Temp-Ordner laden, Änderungen daran überwachen und
@@ -492,7 +496,7 @@ public partial class MainWindow
     private void ConnectionList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (ConnectionList.SelectedItem is ConnectionRow row)
-            Navigate(new Location(NavigationKind.Remote, null, row.Connection.Id), push: true);
+            Navigate(new Location(NavigationKind.Remote, null, row.Connection.Id), addToHistory: true);
     }
 
     /// Der oberste Schlüssel, der am üblichen Ort liegt.

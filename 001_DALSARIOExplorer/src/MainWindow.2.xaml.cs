@@ -9,10 +9,8 @@ using System.Windows.Data;
 using System.Windows.Input;
 using DALSARIO.Explorer.Core.Duplicates;
 using DALSARIO.Explorer.Core.FileSystem;
-using DALSARIO.Explorer.Drives;
 using DALSARIO.Explorer.Hex;
 using DALSARIO.Explorer.Shell;
-using DALSARIO.Explorer.Titlebar;
 
 namespace DALSARIO.Explorer;
 
@@ -33,10 +31,10 @@ public partial class MainWindow : Window
         // Paths are compared ignoring case, as everywhere in this window.
         var gone = deleted.ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A file that was already gone counts as deleted — it is out of the list either way.
-        gone.UnionWith(failures.Where(f => f.Reason == DeleteFailureReason.NotFound).Select(f => f.Path));
+        gone.UnionWith(failures.Where(f => f.Reason == DeleteFailureReason.Missing).Select(f => f.Path));
 
         // Only real failures remain. NotFound is neither reported nor kept marked.
-        var failed = failures.Where(f => f.Reason != DeleteFailureReason.NotFound).ToList();
+        var failed = failures.Where(f => f.Reason != DeleteFailureReason.Missing).ToList();
         var stuck = failed.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Remove the deleted ones from the list; groups that are down to one copy
@@ -155,7 +153,7 @@ public partial class MainWindow : Window
             return;
         }
         ShowNotice(NoticeKind.Warning, t["Ordner.KeinZugriffTitel"], t["Ordner.KeinZugriffDateien"],
-            actionLabel: t["Ordner.AlsAdmin"], action: () => OpenElevated(folder));
+            actionText: t["Ordner.AlsAdmin"], action: () => OpenElevated(folder));
     }
 
     /// <summary>Starts DALSARIO Explorer again as administrator, positioned on this folder.</summary>
@@ -202,7 +200,7 @@ public partial class MainWindow : Window
             {
                 // Only a non-elevated process gets the offer to restart as administrator.
                 ShowNotice(NoticeKind.Error, t.Format("Ordner.NichtLesbar", path), t["Ordner.KeinRechtAdmin"],
-                    actionLabel: t["Ordner.AlsAdmin"], action: () => OpenElevated(path));
+                    actionText: t["Ordner.AlsAdmin"], action: () => OpenElevated(path));
                 return false;
             }
             // For an IOException the system message is shown, as no fixed text covers it.
@@ -284,7 +282,7 @@ public partial class MainWindow : Window
             // The sizes are computed when they are wanted anyway or their tab is open.
             if (_settings.ShowFolderSizes || FolderTabs.SelectedItem == SizesTab)
             {
-                StartSizes(path);
+                StartSizes(path, force: false);
             }
         }
         return true;
@@ -412,7 +410,7 @@ public partial class MainWindow : Window
         // Any column not listed sorts by name.
         var newColumn = e.Column.SortMemberPath switch
         {
-            "Entry.ModifiedAt" => FileEntryColumn.Modified,
+            "Entry.ModifiedAt" => FileEntryColumn.ModifiedAt,
             "TypeName" => FileEntryColumn.Type,
             "Entry.Size" => FileEntryColumn.Size,
             _ => FileEntryColumn.Name

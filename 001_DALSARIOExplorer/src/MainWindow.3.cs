@@ -14,26 +14,16 @@ using System.Windows.Media;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using Dalsario.Design;
-using DALSARIO.Explorer.Core.Archives;
-using DALSARIO.Explorer.Core.Backup;
 using DALSARIO.Explorer.Core.Blocklist;
-using DALSARIO.Explorer.Core.Daily;
 using DALSARIO.Explorer.Core.Duplicates;
 using DALSARIO.Explorer.Core.FileSystem;
-using DALSARIO.Explorer.Core.FormatsOnRight;
-using DALSARIO.Explorer.Core.Operations;
-using DALSARIO.Explorer.Core.Packaging;
-using DALSARIO.Explorer.Core.Photos;
 using DALSARIO.Explorer.Core.Preview;
 using DALSARIO.Explorer.Core.Protection;
 using DALSARIO.Explorer.Core.Remote;
 using DALSARIO.Explorer.Core.Smart;
 using DALSARIO.Explorer.Core.Storage;
-using DALSARIO.Explorer.Editor;
-using DALSARIO.Explorer.Favorites;
 using DALSARIO.Explorer.Remote;
 using DALSARIO.Explorer.Shell;
-using DALSARIO.Explorer.View;
 namespace DALSARIO.Explorer;
 public partial class MainWindow : Window
 {

@@ -9,22 +9,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ICSharpCode.AvalonEdit.Folding;
 using Dalsario.Design;
 using DALSARIO.Explorer.Cloning;
 using DALSARIO.Explorer.Core.FileSystem;
-using DALSARIO.Explorer.Core.History;
-using DALSARIO.Explorer.Core.Identification;
 using DALSARIO.Explorer.Core.Preview;
 using DALSARIO.Explorer.Core.Protection;
-using DALSARIO.Explorer.Core.Security;
 using DALSARIO.Explorer.Core.Storage;
 using DALSARIO.Explorer.Hex;
-using DALSARIO.Explorer.Network;
 using DALSARIO.Explorer.Shell;
-using DALSARIO.Explorer.Text;
-using DALSARIO.Explorer.Preview;
-using DALSARIO.Explorer.Thumbnails;
 using DALSARIO.Explorer.Transfer;
 using Keyboard = System.Windows.Input.Keyboard;
 
@@ -364,7 +356,7 @@ public partial class MainWindow : Window
         // values as they are.
         if (_settings.ShowFolderSizes && _location.Kind == NavigationKind.Folder)
         {
-            StartSizes(_location.Path, recursive: false);
+            StartSizes(_location.Path, force: false);
         }
     }
 
@@ -475,7 +467,7 @@ public partial class MainWindow : Window
             var item = new MenuItem { Header = DalsarioTexts.Instance["Speicher.Aktion." + kind] };
             item.Click += (_, _) => OpenStoragePanel(kind, row.Disk, row);
             // A separator goes before Delete to set it apart from the other actions.
-            if (kind == StorageTaskKind.Delete)
+            if (kind == StorageTaskKind.DeletePartition)
             {
                 menu.Items.Add(new Separator());
             }
@@ -554,7 +546,7 @@ public partial class MainWindow : Window
     {
         if (((FrameworkElement)sender).DataContext is DiskCard card)
         {
-            OpenStoragePanel(StorageTaskKind.Initialize, card.Disk, null);
+            OpenStoragePanel(StorageTaskKind.InitializeDisk, card.Disk, null);
         }
     }
 
@@ -604,7 +596,7 @@ public partial class MainWindow : Window
 
         StoragePanelError.Visibility = Visibility.Collapsed;
         // Only Delete and Format ask for confirmation; No is the default button, so Enter cancels.
-        if (task.Kind is StorageTaskKind.Delete or StorageTaskKind.Format &&
+        if (task.Kind is StorageTaskKind.DeletePartition or StorageTaskKind.FormatVolume &&
             MessageBox.Show(this,
                 t.Format("Speicher.Rueckfrage." + task.Kind, Describe(_storageRow)),
                 t["App.Name"], MessageBoxButton.YesNo, MessageBoxImage.Warning,
@@ -637,7 +629,7 @@ public partial class MainWindow : Window
 
         if (!result.Succeeded)
         {
-            string text = result.Error == StorageError.ApiError && result.WindowsCode != 0
+            string text = result.Error == StorageError.WindowsError && result.WindowsCode != 0
                 ? t.Format("Speicher.Fehler.WindowsCode", result.WindowsCode)
                 : t["Speicher.Fehler." + result.Error];
             ShowNotice(NoticeKind.Error, t["Speicher.FehlerTitel"], text);
@@ -668,7 +660,7 @@ public partial class MainWindow : Window
             null, null, null, null, true);
         error = "";
 
-        if (_storageKind is StorageTaskKind.Create or StorageTaskKind.Shrink)
+        if (_storageKind is StorageTaskKind.CreatePartition or StorageTaskKind.ResizePartition)
         {
             // Whole MiB only, parsed with the current culture; a value whose byte count falls
             // outside _sizeMin.._sizeMax is rejected.

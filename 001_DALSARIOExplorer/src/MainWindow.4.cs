@@ -607,11 +607,11 @@ public partial class MainWindow
     /// <summary>Ein zweites Fenster am aktuellen Ort.</summary>
     void NewWindow_Executed(object sender, ExecutedRoutedEventArgs e)
     {
-        // The trailing backslash is trimmed before quoting because a path like C:\ followed by a
+        // A trailing backslash is doubled, as in OpenElevated, because a path like C:\ followed by a
         // closing quote would be read on the command line as an escaped quote. Places other than
         // folders open the new window with no argument.
         string arg = _location.Kind == NavigationKind.Folder
-            ? "\"" + _location.Path!.TrimEnd('\\') + "\""
+            ? "\"" + (_location.Path!.EndsWith('\\') ? _location.Path + "\\" : _location.Path) + "\""
             : "";
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, arg)
             { UseShellExecute = false })?.Dispose();
@@ -745,7 +745,7 @@ public partial class MainWindow
     /// </summary>
     void Notice_Click(object sender, RoutedEventArgs e)
     {
-        new StartNoticeWindow(showChoice: false){Owner = this}.ShowDialog();
+        new StartNoticeWindow(needsAcceptance: false){Owner = this}.ShowDialog();
     }
 
     /// <summary>Beim ersten Start muss der Hinweis angenommen werden.</summary>
@@ -755,7 +755,7 @@ public partial class MainWindow
         // first start, declining closes the window. Later the dialog is informational only and its
         // result is ignored.
         bool first = _settings.AcceptedTerms != "1.0";
-        bool accepted = new StartNoticeWindow(showChoice: first) { Owner = this }
+        bool accepted = new StartNoticeWindow(needsAcceptance: first) { Owner = this }
             .ShowDialog() == true;
 
         if (!first) return;

@@ -17,47 +17,6 @@ public partial class MainWindow
     /// share one entry.
     /// </summary>
     private readonly ConcurrentDictionary<string, FolderSize> _sizeCache = new(StringComparer.OrdinalIgnoreCase);
-    private void StartSizes(string path, bool force)
-    {
-        // With force the cache is skipped entirely; Recalculate passes true after it has already
-        // invalidated the path.
-        if (!force && TryBuildFromCache(path) is { } cached)
-        {
-            ShowSizes(cached);
-            return;
-        }
-        // The previous run is cancelled and forgotten before the new token exists, so its late
-        // progress reports fail the check in the callback below.
-        CancelSizes();
-        DalsarioTexts t = DalsarioTexts.Instance;
-        SizesBusy.Visibility = Visibility.Visible;
-        Sizes.Visibility = Visibility.Collapsed;
-        SizesIncomplete.Visibility = Visibility.Collapsed;
-        Sizes.ItemsSource = null;
-        SizesTotal.Text = "";
-        SizesDetail.Text = "";
-        var cts = new CancellationTokenSource();
-        _sizeCts = cts;
-        SetStatus(t["Sizes.Laeuft"], true);
-        var progress = new Progress<SizeProgress>(p =>
-        {
-            // Reports from a superseded or cancelled run are dropped, because _sizeCts no longer
-            // points at their token.
-            if (_sizeCts != cts)
-                return;
-            // The first report swaps the busy indicator for the list, which from then on fills
-            // with partial results.
-            SizesBusy.Visibility = Visibility.Collapsed;
-            Sizes.Visibility = Visibility.Visible;
-            SetStatus(t.Format("Sizes.Status", p.Ordner, p.Bytes, p.Skipped), true);
-            if (p.Partial is { } partial)
-                ShowSizesPartial(partial);
-        });
-        // The token also goes to Task.Run, so a run cancelled before it starts never calls the
-        // sizer.
-        Task<FolderSize?> worker = Task.Run(() => FolderSizer.Calculate(path, cts.Token, progress), cts.Token);
-        _ = ApplyFolderSizesAsync(worker, cts, path);
-    }
     private void CancelSizes()
     {
         if (_sizeCts is { } cts)
@@ -193,14 +152,14 @@ public partial class MainWindow
             return;
         if (row.Size.IsDirectory)
         {
-            Navigate(new Location(NavigationKind.Folder, row.Size.FullPath), remember: true);
+            Navigate(new Location(NavigationKind.Folder, row.Size.FullPath), addToHistory: true);
             Sizes.Focus();
             return;
         }
         FolderTabs.SelectedItem = FilesTab;
         // A file row switches to the file list of the current folder and selects that file by
         // name.
-        ShowFolder(_location.Path, row.Name, selectFirst: false, keepFilter: false);
+        ShowFolder(_location.Path, row.Name, keepSelection: false, recalculate: false);
         FocusList();
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using Dalsario.Design;
@@ -88,7 +89,7 @@ public partial class MainWindow
         // The highest assessment value counts as the worst; an empty list yields Unknown.
         SmartAssessment worst = reports.Select(r => r.Assessment).DefaultIfEmpty(SmartAssessment.Unknown).Max();
         if (worst >= SmartAssessment.Warning)
-            ShowNotice(worst == SmartAssessment.Critical ? NoticeKind.Error : NoticeKind.Warning,
+            ShowNotice(worst == SmartAssessment.Bad ? NoticeKind.Error : NoticeKind.Warning,
                 t["Smart.AuffaelligTitel"], t["Smart.Auffaellig"]);
         else
         {
@@ -108,11 +109,67 @@ public partial class MainWindow
             ShowNotice(NoticeKind.Info, t.Format("Laufwerk.NichtBereitTitel", card.Title), t["Laufwerk.NichtBereitHinweis"]);
             return;
         }
-        Navigate(new Location(NavigationKind.Folder, card.Drive.RootPath), remember: true);
+        Navigate(new Location(NavigationKind.Folder, card.Drive.RootPath), addToHistory: true);
     }
     private void PartitionOpen_Click(object sender, RoutedEventArgs e)
     {
         if (((Button)sender).Tag is string path)
-            Navigate(new Location(NavigationKind.Folder, path), remember: true);
+            Navigate(new Location(NavigationKind.Folder, path), addToHistory: true);
+    }
+    /// <summary>
+    /// Öffnet die Eingabe zu einer Aufgabe an Datenträger oder Partition: nur die Felder, die die
+    /// Aufgabe braucht, vorbelegt, mit den Grenzen für die Größe.
+    /// </summary>
+    private void OpenStoragePanel(StorageTaskKind kind, DiskInfo disk, PartitionRow? row)
+    {
+        DalsarioTexts t = DalsarioTexts.Instance;
+        _storageKind = kind;
+        _storageDisk = disk;
+        _storageRow = row;
+        PartitionInfo? partition = row?.Partition;
+        StoragePanelTitle.Text = t["Speicher.Aktion." + kind];
+        StorageRunText.Text = t["Speicher.Aktion." + kind];
+        StoragePanelText.Text = row is null ? t.Format("Datentraeger.Titel", disk.Number, disk.FriendlyName) : Describe(row);
+
+        bool sized = kind is StorageTaskKind.CreatePartition or StorageTaskKind.ResizePartition;
+        SizeField.Visibility = sized ? Visibility.Visible : Visibility.Collapsed;
+        LetterField.Visibility = kind is StorageTaskKind.CreatePartition or StorageTaskKind.SetDriveLetter
+            ? Visibility.Visible : Visibility.Collapsed;
+        FileSystemField.Visibility = kind is StorageTaskKind.CreatePartition or StorageTaskKind.FormatVolume
+            ? Visibility.Visible : Visibility.Collapsed;
+        LabelField.Visibility = kind is StorageTaskKind.CreatePartition or StorageTaskKind.FormatVolume or StorageTaskKind.SetLabel
+            ? Visibility.Visible : Visibility.Collapsed;
+
+        if (kind == StorageTaskKind.CreatePartition && row?.Region is { } region)
+        {
+            // A new partition takes 16 MiB up to the whole free region.
+            (_sizeMin, _sizeMax) = (DiskLayout.MinimumFreeSize, region.Size);
+            SizeBox.Text = (_sizeMax / MiB).ToString(CultureInfo.CurrentCulture);
+        }
+        else if (kind == StorageTaskKind.ResizePartition && partition is not null)
+        {
+            // Windows names the sizes it can reach; where it does not answer, the partition may grow
+            // into the free space right behind it and shrink down to what it holds.
+            (_sizeMin, _sizeMax) = StorageAdmin.TryGetSupportedSize(disk.Number, partition.Number)
+                ?? (partition.Size - (partition.FreeSpace ?? 0), partition.Size + DiskLayout.FreeAfter(disk, partition));
+            SizeBox.Text = (partition.Size / MiB).ToString(CultureInfo.CurrentCulture);
+        }
+        if (sized)
+            SizeHint.Text = t.Format("Speicher.GroesseBereich", (_sizeMin + MiB - 1) / MiB, _sizeMax / MiB);
+
+        List<string> letters = Enumerable.Range('D', 'Z' - 'D' + 1).Select(c => (char)c)
+            .Where(StorageAdmin.IsFreeLetter).Select(c => c + ":").ToList();
+        LetterBox.ItemsSource = letters.Prepend(t["Speicher.KeinBuchstabe"]).ToList();
+        LetterBox.SelectedIndex = letters.Count > 0 ? 1 : 0;
+
+        FileSystemBox.ItemsSource = PartitionRules.FormatFileSystems;
+        FileSystemBox.SelectedItem = PartitionRules.FormatFileSystems
+            .FirstOrDefault(f => string.Equals(f, partition?.FileSystem, StringComparison.OrdinalIgnoreCase)) ?? "NTFS";
+        QuickBox.IsChecked = true;
+        LabelBox.Text = partition?.Label ?? "";
+
+        StoragePanelError.Visibility = Visibility.Collapsed;
+        StoragePanel.Visibility = Visibility.Visible;
+        StoragePanel.BringIntoView();
     }
 }

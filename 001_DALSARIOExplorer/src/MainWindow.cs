@@ -30,11 +30,11 @@ public partial class MainWindow
 
             var progress = new Progress<DuplicateProgress>(p =>
             {
-                DuplicatesProgress.IsIndeterminate = p.Phase == DuplicatePhase.Scanning;
+                DuplicatesProgress.IsIndeterminate = p.Phase == DuplicatePhase.Listing;
                 // Fraction from 0 to 1, for example 30 of 120 gives 0.25. A zero Total yields 0
                 // instead of dividing by zero.
                 DuplicatesProgress.Value = p.Total > 0 ? (double)p.Done / p.Total : 0;
-                DuplicatesStatus.Text = p.Phase == DuplicatePhase.Scanning
+                DuplicatesStatus.Text = p.Phase == DuplicatePhase.Listing
                     ? t.Format("Duplikate.Zaehlt", p.Done, p.Current)
                     : t.Format("Duplikate.Vergleicht", p.Done, p.Total);
             });
@@ -256,7 +256,7 @@ public partial class MainWindow
         // Success is judged by whether the file still exists afterwards. Remaining files are
         // reported with an unknown reason.
         var gone = marked.Where(r => !File.Exists(r.File.Path)).ToList();
-        var failures = marked.Except(gone).Select(r => new DeleteFailure(r.File.Path, DeleteFailureReason.Unknown)).ToList();
+        var failures = marked.Except(gone).Select(r => new DeleteFailure(r.File.Path, DeleteFailureReason.Failed)).ToList();
         AfterDuplicatesDeleted(gone.Select(r => r.File.Path).ToList(), gone.Sum(r => r.Group.Length), failures, network);
     }
 
@@ -329,7 +329,7 @@ public partial class MainWindow
                 DuplicatesProgress.Visibility = Visibility.Collapsed;
             }
 
-            AfterDuplicatesDeleted(result.Deleted, result.FreedBytes, result.Failures, permanent: true);
+            AfterDuplicatesDeleted(result.Deleted, result.FreedBytes, result.Failures, permanently: true);
         }
         finally
         {

@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         Dalsario.Design.DalsarioTexts texts = Dalsario.Design.DalsarioTexts.Instance;
         ShowNotice(NoticeKind.Info, texts["Leer.HinweisTitel"],
             texts.Format("Leer.Hinweis", result.EmptySubfolderCount),
-            texts["Leer.Loeschen"], () => DeleteEmptyFoldersAsync([result.FullPath]));
+            texts["Leer.Loeschen"], () => ClearEmptyFoldersAsync([result.FullPath]));
     }
 
     private void DeleteEmptyFolders_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
             .Select(r => r.Entry.FullPath)
             .ToList();
         // With no folder selected, the current location is used.
-        DeleteEmptyFoldersAsync(folders.Count > 0 ? folders : [_location.Path]);
+        ClearEmptyFoldersAsync(folders.Count > 0 ? folders : [_location.Path]);
     }
 
     private void HideCrypt()
