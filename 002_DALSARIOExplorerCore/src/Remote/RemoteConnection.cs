@@ -1,5 +1,45 @@
 namespace DALSARIO.Explorer.Core.Remote;
 
+/// <summary>Eine gespeicherte Verbindung zu einem entfernten Geraet.</summary>
+public sealed record RemoteConnection(
+    string Id,
+    string Name,
+    RemoteProtocol Protocol,
+    string Host,
+    int Port,
+    string User,
+    RemoteAuth Auth,
+    string? KeyFile,
+    string StartPath)
+{
+    public static string NewId() => Guid.NewGuid().ToString("N");
+
+    /// <summary>"user@host", with ":port" when the port is not the protocol's default.</summary>
+    public string Address => User + "@" + Host
+        + (Port == RemoteProtocols.DefaultPort(Protocol) ? "" : ":" + Port.ToString(System.Globalization.CultureInfo.InvariantCulture));
+}
+
+/// <summary>Default port, key support and URL scheme of each protocol.</summary>
+public static class RemoteProtocols
+{
+    public static int DefaultPort(RemoteProtocol protocol) => protocol switch
+    {
+        RemoteProtocol.Sftp => 22,
+        RemoteProtocol.FtpsImplicit => 990,
+        _ => 21,
+    };
+
+    /// <summary>Only SFTP logs in with a key file.</summary>
+    public static bool SupportsKey(RemoteProtocol protocol) => protocol == RemoteProtocol.Sftp;
+
+    public static string Scheme(RemoteProtocol protocol) => protocol switch
+    {
+        RemoteProtocol.Sftp => "sftp",
+        RemoteProtocol.Ftp => "ftp",
+        _ => "ftps",
+    };
+}
+
 /// <summary>What a certificate or host key is seen as relative to the saved set.</summary>
 public enum HostKeyStatus { Unknown, Trusted, New, Changed }
 
@@ -38,6 +78,8 @@ public enum RemoteError
     Protected,
     TooLarge,
     NotSupported,
+    ReadOnly,
+    BadMessage,
 }
 
 /// <summary>Which transport a connection uses.</summary>

@@ -47,7 +47,7 @@ public abstract class RemoteSession : IDisposable
     protected virtual Task SetModifiedCoreAsync(string path, DateTime utc, CancellationToken ct) => Task.CompletedTask;
 
     /// <summary>Space query for <paramref name="path"/>'s volume. Null where the protocol has none.</summary>
-    public virtual Task<RemoteSpace?> SpaceAsync(string path, CancellationToken ct) => Task.FromResult<RemoteSpace?>(null);
+    public virtual Task<RemoteSpace?> SpaceAsync(string path, CancellationToken ct = default) => Task.FromResult<RemoteSpace?>(null);
 
     protected abstract Task<IReadOnlyList<RemoteEntry>> ListCoreAsync(string path, CancellationToken ct);
     protected abstract Task<RemoteEntry> StatCoreAsync(string path, CancellationToken ct);
@@ -64,10 +64,10 @@ public abstract class RemoteSession : IDisposable
 
     public abstract void Dispose();
 
-    public Task<IReadOnlyList<RemoteEntry>> ListAsync(string path, CancellationToken ct)
+    public Task<IReadOnlyList<RemoteEntry>> ListAsync(string path, CancellationToken ct = default)
         => Guard(() => ListCoreAsync(path, ct));
 
-    public Task<RemoteEntry> StatAsync(string path, CancellationToken ct)
+    public Task<RemoteEntry> StatAsync(string path, CancellationToken ct = default)
         => Guard(() => StatCoreAsync(path, ct));
 
     /// <summary>
@@ -75,7 +75,7 @@ public abstract class RemoteSession : IDisposable
     /// is stamped with the remote timestamp. Returns the local paths created for the top level entries;
     /// symlinked directories below the top level are skipped.
     /// </summary>
-    public Task<IReadOnlyList<string>> DownloadAsync(IReadOnlyList<RemoteEntry> entries, string localFolder, IProgress<TransferProgress>? progress, CancellationToken ct)
+    public Task<IReadOnlyList<string>> DownloadAsync(IReadOnlyList<RemoteEntry> entries, string localFolder, IProgress<TransferProgress>? progress, CancellationToken ct = default)
         => Guard(async () =>
         {
             var created = new List<string>();
@@ -147,7 +147,7 @@ public abstract class RemoteSession : IDisposable
     /// Uploads local files and folders into a remote folder under free remote names. Returns the remote
     /// paths created for the top level items.
     /// </summary>
-    public Task<IReadOnlyList<string>> UploadAsync(IReadOnlyList<string> localPaths, string remoteFolder, IProgress<TransferProgress>? progress, CancellationToken ct)
+    public Task<IReadOnlyList<string>> UploadAsync(IReadOnlyList<string> localPaths, string remoteFolder, IProgress<TransferProgress>? progress, CancellationToken ct = default)
         => Guard(async () =>
         {
             var created = new List<string>();
@@ -225,7 +225,7 @@ public abstract class RemoteSession : IDisposable
         });
 
     /// <summary>Truncates and replaces the file in place, then returns its fresh entry.</summary>
-    public Task<RemoteEntry> WriteAllAsync(string path, byte[] bytes, CancellationToken ct)
+    public Task<RemoteEntry> WriteAllAsync(string path, byte[] bytes, CancellationToken ct = default)
         => Guard(async () =>
         {
             await using (var remote = await OpenWriteCoreAsync(path, false, ct).ConfigureAwait(false))
@@ -239,7 +239,7 @@ public abstract class RemoteSession : IDisposable
         });
 
     /// <summary>Writes the contents of a local file over the remote file.</summary>
-    public async Task<RemoteEntry> WriteBackAsync(string localPath, string remotePath, CancellationToken ct)
+    public async Task<RemoteEntry> WriteBackAsync(string localPath, string remotePath, CancellationToken ct = default)
     {
         // This read sits outside Guard, so local file errors propagate as they are. Only the
         // remote write is translated.
@@ -247,7 +247,7 @@ public abstract class RemoteSession : IDisposable
         return await WriteAllAsync(remotePath, bytes, ct).ConfigureAwait(false);
     }
 
-    public Task<string> CreateFolderAsync(string folder, string name, CancellationToken ct)
+    public Task<string> CreateFolderAsync(string folder, string name, CancellationToken ct = default)
         => Guard(async () =>
         {
             string path = await TargetPathAsync(folder, name, ct).ConfigureAwait(false);
@@ -259,7 +259,7 @@ public abstract class RemoteSession : IDisposable
     /// Renames within the parent directory and never overwrites: this probes first and reports
     /// <see cref="RemoteError.Exists"/>.
     /// </summary>
-    public Task<string> RenameAsync(string path, string newName, CancellationToken ct)
+    public Task<string> RenameAsync(string path, string newName, CancellationToken ct = default)
         => Guard(async () =>
         {
             // When Parent gives null, the new name goes under the root.
@@ -268,7 +268,7 @@ public abstract class RemoteSession : IDisposable
             return target;
         });
 
-    public Task ChangeModeAsync(string path, int mode, CancellationToken ct)
+    public Task ChangeModeAsync(string path, int mode, CancellationToken ct = default)
         => Guard(async () =>
         {
             // Keeps only the nine permission bits and drops file type, setuid, setgid and sticky
@@ -282,7 +282,7 @@ public abstract class RemoteSession : IDisposable
     /// Deletes depth first, a directory's contents before the directory itself. A symlink is removed as
     /// itself and never followed. Protected paths are rejected before the first delete is issued.
     /// </summary>
-    public Task DeleteAsync(IReadOnlyList<RemoteEntry> entries, IProgress<TransferProgress>? progress, CancellationToken ct)
+    public Task DeleteAsync(IReadOnlyList<RemoteEntry> entries, IProgress<TransferProgress>? progress, CancellationToken ct = default)
     {
         // This check runs before Guard and outside the returned task, so a protected path throws
         // straight from the call and no delete is ever issued. Only the entries passed in are

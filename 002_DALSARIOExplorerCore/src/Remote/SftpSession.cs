@@ -66,7 +66,7 @@ public sealed class SftpSession : RemoteSession
             // and retry.
             if (presented is not null &&
                 status is HostKeyStatus.New or HostKeyStatus.Changed)
-                throw new RemoteException(status == HostKeyStatus.New ? RemoteError.UnknownHostKey : RemoteError.HostKeyChanged,
+                throw new RemoteException(status == HostKeyStatus.New ? RemoteError.HostKeyNew : RemoteError.HostKeyChanged,
                     e.Message, presented, e);
             throw TranslateStatic(e);
         }
@@ -103,11 +103,11 @@ public sealed class SftpSession : RemoteSession
                 file.OthersCanRead, file.OthersCanWrite, file.OthersCanExecute);
 
             entries.Add(new RemoteEntry(
-                Name: file.Name, Path: file.FullName,
+                Name: file.Name, FullPath: file.FullName,
                 IsDirectory: isDirectory, IsLink: file.IsSymbolicLink,
                 Size: isDirectory ? 0 : size,
-                Modified: new DateTimeOffset(DateTime.SpecifyKind(file.LastWriteTimeUtc, DateTimeKind.Utc)),
-                Mode: mode, Owner: file.UserId, Group: file.GroupId));
+                ModifiedAt: new DateTimeOffset(DateTime.SpecifyKind(file.LastWriteTimeUtc, DateTimeKind.Utc)),
+                Mode: mode, UserId: file.UserId, GroupId: file.GroupId));
         }
         return entries;
     }
@@ -159,7 +159,7 @@ public sealed class SftpSession : RemoteSession
     /// SSH_FXP_STATVFS. Servers that do not answer it are normal (plenty of chroot / sftp-only
     /// accounts refuse it), so such an error means "unknown" (null), not a failure.
     /// </summary>
-    public override async Task<RemoteSpace?> SpaceAsync(string path, CancellationToken ct)
+    public override async Task<RemoteSpace?> SpaceAsync(string path, CancellationToken ct = default)
     {
         try
         {
@@ -250,6 +250,10 @@ public sealed class SftpSession : RemoteSession
         System.Net.Sockets.SocketException => new RemoteException(RemoteError.Unreachable, ex.Message, null, ex),
         SftpPathNotFoundException => new RemoteException(RemoteError.NotFound, ex.Message, null, ex),
         SftpPermissionDeniedException => new RemoteException(RemoteError.AccessDenied, ex.Message, null, ex),
+        SftpException { StatusCode: StatusCode.BadMessage } => new RemoteException(RemoteError.BadMessage, ex.Message, null, ex),
+        // SSH_FX_WRITE_PROTECT (12) of the filexfer drafts; version 3 servers send Failure with strerror(EROFS).
+        SftpException { StatusCode: (StatusCode)12 } or SftpException { Message: "Read-only file system" }
+            => new RemoteException(RemoteError.ReadOnly, ex.Message, null, ex),
         SshConnectionException or ObjectDisposedException => new RemoteException(RemoteError.Disconnected, ex.Message, null, ex),
         UnauthorizedAccessException => new RemoteException(RemoteError.AccessDenied, ex.Message, null, ex),
         _ => new RemoteException(RemoteError.Unknown, ex.Message, null, ex)

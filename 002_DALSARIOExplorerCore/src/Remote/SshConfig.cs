@@ -88,7 +88,7 @@ public static class SshConfig
         Id: RemoteConnection.NewId(), Name: host.Alias, Protocol: RemoteProtocol.Sftp,
         Host: host.HostName, Port: host.Port, User: host.User ?? defaultUser,
         Auth: host.IdentityFile is null ? RemoteAuth.Password : RemoteAuth.Key,
-        KeyFile: host.IdentityFile, Remote: "");
+        KeyFile: host.IdentityFile, StartPath: "");
 
     /// <summary>
     /// Only "~/" and "~\" are expanded. Other forms pass through unchanged.

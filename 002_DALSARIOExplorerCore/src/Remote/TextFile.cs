@@ -2,12 +2,6 @@ using System.Text;
 
 namespace DALSARIO.Explorer.Core.Remote;
 
-/// <summary>
-/// Utf8 means no BOM was present; Utf8Bom writes the three BOM bytes back on save.
-/// </summary>
-public enum TextEncoding { Utf8, Utf8Bom, Utf16Le, Utf16Be, Latin1 }
-public enum LineEnding { Lf, CrLf, Mixed }
-
 public sealed record TextFile(string Text, TextEncoding Encoding, LineEnding LineEnding)
 {
     public const int MaxBytes = 8 * 1024 * 1024;
