@@ -138,6 +138,8 @@ public partial class EditorWindow : Window
             // null, so saving stays disabled.
             _file = file;
             _baseline = entry;
+            // An earlier failed load left the editor read-only.
+            Editor.IsReadOnly = false;
             Editor.Text = file.Text;
             ApplyHighlighting();
 
