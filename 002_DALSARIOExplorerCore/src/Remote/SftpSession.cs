@@ -251,9 +251,8 @@ public sealed class SftpSession : RemoteSession
         SftpPathNotFoundException => new RemoteException(RemoteError.NotFound, ex.Message, null, ex),
         SftpPermissionDeniedException => new RemoteException(RemoteError.AccessDenied, ex.Message, null, ex),
         SftpException { StatusCode: StatusCode.BadMessage } => new RemoteException(RemoteError.BadMessage, ex.Message, null, ex),
-        // SSH_FX_WRITE_PROTECT (12) of the filexfer drafts; version 3 servers send Failure with strerror(EROFS).
-        SftpException { StatusCode: (StatusCode)12 } or SftpException { Message: "Read-only file system" }
-            => new RemoteException(RemoteError.ReadOnly, ex.Message, null, ex),
+        // SSH_FX_WRITE_PROTECT (12) of the filexfer drafts: a write to a read-only file system.
+        SftpException { StatusCode: (StatusCode)12 } => new RemoteException(RemoteError.ReadOnly, ex.Message, null, ex),
         SshConnectionException or ObjectDisposedException => new RemoteException(RemoteError.Disconnected, ex.Message, null, ex),
         UnauthorizedAccessException => new RemoteException(RemoteError.AccessDenied, ex.Message, null, ex),
         _ => new RemoteException(RemoteError.Unknown, ex.Message, null, ex)

@@ -30,6 +30,9 @@ public class SftpSessionTests(SftpServer server) : IClassFixture<SftpServer>
         var (bytes, _) = await session.ReadAllAsync("/data/notiz.txt", TextFile.MaxBytes, CancellationToken.None);
         Assert.Equal("Hallo\r\nWelt", Encoding.UTF8.GetString(bytes));
 
+        // 200 "ä" pass the name check but are 400 bytes, too long for the server: its BadMessage reply.
+        var tooLong = await Assert.ThrowsAsync<RemoteException>(() => session.RenameAsync("/data/notiz.txt", new string('ä', 200)));
+        Assert.Equal(RemoteError.BadMessage, tooLong.Error);
         var renamed = await session.RenameAsync("/data/notiz.txt", "neu.txt");
         Assert.Equal("/data/neu.txt", renamed);
         await session.DeleteAsync([await session.StatAsync(renamed)], null);
