@@ -16,7 +16,7 @@ public static class DiskReader
     /// </summary>
     private const string StorageScope = @"\\.\root\Microsoft\Windows\Storage";
 
-    public static Task<IReadOnlyList<DiskInfo>> ReadAsync(CancellationToken ct) =>
+    public static Task<IReadOnlyList<DiskInfo>> ReadAsync(CancellationToken ct = default) =>
         Task.Run(() => Read(ct), ct);
 
     internal static IReadOnlyList<DiskInfo> Read(CancellationToken ct)
