@@ -13,5 +13,7 @@ public partial class App : Application
         var settings = UserSettings.Load();
         DalsarioTexts.Instance.SetLanguage(settings.Language);
         DalsarioTheme.Apply(settings.Theme);
+        if (ElevatedStorage.TryHandle(e.Args)) return;
+        if (ElevatedSmart.TryHandle(e.Args)) return;
     }
 }

@@ -18,11 +18,11 @@ public sealed record DiskCard(DiskInfo Disk, SmartReport? Smart = null)
     public bool HasSmart => Smart is not null;
 
     /// <summary>Wertung der Platte (Informieren bis Fehler), für Farbe und Symbol.</summary>
-    public SmartAssessment SmartAssessment => Smart?.Assessment ?? SmartAssessment.Info;
+    public SmartAssessment SmartAssessment => Smart?.Assessment ?? SmartAssessment.Unknown;
 
     /// <summary>
-    /// Without a SMART report this falls back to Info, so besides one key per assessment value,
-    /// Smart.Bewertung.Info must exist.
+    /// Without a SMART report this falls back to Unknown, which has its own key like every
+    /// assessment value.
     /// </summary>
     public string SmartText => DalsarioTexts.Instance["Smart.Bewertung." + SmartAssessment];
 
@@ -30,8 +30,8 @@ public sealed record DiskCard(DiskInfo Disk, SmartReport? Smart = null)
     public string SmartSymbol => (string)WpfApp.Current.FindResource(SmartAssessment switch
     {
         SmartAssessment.Good => "Dalsario.Symbol.Erfolg",
-        SmartAssessment.Warn => "Dalsario.Symbol.Warnung",
-        SmartAssessment.Fail => "Dalsario.Symbol.Fehler",
+        SmartAssessment.Warning => "Dalsario.Symbol.Warnung",
+        SmartAssessment.Bad => "Dalsario.Symbol.Fehler",
         _ => "Dalsario.Symbol.Hinweis",
     });
 
@@ -114,8 +114,8 @@ public sealed record DiskCard(DiskInfo Disk, SmartReport? Smart = null)
     public string HealthSymbol => (string)WpfApp.Current.FindResource(Disk.Health switch
     {
         DiskHealth.Healthy => "Dalsario.Symbol.Erfolg",
-        DiskHealth.Caution => "Dalsario.Symbol.Warnung",
-        DiskHealth.Bad => "Dalsario.Symbol.Fehler",
+        DiskHealth.Warning => "Dalsario.Symbol.Warnung",
+        DiskHealth.Unhealthy => "Dalsario.Symbol.Fehler",
         _ => "Dalsario.Symbol.Hinweis",
     });
 

@@ -1,0 +1,80 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Management;
+using System.Text.Json;
+using System.Windows;
+using DALSARIO.Explorer.Core.Smart;
+
+namespace DALSARIO.Explorer;
+
+/// <summary>
+/// Liest SMART in einem mit Administratorrechten gestarteten Hilfsprozess: die Berichte kommen
+/// als JSON-Datei zurück.
+/// </summary>
+internal static class ElevatedSmart
+{
+    public const string Argument = "--smart-read";
+
+    /// <summary>Win32 code for a declined elevation prompt.</summary>
+    private const int ErrorCancelled = 1223;
+
+    /// <summary>
+    /// The reports, or <see langword="null"/> with Canceled set when the prompt was declined, and
+    /// without it when the helper could not read them.
+    /// </summary>
+    public static async Task<(IReadOnlyList<SmartReport>? Reports, bool Canceled)> ReadAsync()
+    {
+        var resultFile = Path.Combine(Path.GetTempPath(), $"dalsario-smart-{Guid.NewGuid():N}.json");
+        try
+        {
+            // The runas verb only works with shell execute.
+            var info = new ProcessStartInfo(Environment.ProcessPath!, $"{Argument} \"{resultFile}\"")
+            {
+                UseShellExecute = true,
+                Verb = "runas"
+            };
+            using (var process = Process.Start(info))
+            {
+                if (process is not null)
+                {
+                    await process.WaitForExitAsync();
+                }
+            }
+            return (File.Exists(resultFile) ? ReadResult(resultFile) : null, false);
+        }
+        catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
+        {
+            return (null, true);
+        }
+        finally
+        {
+            File.Delete(resultFile);
+        }
+    }
+
+    /// <summary>The elevated side: reads SMART, writes the reports and ends without a window.</summary>
+    public static bool TryHandle(string[] args)
+    {
+        if (args.Length != 2 || args[0] != Argument)
+        {
+            return false;
+        }
+
+        try
+        {
+            WriteResult(args[1], SmartReader.Read());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ManagementException)
+        {
+            // No result file: the caller reports the read as failed.
+        }
+        Application.Current.Shutdown();
+        return true;
+    }
+
+    internal static void WriteResult(string file, IReadOnlyList<SmartReport> reports) =>
+        File.WriteAllText(file, JsonSerializer.Serialize(reports));
+
+    internal static IReadOnlyList<SmartReport>? ReadResult(string file) =>
+        JsonSerializer.Deserialize<List<SmartReport>>(File.ReadAllText(file));
+}
