@@ -18,5 +18,5 @@ public sealed record ScanResult(ScanMode Mode, long BytesRead, long Length, Time
     public long BadBytes => BadSectors.Sum(r => r.Length);
 
     /// <summary>Platte fehlerfrei gelesen (Langsam ist ein Befund, kein Defekt).</summary>
-    public bool IsHealthy => BadSectors.Count == 0 && Counts[(int)ReadClass.Error] == 0 && Counts[(int)ReadClass.Hung] == 0;
+    public bool IsHealthy => BadSectors.Count == 0 && Counts[(int)ReadClass.Error] == 0 && Counts[(int)ReadClass.Critical] == 0;
 }

@@ -32,6 +32,8 @@ public enum ImageProblem
     Unsupported,
     /// <summary>The file holds no data at all, which says nothing about the image behind it.</summary>
     Empty,
+    /// <summary>The file could not be read at all.</summary>
+    ReadError,
 }
 
 /// <summary>What is in the file: whether it is an image of the extension it has, and what a

@@ -103,7 +103,7 @@ public static class ImageChecker
         {
             return new ImageCheckResult("GIF", width, height, ImageVerdict.Good, ImageProblem.None, 1.0);
         }
-        var problem = zeroStart >= 0 ? ImageProblem.ZeroTail : ImageProblem.Truncated;
+        var problem = zeroStart >= 0 ? ImageProblem.ZerosAtEnd : ImageProblem.Truncated;
         // No fraction is measured for GIF, so Judge returns Damaged here.
         return new ImageCheckResult("GIF", width, height, ImageCheckResult.Judge(null, problem), problem, null, ProblemOffset: end);
     }

@@ -333,6 +333,16 @@ public static partial class FileCarver
         return seenMdat && position > start ? position - start : null;
     }
 
+    /// <summary>PDF: up to its last %%EOF within the size limit, since every update of the
+    /// document appends another one.</summary>
+    internal static long? PdfLength(Reader reader, long start)
+    {
+        long? last = null;
+        while (reader.FindEnd(start + (last ?? 0), "%%EOF"u8.ToArray(), MaxDocument - (last ?? 0)) is { } next)
+            last = (last ?? 0) + next;
+        return last;
+    }
+
     /// <summary>
     /// ZIP, and with it OOXML and ODF: up to the end of central directory record,
     /// plus the comment it announces.
