@@ -1,0 +1,42 @@
+using DALSARIO.Explorer.Core.Blocklist;
+using DALSARIO.Explorer.Core.Deletion;
+
+namespace DALSARIO.Explorer.Tests.Blocklist;
+
+public class BlocklistTests
+{
+    [Fact]
+    public async Task RememberedFileIsFoundUnderAnotherName()
+    {
+        using var temp = new TempFolder();
+        var original = temp.File("alt/rechnung.pdf", "gemerkter Inhalt");
+        string hash = await FileHasher.ComputeAsync(original, CancellationToken.None);
+        var store = new BlocklistStore(Path.Combine(temp.Path, "gemerkt.jsonl"));
+        store.Add([new HashEntry(HashEntry.Sha256, hash, new FileInfo(original).Length,
+            BlocklistStore.ExplorerLabel, temp.Path, original, DateTimeOffset.UtcNow)]);
+        File.Delete(original);
+        var copy = temp.File("neu/umbenannt.bin", "gemerkter Inhalt");
+        temp.File("neu/gleich-lang.bin", "anderer  Inhalt!");
+
+        var matches = await BlocklistScanner.ScanAsync([temp.Path], store, null, CancellationToken.None);
+
+        var match = Assert.Single(matches);
+        Assert.Equal(copy, match.Path);
+        Assert.Equal(original, match.Entry.OriginalPath);
+    }
+
+    [Fact]
+    public async Task SecureEraserRemovesFilesAndFolders()
+    {
+        using var temp = new TempFolder();
+        var file = temp.File("geheim.txt", "streng geheim");
+        var folder = temp.Folder("ordner");
+        temp.File("ordner/unter/noch.txt", "auch geheim");
+
+        var failed = await SecureEraser.EraseAsync([file, folder], null, CancellationToken.None);
+
+        Assert.Empty(failed);
+        Assert.False(File.Exists(file));
+        Assert.False(Directory.Exists(folder));
+    }
+}

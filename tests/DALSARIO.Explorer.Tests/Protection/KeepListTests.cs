@@ -1,0 +1,21 @@
+using DALSARIO.Explorer.Core.Cleanup;
+using DALSARIO.Explorer.Core.Protection;
+
+namespace DALSARIO.Explorer.Tests.Protection;
+
+public class KeepListTests
+{
+    [Fact]
+    public async Task KeptFolderKeepsItsParentOutOfTheCleanup()
+    {
+        using var temp = new TempFolder();
+        var kept = temp.Folder("eltern/behalten");
+        var keep = new KeepList(Path.Combine(temp.Path, "belassen.json"));
+        keep.Add(kept, DateTimeOffset.UtcNow);
+
+        var result = await EmptyFolderFinder.FindAsync(temp.Path, CancellationToken.None, keep.IsKept);
+
+        Assert.Empty(result.TopMost);
+        Assert.True(keep.WouldTouchKept(Path.Combine(temp.Path, "eltern")));
+    }
+}
