@@ -14,7 +14,7 @@ public static class ExplorerCommands
     public static RoutedUICommand Forward { get; } = Create(nameof(Forward), Key.Right, ModifierKeys.Alt);
     public static RoutedUICommand Refresh { get; } = Create(nameof(Refresh), Key.F5);
     public static RoutedUICommand Up { get; } = Create(nameof(Up), Key.Up, ModifierKeys.Alt);
-    public static RoutedUICommand FocusAddress { get; } = Create(nameof(FocusAddress), Key.D, ModifierKeys.Alt);
+    public static RoutedUICommand FocusAddress { get; } = Create(nameof(FocusAddress), Key.L, ModifierKeys.Control);
     public static RoutedUICommand FocusSearch { get; } = Create(nameof(FocusSearch), Key.F, ModifierKeys.Control);
     public static RoutedUICommand NewWindow { get; } = Create(nameof(NewWindow), Key.N, ModifierKeys.Control);
     public static RoutedUICommand NewFolder { get; } = Create(nameof(NewFolder), Key.N, ModifierKeys.Control | ModifierKeys.Shift);

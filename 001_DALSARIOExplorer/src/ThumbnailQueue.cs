@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -9,7 +10,7 @@ namespace DALSARIO.Explorer;
 /// <summary>
 /// Lädt die Miniaturen der Shell für die Kachelansicht im Hintergrund, der Reihe nach, und setzt
 /// sie auf dem UI-Thread an die Zeilen. Eine Datei ohne Leserecht meldet sich über
-/// <c>unreadable</c>, einmal je Auftrag.
+/// <c>unreadable</c>, einmal je Auftrag, und wird für diese Zeile nicht noch einmal versucht.
 /// </summary>
 public sealed class ThumbnailQueue : IDisposable
 {
@@ -20,6 +21,7 @@ public sealed class ThumbnailQueue : IDisposable
     private readonly Action<string> _unreadable;
     private readonly Lock _lock = new();
     private readonly AutoResetEvent _signal = new(false);
+    private readonly ConditionalWeakTable<FileRow, object> _unreadableRows = new();
     private Queue<FileRow> _pending = new();
     private bool _reported;
     private volatile bool _disposed;
@@ -37,7 +39,7 @@ public sealed class ThumbnailQueue : IDisposable
     /// <summary>Ersetzt die Warteschlange; Zeilen, die schon ein Bild haben, fallen heraus.</summary>
     public void Replace(IEnumerable<FileRow> rows)
     {
-        var pending = new Queue<FileRow>(rows.Where(r => !r.HasThumbnail));
+        var pending = new Queue<FileRow>(rows.Where(r => !r.HasThumbnail && !_unreadableRows.TryGetValue(r, out _)));
         lock (_lock)
         {
             _pending = pending;
@@ -87,6 +89,7 @@ public sealed class ThumbnailQueue : IDisposable
         }
         if (result == E_ACCESSDENIED)
         {
+            _unreadableRows.AddOrUpdate(row, path);
             bool report;
             lock (_lock)
             {
