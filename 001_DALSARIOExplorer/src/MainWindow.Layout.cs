@@ -456,7 +456,7 @@ public partial class MainWindow
     {
         foreach (long size in MinimumSizes)
             DuplicatesMinimum.Items.Add(ByteSize.Format(size, CultureInfo.CurrentCulture));
-        DuplicatesMinimum.SelectedIndex = 2;
+        DuplicatesMinimum.SelectedIndex = 0;
         DuplicatesMinimum.Width = 100;
         Texted(DuplicatesStartButton, ContentControl.ContentProperty, "Duplikate.Starten");
         Texted(DuplicatesWholePcButton, ContentControl.ContentProperty, "Duplikate.GanzerPc");
