@@ -13,5 +13,6 @@ public partial class App : Application
         var settings = UserSettings.Load();
         DalsarioTexts.Instance.SetLanguage(settings.Language);
         DalsarioTheme.Apply(settings.Theme);
+        if (Transfer.TransferLauncher.TryHandle(e.Args)) return;
     }
 }

@@ -366,7 +366,7 @@ public partial class MailWindow : Window
                 PstExportProgress.Rate(result.Exported, started.Elapsed), target), 1);
             if (result.Failed > 0)
                 ShowNotice("Dalsario.Hinweis", "Dalsario.Symbol.Hinweis", t["Mail.HinweisTitel"],
-                    t.Format("Mail.Unvollstaendig"), t["Mail.OrdnerOeffnen"], () =>
+                    t.Format("Mail.Unvollstaendig", result.Failed, result.Exported + result.Failed), t["Mail.OrdnerOeffnen"], () =>
                     {
                         Process.Start(new ProcessStartInfo(result.TargetFolder) { UseShellExecute = true })
                             ?.Dispose();
@@ -374,7 +374,7 @@ public partial class MailWindow : Window
         }
         catch (OperationCanceledException)
         {
-            SetStatus(t["Mei.Abgebrochen"], null);
+            SetStatus(t["Mail.Abgebrochen"], null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -50,7 +50,7 @@ public sealed class TransferFileRow : TransferRowBase
         this.root = root;
         this.changed = changed;
         // A row starts selected only when the scan decided to move its file.
-        _isSelected = entry.Decision == TransferDecision.Move;
+        _isSelected = entry.Decision == TransferDecision.Keep;
         Entry = entry;
     }
 
@@ -60,6 +60,9 @@ public sealed class TransferFileRow : TransferRowBase
 
     public string SizeText => ByteSize.Format(
         Entry.Length, CultureInfo.CurrentCulture);
+
+    /// <summary>Ob die Regeln die Datei für nützlich halten, unabhängig von der Auswahl.</summary>
+    public bool Useful => Entry.Decision == TransferDecision.Keep;
 
     public string ModifiedText =>
         Entry.ModifiedUtc.ToLocalTime().ToString(

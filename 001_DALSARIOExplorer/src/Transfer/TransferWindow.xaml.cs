@@ -108,7 +108,7 @@ public partial class TransferWindow : Window
         var target = string.IsNullOrWhiteSpace(TargetBox.Text) ? null : Normalize(TargetBox.Text);
         using var cts = Begin();
         var progress = new Progress<TransferProgress>(p => SetStatus(
-            p.Phase == TransferPhase.Reading
+            p.Phase == TransferPhase.Listing
                 ? t.Format("Umzug.Liest", p.Files, ByteSize.Format(p.Bytes, CultureInfo.CurrentCulture), p.Current)
                 : t.Format("Umzug.Vergleicht", p.Files, p.TotalFiles,
                     ByteSize.Format(p.Bytes, CultureInfo.CurrentCulture),
@@ -139,7 +139,7 @@ public partial class TransferWindow : Window
             {
                 ShowDenied(scan.DeniedFolders.Count);
             }
-            else if (_groups.FirstOrDefault(g => g.Reason == TransferReason.OstOutlook) is { } ost)
+            else if (_groups.FirstOrDefault(g => g.Reason == TransferReason.OutlookOffline) is { } ost)
             {
                 ShowOst(ost);
             }
@@ -208,7 +208,7 @@ public partial class TransferWindow : Window
 
         // Files already identical in the target are left out of the type breakdown and the folder
         // tree.
-        var own = _files.Where(f => f.Entry.Decision != TransferDecision.Identical).ToList();
+        var own = _files.Where(f => f.Entry.Reason != TransferReason.AlreadyAtTarget).ToList();
         // Math.Max keeps the division defined when every remaining file is identical or empty; the
         // fractions are then 0. For example, 200, 300 and 500 bytes give fractions of 0.2, 0.3 and
         // 0.5.
@@ -271,7 +271,7 @@ public partial class TransferWindow : Window
         }
         GroupTitle.Text = group.Name;
         GroupText.Text = group.Description;
-        DuplicateColumn.Visibility = group.Reason is TransferReason.Duplicate or TransferReason.AlreadyThere
+        DuplicateColumn.Visibility = group.Reason is TransferReason.Duplicate or TransferReason.AlreadyAtTarget
             ? Visibility.Visible : Visibility.Collapsed;
         FileList.ItemsSource = group.Files;
         MailButton.Visibility = group.Files.Any(f => IsMailFile(f.Entry)) ? Visibility.Visible : Visibility.Collapsed;
@@ -329,7 +329,7 @@ public partial class TransferWindow : Window
         }
         // Each file is added to its own folder and to every ancestor up to the root, so a row's
         // Files is its whole subtree. For example, a file in "A\B" lands in "A\B", "A" and "".
-        foreach (var file in _files.Where(f => f.Entry.Decision != TransferDecision.Identical))
+        foreach (var file in _files.Where(f => f.Entry.Reason != TransferReason.AlreadyAtTarget))
             for (var row = Row(TransferPlacement.FolderOf(file.Entry)); row != null; row = row.Parent)
                 row.Files.Add(file);
         foreach (var row in rows.Values)
@@ -450,15 +450,15 @@ public partial class TransferWindow : Window
             PlacementBox.ItemsSource = options;
             var own = _placement.Get(folder.Folder);
             // A non-root folder without its own rule shows the inherit option. The root without
-            // one shows None.
+            // one shows Keep.
             PlacementBox.SelectedItem = own == null && folder.Parent != null
                 ? options[0]
-                : options.First(o => o.Mode == (own?.Mode ?? PlacementMode.None));
+                : options.First(o => o.Mode == (own?.Mode ?? PlacementMode.Keep));
             var (_, effective) = _placement.Effective(folder.Folder);
             KeepNamesBox.IsChecked = effective.KeepFolderNames;
             // The checkbox shows the effective value but can be changed only when the folder has
-            // its own rule other than None.
-            KeepNamesBox.IsEnabled = own != null && own.Mode != PlacementMode.None;
+            // its own rule other than Keep.
+            KeepNamesBox.IsEnabled = own != null && own.Mode != PlacementMode.Keep;
         }
         finally { _placementUpdating = false; }
 
@@ -473,8 +473,8 @@ public partial class TransferWindow : Window
         // folder names.
         var placement = option.Mode == null ? null
             : new FolderPlacement(option.Mode.Value, KeepNamesBox.IsChecked != false);
-        // At the root, None is stored as no entry at all.
-        if (folder.Parent == null && placement?.Mode == PlacementMode.None) placement = null;
+        // At the root, Keep is stored as no entry at all.
+        if (folder.Parent == null && placement?.Mode == PlacementMode.Keep) placement = null;
         _placement.Set(folder.Folder, placement);
         folder.Refresh(_placement);
         ShowFolder();
@@ -627,18 +627,18 @@ public partial class TransferWindow : Window
         {
             report = TransferCopier.WriteReport(scan, target, results, skipped,
                 r => t["Umzug.Grund." + r], DateTime.Now,
-                placement, p => t["Umzug.Ablage." + p.Mode] + (p.Mode != PlacementMode.None && p.KeepFolderNames ? ", " + t["Umzug.AblageNamen"].Replace("_", "") : ""));
+                placement, p => t["Umzug.Ablage." + p.Mode] + (p.Mode != PlacementMode.Keep && p.KeepFolderNames ? ", " + t["Umzug.AblageNamen"].Replace("_", "") : ""));
         }
         catch (Exception x) when (x is IOException or UnauthorizedAccessException)
         {
             ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Umzug.TeilweiseTitel"], x.Message);
             return;
         }
-        // Kept counts as copied.
-        var copied = results.Count(r => r.Outcome is CopyOutcome.Copied or CopyOutcome.Kept);
+        // Renamed counts as copied.
+        var copied = results.Count(r => r.Outcome is CopyOutcome.Copied or CopyOutcome.Renamed);
         // Eine schon vorhandene Kopie ist derselbe Bestand wie eine neue.
-        var already = results.Count(r => r.Outcome == CopyOutcome.AlreadyPresent)
-            + skipped.Count(x => x.Reason == TransferReason.AlreadyThere);
+        var already = results.Count(r => r.Outcome == CopyOutcome.AlreadyThere)
+            + skipped.Count(x => x.Reason == TransferReason.AlreadyAtTarget);
         var failed = results.Count(r => r.Outcome == CopyOutcome.Failed);
         Action open = () =>
         {

@@ -10,6 +10,3 @@ public enum CopyOutcome
     /// </summary>
     NoInn
 }
-
-/// <summary>Copying unit result: the source entry, the target path, the outcome and an error text, if any.</summary>
-public sealed record CopyResult(TransferEntry Entry, string? Target, CopyOutcome Outcome, string? Error);

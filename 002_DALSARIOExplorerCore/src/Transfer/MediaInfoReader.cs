@@ -239,6 +239,30 @@ public static partial class MediaInfoReader
         return null;
     }
 
+    /// <summary>
+    /// Creation time of a video container from moov/mvhd: seconds since 1904 (UTC), 32-bit in
+    /// version 0 and 64-bit in version 1; 0 means none. Returned as local time.
+    /// </summary>
+    private static DateTime? VideoCreated(Stream stream)
+    {
+        if (FindBox(stream, 0, stream.Length, "moov") is not ({ } moovStart, { } moovEnd)
+            || FindBox(stream, moovStart, moovEnd, "mvhd") is not ({ } mvhdStart, _))
+        {
+            return null;
+        }
+
+        Span<byte> head = stackalloc byte[12];
+        stream.Position = mvhdStart;
+        stream.ReadExactly(head);
+        // After four bytes of version and flags comes creation_time.
+        var seconds = head[0] == 1
+            ? BinaryPrimitives.ReadUInt64BigEndian(head[4..])
+            : BinaryPrimitives.ReadUInt32BigEndian(head[4..]);
+        return seconds == 0
+            ? null
+            : new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds).ToLocalTime();
+    }
+
     // --- HEIF/HEIC: Exif via meta (iinf/iloc) ---------------------------------
     //
     // Exif is stored as an item: meta→iinf→infe lists the item types (looking for Exif),

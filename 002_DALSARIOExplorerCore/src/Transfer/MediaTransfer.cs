@@ -8,4 +8,4 @@ public enum TransferDecision { Keep, Unsure, Skip }
 public enum TransferPhase { Listing, Comparing, Copying, Verifying }
 
 /// <summary>Why a file is taken into a transfer or left out of it.</summary>
-public enum TransferReason { Documents, Photos, Videos, Music, Mail, Bookmarks, OwnFiles, Databases, Archives, Programs, OutlookOffline, System, ProgramData, Caches, RecycleBin, Thumbnails, SmallImages, SentCopies, MailCache, Junk, Duplicate, AlreadyAtTarget }
+public enum TransferReason { Documents, Photos, Videos, Music, Mail, Bookmarks, OwnFiles, Databases, Archives, Unsure, Programs, OutlookOffline, System, ProgramData, Caches, RecycleBin, Thumbnails, SmallImages, SentCopies, MailCache, Junk, Duplicate, AlreadyAtTarget }

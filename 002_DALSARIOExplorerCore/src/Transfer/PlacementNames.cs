@@ -21,5 +21,5 @@ public sealed record FolderPlacement(PlacementMode Mode, bool KeepFolderNames = 
     /// <summary>
     /// This is true only for the date and camera modes. Keep and any other mode return false.
     /// </summary>
-    public bool NeedsMedia => Mode is PlacementMode.ByDate or PlacementMode.ByCamera or PlacementMode.ByDateAndCamera;
+    public bool NeedsMedia => Mode is PlacementMode.ByDate or PlacementMode.ByCamera or PlacementMode.ByCameraAndDate;
 }

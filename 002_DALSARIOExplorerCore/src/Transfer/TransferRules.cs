@@ -41,7 +41,7 @@ public static class TransferRules
     public static TransferDecision DecisionOf(TransferReason reason) => reason switch
     {
         > TransferReason.OutlookOffline => TransferDecision.Skip,
-        > TransferReason.Unsure => TransferDecision.Unsure,
+        >= TransferReason.Unsure => TransferDecision.Unsure,
         _ => TransferDecision.Keep,
     };
 

@@ -245,7 +245,7 @@ public sealed class PstBuilder : IDisposable
         // returned by Tree, and that allocation becomes the heap's user root.
         var rootMap = hierarchyMap.Allocate([0x00, 0x00, 0x00, 0x00]);
         hierarchyMap.Replace(rootMap, BitConverter.GetBytes(hierarchyMap.Tree(
-            keySize: 0x10, valueSize: 0x04, entries: [])));
+            keySize: 0x10, dataSize: 0x04, records: [])));
         hierarchyMap.UserRoot = rootMap;
         Node(NidHierarchyMap, hierarchyMap.Write());
 

@@ -4,7 +4,12 @@ using System.Text;
 namespace DALSARIO.Explorer.Core.Mail.Pst;
 
 /// <summary>Export progress, reported at most every 150 ms and once more at the end.</summary>
-public sealed record PstExportProgress(int Done, int Total, string Folder);
+public sealed record PstExportProgress(int Done, int Total, string Folder)
+{
+    /// <summary>Nachrichten pro Sekunde als Text, eine Nachkommastelle.</summary>
+    public static string Rate(int count, TimeSpan elapsed) =>
+        (elapsed.TotalSeconds > 0 ? count / elapsed.TotalSeconds : 0).ToString("0.#", CultureInfo.CurrentCulture);
+}
 
 /// <summary>Outcome of an export run. ErrorLog is null when nothing failed.</summary>
 public sealed record PstExportResult(int Exported, int Failed, int Folders,

@@ -23,3 +23,11 @@ public sealed class PstFolder(uint nid, string name, string containerClass)
 
 /// <summary>Empfänger einer Nachricht.</summary>
 public sealed record PstRecipient(string Name, string Address, int Type);
+
+/// <summary>Art eines Empfängers (PidTagRecipientType).</summary>
+public static class PstRecipientType
+{
+    public const int To = 1;
+    public const int Cc = 2;
+    public const int Bcc = 3;
+}
