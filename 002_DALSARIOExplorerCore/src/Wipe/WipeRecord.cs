@@ -1,4 +1,3 @@
-using DALSARIO.Explorer.Core.Drives;
 using DALSARIO.Explorer.Core.Smart;
 
 namespace DALSARIO.Explorer.Core.Wipe;

@@ -1,0 +1,77 @@
+using DALSARIO.Explorer.Core.Wipe;
+
+namespace DALSARIO.Explorer.Tests.Wipe;
+
+public class WipeCheckerTests
+{
+    private const int MiB = 1024 * 1024;
+
+    [Fact]
+    public void AZeroedDiskLooksWiped()
+    {
+        var result = WipeChecker.Check(new MemoryDisk(new byte[20 * MiB]), 1.0, null, CancellationToken.None);
+
+        Assert.Equal(WipeCheckVerdict.Zeros, result.Verdict);
+        Assert.True(result.LooksWiped);
+        Assert.Equal((20, 20, 20L * MiB), (result.Blocks, result.ZeroBlocks, result.BytesRead));
+        Assert.Empty(result.DataOffsets);
+    }
+
+    [Fact]
+    public void ADiskWithDataIsFoundWithItsOffsets()
+    {
+        var bytes = new byte[20 * MiB];
+        var text = "Rechnung 2025 Muster Bau GmbH, Beispielgasse 1\n"u8.ToArray();
+        for (int block = 0; block < 20; block += 2)
+            for (int i = 0; i < MiB; i++) bytes[block * MiB + i] = text[i % text.Length];
+
+        var result = WipeChecker.Check(new MemoryDisk(bytes), 1.0, null, CancellationToken.None);
+
+        Assert.Equal(WipeCheckVerdict.Data, result.Verdict);
+        Assert.False(result.LooksWiped);
+        Assert.Equal((10, 10), (result.DataBlocks, result.ZeroBlocks));
+        Assert.Equal(Enumerable.Range(0, 10).Select(i => 2L * i * MiB), result.DataOffsets);
+    }
+
+    [Fact]
+    public void SortsFillPatternsRandomContentAndUnreadableBlocks()
+    {
+        var bytes = new byte[4 * MiB];
+        bytes.AsSpan(0, MiB).Fill(0xFF);
+        new Random(7).NextBytes(bytes.AsSpan(MiB, MiB));
+        var result = WipeChecker.Check(new FailingDisk(bytes, failFrom: 3L * MiB), 1.0, null, CancellationToken.None);
+
+        Assert.Equal((1, 1, 1, 1), (result.PatternBlocks, result.RandomBlocks, result.ZeroBlocks, result.UnreadableBlocks));
+        Assert.Equal("kaputt", result.Error);
+        Assert.Equal([(long)MiB], result.DataOffsets);
+    }
+
+    [Fact]
+    public void OnePercentReadsTheStartAndTheMiddle()
+    {
+        var bytes = new byte[400 * MiB];
+        var reads = new List<long>();
+        var result = WipeChecker.Check(new FailingDisk(bytes, long.MaxValue, reads), 0.01, null, CancellationToken.None);
+
+        Assert.Equal(4, result.Blocks);
+        Assert.Equal([0L, MiB, 200L * MiB, 201L * MiB], reads);
+    }
+
+    private sealed class FailingDisk(byte[] bytes, long failFrom, List<long>? reads = null) : DALSARIO.Explorer.Core.Hex.IByteSource
+    {
+        private readonly MemoryDisk _inner = new(bytes);
+        public DALSARIO.Explorer.Core.Hex.ByteSourceKind Kind => _inner.Kind;
+        public string Name => _inner.Name;
+        public long Length => _inner.Length;
+        public int SectorSize => _inner.SectorSize;
+        public bool CanWrite => false;
+        public int Read(long offset, Span<byte> buffer)
+        {
+            reads?.Add(offset);
+            return offset >= failFrom ? throw new IOException("kaputt") : _inner.Read(offset, buffer);
+        }
+        public void Write(long offset, ReadOnlySpan<byte> data) => throw new NotSupportedException();
+        public void Flush() { }
+        public void Dispose() { }
+    }
+}
