@@ -7,9 +7,7 @@ using Dalsario.Ui;
 using DALSARIO.Explorer.Core.Hex;
 using DALSARIO.Explorer.Core.Smart;
 using DALSARIO.Explorer.Core.Storage;
-using DALSARIO.Explorer.Core.Streams;
 using DALSARIO.Explorer.Core.Wipe;
-using DALSARIO.Explorer.Recovery;
 
 namespace DALSARIO.Explorer.Wipe;
 
@@ -88,7 +86,7 @@ public partial class CaptureWindow : Window
             // there. Disks without SMART data or identity get null.
             _rows = all.Where(d => !d.IsSystem && !d.IsBoot).OrderBy(d => d.Number)
                 .Select(d => new WipeDiskRow(d, identities.GetValueOrDefault(d.Number),
-                    smart.GetValueOrDefault(d.Number), WipeBlock.Default))
+                    smart.GetValueOrDefault(d.Number), WipeBlock.None))
                 .ToList();
 
             // The previous selection is kept across a reload by disk number; otherwise the first
@@ -161,7 +159,7 @@ public partial class CaptureWindow : Window
             new(t["Erfassen.Sektoren"], t.Format("Loeschen.Bericht.Sektoren", disk.LogicalSectorSize), false),
             new(t["Erfassen.Partitionsstil"], disk.Style.ToString().ToUpperInvariant() == "RAW" ? t["Erfassen.Leer"] : disk.Style.ToString().ToUpperInvariant(), false),
             new(t["Erfassen.Partitionen"], partitions, false),
-            new(t["Erfassen.Smart"], row.SmartLine, row.Smart?.Assessment is SmartAssessment.Failing or SmartAssessment.Bad),
+            new(t["Erfassen.Smart"], row.SmartLine, row.Smart?.Assessment is SmartAssessment.Bad),
         };
 
         var report = row.Smart;
@@ -190,15 +188,15 @@ public partial class CaptureWindow : Window
         // case-insensitively; null if there is none.
         var label = disk.Partitions.FirstOrDefault(p => p.Label.StartsWith(DalsarioTexts.Instance["Loeschen.Kennzeichen"], StringComparison.OrdinalIgnoreCase))?.Label;
 
-        // Instructed is true only when evidence is passed, so the preview draft is never marked as
-        // instructed.
+        // Verified is true only when evidence is passed, so the preview draft is never marked as
+        // verified.
         return new WipeRecord(
-            Id: Guid.NewGuid(), Erased: date, Created: date,
+            Id: Guid.NewGuid(), Started: date, Finished: date,
             Customer: "", Reference: "", Operator: "",
-            Workstation: Environment.MachineName, Program: "DALSARIO.Explorer " + WipeWindow.AppVersion(),
-            Disk: wipeDisk, Smart: smart, Scope: DalsarioTexts.Instance["Loeschen.Bereich.Datentraeger"],
-            Method: method, Instructed: capture is not null, Result: WipeResult.Failed,
-            RequestedPasses: 0, PerformedPasses: 0, VolumeLabel: label, DriveLetter: null, Note: "",
+            Computer: Environment.MachineName, Tool: "DALSARIO.Explorer " + WipeWindow.AppVersion(),
+            Disk: wipeDisk, Smart: smart!, Target: DalsarioTexts.Instance["Loeschen.Bereich.Datentraeger"],
+            Method: method, Verified: capture is not null, Result: WipeResult.Erased,
+            WrittenBytes: 0, BadBytes: 0, Mark: label!,
             JobId: null, Capture: capture);
     }
 
@@ -206,6 +204,51 @@ public partial class CaptureWindow : Window
 
     /// <summary>The read share of the selected option, as a fraction of the disk.</summary>
     private double Share => Share1.IsChecked == true ? 0.01 : Share100.IsChecked == true ? 1.0 : 0.10;
+
+    /// <summary>Reads the chosen share of the disk and sorts what it finds; a second click while it
+    /// runs cancels it.</summary>
+    private async void Check_Click(object sender, RoutedEventArgs e)
+    {
+        var t = DalsarioTexts.Instance;
+        if (_cts is not null) { _cts.Cancel(); return; }
+        if (DiskBox.SelectedItem is not WipeDiskRow row) return;
+        var disk = row.Disk;
+
+        _cts = new CancellationTokenSource();
+        RefreshButton.IsEnabled = DiskBox.IsEnabled = CaptureButton.IsEnabled = false;
+        CheckButtonText.Text = t["Setup.Abbrechen"];
+        ResultBox.Visibility = Visibility.Collapsed;
+        CheckBar.Value = 0;
+        CheckProgressText.Text = "";
+        CheckProgressPanel.Visibility = Visibility.Visible;
+        var progress = new Progress<WipeCheckProgress>(p =>
+        {
+            CheckBar.Value = p.Total > 0 ? (double)p.Done / p.Total : 0;
+            CheckProgressText.Text = t.Format("Erfassen.Fortschritt", p.Done, p.Total, WipeReport.Size(p.BytesRead));
+        });
+        try
+        {
+            // Read only: the check never writes to the disk it judges.
+            using var source = new DiskByteSource(disk.Number, 0, disk.Size / disk.LogicalSectorSize * disk.LogicalSectorSize,
+                disk.LogicalSectorSize, false, disk.FriendlyName, ByteSourceKind.Disk);
+            var result = await WipeChecker.CheckAsync(source, Share, progress, _cts.Token);
+            _check = (disk.Number, row.SerialNumber, result);
+            ShowResult(result);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Loeschen.FehlerTitel"], ex.Message);
+        }
+        finally
+        {
+            _cts.Dispose();
+            _cts = null;
+            CheckProgressPanel.Visibility = Visibility.Collapsed;
+            CheckButtonText.Text = t["Erfassen.StartPruefung"];
+            RefreshButton.IsEnabled = DiskBox.IsEnabled = CaptureButton.IsEnabled = true;
+        }
+    }
 
     private async void Capture_Click(object sender, RoutedEventArgs e)
     {
@@ -346,9 +389,9 @@ public partial class CaptureWindow : Window
         // Set first so that the Loaded handler's LoadDisksAsync returns at once and does not
         // overwrite the demo rows.
         _demo = true;
-        var disk = new DiskInfo(2, "JMicron Generic", "USB", MediaKind.External, PartitionStyle.GPT,
+        var disk = new DiskInfo(2, "JMicron Generic", "USB", MediaKind.Unknown, PartitionStyle.Gpt,
             500_107_862_016, false, false, false, DiskHealth.Healthy,
-            [new PartitionInfo(1, 'F', 1_048_576, 500_105_764_864, PartitionRole.Basic, false, false, "GELÖSCHT 2025-03-14", "NTFS", null, null)],
+            [new PartitionInfo(1, 'F', 1_048_576, 500_105_764_864, PartitionRole.Data, false, false, "GELÖSCHT 2025-03-14", "NTFS", null, null)],
             512, "152D00539000");
         var smart = new SmartReport(2, 31, 44, 28_904, 3_120, null, null, null, false,
             [new(1, 200, 200, 0, 51), new(5, 200, 200, 0, 140), new(9, 61, 61, 28_904, 0),
@@ -356,15 +399,15 @@ public partial class CaptureWindow : Window
              new(198, 100, 253, 0, 0), new(199, 200, 200, 0, 0)]);
         var identity = new AtaIdentity("WDC WD5000AAKX-00ERMA0", "WD-WCAV2K384712", "15.01H15",
             null, 7200, 3, "SATA");
-        _rows = [new WipeDiskRow(disk, identity, smart, WipeBlock.Default)];
+        _rows = [new WipeDiskRow(disk, identity, smart, WipeBlock.None)];
         DiskBox.ItemsSource = _rows;
         DiskBox.SelectedItem = _rows[0];
 
         // One tenth of the drive read back, with data found or without.
         var result = data
             ? new WipeCheckResult(0.10, 47_700, 31_402, 0, 0, 16_298, 0, null,
-                [1048576, 2097152, 5242880], 50_017_000_000L, WipeCheckVerdict.NotWiped)
-            : new WipeCheckResult(0.10, 47_700, 47_697, 0, 0, 3, 0, null, [0, 1048576, 3222274048], 50_017_000_000L, WipeCheckVerdict.Wiped);
+                [1048576, 2097152, 5242880], 50_017_000_000L, WipeCheckVerdict.Data)
+            : new WipeCheckResult(0.10, 47_700, 47_697, 0, 0, 3, 0, null, [0, 1048576, 3222274048], 50_017_000_000L, WipeCheckVerdict.Zeros);
         // Tied to the demo row's disk number and serial number, so the match in ShowDisk and
         // Capture_Click accepts this result.
         _check = (2, _rows[0].SerialNumber, result);
@@ -381,9 +424,9 @@ public partial class CaptureWindow : Window
         var t = DalsarioTexts.Instance;
         var (style, symbol) = result.Verdict switch
         {
-            WipeCheckVerdict.Wiped or WipeCheckVerdict.Recent or WipeCheckVerdict.NotRequested
+            WipeCheckVerdict.Zeros
                 => ("Dalsario.Hinweis.Erfolg", "Dalsario.Symbol.Erfolg"),
-            WipeCheckVerdict.Mixed or WipeCheckVerdict.NotVerified
+            WipeCheckVerdict.MostlyZeros or WipeCheckVerdict.Unreadable
                 => ("Dalsario.Hinweis.Warnung", "Dalsario.Symbol.Warnung"),
             _ => ("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler"),
         };

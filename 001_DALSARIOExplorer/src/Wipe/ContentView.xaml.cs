@@ -47,7 +47,7 @@ public sealed class WipeDiskRow : INotifyPropertyChanged
     public string Media =>
         Identity?.RotationRate == 1 ? "SSD" :
         Identity?.RotationRate is > 1 ? "HDD" :
-        Disk.Media switch { MediaKind.HardDisk => "HDD", MediaKind.Ssd => "SSD", _ => "?" };
+        Disk.Media switch { MediaKind.Hdd => "HDD", MediaKind.Ssd => "SSD", _ => "?" };
 
     /// <summary>Titelzeile: Nummer, Modell und Größe des Laufwerks.</summary>
     public string Title =>

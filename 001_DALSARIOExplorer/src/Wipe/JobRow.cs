@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DALSARIO.Explorer.Core.Abstractions;
 using DALSARIO.Explorer.Core.Wipe;
 using Dalsario.Design;
 

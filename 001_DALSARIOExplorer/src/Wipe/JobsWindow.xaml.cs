@@ -175,9 +175,9 @@ public partial class JobsWindow : Window
     private static string Summary(IReadOnlyList<WipeRecord> records)
     {
         DalsarioTexts text = DalsarioTexts.Instance;
-        // Counts every record whose result is neither Aborted nor Failed; only a count of zero
-        // selects the Auftrag.AllesGeloescht text.
-        int open = records.Count(r => r.Result is not (WipeResult.Aborted or WipeResult.Failed));
+        // Counts the records whose result is Cancelled or Failed; only a count of zero selects the
+        // Auftrag.AllesGeloescht text.
+        int open = records.Count(r => r.Result is WipeResult.Cancelled or WipeResult.Failed);
         return open == 0 ? text["Auftrag.AllesGeloescht"] : text.Format("Auftrag.ZuVernichten", open);
     }
 
@@ -490,7 +490,7 @@ public partial class JobsWindow : Window
     private void Labels_Click(object sender, RoutedEventArgs e)
     {
         // Labels are printed only for drives whose wipe is no longer Unfinished.
-        List<WipeRecord> wiped = Records().Where(r => r.Result != WipeResult.Unfinished).ToList();
+        List<WipeRecord> wiped = Records().Where(r => r.Result != WipeResult.Unknown).ToList();
         if (wiped.Count > 0)
         {
             new LabelPrintWindow(wiped) { Owner = this }.ShowDialog();

@@ -331,10 +331,10 @@ internal static class WipeLabels
 	public static FrameworkElement Label(WipeRecord record, double width, double height, LabelOptions options, bool color)
 	{
 		var texts = DalsarioTexts.Instance;
-		var success = record.Result == WipeResult.Success;
+		var success = record.Result == WipeResult.Erased;
 		// Any result other than Success or Partial counts as failed. Partial gets the warning
 		// colour and its own result text without a tick.
-		var failed = record.Result is not (WipeResult.Success or WipeResult.Partial);
+		var failed = record.Result is not (WipeResult.Erased or WipeResult.ErasedWithErrors);
 
 		// Sizes are tuned for a 44 mm high label and scaled from there. Below 35 mm the compact
 		// layout scales from 32 mm instead. Example: 62 mm gives scale 1.41 and the roomy layout,
@@ -570,7 +570,7 @@ internal static class WipeLabels
 		{
 			SmartAssessment.Good => (Brush("#DCFCE7"), Brush("#15803D")),
 			SmartAssessment.Warning => (Brush("#FEF3C7"), Brush("#B45309")),
-			SmartAssessment.Critical => (Brush("#FEE2E2"), Brush("#B91C1C")),
+			SmartAssessment.Bad => (Brush("#FEE2E2"), Brush("#B91C1C")),
 			_ => (Brush("#F1F5FB"), Dimmed)
 		};
 	}
@@ -585,10 +585,10 @@ internal static class WipeLabels
 	{
 		return FormFactors.Of(disk) switch
 		{
-			DiskFormFactor.ThreeAndHalf => "3,5″",
-			DiskFormFactor.TwoAndHalf => "2,5″",
-			DiskFormFactor.OneAndEightTenth => "1,8″",
-			DiskFormFactor.M2 => "M.2",
+			DiskFormFactor.Inch35 => "3,5″",
+			DiskFormFactor.Inch25 => "2,5″",
+			DiskFormFactor.Inch18 => "1,8″",
+			DiskFormFactor.Card => "M.2",
 			_ => ""
 		};
 	}

@@ -89,7 +89,7 @@ internal static class WipeReport
             Row(body, texts["Loeschen.Bericht.Zeit"], Time(r.Started) + " – " + Time(r.Finished) + " (" + Duration(r.Duration) + ")");
         // Only Verified gets the "ok" style. DestroyLabel and every other result are styled as
         // "problem". ResultText is encoded here because RowHtml inserts its value unencoded.
-        RowHtml(body, texts["Loeschen.Bericht.Ergebnis"], $"<span class=\"{(r.Result == WipeResult.Verified ? "ok" : "problem")}\">{E(ResultText(r))}</span>");
+        RowHtml(body, texts["Loeschen.Bericht.Ergebnis"], $"<span class=\"{(r.Result == WipeResult.Erased ? "ok" : "problem")}\">{E(ResultText(r))}</span>");
         if (r.BadBytes > 0)
             Row(body, texts["Loeschen.Bericht.Fehlerstellen"], Size(r.BadBytes));
         if (r.Error is { Length: > 0 })
@@ -112,11 +112,11 @@ internal static class WipeReport
         var texts = DalsarioTexts.Instance;
         var body = new StringBuilder();
         body.Append("    <h1>").Append(E(texts.Format("Auftrag.Bericht.Titel", job.Number))).AppendLine("</h1>");
-        var passed = records.Count(r => r.Result == WipeResult.Verified);
-        var destroy = records.Count(r => r.Result == WipeResult.DestroyLabel);
+        var passed = records.Count(r => r.Result == WipeResult.Erased);
+        var destroy = records.Count(r => r.Result == WipeResult.Failed);
         // This is the complement of the two counts above, so passed + destroy + unsuitable always
         // equals records.Count.
-        var unsuitable = records.Count(r => r.Result is not (WipeResult.Verified or WipeResult.DestroyLabel));
+        var unsuitable = records.Count(r => r.Result is not (WipeResult.Erased or WipeResult.Failed));
         body.Append("    <div class=\"highlight-box small\">").Append(E(texts.Format(
             "Auftrag.Bericht.Zusammenfassung", records.Count, passed, destroy, unsuitable))).AppendLine("</div>");
         body.Append("    <h2>1. ").Append(E(texts["Loeschen.Bericht.Auftrag"])).AppendLine("</h2>");
@@ -153,13 +153,13 @@ internal static class WipeReport
             body.Append("      <tr><td class=\"nowrap\">").Append(E(Number(r))).Append("</td><td>").Append(E(r.Disk.Model))
                 .Append("</td><td class=\"nowrap\">").Append(E(r.Disk.SerialNumber)).Append("</td><td class=\"number nowrap\">").Append(E(NominalSize(r.Disk.Size)))
                 .Append("</td><td>").Append(E(texts["Smart.Bewertung." + (r.Smart?.Assessment ?? SmartAssessment.Unknown)]))
-                .Append("</td><td><span class=\"").Append(r.Result == WipeResult.Verified ? "ok" : "problem").Append("\">").Append(E(ResultText(r))).AppendLine("</span></td></tr>");
+                .Append("</td><td><span class=\"").Append(r.Result == WipeResult.Erased ? "ok" : "problem").Append("\">").Append(E(ResultText(r))).AppendLine("</span></td></tr>");
         }
         body.AppendLine("    </tbody></table>");
         // The footer lists the display numbers of exactly the records counted as unsuitable above.
         if (unsuitable > 0)
             body.Append("    <div class=\"section-footer\">").Append(E(texts.Format("Auftrag.Bericht.Vernichten", unsuitable,
-                string.Join(", ", records.Where(r => r.Result is not (WipeResult.Verified or WipeResult.DestroyLabel)).Select(Number)))))
+                string.Join(", ", records.Where(r => r.Result is not (WipeResult.Erased or WipeResult.Failed)).Select(Number)))))
                 .AppendLine("</div>");
         body.Append("    <h2>3. ").Append(E(texts["Loeschen.Bericht.Datentraeger"])).AppendLine("</h2>");
         for (var i = 0; i < records.Count; i++)
@@ -196,7 +196,7 @@ internal static class WipeReport
                 .Append("</td><td class=\"nowrap\">").Append(E(r.Disk.SerialNumber)).Append("</td><td class=\"number nowrap\">").Append(E(Size(r.Disk.Size)))
                 .Append("</td><td class=\"number\">").Append(E(r.Smart?.PowerOnHours?.ToString("N0", System.Globalization.CultureInfo.CurrentCulture) ?? "–"))
                 .Append("</td><td>").Append(E(texts["Smart.Bewertung." + (r.Smart?.Assessment ?? SmartAssessment.Unknown)]))
-                .Append("</td><td><span class=\"").Append(r.Result == WipeResult.Verified ? "ok" : "problem").Append("\">").Append(E(ResultText(r))).Append("</span></td><td>")
+                .Append("</td><td><span class=\"").Append(r.Result == WipeResult.Erased ? "ok" : "problem").Append("\">").Append(E(ResultText(r))).Append("</span></td><td>")
                 .Append(E(r.Reference)).AppendLine("</td></tr>");
         }
         body.AppendLine("    </tbody></table>");
@@ -270,7 +270,7 @@ internal static class WipeReport
     private static string Summary(IReadOnlyList<WipeRecord> records)
     {
         var texts = DalsarioTexts.Instance;
-        var passed = records.Count(r => r.Result == WipeResult.Verified);
+        var passed = records.Count(r => r.Result == WipeResult.Erased);
         var head = texts.Format("Loeschen.Bericht.Zusammenfassung", records.Count, passed);
         // The "verified" suffix depends on each record's Verified flag, not on Result.
         return records.All(r => r.Verified) ? head + " " + texts["Loeschen.Bericht.Geprueft"] : head;

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Dalsario.Design;
 using DALSARIO.Explorer.Core.Cloning;
+using DALSARIO.Explorer.Core.Hex;
 using DALSARIO.Explorer.Core.Smart;
 using DALSARIO.Explorer.Core.Storage;
 using DALSARIO.Explorer.Core.Wipe;
@@ -136,8 +137,8 @@ public partial class WipeWindow : Window
         if (PrinterBox.SelectedItem is not string printer || LabelFormatBox.SelectedItem is not LabelFormat format) { ShowFieldError(t["Loeschen.Fehler.KeinDrucker"]); return; }
         var sample = new WipeRecord(Guid.Empty, DateTimeOffset.Now, DateTimeOffset.Now, CustomerBox.Text.Trim(), ReferenceBox.Text.Trim(),
             OperatorBox.Text.Trim(), Environment.MachineName, "", new WipeDisk("WDC WD800JD-75MSA3", "WD-WCAV12345678", "", "SATA", "HDD", 80026361856L,
-                512, "", DiskFormFactor.Unknown, ""), new WipeSmart(SmartAssessment.Gut, 41234, 1204, 31, null, 0, 0, 0, []),
-            "", t["Loeschen.Verfahren.Kurz"], true, WipeResult.Geloescht, 0, 0, null, null, "");
+                512, "", DiskFormFactor.Unknown, ""), new WipeSmart(SmartAssessment.Good, 41234, 1204, 31, null, 0, 0, 0, []),
+            "", t["Loeschen.Verfahren.Kurz"], true, WipeResult.Erased, 0, 0, null, null, "");
         try
         {
             WipeLabels.Print(printer, format, [sample], new(UserSettings.Load().WipeLabelCustomer));
@@ -190,7 +191,7 @@ public partial class WipeWindow : Window
         // The block on each row was computed from the paths at load time; the check is repeated
         // with the folder as typed now, since the folder may have been moved onto a chosen disk
         // since then.
-        if (chosen.Any(r => WipeRules.Check(r.Disk, BusyPaths()) != WipeBlock.Null)) { ShowFieldError(t["Loeschen.Fehler.OrdnerAufPlatte"]); return; }
+        if (chosen.Any(r => WipeRules.Check(r.Disk, BusyPaths()) != WipeBlock.None)) { ShowFieldError(t["Loeschen.Fehler.OrdnerAufPlatte"]); return; }
         var printEtiketten = LabelBox.IsChecked == true;
         if (printEtiketten && PrinterBox.SelectedItem is not string) { ShowFieldError(t["Loeschen.Fehler.KeinDrucker"]); return; }
         var names = string.Join("\n", chosen.Select(r => "• " + r.Title + " · " + t.Format("Loeschen.Seriennummer", r.SerialNumber)));
@@ -209,6 +210,170 @@ public partial class WipeWindow : Window
 
     private sealed record RunOptions(string Customer, string Reference, string Operator, string Folder, bool Verify, bool Mark,
         string? Printer, LabelFormat LabelFormat, Guid? JobId);
+
+    /// <summary>Löscht die gewählten Platten nacheinander, kennzeichnet sie auf Wunsch, trägt sie in die
+    /// Liste ein, speichert das Protokoll und druckt die Etiketten.</summary>
+    private async Task RunAsync(List<WipeDiskRow> rows, RunOptions options)
+    {
+        var t = DalsarioTexts.Instance;
+        _cts = new CancellationTokenSource();
+        var ct = _cts.Token;
+        StartButton.IsEnabled = RefreshButton.IsEnabled = false;
+        CancelButton.IsEnabled = true;
+        Notice.Visibility = Visibility.Collapsed;
+        var busy = BusyPathsSnapshot(options);
+        var tool = "DALSARIO.Explorer " + AppVersion();
+        var method = t[options.Verify ? "Loeschen.Verfahren.MitPruefung" : "Loeschen.Verfahren.Kurz"];
+        var records = new List<WipeRecord>();
+        var problems = new List<string>();
+        var runStarted = DateTimeOffset.Now;
+
+        foreach (var row in rows)
+        {
+            // A cancelled run leaves the remaining disks untouched and unrecorded.
+            if (ct.IsCancellationRequested) break;
+            var disk = row.Disk;
+            var log = new List<string>();
+            Log(log, $"Datenträger {disk.Number}: {row.Model} · {row.SerialNumber} · {disk.Size:N0} Bytes · Sektor {disk.LogicalSectorSize}");
+            row.ShowsProgress = true;
+            row.Fraction = 0;
+            SetStatus(row.Title, 0);
+
+            // The folder or the program may have moved onto the disk since the start was confirmed.
+            var block = WipeRules.Check(disk, busy);
+            if (block != WipeBlock.None)
+            {
+                row.ProgressText = t["Loeschen.Gesperrt." + block];
+                Log(log, "Übersprungen: " + block);
+                SaveLog(disk.Number, log);
+                continue;
+            }
+
+            var started = DateTimeOffset.Now;
+            var result = WipeResult.Unknown;
+            long written = 0, bad = 0;
+            var verified = false;
+            string? error = null;
+            var progress = new Progress<WipeProgress>(p =>
+            {
+                row.Fraction = p.Fraction;
+                row.ProgressText = t.Format(p.Stage == WipeStage.Writing ? "Loeschen.Lauf.Schreibt" : "Loeschen.Lauf.Prueft",
+                    (p.Fraction * 100).ToString("0", CultureInfo.CurrentCulture), WipeReport.Size((long)p.BytesPerSecond));
+                SetStatus(row.Title, p.Fraction * 100);
+            });
+            try
+            {
+                // The volumes stay locked and dismounted until the last byte is written and checked.
+                using (var volumes = VolumeLock.Acquire(disk.Partitions))
+                using (var target = new DiskByteSource(disk.Number, 0, disk.Size / disk.LogicalSectorSize * disk.LogicalSectorSize,
+                           disk.LogicalSectorSize, true, disk.FriendlyName, ByteSourceKind.Disk))
+                {
+                    Log(log, "Gesperrt: " + (volumes.Locked.Count > 0 ? string.Join(", ", volumes.Locked) : "–"));
+                    var outcome = await DiskWiper.WipeAsync(target, options.Verify, progress, ct);
+                    written = outcome.WrittenBytes;
+                    bad = outcome.BadBytes;
+                    verified = outcome.Verified && outcome.VerifiedBytes == outcome.Length;
+                    result = outcome.Cancelled ? WipeResult.Cancelled
+                        : !outcome.Complete ? WipeResult.Failed
+                        : outcome.BadBytes > 0 ? WipeResult.ErasedWithErrors : WipeResult.Erased;
+                    Log(log, $"Geschrieben {outcome.WrittenBytes:N0} Bytes in {outcome.WriteTime}, geprüft {outcome.VerifiedBytes:N0} Bytes in {outcome.VerifyTime}, Fehlerstellen {outcome.BadBytes:N0} Bytes");
+                }
+            }
+            catch (WipeRefusedException ex)
+            {
+                result = WipeResult.Failed;
+                written = ex.WrittenBytes;
+                error = ex.Message;
+            }
+            catch (OperationCanceledException)
+            {
+                result = WipeResult.Cancelled;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                result = WipeResult.Failed;
+                error = ex.Message;
+            }
+            if (error is not null) Log(log, "Fehler: " + error);
+            Log(log, "Ergebnis: " + result);
+
+            string? mark = null;
+            if (options.Mark && result is WipeResult.Erased or WipeResult.ErasedWithErrors)
+            {
+                row.ProgressText = t["Loeschen.Kennzeichen"];
+                var (marked, markError) = await MarkAsync(disk.Number, DateTimeOffset.Now);
+                mark = marked;
+                if (markError is not null)
+                {
+                    problems.Add(row.Title + ": " + markError);
+                    Log(log, "Kennzeichnung: " + markError);
+                }
+            }
+
+            row.Fraction = result == WipeResult.Erased ? 1 : row.Fraction;
+            row.ProgressText = t["Loeschen.Ergebnis." + result] + (error is null ? "" : " · " + error);
+            SaveLog(disk.Number, log);
+
+            var wipeDisk = new WipeDisk(row.Model, row.SerialNumber, row.Identity?.Firmware ?? "", disk.BusType, row.Media,
+                disk.Size, disk.LogicalSectorSize, disk.SerialNumber.Trim(), FormFactors.FromAta(row.Identity?.FormFactor),
+                row.Identity?.Transport ?? "");
+            WipeSmart? smart = row.Smart is { IsEmpty: false } s ? WipeSmart.From(s) : null;
+            records.Add(new WipeRecord(Guid.NewGuid(), started, DateTimeOffset.Now, options.Customer, options.Reference,
+                options.Operator, Environment.MachineName, tool, wipeDisk, smart!, t["Loeschen.Bereich.Datentraeger"], method,
+                verified, result, written, bad, mark!, error, "", options.JobId));
+        }
+
+        var style = records.Count > 0 && records.All(r => r.Result == WipeResult.Erased) && problems.Count == 0
+            ? ("Dalsario.Hinweis.Erfolg", "Dalsario.Symbol.Erfolg") : ("Dalsario.Hinweis.Warnung", "Dalsario.Symbol.Warnung");
+        var message = t.Format("Loeschen.Lauf.Fertig", records.Count(r => r.Result == WipeResult.Erased), rows.Count);
+        var saved = false;
+        if (records.Count > 0)
+        {
+            IReadOnlyList<WipeRecord> added = records;
+            try
+            {
+                added = _store.Add(records, new Workstation(Workstation.DefaultPath).Letter);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            {
+                problems.Add(t.Format("Loeschen.Fehler.Liste", ex.Message));
+            }
+
+            try
+            {
+                var name = t.Format("Loeschen.Dateiname", runStarted.ToString("yyyy-MM-dd HH-mm", CultureInfo.InvariantCulture),
+                    options.Customer.Length > 0 ? " " + options.Customer : "");
+                var path = Path.Combine(options.Folder, SafeName(name) + ".html");
+                var pdf = await WipeReport.SaveAsync(WipeReport.Protocol(added), path);
+                _lastProtocol = pdf ?? path;
+                saved = true;
+                message += " " + t.Format(pdf is null ? "Loeschen.ProtokollHtml" : "Loeschen.ProtokollPdf", _lastProtocol);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                problems.Add(t.Format("Loeschen.Fehler.Protokoll", ex.Message));
+            }
+
+            if (options.Printer is { } printer)
+            {
+                try { WipeLabels.Print(printer, options.LabelFormat, added, new(UserSettings.Load().WipeLabelCustomer)); }
+                catch (Exception ex) when (ex is System.Printing.PrintSystemException or InvalidOperationException or IOException)
+                {
+                    problems.Add(t["Loeschen.Etikett.FehlerTitel"] + ": " + ex.Message);
+                }
+            }
+        }
+
+        _cts.Dispose();
+        _cts = null;
+        CancelButton.IsEnabled = false;
+        StartButton.IsEnabled = RefreshButton.IsEnabled = true;
+        SetStatus(t["Status.Bereit"]);
+        if (problems.Count > 0) message += "\n" + string.Join("\n", problems);
+        ShowNotice(style.Item1, style.Item2, t["Loeschen.Lauf.FertigTitel"], message);
+        if (saved) NoticeButtons.Visibility = Visibility.Visible;
+        if (_closeWhenDone) Close();
+    }
 
     /// <summary>
     /// The invariant culture keeps the time stamp format the same regardless of the user's regional
@@ -250,7 +415,7 @@ public partial class WipeWindow : Window
                 // error after ten attempts.
                 if (disk.Style == PartitionStyle.Raw)
                 {
-                    if (!StorageAdmin.Execute(new StorageTask(StorageTaskKind.Initialize, number)).Succeeded) return (null, t["Loeschen.Fehler.Kennzeichnung"]);
+                    if (!StorageAdmin.Execute(new StorageTask(StorageTaskKind.InitializeDisk, number)).Succeeded) return (null, t["Loeschen.Fehler.Kennzeichnung"]);
                 }
                 else
                 {
@@ -258,7 +423,7 @@ public partial class WipeWindow : Window
                     // region yields an error rather than a mark.
                     var area = DiskLayout.FreeRegions(disk).OrderByDescending(r => r.Size).FirstOrDefault();
                     if (area is null) return (null, t["Loeschen.Fehler.Kennzeichnung"]);
-                    if (!StorageAdmin.Execute(new StorageTask(StorageTaskKind.Format, number, Offset: area.Offset, Size: area.Size, FileSystem: "NTFS", Label: label)).Succeeded)
+                    if (!StorageAdmin.Execute(new StorageTask(StorageTaskKind.CreatePartition, number, Offset: area.Offset, Size: area.Size, FileSystem: "NTFS", Label: label)).Succeeded)
                         return (null, t["Loeschen.Fehler.Kennzeichnung"]);
                     // The label counts as the mark only after the format call has succeeded.
                     return (label, null);
@@ -337,7 +502,7 @@ public partial class WipeWindow : Window
         var items = new List<JobChoice> { new(null, "", t["Auftrag.Ohne"]) };
         // Only open jobs are listed, newest first; the display text joins number, customer and
         // title, skipping empty parts.
-        items.AddRange(data.Jobs.Where(j => j.Status == WipeJobStatus.Offen).OrderByDescending(j => j.Created)
+        items.AddRange(data.Jobs.Where(j => j.Status == WipeJobStatus.Open).OrderByDescending(j => j.Created)
             .Select(j => new JobChoice(j, data.CustomerName(j), string.Join(" · ", new[] { j.Number, data.CustomerName(j), j.Title }.Where(s => s.Length > 0)))));
         JobBox.ItemsSource = items;
         // If the saved job is no longer open or no longer exists, "without job" is selected.
@@ -408,20 +573,20 @@ public partial class WipeWindow : Window
     internal static async Task WriteSamplesForSnapshotAsync(string folder)
     {
         var t = DalsarioTexts.Instance;
-        var good = new WipeSmart(SmartAssessment.Gut, 41234, 1204, 31, null, 0, 0, 0, []);
+        var good = new WipeSmart(SmartAssessment.Good, 41234, 1204, 31, null, 0, 0, 0, []);
 
         WipeRecord Record(string model, string serial, string adapter, WipeResult result, long bad, int minutes) => new(
             Guid.NewGuid(), DateTimeOffset.Now.AddMinutes(-minutes), DateTimeOffset.Now, "Musterfirma GmbH", "Auftrag 2026-117",
             "Max Beispiel", "DALSARIO-WS01", "DALSARIO.Explorer 1.0.0",
             new WipeDisk(model, serial, "06.01D06", "USB", "HDD", 80026361856L, 512, adapter, DiskFormFactor.Unknown, "SATA"),
-            result == WipeResult.Geloescht ? good : good with { Assessment = SmartAssessment.Auffaellig, Reallocated = 912, Pending = 3 },
+            result == WipeResult.Erased ? good : good with { Assessment = SmartAssessment.Warning, Reallocated = 912, Pending = 3 },
             t["Loeschen.Bereich.Datentraeger"], t["Loeschen.Verfahren.MitPruefung"],
             true, result, 80026361856L, bad, WipeRules.MarkLabel(DateTimeOffset.Now, t["Loeschen.Kennzeichen"]), null, "");
 
         var records = new[]
         {
-            Record("WDC WD800JD-75MSA3", "WD-WCAV12345678", "152D00539000", WipeResult.Geloescht, 0, 38),
-            Record("ST380815AS", "9RX4ABCD", "152D00539001", WipeResult.Unvollstaendig, 4096, 41),
+            Record("WDC WD800JD-75MSA3", "WD-WCAV12345678", "152D00539000", WipeResult.Erased, 0, 38),
+            Record("ST380815AS", "9RX4ABCD", "152D00539001", WipeResult.ErasedWithErrors, 4096, 41),
         };
         Directory.CreateDirectory(folder);
 
@@ -449,7 +614,7 @@ public partial class WipeWindow : Window
         // Etikett einer Platte, die nicht vollständig gelöscht werden konnte
         var shown = records[0] with
         {
-            Result = WipeResult.AbgebrochenMitFehler,
+            Result = WipeResult.Failed,
             Mark = null,
             Error = "Ab Byte 1 234 567 890 nimmt die Platte keine Daten mehr an.",
         };
@@ -487,7 +652,7 @@ public partial class WipeWindow : Window
         {
             Number = "L26-A0051",
             Finished = new(2025, 3, 14, 12, 0, 0, TimeSpan.FromHours(1)),
-            Capture = new(DateTimeOffset.Now, 0.1, 7630, 3, WipeCheckVerdict.Bestanden, ""),
+            Capture = new(DateTimeOffset.Now, 0.1, 7630, 3, WipeCheckVerdict.Zeros, ""),
         };
         var sampleFormat = WipeLabels.Formats.First(f => f.Key == "a4-35");
         var details = WipeLabels.Label(snapshotted, WipeLabels.Dip(sampleFormat.WidthMm), WipeLabels.Dip(sampleFormat.HeightMm), new(false), true);
@@ -506,7 +671,7 @@ public partial class WipeWindow : Window
 
         // Auftragsprotokoll
         var customer = new WipeCustomer(Guid.NewGuid(), "Steuerberatung Muster KG", "Beispielgasse 1\n1010 Musterstadt", "Frau Mag. Muster");
-        var job = new WipeJob(Guid.NewGuid(), "A26-0007", customer.Id, "Altgeräte Büro", "Max Beispiel", DateTimeOffset.Now, WipeJobStatus.Offen, "");
+        var job = new WipeJob(Guid.NewGuid(), "A26-0007", customer.Id, "Altgeräte Büro", "Max Beispiel", DateTimeOffset.Now, WipeJobStatus.Open, "");
         var samples = SampleRecords();
         // Numbers are assigned per computer with its own letter: the first four samples get 'A',
         // the remaining three on WERKSTATT-2 get 'B'. Passing no earlier records makes each series
@@ -521,7 +686,7 @@ public partial class WipeWindow : Window
     internal static IReadOnlyList<WipeRecord> SampleRecords()
     {
         var t = DalsarioTexts.Instance;
-        var good = new WipeSmart(SmartAssessment.Gut, 41234, 1204, 31, null, 0, 0, 0, []);
+        var good = new WipeSmart(SmartAssessment.Good, 41234, 1204, 31, null, 0, 0, 0, []);
         var now = DateTimeOffset.Now;
         int i = 0;
         WipeRecord ss(string model, string serial, long size, string media, WipeResult result,
@@ -529,17 +694,17 @@ public partial class WipeWindow : Window
             Guid.NewGuid(), now.AddMinutes(-300 + 25 * ++i), now.AddMinutes(-270 + 25 * i), "", "", "Max Beispiel", "WERKSTATT-1",
             "DALSARIO.Explorer 1.2.0", new WipeDisk(model, serial, "", "USB", media, size, 512, "", DiskFormFactor.Unknown, "SATA"),
             smart ?? good, t["Loeschen.Bereich.Datentraeger"], t["Loeschen.Verfahren.MitPruefung"], true, result, size, bad,
-            result is WipeResult.Geloescht or WipeResult.Unvollstaendig ? WipeRules.MarkLabel(now, t["Loeschen.Kennzeichen"]) : null, error, "");
+            result is WipeResult.Erased or WipeResult.ErasedWithErrors ? WipeRules.MarkLabel(now, t["Loeschen.Kennzeichen"]) : null, error, "");
         return
         [
-            ss("WDC WD5000AAKX-00ERMA0", "WD-WCAV2K384712", 500107862016L, "HDD", WipeResult.Geloescht),
-            ss("ST1000DM003-1CH162", "S2R6NX0H512384", 1000204886016L, "HDD", WipeResult.Unvollstaendig, 6144, good with { Assessment = SmartAssessment.Auffaellig, Reallocated = 912 }),
-            ss("Samsung SSD 860 EVO 250GB", "S4EWNX0R123456", 250059350016L, "SSD", WipeResult.Geloescht),
-            ss("ST1000LM035-1RK172", "Z1D4KQ7P", 1000204886016L, "HDD", WipeResult.AbgebrochenMitFehler,
-                smart: good with { Assessment = SmartAssessment.Defekt, Pending = 48 }, error: "Ab Byte 1 234 567 890 nimmt die Platte keine Daten mehr an."),
-            ss("TOSHIBA MQ01ABD050", "X3KDT2NBT", 500107862016L, "HDD", WipeResult.Geloescht),
-            ss("WDC WD800JD-75MSA3", "WD-WCAV12345678", 80026361856L, "HDD", WipeResult.Geloescht),
-            ss("Kingston SA400S37240G", "50026B7782A1C3F4", 240057409536L, "SSD", WipeResult.Geloescht),
+            ss("WDC WD5000AAKX-00ERMA0", "WD-WCAV2K384712", 500107862016L, "HDD", WipeResult.Erased),
+            ss("ST1000DM003-1CH162", "S2R6NX0H512384", 1000204886016L, "HDD", WipeResult.ErasedWithErrors, 6144, good with { Assessment = SmartAssessment.Warning, Reallocated = 912 }),
+            ss("Samsung SSD 860 EVO 250GB", "S4EWNX0R123456", 250059350016L, "SSD", WipeResult.Erased),
+            ss("ST1000LM035-1RK172", "Z1D4KQ7P", 1000204886016L, "HDD", WipeResult.Failed,
+                smart: good with { Assessment = SmartAssessment.Bad, Pending = 48 }, error: "Ab Byte 1 234 567 890 nimmt die Platte keine Daten mehr an."),
+            ss("TOSHIBA MQ01ABD050", "X3KDT2NBT", 500107862016L, "HDD", WipeResult.Erased),
+            ss("WDC WD800JD-75MSA3", "WD-WCAV12345678", 80026361856L, "HDD", WipeResult.Erased),
+            ss("Kingston SA400S37240G", "50026B7782A1C3F4", 240057409536L, "SSD", WipeResult.Erased),
         ];
     }
 
@@ -549,15 +714,15 @@ public partial class WipeWindow : Window
         // Set first so that a later refresh cannot replace the sample rows.
         _demo = true;
         var smart = new SmartReport(1, 34, null, 41234, 1204, null, null, null, false, [new(5, 200, 200, 0, 140), new(9, 44, 44, 41234, 0)]);
-        DiskInfo Disk(int n, string name, string bus, bool system) => new(n, name, bus, MediaKind.Intern, PartitionStyle.Mbr, 80026361856L, system, system, false,
-            DiskHealth.Gut, [new PartitionInfo(1, system ? 'C' : null, 1048576, 80_000_000_000L, PartitionRole.Zusatz, system, false, "Daten", "NTFS", null, null)], 512, "");
+        DiskInfo Disk(int n, string name, string bus, bool system) => new(n, name, bus, MediaKind.Unknown, PartitionStyle.Mbr, 80026361856L, system, system, false,
+            DiskHealth.Healthy, [new PartitionInfo(1, system ? 'C' : null, 1048576, 80_000_000_000L, PartitionRole.Data, system, false, "Daten", "NTFS", null, null)], 512, "");
         _rows =
         [
-            new(Disk(0, "Samsung SSD 980", "NVMe", true), null, null, WipeBlock.Systemplatte),
-            new(Disk(2, "JMicron Generic", "USB", false), new("WDC WD800JD-75MSA3", "WD-WCAV12345678", "06.01D06", null, 7200, null, ""), smart, WipeBlock.Null)
+            new(Disk(0, "Samsung SSD 980", "NVMe", true), null, null, WipeBlock.System),
+            new(Disk(2, "JMicron Generic", "USB", false), new("WDC WD800JD-75MSA3", "WD-WCAV12345678", "06.01D06", null, 7200, null, ""), smart, WipeBlock.None)
                 { ShowsProgress = true, Fraction = 0.42, ProgressText = "Wird mit Nullen überschrieben … 84 % · 78,4 MB/s · noch etwa 3 min" },
             new(Disk(3, "JMicron Generic", "USB", false), new("ST380815AS", "9RX4ABCD", "4.AAB", null, 7200, null, ""),
-                smart with { DiskNumber = 3, Attributes = [new(5, 30, 30, 912, 36)] }, WipeBlock.Null) { IsSelected = true },
+                smart with { DiskNumber = 3, Attributes = [new(5, 30, 30, 912, 36)] }, WipeBlock.None) { IsSelected = true },
         ];
         DiskList.ItemsSource = _rows;
         // Scrolls once the layout is idle, so the offset applies to the fully measured form.
