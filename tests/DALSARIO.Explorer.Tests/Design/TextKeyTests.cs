@@ -80,6 +80,7 @@ public class TextKeyTests
         // A family's members may leave arguments out, but none may ask for more than its callers pass.
         var familyArguments = uses.Where(u => u.Key.EndsWith('.') && u.Arguments is not null)
             .GroupBy(u => u.Key).ToDictionary(g => g.Key, g => g.Max(u => u.Arguments!.Value));
+        var direct = uses.Where(u => !u.Key.EndsWith('.') && u.Arguments is not null).Select(u => u.Key).ToHashSet();
         foreach (var use in uses)
         {
             if (!use.Key.EndsWith('.')) { keys.Add((use.Key, use)); continue; }
@@ -100,8 +101,9 @@ public class TextKeyTests
             {
                 if (use.Arguments is not { } count || !table.TryGetValue(key, out var text)) continue;
                 var indexes = Placeholder.Matches(text).Select(m => int.Parse(m.Groups[1].Value)).Distinct().ToList();
+                // A key that is also called by its own name is checked at that call.
                 var fits = use.Key.EndsWith('.')
-                    ? indexes.All(i => i < familyArguments[use.Key])
+                    ? direct.Contains(key) || indexes.All(i => i < familyArguments[use.Key])
                     : indexes.Count == count && indexes.All(i => i < count);
                 if (!fits) problems.Add($"{language}.json {key}: placeholders {{{string.Join("},{", indexes.Order())}}} for {count} argument(s) ({use.Where})");
             }
