@@ -14,8 +14,8 @@ namespace DALSARIO.Explorer.PcCleanup;
 public partial class PcCleanupWindow
 {
     private static readonly CleanupArea[] DefaultAreas =
-        [CleanupArea.UserTemp, CleanupArea.WindowsTemp, CleanupArea.DownloadsOld,
-         CleanupArea.RecycleBin, CleanupArea.Update, CleanupArea.ComponentStore];
+        [CleanupArea.UserTemp, CleanupArea.WindowsTemp,
+         CleanupArea.RecycleBin, CleanupArea.UpdateDownloads, CleanupArea.ComponentStore];
 
     private readonly CleanupPaths _paths = CleanupPaths.Current();
     private readonly UserSettings _settings = UserSettings.Load();
@@ -82,11 +82,11 @@ public partial class PcCleanupWindow
         SetStatus(t["Aufraeumen.Berechnet"], -1);
         foreach (CleanupAreaRow row in _rows)
         {
-            // Defender is never measured, so its Bytes stay 0 and it adds nothing to either total.
-            row.SizeText = row.Area == CleanupArea.Defender ? t["Aufraeumen.GroesseUnbekannt"] : "…";
+            // The component store is never measured, so its Bytes stay 0 and it adds nothing to either total.
+            row.SizeText = row.Area == CleanupArea.ComponentStore ? t["Aufraeumen.GroesseUnbekannt"] : "…";
         }
 
-        foreach (CleanupAreaRow row in _rows.Where(r => r.Area != CleanupArea.Defender))
+        foreach (CleanupAreaRow row in _rows.Where(r => r.Area != CleanupArea.ComponentStore))
         {
             DateTime now = DateTime.UtcNow;
             CleanupResult r = await Task.Run(() => row.Area == CleanupArea.RecycleBin
@@ -340,7 +340,7 @@ public partial class PcCleanupWindow
                 // no token.
                 return await Task.Run(RecycleBin.Empty, ct);
 
-            case CleanupArea.Defender:
+            case CleanupArea.ComponentStore:
                 ToolRunner runner = new(Path.Combine(Path.GetTempPath(), "DALSARIO-Aufraeumen.log"));
                 // Progress<T> posts to the thread that created it, here the UI thread. A value of
                 // 0.42 shows 42.
@@ -496,7 +496,7 @@ public partial class PcCleanupWindow
         {
             int i = (int)row.Area;
             row.Bytes = bytes[i];
-            row.SizeText = row.Area == CleanupArea.Defender
+            row.SizeText = row.Area == CleanupArea.ComponentStore
                 ? DalsarioTexts.Instance["Aufraeumen.GroesseUnbekannt"]
                 : SizeText(new CleanupResult(row.Area, bytes[i], files[i], 0));
         }

@@ -401,17 +401,17 @@ public partial class SetupMediaWindow : Window
         }
 
         var options = new SetupMediaOptions(
-            Index: edition.Image.Index,
+            ImageIndex: edition.Image.Index,
             DriversFromThisPc: DriversThisPcBox.IsChecked == true,
             DriverFolder: driverPath.Length > 0 ? driverPath : null,
             UpdateFolder: UpdateFolderBox.Text.Trim() is { Length: > 0 } udf ? udf : null,
             BootDrivers: BootDriversBox.IsChecked == true,
-            Cleanup: CleanupBox.IsChecked == true,
+            CleanupComponents: CleanupBox.IsChecked == true,
             WorkFolder: workFolder,
-            Folder: folder,
-            UsbTarget: target,
+            TargetFolder: folder,
+            Usb: target,
             IsoFile: isoFile,
-            Label: edition.Image.Name);
+            EditionName: edition.Image.Name);
         await RunAsync(options);
     }
 

@@ -2,17 +2,20 @@ using System.Collections.Generic;
 
 namespace DALSARIO.Explorer.Core.Setup;
 
+#if false // second copy; SetupMediaResult.cs holds the one in use
 /// <summary>
 ///  One progress report from the setup wizard. <paramref name="Fraction"/> is
 ///  0-1, or <c>null</c> for indeterminate.
 /// </summary>
 public sealed record SetupProgress(SetupPhase Phase, double? Fraction, string Detail = "");
+#endif
 
 /// <summary>
 ///  A physical disk offered as a USB target.
 /// </summary>
 public sealed record UsbTarget(int DiskNumber, long Size, string SerialNumber);
 
+#if false // second copy; SetupMediaOptions.cs holds the one in use
 /// <summary>
 ///  Everything the wizard collects about where the drivers, updates and
 ///  target come from.
@@ -29,6 +32,7 @@ public sealed record SetupMediaOptions(
     UsbTarget Usb,
     string IsoFile = null,
     string EditionName = null);
+#endif
 
 /// <summary>
 ///  What a completed setup run built.

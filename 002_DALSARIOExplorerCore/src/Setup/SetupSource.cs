@@ -13,7 +13,7 @@ public sealed class SetupSource : IAsyncDisposable
     public string InstallImage { get; }
     public string BootImage => Path.Combine(Root, "sources", "boot.wim");
 
-    public static async Task<SetupSource> OpenAsync(string source, ToolRunner runner, CancellationToken ct)
+    public static async Task<SetupSource> OpenAsync(string source, ToolRunner runner, CancellationToken ct = default)
     {
         string root;
         string? mounted = null;
@@ -59,7 +59,7 @@ public sealed class SetupSource : IAsyncDisposable
         return src;
     }
 
-    public async Task<IReadOnlyList<WindowsImage>> ImagesAsync(CancellationToken ct) =>
+    public async Task<IReadOnlyList<WindowsImage>> ImagesAsync(CancellationToken ct = default) =>
         DismOutput.Images(await _runner.DismAsync($"/Get-WimInfo /WimFile:\"{InstallImage}\"", ct: ct));
 
     public async ValueTask DisposeAsync()
