@@ -13,5 +13,7 @@ public partial class App : Application
         var settings = UserSettings.Load();
         DalsarioTexts.Instance.SetLanguage(settings.Language);
         DalsarioTheme.Apply(settings.Theme);
+        if (Cloning.CloneLauncher.TryHandle(e.Args)) return;
+        if (Hex.HexLauncher.TryHandle(e.Args)) return;
     }
 }

@@ -74,7 +74,7 @@ internal static class CloneLauncher
             var disks = await DiskReader.ReadAsync(CancellationToken.None);
             var source = disks.FirstOrDefault(d => d.Number == diskNumber)
                 ?? throw new IOException(texts["Speicher.Fehler.NotFound"]);
-            new CloneWindow(source, disks, ownsConfirmation: true).Show();
+            new CloneWindow(source, disks).Show();
         }
         catch (Exception exception) when (exception is IOException
             or UnauthorizedAccessException or FormatException or ManagementException)

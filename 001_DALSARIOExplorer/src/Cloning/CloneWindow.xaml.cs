@@ -380,7 +380,7 @@ public partial class CloneWindow
                 // source's ranges.
                 if (writer.Length > raw.Length && check?.FirstDifference is null)
                 {
-                    if (source.Style == PartitionStyle.GptPartition)
+                    if (source.Style == PartitionStyle.Gpt)
                     {
                         SetPhase(t["Klon.PhaseTabelle"]);
                         await Task.Run(() => GptLayout.MoveBackupToEnd(writer), CancellationToken.None);
@@ -581,7 +581,7 @@ public partial class CloneWindow
                 paths = image.Paths;
                 SetPhase(t.Format("Forensik.PhaseSichern", ByteSize.Format(length, CultureInfo.CurrentCulture)));
                 copy = await DiskCopier.CopyAsync(reader, image, [new ByteRange(0, length)],
-                    new CopyOptions(VerifyReads: true), Progress(), ct);
+                    new CopyOptions(Hash: true), Progress(), ct);
                 // Der Bericht nennt auch die unlesbaren Stellen, zugeordnet wie beim Klonen.
                 if (!copy.Cancelled && copy.BadRanges.Count > 0)
                 {
@@ -610,7 +610,7 @@ public partial class CloneWindow
                 using var check = ImageFile.Open(paths);
                 // With no writer, this pass only reads the image back and hashes it. The hashes
                 // are compared later through record.Verified.
-                verified = (await DiskCopier.CopyAsync(check, null, [new ByteRange(0, check.Length)], new CopyOptions(VerifyReads: true), Progress(), ct)).Hashes;
+                verified = (await DiskCopier.CopyAsync(check, null, [new ByteRange(0, check.Length)], new CopyOptions(Hash: true), Progress(), ct)).Hashes;
             }
             var os = Environment.OSVersion;
             var record = new ForensicRecord("DALSARIO.Explorer",
@@ -618,10 +618,10 @@ public partial class CloneWindow
                 Environment.MachineName, os.VersionString, details,
                 new ForensicSource(source.Number, source.FriendlyName, source.SerialNumber, source.BusType,
                     copy.BytesDone, source.LogicalSectorSize, source.Style.ToString(), wasOffline || source.IsOffline),
-                Paths: [.. paths.Select(Path.GetFileName).OfType<string>()],
+                Files: [.. paths.Select(Path.GetFileName).OfType<string>()],
                 SegmentSize: paths.Count > 1 ? segment : 0,
                 StartedAt: started, FinishedAt: _clock.GetLocalNow(), Hashes: copy.Hashes, BadRanges: copy.BadRanges,
-                VerifiedHashes: verified, BadSpots: disclosure);
+                VerifyHashes: verified, BadSpots: disclosure);
             var basePath = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path));
             // FreePath avoids overwriting earlier reports next to the same image. Example: "x.txt"
             // becomes "x (2).txt".
@@ -748,9 +748,9 @@ public partial class CloneWindow
         var result = await Task.Run(() => StorageAdmin.SetOffline(disk.Number, true));
         if (result.Succeeded) return true;
         var t = DalsarioTexts.Instance;
-        // InExtendOperation with a Windows code shows that code; every other error uses its own
+        // WindowsError with a Windows code shows that code; every other error uses its own
         // text.
-        var message = result.Error == StorageError.InExtendOperation && result.WindowsCode != 0
+        var message = result.Error == StorageError.WindowsError && result.WindowsCode != 0
             ? t.Format("Speicher.Fehler.WindowsCode", result.WindowsCode)
             : t["Speicher.Fehler." + result.Error];
         throw new IOException(t.Format("Klon.Fehler.Offline", disk.Number, message));

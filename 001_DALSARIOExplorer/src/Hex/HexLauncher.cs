@@ -1,5 +1,6 @@
 using DALSARIO.Explorer.Core.Hex;
 using DALSARIO.Explorer.Core.Storage;
+using DALSARIO.Explorer.Recovery;
 using DALSARIO.Explorer.Storage;
 
 using System.ComponentModel;
@@ -89,16 +90,18 @@ internal static class HexLauncher
     /// <summary>Öffnet den Datenträger oder die Partition aus den Startargumenten.</summary>
     private static async Task OpenDeviceAsync(string[] args)
     {
-        // A missing or unparsable disk number ends the task without opening a window.
+        // A missing or unparsable disk number ends the process without opening a window.
         if (args.Length < 2 || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var diskNumber))
         {
+            Application.Current.Shutdown(1);
             return;
         }
 
-        var disks = await DiskManager.ListAsync();
+        var disks = await DiskReader.ReadAsync(CancellationToken.None);
         var disk = disks.FirstOrDefault(d => d.Number == diskNumber);
         if (disk is null)
         {
+            Application.Current.Shutdown(1);
             return;
         }
 
@@ -112,6 +115,7 @@ internal static class HexLauncher
                 || !int.TryParse(args[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)
                 || !long.TryParse(args[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out var offset))
             {
+                Application.Current.Shutdown(1);
                 return;
             }
 
@@ -120,6 +124,7 @@ internal static class HexLauncher
             var partition = disk.Partitions.FirstOrDefault(p => p.Number == number && p.Offset == offset);
             if (partition is null)
             {
+                Application.Current.Shutdown(1);
                 return;
             }
 
@@ -151,7 +156,7 @@ internal static class HexLauncher
 
             // Der ganze Datenträger, auf volle Sektoren gekürzt.
             target = new HexTarget(
-                ByteSourceKind.PhysicalDisk,
+                ByteSourceKind.Disk,
                 title,
                 disk,
                 null,
@@ -162,12 +167,15 @@ internal static class HexLauncher
                     disk.LogicalSectorSize,
                     writable,
                     title,
-                    ByteSourceKind.PhysicalDisk));
+                    ByteSourceKind.Disk));
         }
 
-        var window = new HexWindow(target);
-        // Recovery is set only for the --recover-disk and --recover-partition switches.
-        window.SetRecoveryOffset(recovery);
-        window.Show();
+        // The recovery switches open the recovery window over the same source, read-only.
+        if (recovery)
+        {
+            new RecoveryWindow(new RecoveryTarget(target.Title, disk, target.Partition, () => target.Open(false))).Show();
+            return;
+        }
+        new HexWindow(target).Show();
     }
 }

@@ -54,7 +54,7 @@ public partial class HexWindow : WpfWindow
 	}
 
 	/// <summary>Eine Partition und ein physischer Datenträger sind Sektorgeräte.</summary>
-	private bool IsDevice => _target.Kind is ByteSourceKind.Partition or ByteSourceKind.PhysicalDisk;
+	private bool IsDevice => _target.Kind is ByteSourceKind.Partition or ByteSourceKind.Disk;
 
 	private void OnLanguageChanged(object? sender, EventArgs e) => ShowTexts();
 
@@ -184,7 +184,7 @@ public partial class HexWindow : WpfWindow
 			_searchCts.Cancel();
 			return;
 		}
-		byte[]? pattern = (SearchMode.SelectedIndex switch
+		HexPattern? pattern = (SearchMode.SelectedIndex switch
 		{
 			0 => HexInput.ParseHex(SearchBox.Text),
 			1 => SearchBox.Text.Length > 0 ? HexInput.Text(SearchBox.Text, caseSensitive: false) : null,

@@ -26,9 +26,9 @@ public sealed record DeletedRow(DeletedFile File)
    /// </summary>
    public string Symbol => (string)Application.Current.FindResource(File.Condition switch
    {
-      RecoveryCondition.Perfect => "Dalsario.Symbol.Erfolg",
+      RecoveryCondition.Good => "Dalsario.Symbol.Erfolg",
       RecoveryCondition.Partial => "Dalsario.Symbol.Warnung",
-      RecoveryCondition.Destroyed => "Dalsario.Symbol.Fehler",
+      RecoveryCondition.Overwritten => "Dalsario.Symbol.Fehler",
       _ => "Dalsario.Symbol.Hinweis"
    });
 }
@@ -153,5 +153,5 @@ public sealed class CarvedRow : INotifyPropertyChanged
 }
 
 public sealed record CarveChoice(string Key, long MinSize, string Text);
-public sealed record ScopeChoice(string Text, long Start, long Length, bool Whole, bool AllFiles);
+public sealed record ScopeChoice(string Text, long Start, long Length, bool Whole, bool AllFiles = false);
 public sealed record CarveGroup(string Key, string Name, string Facts, string Sort);

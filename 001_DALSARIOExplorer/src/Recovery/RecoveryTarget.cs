@@ -10,5 +10,5 @@ namespace DALSARIO.Explorer.Recovery;
 public sealed record RecoveryTarget(
     string Title,
     DiskInfo Disk,
-    PartitionInfo Partition,
+    PartitionInfo? Partition,
     Func<IByteSource> Open);

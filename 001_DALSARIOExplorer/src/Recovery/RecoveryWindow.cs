@@ -677,9 +677,9 @@ public partial class RecoveryWindow : Window
         DalsarioTexts texts = DalsarioTexts.Instance;
         IEnumerable<string> parts = free.Parts.Select(p => p.Source switch
         {
-            FreeSpaceSource.Unknown => texts.Format("Rettung.Frei.Unbekannt", p.Name, ByteSize.Format(p.Bytes, CultureInfo.CurrentCulture)),
-            FreeSpaceSource.Unused => texts.Format("Rettung.Frei.Ausserhalb", ByteSize.Format(p.Bytes, CultureInfo.CurrentCulture)),
-            _ => texts.Format("Rettung.Frei.Bekannt", p.Name, ByteSize.Format(p.Bytes, CultureInfo.CurrentCulture))
+            FreeSpaceSource.Unknown => texts.Format("Rettung.Frei.Unbekannt", p.Part, ByteSize.Format(p.Free, CultureInfo.CurrentCulture)),
+            FreeSpaceSource.Unpartitioned => texts.Format("Rettung.Frei.Ausserhalb", ByteSize.Format(p.Free, CultureInfo.CurrentCulture)),
+            _ => texts.Format("Rettung.Frei.Bekannt", p.Part, ByteSize.Format(p.Free, CultureInfo.CurrentCulture))
         });
         return texts.Format("Rettung.Frei.Zusammenfassung", ByteSize.Format(free.Free, CultureInfo.CurrentCulture),
             ByteSize.Format(free.Total, CultureInfo.CurrentCulture)) + " " + string.Join(" · ", parts);

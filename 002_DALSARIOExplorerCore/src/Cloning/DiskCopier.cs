@@ -16,7 +16,7 @@ public static class DiskCopier
 
     /// <summary>Kopiert Datenbereiche von der Quelle auf das Ziel.</summary>
     public static Task<CopyResult> CopyAsync(
-        IByteSource source, IByteSource target, IReadOnlyList<ByteRange> ranges,
+        IByteSource source, IByteSource? target, IReadOnlyList<ByteRange> ranges,
         CopyOptions options, IProgress<CopyProgress>? progress, CancellationToken ct)
         => Task.Run(() => Run(source, target, null, ranges, options, progress, ct), CancellationToken.None);
 

@@ -21,7 +21,7 @@ public sealed record ForensicRecord(
     DateTimeOffset FinishedAt,
     CopyHashes Hashes,
     IReadOnlyList<BadRange> BadRanges,
-    CopyHashes VerifyHashes,
+    CopyHashes? VerifyHashes,
     IReadOnlyList<BadSpot>? BadSpots = null)
 {
     /// <summary>
