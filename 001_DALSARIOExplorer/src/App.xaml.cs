@@ -13,6 +13,9 @@ public partial class App : Application
         var settings = UserSettings.Load();
         DalsarioTexts.Instance.SetLanguage(settings.Language);
         DalsarioTheme.Apply(settings.Theme);
+        if (Cloning.CloneLauncher.TryHandle(e.Args)) return;
+        if (Hex.HexLauncher.TryHandle(e.Args)) return;
+        if (Transfer.TransferLauncher.TryHandle(e.Args)) return;
         if (ElevatedStorage.TryHandle(e.Args)) return;
         if (ElevatedSmart.TryHandle(e.Args)) return;
     }
