@@ -594,8 +594,8 @@ public partial class MainWindow
         Table(RemoteList);
         RemoteList.AllowDrop = true;
         RemoteList.Columns.Add(TextColumn("Netz.Spalte.Name", "Entry.Name", 0));
-        RemoteList.Columns.Add(TextColumn("Netz.Spalte.Groesse", "SizeText", 110, right: true));
-        RemoteList.Columns.Add(TextColumn("Netz.Spalte.Geaendert", "Entry.ModifiedAt.LocalDateTime", 140, "g"));
+        RemoteList.Columns.Add(TextColumn("Netz.Spalte.Groesse", "SizeText", 110, sortPath: "Entry.Size", right: true));
+        RemoteList.Columns.Add(TextColumn("Netz.Spalte.Geaendert", "ModifiedText", 140, sortPath: "Entry.ModifiedAt"));
         RemoteList.Columns.Add(TextColumn("Netz.Spalte.Rechte", "Entry.Permissions", 110));
 
         RemoteView.Margin = new Thickness(16, 0, 16, 8);
