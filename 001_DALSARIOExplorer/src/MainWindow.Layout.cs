@@ -92,43 +92,80 @@ public partial class MainWindow
 
     private DockPanel BuildMenuBar()
     {
+        ShowHiddenItem.IsCheckable = true;
+        ShowFolderSizesItem.IsCheckable = true;
         MainMenu.Items.Add(Item(new MenuItem(), "Menue.Datei",
-            Command(ExplorerCommands.NewWindow), Command(ExplorerCommands.NewFolder), new Separator(),
-            Command(ExplorerCommands.Open), Command(ExplorerCommands.Reveal), Command(ExplorerCommands.Properties),
+            Command(ExplorerCommands.NewWindow, "Befehl.NewWindow"),
+            Command(ExplorerCommands.NewFolder, "Befehl.NewFolder"),
+            new Separator(),
+            Command(ExplorerCommands.Open, "Befehl.Open"),
+            Command(ExplorerCommands.Reveal, "Befehl.Reveal"),
+            Command(ExplorerCommands.Properties, "Befehl.Properties"),
             new Separator(),
             Item(ExitMenuItem, "Menue.Beenden")));
         MainMenu.Items.Add(Item(new MenuItem(), "Menue.Bearbeiten",
-            Command(ExplorerCommands.Cut), Command(ExplorerCommands.Copy), Command(ExplorerCommands.Paste),
-            Command(ExplorerCommands.CopyPath), Command(ExplorerCommands.SelectAll), new Separator(),
-            Command(ExplorerCommands.Rename), Command(ExplorerCommands.Delete), Command(ExplorerCommands.DeletePermanently),
-            Command(ExplorerCommands.SecureDelete), Command(ExplorerCommands.DeleteAndRemember), new Separator(),
-            Command(ExplorerCommands.KeepAlways), new Separator(),
-            Command(ExplorerCommands.Encrypt), Command(ExplorerCommands.Decrypt), new Separator(),
+            Command(ExplorerCommands.Cut, "Befehl.Cut"),
+            Command(ExplorerCommands.Copy, "Befehl.Copy"),
+            Command(ExplorerCommands.Paste, "Befehl.Paste"),
+            Command(ExplorerCommands.CopyPath, "Befehl.CopyPath"),
+            Command(ExplorerCommands.SelectAll, "Befehl.SelectAll"),
+            new Separator(),
+            Command(ExplorerCommands.Rename, "Befehl.Rename"),
+            Command(ExplorerCommands.Delete, "Befehl.Delete"),
+            Command(ExplorerCommands.DeletePermanently, "Befehl.DeletePermanently"),
+            Command(ExplorerCommands.SecureDelete, "Befehl.SecureDelete"),
+            Command(ExplorerCommands.DeleteAndRemember, "Befehl.DeleteAndRemember"),
+            new Separator(),
+            Command(ExplorerCommands.KeepAlways, "Befehl.KeepAlways"),
+            new Separator(),
+            Command(ExplorerCommands.Encrypt, "Befehl.Encrypt"),
+            Command(ExplorerCommands.Decrypt, "Befehl.Decrypt"),
+            new Separator(),
             Item(ChangesItem, "Menue.AendernErlauben")));
-        ShowHiddenItem.IsCheckable = true;
-        ShowFolderSizesItem.IsCheckable = true;
         MainMenu.Items.Add(Item(new MenuItem(), "Menue.Ansicht",
-            Command(ExplorerCommands.Back), Command(ExplorerCommands.Forward), Command(ExplorerCommands.Up),
-            Command(ExplorerCommands.Refresh), Command(ExplorerCommands.FocusAddress), Command(ExplorerCommands.FocusSearch),
+            Command(ExplorerCommands.Back, "Befehl.Back"),
+            Command(ExplorerCommands.Forward, "Befehl.Forward"),
+            Command(ExplorerCommands.Up, "Befehl.Up"),
+            Command(ExplorerCommands.Refresh, "Befehl.Refresh"),
+            Command(ExplorerCommands.FocusAddress, "Befehl.FocusAddress"),
+            Command(ExplorerCommands.FocusSearch, "Befehl.FocusSearch"),
             new Separator(),
-            Command(ExplorerCommands.ViewDetails, ViewDetailsItem), Command(ExplorerCommands.ViewThumbnails, ViewThumbnailsItem),
-            Command(ExplorerCommands.ToggleCompact, CompactItem), Command(ExplorerCommands.TogglePreview, ShowPreviewItem),
+            Command(ExplorerCommands.ViewDetails, "Befehl.ViewDetails", ViewDetailsItem),
+            Command(ExplorerCommands.ViewThumbnails, "Befehl.ViewThumbnails", ViewThumbnailsItem),
+            Command(ExplorerCommands.ToggleCompact, "Befehl.ToggleCompact", CompactItem),
+            Command(ExplorerCommands.TogglePreview, "Befehl.TogglePreview", ShowPreviewItem),
             new Separator(),
-            Item(ShowHiddenItem, "Menue.Versteckte"), Item(ShowFolderSizesItem, "Menue.Ordnergroessen"), new Separator(),
-            Command(ExplorerCommands.ShowFiles), Command(ExplorerCommands.ShowSizes), Command(ExplorerCommands.Recalculate)));
+            Item(ShowHiddenItem, "Menue.Versteckte"),
+            Item(ShowFolderSizesItem, "Menue.Ordnergroessen"),
+            new Separator(),
+            Command(ExplorerCommands.ShowFiles, "Befehl.ShowFiles"),
+            Command(ExplorerCommands.ShowSizes, "Befehl.ShowSizes"),
+            Command(ExplorerCommands.Recalculate, "Befehl.Recalculate")));
         MainMenu.Items.Add(Item(new MenuItem(), "Menue.Extras",
-            Item(ShowDisksMenuItem, "Menue.Datentraeger"), Item(DiskTestMenuItem, "Menue.Plattentest"), new Separator(),
-            Command(ExplorerCommands.FindDuplicates), Command(ExplorerCommands.DeleteEmptyFolders),
-            Command(ExplorerCommands.CheckImages), new Separator(),
-            Command(ExplorerCommands.OpenHex), Command(ExplorerCommands.OpenMail), Item(MailFileMenuItem, "Menue.MailDatei"),
-            Item(TransferMenuItem, "Menue.Ueberspielen"), new Separator(),
+            Item(ShowDisksMenuItem, "Menue.Datentraeger"),
+            Item(DiskTestMenuItem, "Menue.Plattentest"),
+            new Separator(),
+            Command(ExplorerCommands.FindDuplicates, "Befehl.FindDuplicates"),
+            Command(ExplorerCommands.DeleteEmptyFolders, "Befehl.DeleteEmptyFolders"),
+            Command(ExplorerCommands.CheckImages, "Befehl.CheckImages"),
+            new Separator(),
+            Command(ExplorerCommands.OpenHex, "Befehl.OpenHex"),
+            Command(ExplorerCommands.OpenMail, "Befehl.OpenMail"),
+            Item(MailFileMenuItem, "Menue.MailDatei"),
+            Item(TransferMenuItem, "Menue.Ueberspielen"),
+            new Separator(),
             Item(InventoryMenuItem, "Menue.Inventur"),
             Item(new MenuItem(), "Menue.Loeschen",
-                Item(WipeMenuItem, "Menue.LoeschenStarten"), Item(WipeCaptureMenuItem, "Menue.StandortErfassen"),
-                Item(WipeJobsMenuItem, "Menue.Auftrag"), Item(WipeListMenuItem, "Menue.Loeschliste")),
-            Item(PcCleanupMenuItem, "Menue.PcAufraeumen"), Item(SetupMediaMenuItem, "Menue.SetupMedium")));
+                Item(WipeMenuItem, "Menue.LoeschenStarten"),
+                Item(WipeCaptureMenuItem, "Menue.StandortErfassen"),
+                Item(WipeJobsMenuItem, "Menue.Auftrag"),
+                Item(WipeListMenuItem, "Menue.Loeschliste")),
+            Item(PcCleanupMenuItem, "Menue.PcAufraeumen"),
+            Item(SetupMediaMenuItem, "Menue.SetupMedium")));
         MainMenu.Items.Add(Item(new MenuItem(), "Menue.Hilfe",
-            Item(NoticeMenuItem, "Menue.Hinweis"), Item(SupportMenuItem, "Menue.Support"), new Separator(),
+            Item(NoticeMenuItem, "Menue.Hinweis"),
+            Item(SupportMenuItem, "Menue.Support"),
+            new Separator(),
             Item(AboutMenuItem, "Menue.Ueber")));
         MainMenu.Background = Brushes.Transparent;
         MainMenu.VerticalAlignment = VerticalAlignment.Center;
@@ -213,8 +250,10 @@ public partial class MainWindow
 
         var toolbar = new DockPanel();
         toolbar.Children.Add(Docked(Horizontal(
-            ToolButton(ExplorerCommands.Back, "\uE72B"), ToolButton(ExplorerCommands.Forward, "\uE72A"),
-            ToolButton(ExplorerCommands.Up, "\uE74A"), ToolButton(ExplorerCommands.Refresh, "\uE72C")), Dock.Left));
+            ToolButton(ExplorerCommands.Back, "Befehl.Back", "\uE72B"),
+            ToolButton(ExplorerCommands.Forward, "Befehl.Forward", "\uE72A"),
+            ToolButton(ExplorerCommands.Up, "Befehl.Up", "\uE74A"),
+            ToolButton(ExplorerCommands.Refresh, "Befehl.Refresh", "\uE72C")), Dock.Left));
         toolbar.Children.Add(Docked(SearchPanel, Dock.Right));
         toolbar.Children.Add(AddressBox);
 
@@ -703,20 +742,19 @@ public partial class MainWindow
         return item;
     }
 
-    /// A menu entry for a command; its header is the command's text "Befehl.Name".
-    private static MenuItem Command(RoutedUICommand command, MenuItem? item = null)
+    private static MenuItem Command(RoutedUICommand command, string key, MenuItem? item = null)
     {
         item ??= new MenuItem();
         item.Command = command;
-        return Item(item, "Befehl." + command.Name);
+        return Item(item, key);
     }
 
-    private static Button ToolButton(RoutedUICommand command, string glyph) =>
+    private static Button ToolButton(RoutedUICommand command, string key, string glyph) =>
         Texted(new Button
         {
             Command = command, Content = glyph, FontFamily = new FontFamily(Glyphs), MinWidth = 0,
             Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 0, 4, 0),
-        }, ToolTipProperty, "Befehl." + command.Name);
+        }, ToolTipProperty, key);
 
     private static DataGridTextColumn TextColumn(string key, string path, double width, string? format = null,
         string? sortPath = null, bool right = false)

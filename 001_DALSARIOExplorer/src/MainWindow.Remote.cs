@@ -12,8 +12,11 @@ public partial class MainWindow
     {
         DalsarioTexts t = DalsarioTexts.Instance;
         _connections = _connectionStore.Load();
-        ConnProtocolBox.ItemsSource = new[] { RemoteProtocol.Sftp, RemoteProtocol.Ftps, RemoteProtocol.FtpsImplicit, RemoteProtocol.Ftp }
-            .Select(p => new ProtocolChoice(p, t["Netz.Protokoll." + p])).ToList();
+        ConnProtocolBox.ItemsSource = new ProtocolChoice[]
+        {
+            new(RemoteProtocol.Sftp, t["Netz.Protokoll.Sftp"]), new(RemoteProtocol.Ftps, t["Netz.Protokoll.Ftps"]),
+            new(RemoteProtocol.FtpsImplicit, t["Netz.Protokoll.FtpsImplicit"]), new(RemoteProtocol.Ftp, t["Netz.Protokoll.Ftp"]),
+        };
         Closed += (_, _) =>
         {
             foreach (RemoteSession session in _sessions.Values)
