@@ -124,9 +124,9 @@ internal static class InventorySections
         {
             var (health, healthTone) = disk.Health switch
             {
-                DiskState.Good => (t["Inventur.Smart.Gut"], DetailTone.Good),
+                DiskState.Ok => (t["Inventur.Smart.Gut"], DetailTone.Good),
                 DiskState.Warning => (t["Inventur.Smart.Warnung"], DetailTone.Warning),
-                DiskState.Bad => (t["Inventur.Smart.Schlecht"], DetailTone.Bad),
+                DiskState.Critical => (t["Inventur.Smart.Schlecht"], DetailTone.Bad),
                 _ => (t["Inventur.Smart.Unbekannt"], DetailTone.Normal),
             };
             // Falls back to the disk name when type, bus and removable flag are all missing.

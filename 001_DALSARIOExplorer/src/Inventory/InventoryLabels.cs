@@ -394,7 +394,7 @@ internal static partial class InventoryLabels
         {
             // Only the first finding sets the band colour: Risk gives the danger colours, anything
             // else the warning colours.
-            Top(root, new Border { Background = color ? (findings[0] == InventoryFinding.Risk ? DangerLight : WarningLight) : Brushes.White, BorderBrush = color ? (findings[0] == InventoryFinding.Risk ? Danger : Warning) : Brushes.Black, BorderThickness = new Thickness(0, 0, 0, color ? Dip(0.5) : 1.5), Padding = new Thickness(pad, pad * 0.35, pad, pad * 0.35), Child = Wrapped(Caption(string.Join(" · ", findings.Select(f => t["Inventur.Band." + f])).ToUpper(CultureInfo.CurrentCulture), compact ? 9 : 10, color ? (findings[0] == InventoryFinding.Risk ? Danger : Warning) : Brushes.Black, bold: true)) });
+            Top(root, new Border { Background = color ? (findings[0] == InventoryFinding.DiskCritical ? DangerLight : WarningLight) : Brushes.White, BorderBrush = color ? (findings[0] == InventoryFinding.DiskCritical ? Danger : Warning) : Brushes.Black, BorderThickness = new Thickness(0, 0, 0, color ? Dip(0.5) : 1.5), Padding = new Thickness(pad, pad * 0.35, pad, pad * 0.35), Child = Wrapped(Caption(string.Join(" · ", findings.Select(f => t["Inventur.Band." + f])).ToUpper(CultureInfo.CurrentCulture), compact ? 9 : 10, color ? (findings[0] == InventoryFinding.DiskCritical ? Danger : Warning) : Brushes.Black, bold: true)) });
         }
         else if (color)
         {
@@ -594,9 +594,9 @@ internal static partial class InventoryLabels
             {
                 var (state, back, fore) = disk.Health switch
                 {
-                    DiskState.Healthy => (t["Inventur.Smart.Gut"], SuccessLight, Success),
+                    DiskState.Ok => (t["Inventur.Smart.Gut"], SuccessLight, Success),
                     DiskState.Warning => (t["Inventur.Smart.Warnung"], WarningLight, Warning),
-                    DiskState.Risk => (t["Inventur.Smart.Schlecht"], DangerLight, Danger),
+                    DiskState.Critical => (t["Inventur.Smart.Schlecht"], DangerLight, Danger),
                     _ => (t["Inventur.Smart.Unbekannt"], Card, Dimmed),
                 };
                 var kind = string.Join(" ", new[] { disk.MediaType, compact ? null : disk.BusType }.OfType<string>());
@@ -608,7 +608,7 @@ internal static partial class InventoryLabels
                 {
                     // The SMART facts row has no name. In colour it is red for risk and amber for
                     // warning, otherwise dimmed.
-                    Row("", facts, valueBrush: color && disk.Health is DiskState.Warning or DiskState.Risk ? (disk.Health == DiskState.Risk ? Danger : Warning) : dim);
+                    Row("", facts, valueBrush: color && disk.Health is DiskState.Warning or DiskState.Critical ? (disk.Health == DiskState.Critical ? Danger : Warning) : dim);
                 }
             }
         }
@@ -765,19 +765,22 @@ internal static partial class InventoryLabels
             }
         }
         geometry.Freeze();
-        var code = new System.Windows.Shapes.Path { Data = geometry, Fill = Brushes.Black, Stretch = Stretch.Fill, Width = size, Height = size };
         // Drei Module der Ruhezone werden auf jeder Seite abgeschnitten.
         const int preset = quiet;
-        // The QR matrix includes its quiet zone, so the path is scaled up by count/span and
-        // shifted up and left by preset/span of size; the canvas clip then drops three modules on
-        // each side. Example: count 29 gives span 23, so with size 100 the path is 126.1 wide and
-        // starts at -13.0.
+        // The QR matrix includes its four-module quiet zone. The whole matrix is drawn at its
+        // module size (size/span) and shifted up and left by three modules; the canvas clip then
+        // drops three modules on each side. Example: count 29 gives span 23, so with size 100 a
+        // module is 4.35 wide and the matrix starts at -13.0.
         int span = count - 2 * preset;
-        code.Width = size * count / span;
-        code.Height = size * count / span;
+        double module = size / span;
+        var code = new System.Windows.Shapes.Path
+        {
+            Data = geometry, Fill = Brushes.Black, Stretch = Stretch.None,
+            RenderTransform = new ScaleTransform(module, module),
+        };
         var canvas = new Canvas { Width = size, Height = size, ClipToBounds = true };
-        Canvas.SetLeft(code, -size * preset / span);
-        Canvas.SetTop(code, -size * preset / span);
+        Canvas.SetLeft(code, -preset * module);
+        Canvas.SetTop(code, -preset * module);
         canvas.Children.Add(code);
         return canvas;
     }

@@ -16,3 +16,6 @@ internal sealed record DetailRow(
     bool Copy = false);
 
 internal sealed record DetailSection(string Title, IReadOnlyList<DetailRow> Rows);
+
+/// <summary>Wie eine Zeile hervorgehoben wird: neutral, gut, Warnung oder schlecht.</summary>
+internal enum DetailTone { Normal, Good, Warning, Bad }

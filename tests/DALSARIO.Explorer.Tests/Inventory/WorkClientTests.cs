@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using DALSARIO.Explorer.Core.Inventory;
+
+namespace DALSARIO.Explorer.Tests.Inventory;
+
+/// <summary>The stand-in WORK server (stubs/InventoryServer) on a free loopback port, with a
+/// catalogue and a store folder of its own.</summary>
+public sealed class InventoryServerFixture : IDisposable
+{
+    private readonly Process _server;
+    public TempFolder Folder { get; } = new();
+    public string Endpoint { get; }
+    public string Store => Path.Combine(Folder.Path, "ablage");
+
+    public InventoryServerFixture()
+    {
+        var catalog = Folder.File("katalog.json", """
+            {
+              "mandant": "Werkstatt Test",
+              "users": [ { "username": "anna", "password": "richtig", "displayName": "Anna Muster" } ],
+              "targets": [
+                { "number": "AB23-CD45", "kind": "goods", "id": "6a1f0c2e-3b7d-4c55-9a61-2f8e4d1b7c90", "title": "Notebook", "detail": "Wareneingang", "canAttach": true },
+                { "number": "ZZ99-ZZ99", "kind": "itdoc", "id": "0d9b2e74-8c1a-4f3e-b6d2-5e7a9c3f1b28", "title": "Empfang", "detail": "IT-Doku", "canAttach": false }
+              ]
+            }
+            """);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Endpoint = $"http://127.0.0.1:{port}";
+
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        var dll = Path.Combine(ProgramSources.Root, "stubs", "InventoryServer", "bin", configuration, "net10.0", "InventoryServer.dll");
+        _server = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { dll, "--port", port.ToString(), "--catalog", catalog, "--store", Store },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        _server.BeginOutputReadLine();
+        _server.BeginErrorReadLine();
+
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, port); return; }
+            catch (SocketException) when (DateTime.UtcNow < until && !_server.HasExited) { Thread.Sleep(100); }
+        }
+    }
+
+    public void Dispose()
+    {
+        if (!_server.HasExited) _server.Kill();
+        _server.WaitForExit();
+        _server.Dispose();
+        Folder.Dispose();
+    }
+}
+
+public class WorkClientTests(InventoryServerFixture server) : IClassFixture<InventoryServerFixture>
+{
+    private static readonly HttpClient Http = new();
+
+    private Task<WorkLogin> Login(string password) =>
+        WorkClient.LoginAsync(Http, server.Endpoint, "anna", password, "WS01", "1.0", CancellationToken.None);
+
+    [Fact]
+    public async Task LoginLookupAndAttachStoreBothFilesAtTheTarget()
+    {
+        var login = await Login("richtig");
+        Assert.Equal(("Anna Muster", "Werkstatt Test"), (login.User, login.Mandant));
+        var client = new WorkClient(Http, server.Endpoint + "/", login.AccessToken);
+
+        var lookup = await client.LookupAsync("ab23cd45", "4C4C4544-0042", CancellationToken.None);
+        var target = Assert.Single(lookup.Targets);
+        Assert.Equal(("goods", "Notebook", true), (target.Kind, target.Title, target.CanAttach));
+
+        var result = await client.AttachAsync("AB23-CD45", "4C4C4544-0042", "I26-A0001",
+            [0x25, 0x50, 0x44, 0x46], "Inventur I26-A0001.pdf", """{"number":"I26-A0001"}""", "Inventur I26-A0001.json", CancellationToken.None);
+
+        Assert.Equal(target.Id, Assert.Single(result.Attached).Id);
+        Assert.Empty(result.Problems);
+        var folder = Path.Combine(server.Store, "goods-" + target.Id);
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(folder, "I26-A0001.pdf"))));
+        Assert.Equal("""{"number":"I26-A0001"}""", File.ReadAllText(Path.Combine(folder, "I26-A0001.json")));
+    }
+
+    [Fact]
+    public async Task AWrongPasswordIsRefused()
+    {
+        var refused = await Assert.ThrowsAsync<WorkException>(() => Login("falsch"));
+        Assert.Equal("invalid_credentials", refused.Code);
+    }
+
+    [Fact]
+    public async Task AnUnknownTokenAsksForANewLogin()
+    {
+        var client = new WorkClient(Http, server.Endpoint, "abgelaufen");
+
+        var error = await Assert.ThrowsAsync<WorkException>(() => client.LookupAsync("AB23-CD45", null, CancellationToken.None));
+
+        Assert.True(error.LoginRequired);
+        Assert.Equal("invalid_token", error.Code);
+    }
+}
