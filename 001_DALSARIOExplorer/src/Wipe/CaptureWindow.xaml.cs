@@ -224,7 +224,7 @@ public partial class CaptureWindow : Window
         var progress = new Progress<WipeCheckProgress>(p =>
         {
             CheckBar.Value = p.Total > 0 ? (double)p.Done / p.Total : 0;
-            CheckProgressText.Text = t.Format("Erfassen.Fortschritt", p.Done, p.Total, WipeReport.Size(p.BytesRead));
+            CheckProgressText.Text = $"{p.Done:N0} / {p.Total:N0} · {WipeReport.Size(p.BytesRead)}";
         });
         try
         {
