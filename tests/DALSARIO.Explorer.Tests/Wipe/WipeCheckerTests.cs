@@ -47,6 +47,20 @@ public class WipeCheckerTests
     }
 
     [Fact]
+    public void AFewBlocksWithContentStillLookWipedButAnUnreadableDiskDoesNot()
+    {
+        var bytes = new byte[20 * MiB];
+        "GELÖSCHT 2026-03-02"u8.CopyTo(bytes.AsSpan(5 * MiB));
+
+        var mostly = WipeChecker.Check(new MemoryDisk(bytes), 1.0, null, CancellationToken.None);
+        var unreadable = WipeChecker.Check(new FailingDisk(bytes, failFrom: 0), 1.0, null, CancellationToken.None);
+
+        Assert.Equal((WipeCheckVerdict.MostlyZeros, true), (mostly.Verdict, mostly.LooksWiped));
+        Assert.Equal([5L * MiB], mostly.DataOffsets);
+        Assert.Equal((WipeCheckVerdict.Unreadable, false, 20), (unreadable.Verdict, unreadable.LooksWiped, unreadable.UnreadableBlocks));
+    }
+
+    [Fact]
     public void OnePercentReadsTheStartAndTheMiddle()
     {
         var bytes = new byte[400 * MiB];

@@ -67,6 +67,22 @@ public class WipeJobFileTests
     }
 
     [Fact]
+    public void ImportingTheSameFileAgainAddsNothing()
+    {
+        using var temp = new TempFolder();
+        var jobs = new WipeJobStore(Path.Combine(temp.Path, "auftraege.json"));
+        var records = new WipeStore(Path.Combine(temp.Path, "loeschungen.json"));
+        var content = Content().Content;
+        WipeJobFile.Import(content, jobs, records, 'B');
+
+        var again = WipeJobFile.Import(content, jobs, records, 'B');
+
+        Assert.Equal((false, false, 0, 2), (again.JobAdded, again.CustomerAdded, again.RecordsAdded, again.RecordsSkipped));
+        Assert.Single(jobs.Load().Jobs);
+        Assert.Equal(2, records.Load().Count);
+    }
+
+    [Fact]
     public void NextJobNumberStartsTheYearAtOneAndCountsOn()
     {
         var data = new WipeJobData([], []);
