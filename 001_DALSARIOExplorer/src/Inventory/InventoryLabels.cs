@@ -392,7 +392,7 @@ internal static partial class InventoryLabels
         Top(root, new Border { Background = badgeBrush, Padding = new Thickness(pad, pad * 0.55, pad, pad * 0.55), Child = head });
         if (!clean)
         {
-            // Only the first finding sets the band colour: Risk gives the danger colours, anything
+            // Only the first finding sets the band colour: DiskCritical gives the danger colours, anything
             // else the warning colours.
             Top(root, new Border { Background = color ? (findings[0] == InventoryFinding.DiskCritical ? DangerLight : WarningLight) : Brushes.White, BorderBrush = color ? (findings[0] == InventoryFinding.DiskCritical ? Danger : Warning) : Brushes.Black, BorderThickness = new Thickness(0, 0, 0, color ? Dip(0.5) : 1.5), Padding = new Thickness(pad, pad * 0.35, pad, pad * 0.35), Child = Wrapped(Caption(string.Join(" · ", findings.Select(f => t["Inventur.Band." + f])).ToUpper(CultureInfo.CurrentCulture), compact ? 9 : 10, color ? (findings[0] == InventoryFinding.DiskCritical ? Danger : Warning) : Brushes.Black, bold: true)) });
         }

@@ -332,7 +332,7 @@ internal static class WipeLabels
 	{
 		var texts = DalsarioTexts.Instance;
 		var success = record.Result == WipeResult.Erased;
-		// Any result other than Success or Partial counts as failed. Partial gets the warning
+		// Any result other than Erased or ErasedWithErrors counts as failed. ErasedWithErrors gets the warning
 		// colour and its own result text without a tick.
 		var failed = record.Result is not (WipeResult.Erased or WipeResult.ErasedWithErrors);
 

@@ -87,7 +87,7 @@ internal static class WipeReport
         }
         else
             Row(body, texts["Loeschen.Bericht.Zeit"], Time(r.Started) + " – " + Time(r.Finished) + " (" + Duration(r.Duration) + ")");
-        // Only Verified gets the "ok" style. DestroyLabel and every other result are styled as
+        // Only Erased gets the "ok" style. Failed and every other result are styled as
         // "problem". ResultText is encoded here because RowHtml inserts its value unencoded.
         RowHtml(body, texts["Loeschen.Bericht.Ergebnis"], $"<span class=\"{(r.Result == WipeResult.Erased ? "ok" : "problem")}\">{E(ResultText(r))}</span>");
         if (r.BadBytes > 0)
