@@ -15,6 +15,7 @@ public partial class App : Application
         DalsarioTheme.Apply(settings.Theme);
         if (Cloning.CloneLauncher.TryHandle(e.Args)) return;
         if (Hex.HexLauncher.TryHandle(e.Args)) return;
+        if (Setup.SetupMediaLauncher.TryHandle(e.Args)) return;
         if (Transfer.TransferLauncher.TryHandle(e.Args)) return;
         if (ElevatedStorage.TryHandle(e.Args)) return;
         if (ElevatedSmart.TryHandle(e.Args)) return;
