@@ -430,7 +430,7 @@ public partial class DiskTestWindow : Window
         ScanFacts.Text = string.Join("\n", facts);
 
         // Indexing Counts by the enum value relies on that same order.
-        var slow = result.Counts[(int)ReadClass.Slow] + result.Counts[(int)ReadClass.VerySlow];
+        var slow = result.Counts[(int)ReadClass.Slow] + result.Counts[(int)ReadClass.VerySlow] + result.Counts[(int)ReadClass.Critical];
         // Cancelled comes first, then unreadable sectors, then slow reads, and only a clean run
         // counts as good.
         if(result.Cancelled)
@@ -455,9 +455,9 @@ public partial class DiskTestWindow : Window
         {
             ReadClass.Fast => "#3FD3B6",
             ReadClass.Normal => "#22A06B",
-            ReadClass.Medium => "#EAB308",
-            ReadClass.Slow => "#F97316",
-            ReadClass.VerySlow => "#DC2626",
+            ReadClass.Slow => "#EAB308",
+            ReadClass.VerySlow => "#F97316",
+            ReadClass.Critical => "#DC2626",
             _ => "#7F1D1D"
         }));
         // Frozen brushes are immutable, and Paint only reads their colour.
@@ -572,7 +572,7 @@ public partial class DiskTestWindow : Window
         _demo = true;
         var disk = new DiskInfo(2, "WDC WD800JD-75MSA3", "USB", MediaKind.Hdd, PartitionStyle.Mbr,
             80026361856, false, false, false, DiskHealth.Healthy, [
-                new PartitionInfo(1, 'H', 1048576, 80000000000, PartitionRole.DataOrUnknown, false, false,
+                new PartitionInfo(1, 'H', 1048576, 80000000000, PartitionRole.Data, false, false,
                     "GELÖSCHT 2026-11-26", "NTFS", 79900000000, null)
             ], 512, "");
         var smart = new SmartReport(2, 31, null, 34114, 17, null, null, null, false, [
@@ -588,10 +588,10 @@ public partial class DiskTestWindow : Window
         ShowBench([
             new BenchmarkResult(BenchmarkTest.SequentialWrite, 61.8, 59, TimeSpan.FromMilliseconds(16.9), 1u << 30, TimeSpan.FromSeconds(17)),
             new BenchmarkResult(BenchmarkTest.SequentialRead, 66.3, 63, TimeSpan.FromMilliseconds(15.8), 1u << 30, TimeSpan.FromSeconds(16)),
-            new BenchmarkResult(BenchmarkTest.RandomWrite, 1.1, 271, TimeSpan.FromMilliseconds(3.7), 5u << 20, TimeSpan.FromSeconds(5)),
-            new BenchmarkResult(BenchmarkTest.RandomRead, 0.5, 118, TimeSpan.FromMilliseconds(8.5), 2u << 20, TimeSpan.FromSeconds(5)),
-            new BenchmarkResult(BenchmarkTest.Flush, 1.3, 322, TimeSpan.FromMilliseconds(99), 6u << 20, TimeSpan.FromSeconds(5)),
-            new BenchmarkResult(BenchmarkTest.Directory, 0.8, 196, TimeSpan.FromMilliseconds(163), 4u << 20, TimeSpan.FromSeconds(5))
+            new BenchmarkResult(BenchmarkTest.Random4KWrite, 1.1, 271, TimeSpan.FromMilliseconds(3.7), 5u << 20, TimeSpan.FromSeconds(5)),
+            new BenchmarkResult(BenchmarkTest.Random4KRead, 0.5, 118, TimeSpan.FromMilliseconds(8.5), 2u << 20, TimeSpan.FromSeconds(5)),
+            new BenchmarkResult(BenchmarkTest.Random4KWriteQ32, 1.3, 322, TimeSpan.FromMilliseconds(99), 6u << 20, TimeSpan.FromSeconds(5)),
+            new BenchmarkResult(BenchmarkTest.Random4KReadQ32, 0.8, 196, TimeSpan.FromMilliseconds(163), 4u << 20, TimeSpan.FromSeconds(5))
         ]);
 
         // A surface scan in midflight: most of the disk still unread, a weak stretch in the middle
@@ -604,7 +604,7 @@ public partial class DiskTestWindow : Window
         for(long block = 0; block < blocks * 6 / 10; block += 7)
         {
             var cls = block > 30000 && block < 30100 ? ReadClass.VerySlow
-                : block == 41000 ? ReadClass.Bad
+                : block == 41000 ? ReadClass.Error
                 : seed.Next(40) == 0 ? ReadClass.Normal : ReadClass.Fast;
             Paint(block, blocks, cls);
             counts[(int)cls] += 7;

@@ -278,9 +278,9 @@ public partial class ImageCheckWindow : Window
         }
 
         SummaryText.Text = t.Format("Bildpruefung.Zusammenfassung",
-            _rows.Count, Count(ImageVerdict.Ok), Count(ImageVerdict.Small),
-            Count(ImageVerdict.Questionable), Count(ImageVerdict.LostTail), Count(ImageVerdict.Unreadable),
-            _rows.Count(r => r.IsSmall), Count(ImageVerdict.NotChecked));
+            _rows.Count, Count(ImageVerdict.Good), _rows.Count(r => r.IsSmall),
+            Count(ImageVerdict.Flawed), Count(ImageVerdict.Damaged) + Count(ImageVerdict.MostlyLost), Count(ImageVerdict.Unreadable),
+            _rows.Count(r => r.IsSmall), Count(ImageVerdict.Unchecked));
 
         // Eine leere Liste kann erwartet sein — nach der Suche heißt sie
         // "Alles in Ordnung".
@@ -290,7 +290,7 @@ public partial class ImageCheckWindow : Window
         int Count(ImageVerdict v) => _rows.Count(r => r.Result.Verdict == v);
     }
 
-    private void MarkLost_Click(object sender, RoutedEventArgs e) => Mark(r => r.Result.Verdict == ImageVerdict.LostTail);
+    private void MarkLost_Click(object sender, RoutedEventArgs e) => Mark(r => r.Result.Verdict is ImageVerdict.Damaged or ImageVerdict.MostlyLost);
     private void MarkUnreadable_Click(object sender, RoutedEventArgs e) => Mark(r => r.Result.Verdict == ImageVerdict.Unreadable);
     private void MarkSmall_Click(object sender, RoutedEventArgs e) => Mark(r => r.IsSmall);
     private void MarkNone_Click(object sender, RoutedEventArgs e)
