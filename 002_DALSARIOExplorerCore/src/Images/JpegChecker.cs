@@ -20,13 +20,15 @@ internal static class JpegChecker
         {
             // Fill bytes (FF FF …) may stand before any marker.
             while (position + 1 < end && data[position] == 0xFF && data[position + 1] == 0xFF) position++;
-            if (position + 4 > end)
+            if (position + 2 > end)
                 return Cut(position);
             if (data[position] != 0xFF)
                 return Broken(position);
             var marker = data[position + 1];
             if (marker == 0xD9)
                 break;
+            if (position + 4 > end)
+                return Cut(position);
             var length = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(position + 2));
             if (length < 2)
                 return Broken(position);
