@@ -43,6 +43,7 @@ public class TextKeyTests
         ["Klon.Vss."] = ["=6", "=11", "=12"],
         ["Laufwerk.Art."] = ["DriveKind"],
         ["Loeschen.Ergebnis."] = ["WipeResult"],
+        ["Loeschen.Format."] = ["=a4-auto", "=a4-25", "=a4-35", "=62x40", "=90x29", "=62x29", "=a4", "=rolle62"],
         ["Loeschen.Gesperrt."] = ["WipeBlock", "-None"],
         ["Loeschen.Liste.Spalte."] = ["=Datum", "=Modell", "=Seriennummer", "=Groesse", "=Stunden", "=Smart", "=Ergebnis", "=Referenz"],
         ["Netz.Fehler."] = ["RemoteError"],
@@ -80,7 +81,12 @@ public class TextKeyTests
         // A family's members may leave arguments out, but none may ask for more than its callers pass.
         var familyArguments = uses.Where(u => u.Key.EndsWith('.') && u.Arguments is not null)
             .GroupBy(u => u.Key).ToDictionary(g => g.Key, g => g.Max(u => u.Arguments!.Value));
-        var direct = uses.Where(u => !u.Key.EndsWith('.') && u.Arguments is not null).Select(u => u.Key).ToHashSet();
+        // A key that the program also formats by its own name is checked at that call, even where
+        // that call's file is not compiled yet.
+        var everywhere = new List<Use>();
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(ProgramSources.ProgramFolder, "src"), "*.cs", SearchOption.AllDirectories))
+            CollectCode(file, File.ReadAllText(file), everywhere);
+        var direct = everywhere.Where(u => !u.Key.EndsWith('.') && u.Arguments is not null).Select(u => u.Key).ToHashSet();
         foreach (var use in uses)
         {
             if (!use.Key.EndsWith('.')) { keys.Add((use.Key, use)); continue; }
@@ -101,7 +107,6 @@ public class TextKeyTests
             {
                 if (use.Arguments is not { } count || !table.TryGetValue(key, out var text)) continue;
                 var indexes = Placeholder.Matches(text).Select(m => int.Parse(m.Groups[1].Value)).Distinct().ToList();
-                // A key that is also called by its own name is checked at that call.
                 var fits = use.Key.EndsWith('.')
                     ? direct.Contains(key) || indexes.All(i => i < familyArguments[use.Key])
                     : indexes.Count == count && indexes.All(i => i < count);
