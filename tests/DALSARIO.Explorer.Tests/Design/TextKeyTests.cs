@@ -19,8 +19,7 @@ public class TextKeyTests
     private static readonly Regex TranslatedContent = new(@"\sContent=""(" + Key + @")""");
     private static readonly Regex Placeholder = new(@"(?<!\{)\{(\d+)(?:[,:][^}]*)?\}");
 
-    // Resource keys and column names that share the key shape but are no texts.
-    private static readonly string[] NotTexts = ["Dalsario.", "Entry.", "Explorer."];
+    private static readonly Regex LookedUp = new(@"(?:\b(?:t|texts|text|Instance)\s*\[|\bFormat\()\s*""(" + Key + @"\.?)""");
 
     // What the code appends to each family: the members of an enum (by its name, found in the
     // library or the program; "-X" leaves a member out that the caller never appends), or values
@@ -28,6 +27,7 @@ public class TextKeyTests
     private static readonly Dictionary<string, string[]> Families = new()
     {
         ["Aufraeumen.Bereich."] = ["CleanupArea"],
+        ["Befehl."] = ["ExplorerCommands.*"],
         ["Auftrag.Status."] = ["WipeJobStatus"],
         ["Duplikate.Grund."] = ["DeleteFailureReason"],
         ["Editor.Kodierung."] = ["TextEncoding"],
@@ -47,6 +47,7 @@ public class TextKeyTests
         ["Loeschen.Gesperrt."] = ["WipeBlock", "-None"],
         ["Loeschen.Liste.Spalte."] = ["=Datum", "=Modell", "=Seriennummer", "=Groesse", "=Stunden", "=Smart", "=Ergebnis", "=Referenz"],
         ["Netz.Fehler."] = ["RemoteError"],
+        ["Netz.Protokoll."] = ["RemoteProtocol", "-Unknown"],
         ["Partition.Rolle."] = ["PartitionRole"],
         ["Plattentest.Klasse."] = ["ReadClass"],
         ["Plattentest.Test."] = ["BenchmarkTest"],
@@ -71,8 +72,14 @@ public class TextKeyTests
     [Fact]
     public void EveryKeyTheProgramUsesStandsInBothTables()
     {
+        // Beside lookups and Format calls, a string of the key shape counts as a key (a ternary in a
+        // lookup, a helper's argument, a switch arm) when it starts like the keys in the tables or
+        // the lookups do; resource keys and binding paths share the shape but not the start.
+        var prefixes = Table("de").Keys.Concat(Table("en").Keys)
+            .Concat(ProgramSources.Files(".cs").SelectMany(f => LookedUp.Matches(ProgramSources.Read(f)).Select(m => m.Groups[1].Value)))
+            .Select(k => k[..(k.IndexOf('.') + 1)]).ToHashSet();
         var uses = new List<Use>();
-        foreach (var file in ProgramSources.Files(".cs")) CollectCode(file, ProgramSources.Read(file), uses);
+        foreach (var file in ProgramSources.Files(".cs")) CollectCode(file, ProgramSources.Read(file), uses, prefixes);
         foreach (var file in ProgramSources.Files(".xaml")) CollectXaml(file, ProgramSources.Read(file), uses);
         Assert.NotEmpty(uses);
 
@@ -85,7 +92,7 @@ public class TextKeyTests
         // that call's file is not compiled yet.
         var everywhere = new List<Use>();
         foreach (var file in Directory.EnumerateFiles(Path.Combine(ProgramSources.ProgramFolder, "src"), "*.cs", SearchOption.AllDirectories))
-            CollectCode(file, File.ReadAllText(file), everywhere);
+            CollectCode(file, File.ReadAllText(file), everywhere, prefixes);
         var direct = everywhere.Where(u => !u.Key.EndsWith('.') && u.Arguments is not null).Select(u => u.Key).ToHashSet();
         foreach (var use in uses)
         {
@@ -118,13 +125,13 @@ public class TextKeyTests
 
     private sealed record Use(string Key, string Where, int? Arguments, IReadOnlyList<string> Suffixes);
 
-    private static void CollectCode(string file, string code, List<Use> uses)
+    private static void CollectCode(string file, string code, List<Use> uses, HashSet<string> prefixes)
     {
         var (masked, literals) = Scan(code);
         var formats = Formats(masked, literals);
         foreach (var literal in literals)
         {
-            if (!KeyLiteral.IsMatch(literal.Value) || NotTexts.Any(p => literal.Value.StartsWith(p, StringComparison.Ordinal))) continue;
+            if (!KeyLiteral.IsMatch(literal.Value) || !prefixes.Contains(literal.Value[..(literal.Value.IndexOf('.') + 1)])) continue;
             var where = $"{file}:{code.AsSpan(0, literal.Start).Count('\n') + 1}";
             formats.TryGetValue(literal.Start, out var arguments);
             var suffixes = new List<string>();
@@ -280,10 +287,14 @@ public class TextKeyTests
             else if (item.EndsWith('*'))
             {
                 var (type, prefix) = (item[..item.IndexOf('.')], item[(item.IndexOf('.') + 1)..^1]);
+                // Constants give their values (SmartRules.Attribute*), properties their names
+                // (ExplorerCommands.*, whose command names are the property names).
                 foreach (var t in Types().Where(t => t.Name == type))
                     values.AddRange(t.GetFields(BindingFlags.Public | BindingFlags.Static)
                         .Where(f => f.IsLiteral && f.Name.StartsWith(prefix, StringComparison.Ordinal))
-                        .Select(f => Convert.ToString(f.GetRawConstantValue(), System.Globalization.CultureInfo.InvariantCulture)!));
+                        .Select(f => Convert.ToString(f.GetRawConstantValue(), System.Globalization.CultureInfo.InvariantCulture)!)
+                        .Concat(t.GetProperties(BindingFlags.Public | BindingFlags.Static)
+                            .Where(p => p.Name.StartsWith(prefix, StringComparison.Ordinal)).Select(p => p.Name)));
             }
             else values.AddRange(Types().Where(t => t.IsEnum && t.Name == item).SelectMany(Enum.GetNames));
         }
