@@ -29,6 +29,8 @@ public class TextKeyTests
         ["Aufraeumen.Bereich."] = ["CleanupArea"],
         ["Befehl."] = ["ExplorerCommands.*"],
         ["Auftrag.Status."] = ["WipeJobStatus"],
+        ["Bildpruefung.Problem."] = ["ImageProblem", "-None"],
+        ["Bildpruefung.Urteil."] = ["ImageVerdict"],
         ["Duplikate.Grund."] = ["DeleteFailureReason"],
         ["Editor.Kodierung."] = ["TextEncoding"],
         ["Editor.Zeilenende."] = ["LineEnding"],
