@@ -22,13 +22,13 @@ public class TextKeyTests
     private static readonly Regex LookedUp = new(@"(?:\b(?:t|texts|text|Instance)\s*\[|\bFormat\()\s*""(" + Key + @"\.?)""");
 
     // What the code appends to each family: the members of an enum (by its name, found in the
-    // library or the program; "-X" leaves a member out that the caller never appends), or values
-    // the caller lists itself.
+    // library or the program; "-X" leaves out a member the caller never appends), the constants or
+    // static properties of a class ("Type.Prefix*"), or values the caller lists itself ("=X").
     private static readonly Dictionary<string, string[]> Families = new()
     {
         ["Aufraeumen.Bereich."] = ["CleanupArea"],
-        ["Befehl."] = ["ExplorerCommands.*"],
         ["Auftrag.Status."] = ["WipeJobStatus"],
+        ["Befehl."] = ["ExplorerCommands.*"],
         ["Bildpruefung.Problem."] = ["ImageProblem", "-None"],
         ["Bildpruefung.Urteil."] = ["ImageVerdict"],
         ["Duplikate.Grund."] = ["DeleteFailureReason"],
