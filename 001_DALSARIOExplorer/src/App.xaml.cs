@@ -16,6 +16,7 @@ public partial class App : Application
         if (Cloning.CloneLauncher.TryHandle(e.Args)) return;
         if (Hex.HexLauncher.TryHandle(e.Args)) return;
         if (Inventory.InventoryLauncher.TryHandle(e.Args)) return;
+        if (PcCleanup.PcCleanupLauncher.TryHandle(e.Args)) return;
         if (Setup.SetupMediaLauncher.TryHandle(e.Args)) return;
         if (Transfer.TransferLauncher.TryHandle(e.Args)) return;
         if (Wipe.WipeLauncher.TryHandle(e.Args)) return;
