@@ -34,14 +34,14 @@ public partial class MainWindow
             Source = new Uri("/DALSARIO.Explorer;component/src/MainWindow.Templates.xaml", UriKind.Relative),
         });
         // The buttons inside the item templates take their click handler from these styles.
-        ClickStyle("Explorer.Knopf.Laufwerk", DriveCard_Click);
-        ClickStyle("Explorer.Knopf.Hex", DiskHex_Click);
-        ClickStyle("Explorer.Knopf.Rettung", DiskRecover_Click);
-        ClickStyle("Explorer.Knopf.Klonen", DiskClone_Click);
-        ClickStyle("Explorer.Knopf.Initialisieren", DiskInitialize_Click);
-        ClickStyle("Explorer.Knopf.PartitionAktionen", PartitionActions_Click);
-        ClickStyle("Explorer.Knopf.PartitionOeffnen", PartitionOpen_Click);
-        ClickStyle("Explorer.Knopf.Belassen", KeepSegment_Click);
+        Resources["Explorer.Knopf.Laufwerk"] = ClickStyle(DriveCard_Click);
+        Resources["Explorer.Knopf.Hex"] = ClickStyle(DiskHex_Click);
+        Resources["Explorer.Knopf.Rettung"] = ClickStyle(DiskRecover_Click);
+        Resources["Explorer.Knopf.Klonen"] = ClickStyle(DiskClone_Click);
+        Resources["Explorer.Knopf.Initialisieren"] = ClickStyle(DiskInitialize_Click);
+        Resources["Explorer.Knopf.PartitionAktionen"] = ClickStyle(PartitionActions_Click);
+        Resources["Explorer.Knopf.PartitionOeffnen"] = ClickStyle(PartitionOpen_Click);
+        Resources["Explorer.Knopf.Belassen"] = ClickStyle(KeepSegment_Click);
 
         var views = new Grid();
         foreach (UIElement view in new UIElement[]
@@ -727,11 +727,11 @@ public partial class MainWindow
             Texted(column, DataGridColumn.HeaderProperty, key);
     }
 
-    private void ClickStyle(string key, RoutedEventHandler handler)
+    private Style ClickStyle(RoutedEventHandler handler)
     {
         var style = new Style(typeof(Button), (Style)FindResource(typeof(Button)));
         style.Setters.Add(new EventSetter(ButtonBase.ClickEvent, handler));
-        Resources[key] = style;
+        return style;
     }
 
     private static MenuItem Item(MenuItem item, string key, params Control[] children)

@@ -30,9 +30,8 @@ public class ResourceKeyTests
         foreach (var xaml in ProgramSources.Files(".xaml"))
         {
             var text = ProgramSources.Read(xaml);
-            var code = File.Exists(Path.Combine(ProgramSources.ProgramFolder, xaml + ".cs")) ? ProgramSources.Read(xaml + ".cs") : "";
             var own = new HashSet<string>(shared, StringComparer.Ordinal);
-            AddDefined(own, text + code);
+            AddDefined(own, Siblings(xaml));
             foreach (Match m in XamlUse.Matches(text))
             {
                 var key = First(m);
@@ -44,9 +43,7 @@ public class ResourceKeyTests
         {
             var text = ProgramSources.Read(cs);
             var own = new HashSet<string>(shared, StringComparer.Ordinal);
-            AddDefined(own, text);
-            var window = Regex.Replace(cs, @"(\.xaml)?\.cs$", ".xaml");
-            if (File.Exists(Path.Combine(ProgramSources.ProgramFolder, window))) AddDefined(own, ProgramSources.Read(window));
+            AddDefined(own, Siblings(cs));
             foreach (Match m in CodeUse.Matches(text))
             {
                 var key = First(m);
@@ -55,6 +52,13 @@ public class ResourceKeyTests
         }
         Assert.Empty(missing);
     }
+
+    /// The window's own files: its XAML and code, its partial files (MainWindow.3.xaml.cs) and its
+    /// dictionaries (MainWindow.Templates.xaml), all named after the window in the same folder.
+    private static string Siblings(string file) => string.Concat(ProgramSources.Files(".cs").Concat(ProgramSources.Files(".xaml"))
+        .Where(f => Path.GetDirectoryName(f) == Path.GetDirectoryName(file)
+                    && Path.GetFileName(f).Split('.')[0] == Path.GetFileName(file).Split('.')[0])
+        .Select(ProgramSources.Read));
 
     private static void AddDefined(HashSet<string> keys, string text)
     {
