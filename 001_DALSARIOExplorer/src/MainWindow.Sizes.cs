@@ -17,6 +17,51 @@ public partial class MainWindow
     /// share one entry.
     /// </summary>
     private readonly ConcurrentDictionary<string, FolderSize> _sizeCache = new(StringComparer.OrdinalIgnoreCase);
+    // A second StartSizes over FolderSizer, SizeProgress, ApplyFolderSizesAsync and ShowSizesPartial,
+    // which exist nowhere; the one in MainWindow.4.xaml.cs runs FolderSizeCalculator.
+#if false
+    private void StartSizes(string path, bool force)
+    {
+        // With force the cache is skipped entirely; Recalculate passes true after it has already
+        // invalidated the path.
+        if (!force && TryBuildFromCache(path) is { } cached)
+        {
+            ShowSizes(cached);
+            return;
+        }
+        // The previous run is cancelled and forgotten before the new token exists, so its late
+        // progress reports fail the check in the callback below.
+        CancelSizes();
+        DalsarioTexts t = DalsarioTexts.Instance;
+        SizesBusy.Visibility = Visibility.Visible;
+        Sizes.Visibility = Visibility.Collapsed;
+        SizesIncomplete.Visibility = Visibility.Collapsed;
+        Sizes.ItemsSource = null;
+        SizesTotal.Text = "";
+        SizesDetail.Text = "";
+        var cts = new CancellationTokenSource();
+        _sizeCts = cts;
+        SetStatus(t["Sizes.Laeuft"], true);
+        var progress = new Progress<SizeProgress>(p =>
+        {
+            // Reports from a superseded or cancelled run are dropped, because _sizeCts no longer
+            // points at their token.
+            if (_sizeCts != cts)
+                return;
+            // The first report swaps the busy indicator for the list, which from then on fills
+            // with partial results.
+            SizesBusy.Visibility = Visibility.Collapsed;
+            Sizes.Visibility = Visibility.Visible;
+            SetStatus(t.Format("Sizes.Status", p.Ordner, p.Bytes, p.Skipped), true);
+            if (p.Partial is { } partial)
+                ShowSizesPartial(partial);
+        });
+        // The token also goes to Task.Run, so a run cancelled before it starts never calls the
+        // sizer.
+        Task<FolderSize?> worker = Task.Run(() => FolderSizer.Calculate(path, cts.Token, progress), cts.Token);
+        _ = ApplyFolderSizesAsync(worker, cts, path);
+    }
+#endif
     private void CancelSizes()
     {
         if (_sizeCts is { } cts)
