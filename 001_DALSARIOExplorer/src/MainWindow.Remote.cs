@@ -105,8 +105,9 @@ public partial class MainWindow
             {
                 bool passphrase = ex.Error == RemoteError.NeedPassphrase
                     || (ex.Error == RemoteError.AuthFailed && connection.Auth == RemoteAuth.Key);
+                // A secret that was tried and refused is named; a first prompt shows no error.
                 ShowLogin(connection, passphrase ? RemoteError.NeedPassphrase : RemoteError.NeedPassword,
-                    ex.Error == RemoteError.AuthFailed ? RemoteMessage(ex, connection) : null);
+                    ex.Error == RemoteError.AuthFailed || secret is not null ? RemoteMessage(ex, connection) : null);
                 return null;
             }
             catch (RemoteException ex) when (ex.Error == RemoteError.HostKeyNew && ex.HostKey is { } key)
