@@ -6,7 +6,7 @@ namespace DALSARIO.Explorer.Core.Mail.Pst;
 /// <summary>Export progress, reported at most every 150 ms and once more at the end.</summary>
 public sealed record PstExportProgress(int Done, int Total, string Folder)
 {
-    /// <summary>Nachrichten pro Sekunde als Text, eine Nachkommastelle.</summary>
+    /// <summary>Messages per second as text, with one decimal place.</summary>
     public static string Rate(int count, TimeSpan elapsed) =>
         (elapsed.TotalSeconds > 0 ? count / elapsed.TotalSeconds : 0).ToString("0.#", CultureInfo.CurrentCulture);
 }
