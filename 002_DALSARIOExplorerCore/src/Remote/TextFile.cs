@@ -2,6 +2,14 @@ using System.Text;
 
 namespace DALSARIO.Explorer.Core.Remote;
 
+#if false // second copies; RemoteConnection.cs holds the ones in use
+/// <summary>
+/// Utf8 means no BOM was present; Utf8Bom writes the three BOM bytes back on save.
+/// </summary>
+public enum TextEncoding { Utf8, Utf8Bom, Utf16Le, Utf16Be, Latin1 }
+public enum LineEnding { Lf, CrLf, Mixed }
+#endif
+
 public sealed record TextFile(string Text, TextEncoding Encoding, LineEnding LineEnding)
 {
     public const int MaxBytes = 8 * 1024 * 1024;
