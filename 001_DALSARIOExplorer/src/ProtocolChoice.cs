@@ -3,8 +3,4 @@ using DALSARIO.Explorer.Core.Remote;
 namespace DALSARIO.Explorer;
 
 /// <summary>Ein Eintrag der Protokollauswahl auf der Verbindungskarte.</summary>
-public sealed record ProtocolChoice(RemoteProtocol Protocol, string Title)
-{
-    // The combo box shows an item by its text.
-    public override string ToString() => Title;
-}
+public sealed record ProtocolChoice(RemoteProtocol Protocol, string Title);
