@@ -1,4 +1,4 @@
-using System.Globalization;
+using Dalsario.Design;
 
 namespace DALSARIO.Explorer.Wipe;
 
@@ -6,10 +6,8 @@ namespace DALSARIO.Explorer.Wipe;
 /// sich nach der Plattengröße richtet (<see cref="Auto"/>).</summary>
 public sealed record LabelFormat(string Key, double WidthMm, double HeightMm, bool OnPaper = false, bool Auto = false)
 {
-    /// <summary>Anzeigetext in der Formatauswahl: Bogen oder Rolle mit den Maßen; das automatische
-    /// Format nennt die Plattengrößen, nach denen es wählt.</summary>
-    public override string ToString() => (OnPaper ? "A4 · " : "")
-        + (Auto ? "2,5″ / 3,5″" : string.Create(CultureInfo.CurrentCulture, $"{WidthMm:0.#} × {HeightMm:0.#} mm"));
+    /// <summary>Anzeigetext in der Formatauswahl, aus den Texten unter "Loeschen.Format." + Key.</summary>
+    public override string ToString() => DalsarioTexts.Instance["Loeschen.Format." + Key];
 }
 
 /// <summary>Was auf die Etiketten kommt.</summary>

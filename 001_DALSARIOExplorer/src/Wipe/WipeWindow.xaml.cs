@@ -325,7 +325,7 @@ public partial class WipeWindow : Window
 
         var style = records.Count > 0 && records.All(r => r.Result == WipeResult.Erased) && problems.Count == 0
             ? ("Dalsario.Hinweis.Erfolg", "Dalsario.Symbol.Erfolg") : ("Dalsario.Hinweis.Warnung", "Dalsario.Symbol.Warnung");
-        var message = t.Format("Loeschen.Bericht.Zusammenfassung", rows.Count, records.Count(r => r.Result == WipeResult.Erased));
+        var message = t.Format("Loeschen.Lauf.Fertig", records.Count(r => r.Result == WipeResult.Erased), rows.Count);
         var saved = false;
         if (records.Count > 0)
         {
@@ -370,7 +370,7 @@ public partial class WipeWindow : Window
         StartButton.IsEnabled = RefreshButton.IsEnabled = true;
         SetStatus(t["Status.Bereit"]);
         if (problems.Count > 0) message += "\n" + string.Join("\n", problems);
-        ShowNotice(style.Item1, style.Item2, t["Loeschen.Bericht.Ergebnis"], message);
+        ShowNotice(style.Item1, style.Item2, t["Loeschen.Lauf.FertigTitel"], message);
         if (saved) NoticeButtons.Visibility = Visibility.Visible;
         if (_closeWhenDone) Close();
     }

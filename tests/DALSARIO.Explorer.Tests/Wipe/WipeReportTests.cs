@@ -25,6 +25,7 @@ public class WipeReportTests
         Assert.Contains("L26-B0007", html);
         Assert.Contains(System.Net.WebUtility.HtmlEncode(DalsarioTexts.Instance["Loeschen.Ergebnis.Erased"]), html);
         Assert.DoesNotContain("{{", html);
-        Assert.Contains("<html", html);
+        // The content is filled in once, inside the page, not also into a comment above it.
+        Assert.True(html.IndexOf("<html", StringComparison.Ordinal) < html.IndexOf("L26-B0007", StringComparison.Ordinal));
     }
 }
