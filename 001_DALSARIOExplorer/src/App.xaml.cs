@@ -14,6 +14,7 @@ public partial class App : Application
         DalsarioTexts.Instance.SetLanguage(settings.Language);
         DalsarioTheme.Apply(settings.Theme);
         if (Cloning.CloneLauncher.TryHandle(e.Args)) return;
+        if (DiskTest.DiskTestLauncher.TryHandle(e.Args)) return;
         if (Hex.HexLauncher.TryHandle(e.Args)) return;
         if (Inventory.InventoryLauncher.TryHandle(e.Args)) return;
         if (Setup.SetupMediaLauncher.TryHandle(e.Args)) return;
