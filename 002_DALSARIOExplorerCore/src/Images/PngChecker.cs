@@ -35,7 +35,7 @@ internal static class PngChecker
         {
             // A chunk that does not fit is where the file was cut: short, or padded with zeros.
             var length = position + 8 <= end ? BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(position)) : uint.MaxValue;
-            if (length > (uint)(end - position - 12))
+            if (length > (long)end - position - 12)
             {
                 Note(zeroStart >= 0 ? ImageProblem.ZerosAtEnd : ImageProblem.Truncated, position);
                 // The image data that is there still counts towards what survived.
