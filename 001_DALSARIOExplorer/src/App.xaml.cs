@@ -14,6 +14,7 @@ public partial class App : Application
         DalsarioTexts.Instance.SetLanguage(settings.Language);
         DalsarioTheme.Apply(settings.Theme);
         if (Cloning.CloneLauncher.TryHandle(e.Args)) return;
+        if (DiskTest.DiskTestLauncher.TryHandle(e.Args)) return;
         if (Hex.HexLauncher.TryHandle(e.Args)) return;
         if (Inventory.InventoryLauncher.TryHandle(e.Args)) return;
         if (PcCleanup.PcCleanupLauncher.TryHandle(e.Args)) return;
@@ -22,5 +23,6 @@ public partial class App : Application
         if (Wipe.WipeLauncher.TryHandle(e.Args)) return;
         if (ElevatedStorage.TryHandle(e.Args)) return;
         if (ElevatedSmart.TryHandle(e.Args)) return;
+        new MainWindow(settings, e.Args.FirstOrDefault()).Show();
     }
 }

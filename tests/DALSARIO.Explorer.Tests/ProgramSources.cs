@@ -30,7 +30,10 @@ public static class ProgramSources
             .ToList();
     }
 
-    public static string Read(string relative) => File.ReadAllText(Path.Combine(ProgramFolder, relative));
+    /// <summary>The file's text without its <c>#if false</c> blocks (kept as empty lines), as the compiler sees it.</summary>
+    public static string Read(string relative) => Regex.Replace(
+        File.ReadAllText(Path.Combine(ProgramFolder, relative)), @"^#if false\b.*?^#endif\b",
+        m => new string('\n', m.Value.Count(c => c == '\n')), RegexOptions.Singleline | RegexOptions.Multiline);
 
     private static Regex Glob(string pattern) => new(
         "^" + Regex.Escape(pattern.Trim().Replace('\\', '/'))
