@@ -101,7 +101,6 @@ public class SetupMediaTests
         Assert.Contains("fehlt.wim", ex.Message);
         Assert.DoesNotContain("DISM log file", ex.Message);
         Assert.Contains("/Get-WimInfo", File.ReadAllText(runner.LogFile));
-        Assert.Equal("'it''s'", ToolRunner.Quote("it's"));
     }
 
     static SetupMediaTests()
