@@ -11,7 +11,7 @@ public class ResourceKeyTests
 {
     private static readonly Regex XamlUse = new(@"\{(?:Static|Dynamic)Resource (?:ResourceKey=)?([^}{\s,]+)\}|ResourceKey=""([^""]+)""");
     private static readonly Regex CodeUse = new(
-        @"(?:FindResource|TryFindResource)\(""([^""]+)""\)|SetResourceReference\([^,]+,\s*""([^""]+)""\)|""(Dalsario\.(?!Design\b|Ui\b)[A-Z][A-Za-z.]*)""");
+        @"(?:FindResource|TryFindResource)\(""([^""]+)""\)|SetResourceReference\([^,]+,\s*""([^""]+)""\)|""((?:Dalsario\.(?!Design\b|Ui\b)|Explorer\.)[A-Z][A-Za-z.]*)""");
     private static readonly Regex Defined = new(@"x:Key=""([^""]+)""|Resources\[""([^""]+)""\]\s*=|Resources\.Add\(""([^""]+)""");
     private static readonly Regex ImplicitStyle = new(@"<Style\s+TargetType=""(?:\{x:Type\s+)?(?:\w+:)?(\w+)\}?""\s*>");
 
