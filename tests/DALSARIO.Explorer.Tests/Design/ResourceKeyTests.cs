@@ -9,7 +9,7 @@ namespace DALSARIO.Explorer.Tests.Design;
 /// </summary>
 public class ResourceKeyTests
 {
-    private static readonly Regex XamlUse = new(@"\{(?:Static|Dynamic)Resource (?:ResourceKey=)?([^}{\s,]+)\}|ResourceKey=""([^""]+)""");
+    private static readonly Regex XamlUse = new(@"\{(?:Static|Dynamic)Resource (?:ResourceKey=)?(?:([^}{\s,]+)|\{x:Type\s+(?:\w+:)?(?<type>\w+)\})\}|ResourceKey=""([^""]+)""");
     private static readonly Regex CodeUse = new(
         @"(?:FindResource|TryFindResource)\(""([^""]+)""\)|SetResourceReference\([^,]+,\s*""([^""]+)""\)|""(Dalsario\.(?!Design\b|Ui\b)[A-Z][A-Za-z.]*)""");
     private static readonly Regex Defined = new(@"x:Key=""([^""]+)""|Resources\[""([^""]+)""\]\s*=|Resources\.Add\(""([^""]+)""");
@@ -26,6 +26,9 @@ public class ResourceKeyTests
             foreach (Match m in ImplicitStyle.Matches(text)) shared.Add("{x:Type " + m.Groups[1].Value);
         }
 
+        // DalsarioTheme swaps one for the other: both hold the same keys.
+        Assert.Equal(ThemeKeys("Light"), ThemeKeys("Dark"));
+
         var missing = new List<string>();
         foreach (var xaml in ProgramSources.Files(".xaml"))
         {
@@ -34,7 +37,7 @@ public class ResourceKeyTests
             AddDefined(own, Siblings(xaml));
             foreach (Match m in XamlUse.Matches(text))
             {
-                var key = First(m);
+                var key = m.Groups["type"].Success ? "{x:Type " + First(m) : First(m);
                 if (key.StartsWith("{x:Static", StringComparison.Ordinal)) continue;
                 if (!own.Contains(key)) missing.Add($"{xaml}: {key}");
             }
@@ -59,6 +62,9 @@ public class ResourceKeyTests
         .Where(f => Path.GetDirectoryName(f) == Path.GetDirectoryName(file)
                     && Path.GetFileName(f).Split('.')[0] == Path.GetFileName(file).Split('.')[0])
         .Select(ProgramSources.Read));
+
+    private static IEnumerable<string> ThemeKeys(string theme) =>
+        Defined.Matches(ProgramSources.Read($"src/Themes/{theme}.xaml")).Select(First).Order(StringComparer.Ordinal);
 
     private static void AddDefined(HashSet<string> keys, string text)
     {
