@@ -61,7 +61,7 @@ public partial class MainWindow
             {
                 // Verbindung verloren: neu anmelden und noch einmal versuchen.
                 DropSession(connection.Id);
-                // There is only one retry: a second SessionLost from this ListAsync goes to the
+                // There is only one retry: a second Disconnected from this ListAsync goes to the
                 // outer catch and is shown as an error.
                 session = await GetSessionAsync(connection);
                 if (session is null)

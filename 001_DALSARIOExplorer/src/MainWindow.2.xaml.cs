@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         // A file that was already gone counts as deleted — it is out of the list either way.
         gone.UnionWith(failures.Where(f => f.Reason == DeleteFailureReason.Missing).Select(f => f.Path));
 
-        // Only real failures remain. NotFound is neither reported nor kept marked.
+        // Only real failures remain. Missing is neither reported nor kept marked.
         var failed = failures.Where(f => f.Reason != DeleteFailureReason.Missing).ToList();
         var stuck = failed.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 + "\n" + string.Join("\n", examples);
         }
 
-        // If every failure was NotFound and nothing was deleted, the list is updated but no notice
+        // If every failure was Missing and nothing was deleted, the list is updated but no notice
         // appears.
         if (deleted.Count == 0 && failed.Count == 0)
         {

@@ -254,7 +254,7 @@ public partial class MainWindow
 
         var network = marked.Any(r => IsNetworkPath(r.File.Path));
         // Success is judged by whether the file still exists afterwards. Remaining files are
-        // reported with an unknown reason.
+        // reported as Failed.
         var gone = marked.Where(r => !File.Exists(r.File.Path)).ToList();
         var failures = marked.Except(gone).Select(r => new DeleteFailure(r.File.Path, DeleteFailureReason.Failed)).ToList();
         AfterDuplicatesDeleted(gone.Select(r => r.File.Path).ToList(), gone.Sum(r => r.Group.Length), failures, network);
