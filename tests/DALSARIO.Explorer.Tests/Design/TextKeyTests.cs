@@ -14,7 +14,7 @@ namespace DALSARIO.Explorer.Tests.Design;
 public class TextKeyTests
 {
     private const string Key = @"[A-Z][a-z][A-Za-z0-9]*(?:\.[A-Za-z0-9]+)+";
-    private static readonly Regex KeyLiteral = new("^" + Key + @"\.?$");
+    private static readonly Regex KeyLiteral = new("^(?:" + Key + @"\.?|[A-Z][a-z][A-Za-z0-9]*\.)$");
     private static readonly Regex XamlKey = new(@"\{\w+:T(?:ext)?\s+(" + Key + @")\s*\}|Path=\[(" + Key + @")\]|\{Binding\s+\[(" + Key + @")\]");
     private static readonly Regex TranslatedContent = new(@"\sContent=""(" + Key + @")""");
     private static readonly Regex Placeholder = new(@"(?<!\{)\{(\d+)(?:[,:][^}]*)?\}");
