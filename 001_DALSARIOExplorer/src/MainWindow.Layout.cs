@@ -568,7 +568,7 @@ public partial class MainWindow
         KeepEntries.Columns.Add(TextColumn("Belassen.Spalte.Seit", "Entry.AddedAt.LocalDateTime", 140, "g"));
         KeepView.Margin = new Thickness(16, 0, 16, 8);
         KeepView.Children.Add(Docked(Horizontal(new Thickness(0, 0, 0, 8), KeepRemoveButton), Dock.Top));
-        KeepView.Children.Add(Stacked(KeepEntries, EmptyText(KeepEmpty)));
+        KeepView.Children.Add(Stacked(KeepEntries, EmptyText(Texted(KeepEmpty, TextBlock.TextProperty, "Belassen.Leer"))));
         return KeepView;
     }
 
@@ -707,7 +707,7 @@ public partial class MainWindow
         ConnectionsView.Margin = new Thickness(16, 0, 16, 8);
         ConnectionsView.Children.Add(Docked(Horizontal(new Thickness(0, 0, 0, 8), ConnNewButton, ConnEditButton, ConnDeleteButton, ConnImportButton), Dock.Top));
         ConnectionsView.Children.Add(Docked(ConnectionCard, Dock.Top));
-        ConnectionsView.Children.Add(Stacked(ConnectionList, EmptyText(ConnectionsEmpty)));
+        ConnectionsView.Children.Add(Stacked(ConnectionList, EmptyText(Texted(ConnectionsEmpty, TextBlock.TextProperty, "Netz.KeineVerbindungen"))));
         return ConnectionsView;
     }
 
