@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Management;
 using System.Text.Json;
 using System.Windows;
@@ -15,9 +13,6 @@ internal static class ElevatedSmart
 {
     public const string Argument = "--smart-read";
 
-    /// <summary>Win32 code for a declined elevation prompt.</summary>
-    private const int ErrorCancelled = 1223;
-
     /// <summary>
     /// The reports, or <see langword="null"/> with Canceled set when the prompt was declined, and
     /// without it when the helper could not read them.
@@ -27,24 +22,11 @@ internal static class ElevatedSmart
         var resultFile = Path.Combine(Path.GetTempPath(), $"dalsario-smart-{Guid.NewGuid():N}.json");
         try
         {
-            // The runas verb only works with shell execute.
-            var info = new ProcessStartInfo(Environment.ProcessPath!, $"{Argument} \"{resultFile}\"")
+            if (!await Elevation.RunElevatedAsync($"{Argument} \"{resultFile}\""))
             {
-                UseShellExecute = true,
-                Verb = "runas"
-            };
-            using (var process = Process.Start(info))
-            {
-                if (process is not null)
-                {
-                    await process.WaitForExitAsync();
-                }
+                return (null, true);
             }
             return (File.Exists(resultFile) ? ReadResult(resultFile) : null, false);
-        }
-        catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
-        {
-            return (null, true);
         }
         finally
         {

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Windows;
 using DALSARIO.Explorer.Core.Storage;
 
@@ -13,37 +11,20 @@ internal static class ElevatedStorage
 {
     public const string Argument = "--storage-task";
 
-    /// <summary>Win32 code for a declined elevation prompt.</summary>
-    private const int ErrorCancelled = 1223;
-
     /// <summary>The helper's result; <see langword="null"/> when the elevation prompt is declined.</summary>
     public static async Task<StorageTaskResult?> RunAsync(StorageTask task)
     {
         var resultFile = Path.Combine(Path.GetTempPath(), $"dalsario-storage-{Guid.NewGuid():N}.json");
         try
         {
-            // The runas verb only works with shell execute.
-            var info = new ProcessStartInfo(Environment.ProcessPath!,
-                $"{Argument} {StorageTaskCodec.Encode(task)} \"{resultFile}\"")
+            if (!await Elevation.RunElevatedAsync($"{Argument} {StorageTaskCodec.Encode(task)} \"{resultFile}\""))
             {
-                UseShellExecute = true,
-                Verb = "runas"
-            };
-            using (var process = Process.Start(info))
-            {
-                if (process is not null)
-                {
-                    await process.WaitForExitAsync();
-                }
+                return null;
             }
             // A helper that ended without writing its result leaves the cause unknown.
             return File.Exists(resultFile)
                 ? StorageTaskCodec.DecodeResult(await File.ReadAllTextAsync(resultFile))
                 : StorageTaskResult.Fail(StorageError.Unknown);
-        }
-        catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
-        {
-            return null;
         }
         finally
         {
