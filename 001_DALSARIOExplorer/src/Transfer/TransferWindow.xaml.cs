@@ -557,7 +557,7 @@ public partial class TransferWindow : Window
         HideNotice();
         var target = string.IsNullOrWhiteSpace(TargetBox.Text) ? "" : Normalize(TargetBox.Text);
         // Only a fully qualified target such as "D:\Neu" is accepted; a relative path is refused.
-        if (target.Length == 0 || !Path.IsPathFullyQualified(target))
+        if (target.Length == 0 || !Path.IsPathFullyQualified(TargetBox.Text.Trim()))
         {
             ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Umzug.ZielFehltTitel"], t["Umzug.ZielFehlt"]);
             return;
