@@ -192,7 +192,7 @@ public partial class InventoryWindow : Window
             // overwritten by an older copy.
             var settings = UserSettings.Load();
             settings.WorkEndpoint = endpoint;
-            settings.WorkUser = login.User;
+            settings.WorkUser = user;
             settings.WorkMandant = login.Mandant;
             settings.WorkTokenExpires = login.ExpiresAt;
             settings.WorkTokenProtected = Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
