@@ -208,7 +208,7 @@ public partial class MainWindow
         }
     }
 
-    private static string RemoteMessage(RemoteException ex, RemoteConnection connection)
+    internal static string RemoteMessage(RemoteException ex, RemoteConnection connection)
     {
         DalsarioTexts t = DalsarioTexts.Instance;
         // Arm order matters: the x509 arm must come before the general HostKeyChanged arm, and a

@@ -157,7 +157,7 @@ public partial class EditorWindow : Window
             // The limit is shown in MiB: 8,388,608 / 1,048,576 = 8.
             string text = ex.Error == RemoteError.TooLarge
                 ? t.Format("Editor.ZuGross", MaximumBytes / (1024 * 1024))
-                : t.Format("Netz.Fehler." + ex.Error, _connection.Host, ex.Message);
+                : MainWindow.RemoteMessage(ex, _connection);
             ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Editor.LadenFehlerTitel"], text);
         }
         finally
@@ -249,7 +249,7 @@ public partial class EditorWindow : Window
             // from a fresh query.
             string text2 = ex.Error == RemoteError.AccessDenied
                 ? t.Format("Editor.KeinSchreibrecht", _baseline.Permissions, _baseline.UserId, _connection.User)
-                : t.Format("Netz.Fehler." + ex.Error, _connection.Host, ex.Message);
+                : MainWindow.RemoteMessage(ex, _connection);
             ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Editor.NichtGespeichertTitel"], text2);
             return false;
         }
