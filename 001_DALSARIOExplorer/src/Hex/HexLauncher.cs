@@ -131,7 +131,7 @@ internal static class HexLauncher
             // Partition number 0 is titled like the whole disk. Other partitions are titled by
             // drive letter.
             var title = partition.Number == 0
-                ? DiskMapFormatting.Name(disk)
+                ? $"Datenträger {disk.Number} ({DiskMapFormatting.Name(disk)})"
                 : $"Laufwerk {partition.DriveLetter}: – Datenträger {disk.Number}";
 
             target = new HexTarget(
