@@ -38,8 +38,8 @@ public sealed class DuplicateStore(string path)
 	internal static List<DuplicateGroup> Merge(
 		IReadOnlyList<DuplicateGroup> old, IReadOnlyList<string> roots, IReadOnlyList<DuplicateGroup> found)
 	{
-		// The separator keeps root C:\Data from matching C:\Database\x.txt.
-		var prefixes = roots.Select(r => Path.TrimEndingDirectorySeparator(r) + Path.DirectorySeparatorChar).ToList();
+		// The separator keeps root C:\Data from matching C:\Database\x.txt; a drive root already ends in one.
+		var prefixes = roots.Select(r => Path.EndsInDirectorySeparator(r) ? r : r + Path.DirectorySeparatorChar).ToList();
 		bool inRoot(string file) => prefixes.Any(p => file.StartsWith(p, StringComparison.OrdinalIgnoreCase));
 
 		var byContent = new Dictionary<(string Hash, long Length), Dictionary<string, DuplicateFile>>();

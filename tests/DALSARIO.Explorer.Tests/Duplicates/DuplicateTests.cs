@@ -38,6 +38,14 @@ public class DuplicateTests
     }
 
     [Fact]
+    public void MergeUnderTheDriveRootDropsStaleEntries()
+    {
+        var old = new List<DuplicateGroup> { new("AA", 10, [new("/a/weg.txt", DateTimeOffset.UnixEpoch), new("/b/weg.txt", DateTimeOffset.UnixEpoch)]) };
+
+        Assert.Empty(DuplicateStore.Merge(old, ["/"], []));
+    }
+
+    [Fact]
     public async Task DeleterDeletesACopyButNeverTheLast()
     {
         using var temp = new TempFolder();
