@@ -38,10 +38,11 @@ public partial class MainWindow : Window
         var stuck = failed.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Remove the deleted ones from the list; groups that are down to one copy
-        // disappear, the rest stay with their heading refreshed.
+        // disappear, the rest stay with their group and heading built from the files left.
         _duplicateRows = _duplicateRows.Where(r => !gone.Contains(r.File.Path))
             .GroupBy(r => r.Group).Where(g => g.Count() > 1)
-            .SelectMany(g => g.Select((r, i) => new DuplicateRow(r.Group, r.File, Header(r.Group), i == 0, r.Root)
+            .Select(g => (Group: g.Key with { Files = [.. g.Select(r => r.File)] }, Rows: g))
+            .SelectMany(g => g.Rows.Select((r, i) => new DuplicateRow(g.Group, r.File, Header(g.Group), i == 0, r.Root)
             {
                 IsMarked = stuck.Contains(r.File.Path)   // stays marked if it could not be deleted
             })).ToList();
@@ -274,6 +275,8 @@ public partial class MainWindow : Window
         QueueThumbnails();
         UpdateEmptyState();
         UpdateCount();
+        // The header's folder and file count follows each listing, as the status count does.
+        Intro.Text = FolderIntro();
         SchedulePreview();
         // Watching starts after the listing, so events caused by the read itself do not matter.
         Watch(path);
