@@ -358,6 +358,9 @@ public partial class MainWindow : Window
         Files.BeginningEdit += Files_BeginningEdit;
         Files.PreparingCellForEdit += Files_PreparingCellForEdit;
         Files.CellEditEnding += Files_CellEditEnding;
+        // The grid's own F2 (BeginEditCommand, without key arguments) would answer first, and
+        // Files_BeginningEdit refuses it; this binding on the grid comes before it.
+        Files.InputBindings.Add(new KeyBinding(ExplorerCommands.Rename, Key.F2, ModifierKeys.None));
 
         // The thumbnail list reuses the Files handlers for selection, double-click and keys. Those
         // handlers receive either a DataGrid or a ListBox as sender and must work with both.
