@@ -118,6 +118,7 @@ public partial class MainWindow : Window
         ShowTheme(DalsarioTheme.Mode);
         ShowLocationTexts();
         UpdateCount();
+        ShowChangesState();
         // A running operation keeps its status text; "ready" is shown only when no progress is
         // visible.
         if (StatusProgress.Visibility != Visibility.Visible)
