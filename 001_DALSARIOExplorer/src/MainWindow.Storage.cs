@@ -149,9 +149,10 @@ public partial class MainWindow
         else if (kind == StorageTaskKind.ResizePartition && partition is not null)
         {
             // Windows names the sizes it can reach; where it does not answer, the partition may grow
-            // into the free space right behind it and shrink down to what it holds.
+            // into the free space right behind it and shrink down to what it holds, yet not under the
+            // 16 MiB that the helper accepts.
             (_sizeMin, _sizeMax) = StorageAdmin.TryGetSupportedSize(disk.Number, partition.Number)
-                ?? (partition.Size - (partition.FreeSpace ?? 0), partition.Size + DiskLayout.FreeAfter(disk, partition));
+                ?? (Math.Max(DiskLayout.MinimumFreeSize, partition.Size - (partition.FreeSpace ?? 0)), partition.Size + DiskLayout.FreeAfter(disk, partition));
             SizeBox.Text = (partition.Size / MiB).ToString(CultureInfo.CurrentCulture);
         }
         if (sized)
