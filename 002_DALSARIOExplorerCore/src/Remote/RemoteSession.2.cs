@@ -75,7 +75,7 @@ public abstract class RemoteSession : IDisposable
     /// is stamped with the remote timestamp. Returns the local paths created for the top level entries;
     /// symlinked directories below the top level are skipped.
     /// </summary>
-    public Task<IReadOnlyList<string>> DownloadAsync(IReadOnlyList<RemoteEntry> entries, string localFolder, IProgress<TransferProgress>? progress, CancellationToken ct = default)
+    public Task<IReadOnlyList<string>> DownloadAsync(IReadOnlyList<RemoteEntry> entries, string localFolder, IProgress<TransferProgress>? progress, CancellationToken ct)
         => Guard(async () =>
         {
             var created = new List<string>();
@@ -147,7 +147,7 @@ public abstract class RemoteSession : IDisposable
     /// Uploads local files and folders into a remote folder under free remote names. Returns the remote
     /// paths created for the top level items.
     /// </summary>
-    public Task<IReadOnlyList<string>> UploadAsync(IReadOnlyList<string> localPaths, string remoteFolder, IProgress<TransferProgress>? progress, CancellationToken ct = default)
+    public Task<IReadOnlyList<string>> UploadAsync(IReadOnlyList<string> localPaths, string remoteFolder, IProgress<TransferProgress>? progress, CancellationToken ct)
         => Guard(async () =>
         {
             var created = new List<string>();
@@ -225,7 +225,7 @@ public abstract class RemoteSession : IDisposable
         });
 
     /// <summary>Truncates and replaces the file in place, then returns its fresh entry.</summary>
-    public Task<RemoteEntry> WriteAllAsync(string path, byte[] bytes, CancellationToken ct = default)
+    public Task<RemoteEntry> WriteAllAsync(string path, byte[] bytes, CancellationToken ct)
         => Guard(async () =>
         {
             await using (var remote = await OpenWriteCoreAsync(path, false, ct).ConfigureAwait(false))
@@ -282,7 +282,7 @@ public abstract class RemoteSession : IDisposable
     /// Deletes depth first, a directory's contents before the directory itself. A symlink is removed as
     /// itself and never followed. Protected paths are rejected before the first delete is issued.
     /// </summary>
-    public Task DeleteAsync(IReadOnlyList<RemoteEntry> entries, IProgress<TransferProgress>? progress, CancellationToken ct = default)
+    public Task DeleteAsync(IReadOnlyList<RemoteEntry> entries, IProgress<TransferProgress>? progress, CancellationToken ct)
     {
         // This check runs before Guard and outside the returned task, so a protected path throws
         // straight from the call and no delete is ever issued. Only the entries passed in are

@@ -16,7 +16,7 @@ public class FtpSessionTests(FtpServer server) : IClassFixture<FtpServer>
         var local = temp.File("liste.csv", "a;b\nc;d\n");
 
         var folder = await session.CreateFolderAsync(session.HomePath, "ablage");
-        var uploaded = await session.UploadAsync([local], folder, null);
+        var uploaded = await session.UploadAsync([local], folder, null, CancellationToken.None);
         Assert.Equal(["/ablage/liste.csv"], uploaded);
         var listed = Assert.Single(await session.ListAsync(folder));
         Assert.Equal(("liste.csv", 8L), (listed.Name, listed.Size));
@@ -24,7 +24,7 @@ public class FtpSessionTests(FtpServer server) : IClassFixture<FtpServer>
         Assert.Equal("a;b\nc;d\n", Encoding.UTF8.GetString(bytes));
         Assert.Equal(8, entry.Size);
 
-        await session.DeleteAsync([listed], null);
+        await session.DeleteAsync([listed], null, CancellationToken.None);
         Assert.Empty(await session.ListAsync(folder));
         Assert.False(session.IsEncrypted);
     }

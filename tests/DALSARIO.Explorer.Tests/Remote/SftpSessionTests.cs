@@ -23,7 +23,7 @@ public class SftpSessionTests(SftpServer server) : IClassFixture<SftpServer>
         using var session = await RemoteSessions.ConnectAsync(Connection, server.Password, hostKeys, CancellationToken.None);
         var local = temp.File("notiz.txt", "Hallo\r\nWelt");
 
-        var uploaded = await session.UploadAsync([local], "/data", null);
+        var uploaded = await session.UploadAsync([local], "/data", null, CancellationToken.None);
         Assert.Equal(["/data/notiz.txt"], uploaded);
         var listed = Assert.Single(await session.ListAsync("/data"));
         Assert.Equal(("notiz.txt", 11L, false), (listed.Name, listed.Size, listed.IsDirectory));
@@ -35,7 +35,7 @@ public class SftpSessionTests(SftpServer server) : IClassFixture<SftpServer>
         Assert.Equal(RemoteError.BadMessage, tooLong.Error);
         var renamed = await session.RenameAsync("/data/notiz.txt", "neu.txt");
         Assert.Equal("/data/neu.txt", renamed);
-        await session.DeleteAsync([await session.StatAsync(renamed)], null);
+        await session.DeleteAsync([await session.StatAsync(renamed)], null, CancellationToken.None);
         Assert.Empty(await session.ListAsync("/data"));
     }
 
