@@ -13,7 +13,7 @@ public sealed record HexSearchProgress(long Offset, long Length);
 public static class HexInput
 {
     /// <summary>
-    /// Offset as decimal ("4096"), hexadecimal ("0x1000" or "1000h") or, on a sector device, as a
+    /// Offset as decimal ("4096"), hexadecimal ("0x1000") or, on a sector device, as a
     /// sector ("S8" is 8 × sector size). Null when the text is none of these.
     /// </summary>
     public static long? ParseOffset(string text, int sectorSize)
@@ -24,8 +24,6 @@ public static class HexInput
                 && sector <= long.MaxValue / sectorSize ? sector * sectorSize : null;
         if (value.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
             return ParseHexNumber(value[2..]);
-        if (value.EndsWith('h') || value.EndsWith('H'))
-            return ParseHexNumber(value[..^1]);
         return long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var offset) ? offset : null;
 
         static long? ParseHexNumber(string digits) =>

@@ -60,7 +60,6 @@ public class HexTests
     public void OffsetsAndPatternsAreRead()
     {
         Assert.Equal(4096, HexInput.ParseOffset("0x1000", 512));
-        Assert.Equal(4096, HexInput.ParseOffset("1000h", 1));
         Assert.Equal(4096, HexInput.ParseOffset("S8", 512));
         Assert.Null(HexInput.ParseOffset("S8", 1));
         Assert.Null(HexInput.ParseOffset("zwölf", 512));
