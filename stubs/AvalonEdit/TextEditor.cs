@@ -1,7 +1,7 @@
 // Stand-in for AvalonEdit's TextEditor (no package source here serves AvalonEdit): a Control that
 // hosts one TextBox (the TextArea) and offers only the members EditorWindow uses. The TextBox
 // cannot colour text or draw a line-number margin: SyntaxHighlighting, ShowLineNumbers and
-// Options.HighlightCurrentLine are kept, not drawn.
+// Options.HighlightCurrentLine are kept, not drawn; Options.ConvertTabsToSpaces is kept, Tab types a tab.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -24,13 +24,6 @@ public class TextEditor : Control
         AddLogicalChild(TextArea);
         AddVisualChild(TextArea);
         TextArea.TextChanged += (_, _) => TextChanged?.Invoke(this, EventArgs.Empty);
-        TextArea.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key != Key.Tab || !Options.ConvertTabsToSpaces || IsReadOnly || Keyboard.Modifiers != ModifierKeys.None) return;
-            TextArea.SelectedText = new string(' ', Options.IndentationSize);
-            TextArea.Select(TextArea.SelectionStart + TextArea.SelectionLength, 0);
-            e.Handled = true;
-        };
     }
 
     public TextArea TextArea { get; }
@@ -117,8 +110,6 @@ public class TextEditor : Control
 public class TextEditorOptions
 {
     public bool ConvertTabsToSpaces { get; set; }
-
-    public int IndentationSize { get; set; } = 4;
 
     public bool HighlightCurrentLine { get; set; }
 }
