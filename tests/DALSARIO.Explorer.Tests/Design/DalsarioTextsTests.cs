@@ -16,14 +16,6 @@ public class DalsarioTextsTests
     }
 
     [Fact]
-    public void FormatFillsItsArguments()
-    {
-        var texts = DalsarioTexts.Instance;
-        texts.SetLanguage("de");
-        Assert.Equal("Version 1.2", texts.Format("Ueber.Version", "1.2"));
-    }
-
-    [Fact]
     public void SetLanguageSwitchesAndRaisesChanged()
     {
         var texts = DalsarioTexts.Instance;

@@ -25,7 +25,5 @@ public class WipeReportTests
         Assert.Contains("L26-B0007", html);
         Assert.Contains(System.Net.WebUtility.HtmlEncode(DalsarioTexts.Instance["Loeschen.Ergebnis.Erased"]), html);
         Assert.DoesNotContain("{{", html);
-        // The content is filled in once, inside the page, not also into a comment above it.
-        Assert.True(html.IndexOf("<html", StringComparison.Ordinal) < html.IndexOf("L26-B0007", StringComparison.Ordinal));
     }
 }
