@@ -2,11 +2,13 @@ using DALSARIO.Explorer.Core.Hex;
 
 namespace DALSARIO.Explorer.Tests;
 
-/// <summary>An in-memory disk for the tests; reads touching a sector listed in Failing throw IOException.</summary>
+/// <summary>An in-memory disk for the tests; reads touching a sector listed in Failing throw IOException,
+/// and with RefuseWrites every write throws as Windows does.</summary>
 public sealed class MemoryByteSource(byte[] data, int sectorSize = 512) : IByteSource
 {
     public byte[] Data => data;
     public HashSet<long> Failing { get; } = [];
+    public bool RefuseWrites { get; init; }
     public ByteSourceKind Kind => ByteSourceKind.Disk;
     public string Name => "Speicher";
     public long Length => data.Length;
@@ -22,7 +24,11 @@ public sealed class MemoryByteSource(byte[] data, int sectorSize = 512) : IByteS
         return count;
     }
 
-    public void Write(long offset, ReadOnlySpan<byte> bytes) => bytes.CopyTo(data.AsSpan((int)offset));
+    public void Write(long offset, ReadOnlySpan<byte> bytes)
+    {
+        if (RefuseWrites) throw new UnauthorizedAccessException("Zugriff verweigert.");
+        bytes.CopyTo(data.AsSpan((int)offset));
+    }
     public void Flush() { }
     public void Dispose() { }
 }

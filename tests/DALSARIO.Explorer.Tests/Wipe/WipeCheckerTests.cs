@@ -9,7 +9,7 @@ public class WipeCheckerTests
     [Fact]
     public void AZeroedDiskLooksWiped()
     {
-        var result = WipeChecker.Check(new MemoryDisk(new byte[20 * MiB]), 1.0, null, CancellationToken.None);
+        var result = WipeChecker.Check(new MemoryByteSource(new byte[20 * MiB]), 1.0, null, CancellationToken.None);
 
         Assert.Equal(WipeCheckVerdict.Zeros, result.Verdict);
         Assert.True(result.LooksWiped);
@@ -25,7 +25,7 @@ public class WipeCheckerTests
         for (int block = 0; block < 20; block += 2)
             for (int i = 0; i < MiB; i++) bytes[block * MiB + i] = text[i % text.Length];
 
-        var result = WipeChecker.Check(new MemoryDisk(bytes), 1.0, null, CancellationToken.None);
+        var result = WipeChecker.Check(new MemoryByteSource(bytes), 1.0, null, CancellationToken.None);
 
         Assert.Equal(WipeCheckVerdict.Data, result.Verdict);
         Assert.False(result.LooksWiped);
@@ -39,10 +39,12 @@ public class WipeCheckerTests
         var bytes = new byte[4 * MiB];
         bytes.AsSpan(0, MiB).Fill(0xFF);
         new Random(7).NextBytes(bytes.AsSpan(MiB, MiB));
-        var result = WipeChecker.Check(new FailingDisk(bytes, failFrom: 3L * MiB), 1.0, null, CancellationToken.None);
+        var disk = new MemoryByteSource(bytes);
+        disk.Failing.Add(3 * MiB / 512);
+        var result = WipeChecker.Check(disk, 1.0, null, CancellationToken.None);
 
         Assert.Equal((1, 1, 1, 1), (result.PatternBlocks, result.RandomBlocks, result.ZeroBlocks, result.UnreadableBlocks));
-        Assert.Equal("kaputt", result.Error);
+        Assert.Equal("Sektor nicht lesbar.", result.Error);
         Assert.Equal([(long)MiB], result.DataOffsets);
     }
 
@@ -52,8 +54,10 @@ public class WipeCheckerTests
         var bytes = new byte[20 * MiB];
         "GELÖSCHT 2026-03-02"u8.CopyTo(bytes.AsSpan(5 * MiB));
 
-        var mostly = WipeChecker.Check(new MemoryDisk(bytes), 1.0, null, CancellationToken.None);
-        var unreadable = WipeChecker.Check(new FailingDisk(bytes, failFrom: 0), 1.0, null, CancellationToken.None);
+        var mostly = WipeChecker.Check(new MemoryByteSource(bytes), 1.0, null, CancellationToken.None);
+        var broken = new MemoryByteSource(bytes);
+        broken.Failing.UnionWith(Enumerable.Range(0, 20).Select(block => block * (long)MiB / 512));
+        var unreadable = WipeChecker.Check(broken, 1.0, null, CancellationToken.None);
 
         Assert.Equal((WipeCheckVerdict.MostlyZeros, true), (mostly.Verdict, mostly.LooksWiped));
         Assert.Equal([5L * MiB], mostly.DataOffsets);
@@ -64,28 +68,10 @@ public class WipeCheckerTests
     public void OnePercentReadsTheStartAndTheMiddle()
     {
         var bytes = new byte[400 * MiB];
-        var reads = new List<long>();
-        var result = WipeChecker.Check(new FailingDisk(bytes, long.MaxValue, reads), 0.01, null, CancellationToken.None);
+        foreach (var block in new[] { 0, 1, 200, 201 }) "Rechnung"u8.CopyTo(bytes.AsSpan(block * MiB));
+        var result = WipeChecker.Check(new MemoryByteSource(bytes), 0.01, null, CancellationToken.None);
 
         Assert.Equal(4, result.Blocks);
-        Assert.Equal([0L, MiB, 200L * MiB, 201L * MiB], reads);
-    }
-
-    private sealed class FailingDisk(byte[] bytes, long failFrom, List<long>? reads = null) : DALSARIO.Explorer.Core.Hex.IByteSource
-    {
-        private readonly MemoryDisk _inner = new(bytes);
-        public DALSARIO.Explorer.Core.Hex.ByteSourceKind Kind => _inner.Kind;
-        public string Name => _inner.Name;
-        public long Length => _inner.Length;
-        public int SectorSize => _inner.SectorSize;
-        public bool CanWrite => false;
-        public int Read(long offset, Span<byte> buffer)
-        {
-            reads?.Add(offset);
-            return offset >= failFrom ? throw new IOException("kaputt") : _inner.Read(offset, buffer);
-        }
-        public void Write(long offset, ReadOnlySpan<byte> data) => throw new NotSupportedException();
-        public void Flush() { }
-        public void Dispose() { }
+        Assert.Equal([0L, MiB, 200L * MiB, 201L * MiB], result.DataOffsets);
     }
 }
