@@ -3,9 +3,9 @@ using System.Buffers.Binary;
 namespace DALSARIO.Explorer.Core.Images;
 
 /// <summary>
-/// Prüft ein JPEG an seinen Markern: Bildgröße aus dem Frame-Kopf, die Bilddaten bis zum nächsten
-/// Marker, Restart-Marker und das Bildende (EOI). Mit Restart-Markern lässt sich abzählen, wie
-/// viele Zeilen vor einem Bruch heil sind.
+/// Checks a JPEG by its markers: image size from the frame header, the image data up to the next
+/// marker, restart markers and the end of image (EOI). Restart markers let it count how many
+/// rows are whole before a break.
 /// </summary>
 internal static class JpegChecker
 {

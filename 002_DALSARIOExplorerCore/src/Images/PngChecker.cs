@@ -5,8 +5,8 @@ using DALSARIO.Explorer.Core.Cloning;
 namespace DALSARIO.Explorer.Core.Images;
 
 /// <summary>
-/// Prüft ein PNG an seinen Blöcken: Kopf (IHDR), Prüfsumme jedes Blocks, die Bilddaten (IDAT)
-/// durch zlib und das Ende (IEND). Wie viel Zeilen die Bilddaten hergeben, ist das Erhaltene.
+/// Checks a PNG by its chunks: header (IHDR), each chunk's checksum, the image data (IDAT)
+/// through zlib and the end (IEND). The rows the image data yields are what is preserved.
 /// </summary>
 internal static class PngChecker
 {

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace DALSARIO.Explorer.Core.Remote;
 
-/// <summary>Die gespeicherten Verbindungen, als JSON-Datei im Benutzerprofil.</summary>
+/// <summary>The saved connections, as a JSON file in the user profile.</summary>
 public sealed class ConnectionStore(string path)
 {
     private static readonly JsonSerializerOptions Options = new()

@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace DALSARIO.Explorer.Core.Remote;
 
 /// <summary>
-/// Gespeicherte Passwoerter und Passphrasen je Verbindung, mit DPAPI fuer den angemeldeten
-/// Windows-Benutzer verschluesselt (wie das Token des Inventars).
+/// Saved passwords and passphrases per connection, encrypted with DPAPI for the signed-in
+/// Windows user (as the inventory's token is).
 /// </summary>
 public static class CredentialStore
 {

@@ -1,6 +1,6 @@
 namespace DALSARIO.Explorer.Core.Remote;
 
-/// <summary>Eine gespeicherte Verbindung zu einem entfernten Geraet.</summary>
+/// <summary>A saved connection to a remote device.</summary>
 public sealed record RemoteConnection(
     string Id,
     string Name,
