@@ -18,4 +18,20 @@ public class KeepListTests
         Assert.Empty(result.TopMost);
         Assert.True(keep.WouldTouchKept(Path.Combine(temp.Path, "eltern")));
     }
+
+    [Fact]
+    public void ADeleteSendsOnlyThePathsOutsideAKeptFolder()
+    {
+        using var temp = new TempFolder();
+        var kept = temp.Folder("behalten");
+        var inside = temp.File("behalten/vertrag.pdf");
+        var other = temp.File("alt.txt");
+        var keep = new KeepList(Path.Combine(temp.Path, "belassen.json"));
+        keep.Add(kept, DateTimeOffset.UtcNow);
+
+        var (free, held) = keep.Split([kept, inside, other]);
+
+        Assert.Equal([other], free);
+        Assert.Equal([kept, inside], held);
+    }
 }
