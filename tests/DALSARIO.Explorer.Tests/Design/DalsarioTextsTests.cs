@@ -1,4 +1,3 @@
-using System.Globalization;
 using Dalsario.Design;
 
 namespace DALSARIO.Explorer.Tests.Design;
