@@ -64,6 +64,20 @@ public class RecoveryTests
     }
 
     [Fact]
+    public async Task CarverKeepsTwoPdfsBackToBackApart()
+    {
+        // Each carries an update (two %%EOF), which stays with its own document.
+        var pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj\n<<>>\nendobj\n%%EOF\n2 0 obj\n<<>>\nendobj\n%%EOF");
+        var disk = new byte[MiB];
+        pdf.CopyTo(disk, 0);
+        pdf.CopyTo(disk, 512);
+
+        var found = await FileCarver.ScanAsync(new MemoryByteSource(disk), null, CancellationToken.None);
+
+        Assert.Equal([new CarvedFile("pdf", "PDF", 0, pdf.Length), new CarvedFile("pdf", "PDF", 512, pdf.Length)], found);
+    }
+
+    [Fact]
     public void LostNtfsPartitionFromPrimaryAndBackupBootSector()
     {
         using var folder = new TempFolder();

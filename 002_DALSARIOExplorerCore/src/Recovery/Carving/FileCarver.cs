@@ -334,12 +334,16 @@ public static partial class FileCarver
     }
 
     /// <summary>PDF: up to its last %%EOF within the size limit, since every update of the
-    /// document appends another one.</summary>
+    /// document appends another one — but not past a %PDF- header, which starts the next document.</summary>
     internal static long? PdfLength(Reader reader, long start)
     {
         long? last = null;
         while (reader.FindEnd(start + (last ?? 0), "%%EOF"u8.ToArray(), MaxDocument - (last ?? 0)) is { } next)
+        {
+            if (last is { } end && reader.FindEnd(start + end, "%PDF-"u8.ToArray(), next) < next)
+                break;
             last = (last ?? 0) + next;
+        }
         return last;
     }
 
