@@ -48,6 +48,8 @@ public partial class DiskTestWindow : Window
 
         var t = Dalsario.Design.DalsarioTexts.Instance;
         Title = t["Plattentest.Titel"];
+        BenchButtonText.Text = t["Plattentest.GeschwindigkeitStarten"];
+        ScanButtonText.Text = t["Plattentest.LesetestStarten"];
 
         // Three sizes; index 1, 1 GiB, is the default.
         SizeBox.ItemsSource = TestSizes.Select(s => ByteSize.Format(s, CultureInfo.CurrentCulture)).ToList();
