@@ -280,7 +280,7 @@ public partial class ImageCheckWindow : Window
         SummaryText.Text = t.Format("Bildpruefung.Zusammenfassung",
             _rows.Count, Count(ImageVerdict.Good), _rows.Count(r => r.IsSmall),
             Count(ImageVerdict.Flawed), Count(ImageVerdict.Damaged) + Count(ImageVerdict.MostlyLost), Count(ImageVerdict.Unreadable),
-            _rows.Count(r => r.IsSmall), Count(ImageVerdict.Unchecked));
+            Count(ImageVerdict.Unchecked));
 
         // Eine leere Liste kann erwartet sein — nach der Suche heißt sie
         // "Alles in Ordnung".
