@@ -152,6 +152,8 @@ public partial class MailWindow : Window
             // messages are hidden.
             var rows = MailFolderRow.Flatten(store.Mailbox, 0, store.Name).ToList();
             FolderList.ItemsSource = rows;
+            // The mailbox row is selected, so "Exportieren" has a folder to start from.
+            FolderList.SelectedIndex = 0;
             var total = store.Mailbox.TotalMessages;
             FileText.Text = t.Format("Mail.DateiInfo",
                 store.File.IsOst ? "OST" : "PST",
