@@ -152,7 +152,7 @@ internal static class HexLauncher
         {
             // The length passed below is rounded down to whole logical sectors. For example,
             // 1000000 bytes with 512-byte sectors gives 1953 * 512 = 999936.
-            var title = DiskMapFormatting.Name(disk);
+            var title = $"Datenträger {disk.Number} ({DiskMapFormatting.Name(disk)})";
 
             // Der ganze Datenträger, auf volle Sektoren gekürzt.
             target = new HexTarget(
