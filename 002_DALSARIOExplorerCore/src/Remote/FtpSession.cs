@@ -72,10 +72,7 @@ public sealed class FtpSession : RemoteSession
         catch (Exception e)
         {
             client.Dispose();
-            if (presented is not null && status is HostKeyStatus.New or HostKeyStatus.Changed)
-                throw new RemoteException(status == HostKeyStatus.New ? RemoteError.HostKeyNew : RemoteError.HostKeyChanged,
-                    e.Message, presented, e);
-            throw TranslateStatic(e);
+            throw KeyRefused(presented, status, e) ?? TranslateStatic(e);
         }
     }
 

@@ -62,6 +62,16 @@ public abstract class RemoteSession : IDisposable
 
     protected abstract RemoteException Translate(Exception ex);
 
+    /// <summary>
+    /// A connect that failed after the server showed a New or Changed key, with that key, so the
+    /// caller can ask the user and retry; null for any other failure.
+    /// </summary>
+    protected static RemoteException? KeyRefused(HostKey? presented, HostKeyStatus status, Exception e) =>
+        presented is not null && status is HostKeyStatus.New or HostKeyStatus.Changed
+            ? new RemoteException(status == HostKeyStatus.New ? RemoteError.HostKeyNew : RemoteError.HostKeyChanged,
+                e.Message, presented, e)
+            : null;
+
     public abstract void Dispose();
 
     public Task<IReadOnlyList<RemoteEntry>> ListAsync(string path, CancellationToken ct = default)

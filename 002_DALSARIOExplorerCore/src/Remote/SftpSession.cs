@@ -64,11 +64,7 @@ public sealed class SftpSession : RemoteSession
             // This check comes before TranslateStatic. A rejected key surfaces as a connection
             // error, and only here can it carry the presented key so the caller can ask the user
             // and retry.
-            if (presented is not null &&
-                status is HostKeyStatus.New or HostKeyStatus.Changed)
-                throw new RemoteException(status == HostKeyStatus.New ? RemoteError.HostKeyNew : RemoteError.HostKeyChanged,
-                    e.Message, presented, e);
-            throw TranslateStatic(e);
+            throw KeyRefused(presented, status, e) ?? TranslateStatic(e);
         }
     }
 
