@@ -18,12 +18,15 @@ internal static class Crc32
         return c;
     }).ToArray();
 
-    public static uint Compute(ReadOnlySpan<byte> data)
+    public static uint Compute(ReadOnlySpan<byte> data) =>
+        // The final inversion makes empty input give 0.
+        Update(0xFFFFFFFFu, data) ^ 0xFFFFFFFF;
+
+    /// <summary>The table step alone, from a given start value and without inversion.</summary>
+    public static uint Update(uint crc, ReadOnlySpan<byte> data)
     {
-        var crc = 0xFFFFFFFFu;
         foreach (var b in data)
             crc = Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
-        // The final inversion makes empty input give 0.
-        return crc ^ 0xFFFFFFFF;
+        return crc;
     }
 }
