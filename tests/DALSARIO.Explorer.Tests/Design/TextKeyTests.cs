@@ -90,12 +90,8 @@ public class TextKeyTests
         // A family's members may leave arguments out, but none may ask for more than its callers pass.
         var familyArguments = uses.Where(u => u.Key.EndsWith('.') && u.Arguments is not null)
             .GroupBy(u => u.Key).ToDictionary(g => g.Key, g => g.Max(u => u.Arguments!.Value));
-        // A key that the program also formats by its own name is checked at that call, even where
-        // that call's file is not compiled yet.
-        var everywhere = new List<Use>();
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(ProgramSources.ProgramFolder, "src"), "*.cs", SearchOption.AllDirectories))
-            CollectCode(file, File.ReadAllText(file), everywhere, prefixes);
-        var direct = everywhere.Where(u => !u.Key.EndsWith('.') && u.Arguments is not null).Select(u => u.Key).ToHashSet();
+        // A key that the program also formats by its own name is checked at that call.
+        var direct = uses.Where(u => !u.Key.EndsWith('.') && u.Arguments is not null).Select(u => u.Key).ToHashSet();
         foreach (var use in uses)
         {
             if (!use.Key.EndsWith('.')) { keys.Add((use.Key, use)); continue; }
