@@ -1,21 +1,17 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DALSARIO.Explorer.Core.Inventory;
+using DALSARIO.Explorer.Tests.Remote;
 
 namespace DALSARIO.Explorer.Tests.Inventory;
 
 /// <summary>The stand-in WORK server (stubs/InventoryServer) on a free loopback port, with a
 /// catalogue and a store folder of its own.</summary>
-public sealed class InventoryServerFixture : IDisposable
+public sealed class InventoryServerFixture : LoopbackServer
 {
-    private readonly Process _server;
-    public TempFolder Folder { get; } = new();
-    public string Endpoint { get; }
+    public string Endpoint => $"http://127.0.0.1:{Port}";
     public string Store => Path.Combine(Folder.Path, "ablage");
 
-    public InventoryServerFixture()
+    public InventoryServerFixture() : base(startSeconds: 30)
     {
         var catalog = Folder.File("katalog.json", """
             {
@@ -27,37 +23,9 @@ public sealed class InventoryServerFixture : IDisposable
               ]
             }
             """);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Endpoint = $"http://127.0.0.1:{port}";
-
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var dll = Path.Combine(ProgramSources.Root, "stubs", "InventoryServer", "bin", configuration, "net10.0", "InventoryServer.dll");
-        _server = Process.Start(new ProcessStartInfo("dotnet")
-        {
-            ArgumentList = { dll, "--port", port.ToString(), "--catalog", catalog, "--store", Store },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _server.BeginOutputReadLine();
-        _server.BeginErrorReadLine();
-
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, port); return; }
-            catch (SocketException) when (DateTime.UtcNow < until && !_server.HasExited) { Thread.Sleep(100); }
-        }
-    }
-
-    public void Dispose()
-    {
-        if (!_server.HasExited) _server.Kill();
-        _server.WaitForExit();
-        _server.Dispose();
-        Folder.Dispose();
+        Start("dotnet", dll, "--port", Port.ToString(), "--catalog", catalog, "--store", Store);
     }
 }
 

@@ -5,9 +5,9 @@ using System.Net.Sockets;
 namespace DALSARIO.Explorer.Tests.Remote;
 
 /// <summary>
-/// A real server on 127.0.0.1 for the remote tests, on a free port, killed on dispose.
+/// A real server on 127.0.0.1 for the tests, on a free port, killed on dispose.
 /// </summary>
-public abstract class LoopbackServer : IDisposable
+public abstract class LoopbackServer(int startSeconds = 10) : IDisposable
 {
     private Process? _process;
 
@@ -25,8 +25,8 @@ public abstract class LoopbackServer : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
 
-        // Waits for the port to accept, at most ten seconds.
-        var until = DateTime.UtcNow.AddSeconds(10);
+        // Waits for the port to accept, at most startSeconds.
+        var until = DateTime.UtcNow.AddSeconds(startSeconds);
         while (true)
         {
             try
