@@ -29,7 +29,8 @@ public class ImageCheckTests
         Assert.Equal((ImageVerdict.Damaged, ImageProblem.Truncated), (cut.Verdict, cut.Problem));
 
         var png = Png(16, 8);
-        Assert.Equal((ImageVerdict.Good, 16, 8), (ImageChecker.Check(png).Verdict, ImageChecker.Check(png).Width, ImageChecker.Check(png).Height));
+        var good = ImageChecker.Check(png);
+        Assert.Equal((ImageVerdict.Good, 16, 8), (good.Verdict, good.Width, good.Height));
         png[29] ^= 0xFF;
         var badCrc = ImageChecker.Check(png);
         Assert.Equal((ImageVerdict.Flawed, ImageProblem.ChecksumError), (badCrc.Verdict, badCrc.Problem));
