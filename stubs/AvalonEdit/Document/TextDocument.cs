@@ -38,7 +38,7 @@ public sealed class TextDocument
         var end = Math.Min(offset, text.Length);
         for (var i = 0; i < end; i++)
         {
-            if (text[i] == '\n' || (text[i] == '\r' && (i + 1 >= text.Length || text[i + 1] != '\n'))) line++;
+            if (EndsLine(text, i)) line++;
         }
         return line;
     }
@@ -48,10 +48,14 @@ public sealed class TextDocument
         var at = 0;
         for (var current = 1; current < line && at < text.Length; at++)
         {
-            if (text[at] == '\n' || (text[at] == '\r' && (at + 1 >= text.Length || text[at + 1] != '\n'))) current++;
+            if (EndsLine(text, at)) current++;
         }
         return at;
     }
+
+    /// <summary>The character at <paramref name="i"/> is the last of a line break ("\n", or "\r" not before "\n").</summary>
+    private static bool EndsLine(string text, int i) =>
+        text[i] == '\n' || (text[i] == '\r' && (i + 1 >= text.Length || text[i + 1] != '\n'));
 }
 
 public sealed record DocumentLine(int LineNumber);
