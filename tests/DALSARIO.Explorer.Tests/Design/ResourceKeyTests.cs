@@ -14,6 +14,7 @@ public class ResourceKeyTests
         @"(?:FindResource|TryFindResource)\(""([^""]+)""\)|SetResourceReference\([^,]+,\s*""([^""]+)""\)|""((?:Dalsario\.(?!Design\b|Ui\b)|Explorer\.)[A-Z][A-Za-z.]*)""");
     private static readonly Regex Defined = new(@"x:Key=""([^""]+)""|Resources\[""([^""]+)""\]\s*=|Resources\.Add\(""([^""]+)""");
     private static readonly Regex ImplicitStyle = new(@"<Style\s+TargetType=""(?:\{x:Type\s+)?(?:\w+:)?(\w+)\}?""\s*>");
+    private static readonly List<string> Sources = [.. ProgramSources.Files(".cs"), .. ProgramSources.Files(".xaml")];
 
     [Fact]
     public void EveryKeyThatIsLookedUpIsDefined()
@@ -58,7 +59,7 @@ public class ResourceKeyTests
 
     /// The window's own files: its XAML and code, its partial files (MainWindow.3.xaml.cs) and its
     /// dictionaries (MainWindow.Templates.xaml), all named after the window in the same folder.
-    private static string Siblings(string file) => string.Concat(ProgramSources.Files(".cs").Concat(ProgramSources.Files(".xaml"))
+    private static string Siblings(string file) => string.Concat(Sources
         .Where(f => Path.GetDirectoryName(f) == Path.GetDirectoryName(file)
                     && Path.GetFileName(f).Split('.')[0] == Path.GetFileName(file).Split('.')[0])
         .Select(ProgramSources.Read));
