@@ -77,11 +77,12 @@ public class TextKeyTests
         // Beside lookups and Format calls, a string of the key shape counts as a key (a ternary in a
         // lookup, a helper's argument, a switch arm) when it starts like the keys in the tables or
         // the lookups do; resource keys and binding paths share the shape but not the start.
+        var code = ProgramSources.Files(".cs").Select(f => (File: f, Text: ProgramSources.Read(f))).ToList();
         var prefixes = Table("de").Keys.Concat(Table("en").Keys)
-            .Concat(ProgramSources.Files(".cs").SelectMany(f => LookedUp.Matches(ProgramSources.Read(f)).Select(m => m.Groups[1].Value)))
+            .Concat(code.SelectMany(c => LookedUp.Matches(c.Text).Select(m => m.Groups[1].Value)))
             .Select(k => k[..(k.IndexOf('.') + 1)]).ToHashSet();
         var uses = new List<Use>();
-        foreach (var file in ProgramSources.Files(".cs")) CollectCode(file, ProgramSources.Read(file), uses, prefixes);
+        foreach (var (file, text) in code) CollectCode(file, text, uses, prefixes);
         foreach (var file in ProgramSources.Files(".xaml")) CollectXaml(file, ProgramSources.Read(file), uses);
         Assert.NotEmpty(uses);
 
