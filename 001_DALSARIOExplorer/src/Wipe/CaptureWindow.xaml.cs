@@ -178,12 +178,6 @@ public partial class CaptureWindow : Window
     private static WipeRecord Draft(WipeDiskRow row, DateTimeOffset date, string method, WipeCapture? capture)
     {
         var disk = row.Disk;
-        var wipeDisk = new WipeDisk(
-            row.Model, row.SerialNumber, row.Identity?.Firmware ?? "", disk.BusType, row.Media,
-            disk.Size, disk.LogicalSectorSize, disk.SerialNumber.Trim(),
-            FormFactors.FromAta(row.Identity?.FormFactor), row.Identity?.Transport ?? "");
-        // An empty SMART report is recorded as null rather than as an empty entry.
-        WipeSmart? smart = row.Smart is { IsEmpty: false } s ? WipeSmart.From(s) : null;
         // The first partition whose label starts with the erasure mark, compared
         // case-insensitively; null if there is none.
         var label = disk.Partitions.FirstOrDefault(p => p.Label.StartsWith(DalsarioTexts.Instance["Loeschen.Kennzeichen"], StringComparison.OrdinalIgnoreCase))?.Label;
@@ -194,7 +188,7 @@ public partial class CaptureWindow : Window
             Id: Guid.NewGuid(), Started: date, Finished: date,
             Customer: "", Reference: "", Operator: "",
             Computer: Environment.MachineName, Tool: "DALSARIO.Explorer " + WipeWindow.AppVersion(),
-            Disk: wipeDisk, Smart: smart!, Target: DalsarioTexts.Instance["Loeschen.Bereich.Datentraeger"],
+            Disk: row.RecordedDisk, Smart: row.RecordedSmart!, Target: DalsarioTexts.Instance["Loeschen.Bereich.Datentraeger"],
             Method: method, Verified: capture is not null, Result: WipeResult.Erased,
             WrittenBytes: 0, BadBytes: 0, Mark: label!,
             JobId: null, Capture: capture);

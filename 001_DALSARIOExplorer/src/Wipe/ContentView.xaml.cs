@@ -71,6 +71,13 @@ public sealed class WipeDiskRow : INotifyPropertyChanged
         }
     }
 
+    /// <summary>Das Laufwerk, wie es ins Protokoll eingeht.</summary>
+    public WipeDisk RecordedDisk => new(Model, SerialNumber, Identity?.Firmware ?? "", Disk.BusType, Media,
+        Disk.Size, Disk.LogicalSectorSize, Disk.SerialNumber.Trim(), FormFactors.FromAta(Identity?.FormFactor), Identity?.Transport ?? "");
+
+    /// <summary>Die SMART-Werte fürs Protokoll; ein leerer Bericht wird als null erfasst, nicht als leerer Eintrag.</summary>
+    public WipeSmart? RecordedSmart => Smart is { IsEmpty: false } ? WipeSmart.From(Smart) : null;
+
     public string SmartLine => Smart is { IsEmpty: false } ? WipeReport.SmartText(WipeSmart.From(Smart)) : DalsarioTexts.Instance["Loeschen.KeinSmart"];
     /// <summary>
     /// The text key is built from the enum name, so each WipeBlock value needs its own entry.

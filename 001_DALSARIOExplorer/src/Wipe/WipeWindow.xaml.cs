@@ -314,12 +314,8 @@ public partial class WipeWindow : Window
             row.ProgressText = t["Loeschen.Ergebnis." + result] + (error is null ? "" : " · " + error);
             SaveLog(disk.Number, log);
 
-            var wipeDisk = new WipeDisk(row.Model, row.SerialNumber, row.Identity?.Firmware ?? "", disk.BusType, row.Media,
-                disk.Size, disk.LogicalSectorSize, disk.SerialNumber.Trim(), FormFactors.FromAta(row.Identity?.FormFactor),
-                row.Identity?.Transport ?? "");
-            WipeSmart? smart = row.Smart is { IsEmpty: false } s ? WipeSmart.From(s) : null;
             records.Add(new WipeRecord(Guid.NewGuid(), started, DateTimeOffset.Now, options.Customer, options.Reference,
-                options.Operator, Environment.MachineName, tool, wipeDisk, smart!, t["Loeschen.Bereich.Datentraeger"], method,
+                options.Operator, Environment.MachineName, tool, row.RecordedDisk, row.RecordedSmart!, t["Loeschen.Bereich.Datentraeger"], method,
                 verified, result, written, bad, mark!, error, "", options.JobId));
         }
 
