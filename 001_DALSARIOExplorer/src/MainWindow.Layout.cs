@@ -356,14 +356,9 @@ public partial class MainWindow
         Overlay(FilesEmpty, FilesEmptyTitle, FilesEmptyText);
 
         PreviewEmpty.Children.Add(PreviewEmptyText);
-        var files = new Grid();
-        files.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 300 });
-        files.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        files.ColumnDefinitions.Add(PreviewColumn);
-        files.Children.Add(Stacked(Files, Thumbnails, FilesEmpty));
-        files.Children.Add(InColumn(Splitter(PreviewSplitter), 1));
-        files.Children.Add(InColumn(PreviewPaneOf(PreviewPane, PreviewTitle, Vertical(PreviewDetails, PreviewBusy),
-            PreviewImage, PreviewTextScroll, PreviewText, PreviewEmpty), 2));
+        FilesTab.Content = WithPreview(Stacked(Files, Thumbnails, FilesEmpty), PreviewColumn, PreviewSplitter,
+            PreviewPaneOf(PreviewPane, PreviewTitle, Vertical(PreviewDetails, PreviewBusy),
+                PreviewImage, PreviewTextScroll, PreviewText, PreviewEmpty));
         PreviewTitle.TextWrapping = TextWrapping.Wrap;
         PreviewDetails.Margin = new Thickness(0, 4, 0, 4);
         PreviewBusy.IsIndeterminate = true;
@@ -372,7 +367,6 @@ public partial class MainWindow
         PreviewEmptyText.TextWrapping = TextWrapping.Wrap;
         PreviewEmptyText.TextAlignment = TextAlignment.Center;
         PreviewEmpty.VerticalAlignment = VerticalAlignment.Center;
-        FilesTab.Content = files;
         Texted(FilesTab, HeaderedContentControl.HeaderProperty, "Ordner.Dateien");
 
         Sizes.IsReadOnly = true;
@@ -542,14 +536,9 @@ public partial class MainWindow
         DupPreviewInfo.TextWrapping = TextWrapping.Wrap;
         DupPreviewInfo.SetResourceReference(TextBlock.ForegroundProperty, "Dalsario.Gedimmt");
         DupPreviewInfo.Margin = new Thickness(0, 4, 0, 4);
-        var list = new Grid();
-        list.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 300 });
-        list.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        list.ColumnDefinitions.Add(DupPreviewColumn);
-        list.Children.Add(Stacked(Duplicates, DuplicatesEmpty));
-        list.Children.Add(InColumn(Splitter(DupPreviewSplitter), 1));
-        list.Children.Add(InColumn(PreviewPaneOf(DupPreviewPane, DupPreviewTitle, DupPreviewInfo,
-            DupPreviewImage, DupPreviewTextScroll, DupPreviewText, DupPreviewEmpty), 2));
+        var list = WithPreview(Stacked(Duplicates, DuplicatesEmpty), DupPreviewColumn, DupPreviewSplitter,
+            PreviewPaneOf(DupPreviewPane, DupPreviewTitle, DupPreviewInfo,
+                DupPreviewImage, DupPreviewTextScroll, DupPreviewText, DupPreviewEmpty));
 
         DuplicatesView.Margin = new Thickness(16, 0, 16, 8);
         DuplicatesView.Children.Add(Docked(start, Dock.Top));
@@ -887,14 +876,22 @@ public partial class MainWindow
         card.Visibility = Visibility.Collapsed;
     }
 
-    private static GridSplitter Splitter(GridSplitter splitter)
+    /// A list with its preview to the right and a splitter between them; the preview column is the window's.
+    private static Grid WithPreview(UIElement list, ColumnDefinition previewColumn, GridSplitter splitter, Border pane)
     {
         splitter.Width = 5;
         splitter.HorizontalAlignment = HorizontalAlignment.Stretch;
         splitter.ResizeDirection = GridResizeDirection.Columns;
         splitter.ResizeBehavior = GridResizeBehavior.PreviousAndNext;
         splitter.Background = Brushes.Transparent;
-        return splitter;
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 300 });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(previewColumn);
+        grid.Children.Add(list);
+        grid.Children.Add(InColumn(splitter, 1));
+        grid.Children.Add(InColumn(pane, 2));
+        return grid;
     }
 
     /// The preview beside a list: title and details on top, then picture, text or the empty hint.
