@@ -71,23 +71,24 @@ public sealed class DiskByteSource : IByteSource
         var count = (int)Math.Min(buffer.Length, Length - offset);
         var position = _offset + offset;
         if (position % SectorSize == 0 && count % SectorSize == 0)
-            return ReadWhole(position, buffer[..count]);
+            return ReadWhole(_handle, position, buffer[..count]);
         // Example: 10 bytes at 1000 with 512-byte sectors read the sectors 512 to 1535.
         var start = position / SectorSize * SectorSize;
         var end = (position + count + SectorSize - 1) / SectorSize * SectorSize;
         var sectors = new byte[end - start];
-        var got = ReadWhole(start, sectors);
+        var got = ReadWhole(_handle, start, sectors);
         var usable = (int)Math.Clamp(got - (position - start), 0, count);
         sectors.AsSpan((int)(position - start), usable).CopyTo(buffer);
         return usable;
     }
 
-    private int ReadWhole(long position, Span<byte> buffer)
+    // Reads until the buffer is full or the handle gives no more; FileByteSource reads through it too.
+    internal static int ReadWhole(SafeFileHandle handle, long position, Span<byte> buffer)
     {
         var done = 0;
         while (done < buffer.Length)
         {
-            var n = RandomAccess.Read(_handle, buffer[done..], position + done);
+            var n = RandomAccess.Read(handle, buffer[done..], position + done);
             if (n <= 0) break;
             done += n;
         }

@@ -23,17 +23,8 @@ public sealed class FileByteSource : IByteSource
     public int SectorSize => 1;
     public bool CanWrite { get; }
 
-    public int Read(long offset, Span<byte> buffer)
-    {
-        var done = 0;
-        while (done < buffer.Length && offset + done < Length)
-        {
-            var n = RandomAccess.Read(_handle, buffer[done..(int)Math.Min(buffer.Length, Length - offset)], offset + done);
-            if (n <= 0) break;
-            done += n;
-        }
-        return done;
-    }
+    public int Read(long offset, Span<byte> buffer) => offset >= Length ? 0
+        : DiskByteSource.ReadWhole(_handle, offset, buffer[..(int)Math.Min(buffer.Length, Length - offset)]);
 
     public void Write(long offset, ReadOnlySpan<byte> data)
     {
