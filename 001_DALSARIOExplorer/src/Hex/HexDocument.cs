@@ -30,10 +30,16 @@ public sealed class HexDocument(IByteSource source) : IDisposable
     public int Read(long offset, Span<byte> buffer)
     {
         var read = source.Read(offset, buffer);
-        foreach (var (at, value) in _changes)
-            if (at >= offset && at < offset + read)
-                buffer[(int)(at - offset)] = value;
+        Overlay(offset, buffer[..read]);
         return read;
+    }
+
+    // Lays the unsaved changes over bytes read from offset on.
+    private void Overlay(long offset, Span<byte> bytes)
+    {
+        foreach (var (at, value) in _changes)
+            if (at >= offset && at < offset + bytes.Length)
+                bytes[(int)(at - offset)] = value;
     }
 
     public byte ReadByte(long offset)
@@ -103,11 +109,8 @@ public sealed class HexDocument(IByteSource source) : IDisposable
         }
         for (var i = 0; i < runs.Count; i++)
         {
-            var (offset, count) = runs[i];
-            foreach (var (at, value) in _changes)
-                if (at >= offset && at < offset + count)
-                    blocks[i][at - offset] = value;
-            source.Write(offset, blocks[i]);
+            Overlay(runs[i].Offset, blocks[i]);
+            source.Write(runs[i].Offset, blocks[i]);
         }
         source.Flush();
         _changes.Clear();
