@@ -93,7 +93,7 @@ internal static class JpegChecker
         {
             var problem = zeroStart >= 0 ? ImageProblem.ZerosAtEnd : ImageProblem.Truncated;
             if (width == 0 || height == 0)
-                return new ImageCheckResult("JPEG", 0, 0, ImageVerdict.Unreadable, ImageProblem.HeaderBroken, 0, ProblemOffset: at);
+                return Broken(at);
             if (scans == 0 || interval == 0 || progressive || scans > 1)
                 return Result(problem, scans > 1 ? 1.0 : null, null, at);
             var perRow = (width + mcuWidth - 1) / mcuWidth;
