@@ -757,7 +757,7 @@ public partial class CloneWindow
     }
 
     /// <summary>Öffnet den Datenträger, auf ganze Sektoren gekürzt.</summary>
-    private static DiskByteSource OpenDisk(DiskInfo disk, bool writable)
+    internal static DiskByteSource OpenDisk(DiskInfo disk, bool writable)
     {
         // Example: 1,000,000,500 bytes with 512-byte sectors gives 1,000,000,000.
         long aligned = disk.Size / disk.LogicalSectorSize * disk.LogicalSectorSize;

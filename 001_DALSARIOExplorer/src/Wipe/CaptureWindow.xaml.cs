@@ -223,8 +223,7 @@ public partial class CaptureWindow : Window
         try
         {
             // Read only: the check never writes to the disk it judges.
-            using var source = new DiskByteSource(disk.Number, 0, disk.Size / disk.LogicalSectorSize * disk.LogicalSectorSize,
-                disk.LogicalSectorSize, false, disk.FriendlyName, ByteSourceKind.Disk);
+            using var source = Cloning.CloneWindow.OpenDisk(disk, writable: false);
             var result = await WipeChecker.CheckAsync(source, Share, progress, _cts.Token);
             _check = (disk.Number, row.SerialNumber, result);
             ShowResult(result);

@@ -265,8 +265,7 @@ public partial class WipeWindow : Window
             {
                 // The volumes stay locked and dismounted until the last byte is written and checked.
                 using (var volumes = VolumeLock.Acquire(disk.Partitions))
-                using (var target = new DiskByteSource(disk.Number, 0, disk.Size / disk.LogicalSectorSize * disk.LogicalSectorSize,
-                           disk.LogicalSectorSize, true, disk.FriendlyName, ByteSourceKind.Disk))
+                using (var target = Cloning.CloneWindow.OpenDisk(disk, writable: true))
                 {
                     Log(log, "Gesperrt: " + (volumes.Locked.Count > 0 ? string.Join(", ", volumes.Locked) : "–"));
                     var outcome = await DiskWiper.WipeAsync(target, options.Verify, progress, ct);
