@@ -85,7 +85,8 @@ public partial class MainWindow
     {
         try
         {
-            switch (FilePreview.KindOf(path))
+            // KindOf reads a file without extension to tell text, so it runs in the background too.
+            switch (await Task.Run(() => FilePreview.KindOf(path)))
             {
                 case PreviewKind.Image:
                     return (await Task.Run(() =>
