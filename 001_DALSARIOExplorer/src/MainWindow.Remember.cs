@@ -39,9 +39,6 @@ public partial class MainWindow
         DalsarioTexts t = DalsarioTexts.Instance;
         List<string> roots = _blocklist.Entries.Select(e => e.SourceRoot)
             .Distinct(StringComparer.OrdinalIgnoreCase).Where(Directory.Exists).ToList();
-        // A folder inside another one is walked with it; scanning it again would list its files twice.
-        roots = roots.Where(r => !roots.Any(o => r.Length > o.Length && r.StartsWith(
-            Path.EndsInDirectorySeparator(o) ? o : o + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToList();
         using var cts = new CancellationTokenSource();
         _scanCts = cts;
         Texted(ScanBlockedButton, ContentProperty, "Gemerkt.Abbrechen");

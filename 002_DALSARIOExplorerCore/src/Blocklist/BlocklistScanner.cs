@@ -50,6 +50,9 @@ public static class BlocklistScanner
             RecurseSubdirectories = false
         };
 
+        // A folder inside another root is walked with it; scanning it again would list its files twice.
+        roots = [.. roots.Where(r => !roots.Any(o => r.Length > o.Length && r.StartsWith(
+            Path.EndsInDirectorySeparator(o) ? o : o + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))];
         // Auf dem Stapel statt rekursiv: Drive-Abzüge können beliebig tief sein.
         var pending = new Stack<string>(roots.Reverse());
         // Roots were pushed in reverse, so the first root is scanned first.

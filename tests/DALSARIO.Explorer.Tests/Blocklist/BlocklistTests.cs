@@ -18,7 +18,8 @@ public class BlocklistTests
         var copy = temp.File("neu/umbenannt.bin", "gemerkter Inhalt");
         temp.File("neu/gleich-lang.bin", "anderer  Inhalt!");
 
-        var matches = await BlocklistScanner.ScanAsync([temp.Path], store, null, CancellationToken.None);
+        // "neu" lies inside the first root: its copy is still found once.
+        var matches = await BlocklistScanner.ScanAsync([temp.Path, Path.Combine(temp.Path, "neu")], store, null, CancellationToken.None);
 
         var match = Assert.Single(matches);
         Assert.Equal(copy, match.Path);
