@@ -257,6 +257,7 @@ public partial class InventoryWindow : Window
         // The old result is dropped at once, so that it never stands as the answer to the new
         // input while the timer runs.
         _lookup = null;
+        _lookupKey = null;
         ShowArticleHint();
         _lookupTimer.Start();
     }
