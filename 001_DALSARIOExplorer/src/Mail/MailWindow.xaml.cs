@@ -263,7 +263,7 @@ public partial class MailWindow : Window
             MessageList.ItemsSource = ordered;
             SetStatus(t.Format("Mail.OrdnerInfo", folder.Name, ordered.Count), null);
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException || cts.IsCancellationRequested)
         {
             // Ordnerwechsel: die Zeilen bereits geladener Nachrichten verfallen.
         }
@@ -297,6 +297,10 @@ public partial class MailWindow : Window
         catch (Exception ex) when (ex is InvalidDataException or IOException)
         {
             PreviewBody.Text = ex.Message;
+        }
+        catch (ObjectDisposedException) when (_store != store)
+        {
+            // Another file was opened or the window closed while the message was read.
         }
     }
 
