@@ -89,7 +89,10 @@ public partial class MainWindow
                 RemoteStatus.Text += " · " + t["Netz.Unverschluesselt"];
 
             // The space is fetched after the list is shown, so the list does not wait for it.
-            ShowRemoteSpace(await session.SpaceAsync(path));
+            RemoteSpace? space = await session.SpaceAsync(path);
+            if (request != _remoteRequest)
+                return;
+            ShowRemoteSpace(space);
             CountText.Text = t.Format("Netz.Anzahl", rows.Count);
         }
         catch (RemoteException ex)
