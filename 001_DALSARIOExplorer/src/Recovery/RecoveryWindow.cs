@@ -668,7 +668,7 @@ public partial class RecoveryWindow : Window
         (List<ScanRange> ranges, FreeSpaceSource source) = FreeSpace.ForPartition(scanned, 0);
         // Free bytes are the summed range lengths.
         long free = ranges.Sum(r => r.Length);
-        string text = (ScopeBox.SelectedItem as ScopeChoice)?.Text ?? _target.Title;
+        string text = Dispatcher.Invoke(() => (ScopeBox.SelectedItem as ScopeChoice)?.Text) ?? _target.Title;
         return new FreeSpaceResult(ranges, scanned.Length, free, [(text, source, free)]);
     }
 
@@ -755,6 +755,7 @@ public partial class RecoveryWindow : Window
         if (_group != null && groups.All(g => g.Key != _group))
         {
             _group = null;
+            _carvedView?.Refresh();
         }
 
         // Without a chosen group the view filter ignores group keys, so only then is no refresh
@@ -1068,10 +1069,10 @@ public partial class RecoveryWindow : Window
     private async Task RecoverAsync(int count, Func<int, CancellationToken, Task> recoverOne, string folder)
     {
         DalsarioTexts texts = DalsarioTexts.Instance;
-        using CancellationTokenSource cts = new();
-        // Registered as _cts so closing the window cancels it. The disabled window keeps anything
-        // else from starting.
-        _cts = cts;
+        using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
+        // Linked to _closing so closing the window cancels it, and registered as _cts unless a
+        // scan already holds it. The disabled window keeps anything else from starting.
+        _cts ??= cts;
         int failed = 0;
         IsEnabled = false;
         try
@@ -1092,7 +1093,10 @@ public partial class RecoveryWindow : Window
         }
         finally
         {
-            _cts = null;
+            if (_cts == cts)
+            {
+                _cts = null;
+            }
             IsEnabled = true;
             SetStatus(texts["Status.Bereit"]);
         }
