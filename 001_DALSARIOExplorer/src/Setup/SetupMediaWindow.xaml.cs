@@ -366,7 +366,15 @@ public partial class SetupMediaWindow : Window
                         MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
                     return;
                 // An existing file is deleted only after the user answers Yes.
-                File.Delete(isoFile);
+                try
+                {
+                    File.Delete(isoFile);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    ShowFieldError(StartError, ex.Message);
+                    return;
+                }
             }
         }
         else if (UsbRadio.IsChecked == true)
