@@ -721,10 +721,10 @@ public partial class TransferWindow : Window
 
     /// <summary>
     /// Empty or whitespace gives "". Relative input is resolved against the current directory, and
-    /// a trailing backslash is removed, so "D:\Neu\" becomes "D:\Neu".
+    /// a trailing backslash is removed except at a root, so "D:\Neu\" becomes "D:\Neu".
     /// </summary>
     private static string Normalize(string? path)
-        => string.IsNullOrWhiteSpace(path) ? "" : Path.GetFullPath(path.Trim()).TrimEnd('\\');
+        => string.IsNullOrWhiteSpace(path) ? "" : Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim()));
 
     #endregion
 }
