@@ -56,9 +56,10 @@ internal static class WipeLabels
 	/// <summary>Die Etiketten auf dem Bogen, quer mal hoch.</summary>
 	public static (int Across, int Down) PaperGrid(LabelFormat format)
 	{
-		// The divisor counts one gap per label, including one after the last label. Example for 64
-		// × 44 mm: (210 − 16) / 70 gives 2 across, and (297 − 16) / 50 gives 5 down.
-		var across = (int)((PaperWidthMm - 2 * PaperMarginMm) / (format.WidthMm + PaperGapMm));
+		// Across, gaps sit only between labels, so one gap is added back to the usable width. Down,
+		// the divisor counts one gap per label, including one after the last label. Example for 64
+		// × 44 mm: (210 − 16 + 6) / 70 gives 2 across, and (297 − 16) / 50 gives 5 down.
+		var across = (int)((PaperWidthMm - 2 * PaperMarginMm + PaperGapMm) / (format.WidthMm + PaperGapMm));
 		var down = (int)((PaperHeightMm - 2 * PaperMarginMm) / (format.HeightMm + PaperGapMm));
 
 		// Keeps at least one cell even for a label larger than the usable sheet.
