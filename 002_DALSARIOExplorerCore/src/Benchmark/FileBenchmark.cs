@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Microsoft.Win32.SafeHandles;
@@ -118,8 +119,12 @@ public static class FileBenchmark
             Interlocked.Add(ref operations, localOps);
         }
 
+        Exception? failure = null;
         Thread[] threads = Enumerable.Range(1, depth).Select(seed => new Thread(() =>
-            Worker(path, options, blocks, write, seed, clock, until, ct, ref done, ref operations))
+        {
+            try { Worker(path, options, blocks, write, seed, clock, until, ct, ref done, ref operations); }
+            catch (Exception e) { Interlocked.CompareExchange(ref failure, e, null); }
+        })
         { IsBackground = true }).ToArray();
         foreach (Thread t in threads) t.Start();
         while (threads.Any(t => t.IsAlive))
@@ -131,6 +136,7 @@ public static class FileBenchmark
         // Cancellation is thrown only after every worker has exited, so no thread still uses the
         // file when it is deleted.
         ct.ThrowIfCancellationRequested();
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         return Result(test, done, operations, clock.Elapsed, depth);
     }
 
