@@ -89,7 +89,7 @@ public static class GptLayout
         disk.Write(sector, header);
 
         // Der alte Sicherungskopf wird gelöscht, damit er nicht als drittes Exemplar stehen bleibt.
-        disk.Write(first * sector, new byte[sector]);
+        if (first < newEntries) disk.Write(first * sector, new byte[sector]);
 
         // Die Schutztabelle des MBR nennt weiter das alte Ende.
         var mbr = Read(disk, 0, sector);

@@ -95,18 +95,21 @@ public class CloningTests
         Assert.Contains(copy.Hashes!.Sha256, ForensicReportText.Build(record, disk));
     }
 
-    [Fact]
-    public void GptBackupMovesToTheEndOfAGrownDisk()
+    [Theory]
+    [InlineData(MiB)]
+    [InlineData(8 * 512)] // less than the table spans: the old backup header lies inside the new entries
+    public void GptBackupMovesToTheEndOfAGrownDisk(int growth)
     {
         const int sectors = 4096;
         var data = new byte[sectors * 512];
         var entries = new byte[128 * 128];
+        entries.AsSpan().Fill(0x5A);
         "data"u8.CopyTo(entries.AsSpan(0));
         BinaryPrimitives.WriteUInt64LittleEndian(entries.AsSpan(32), 2048);
         BinaryPrimitives.WriteUInt64LittleEndian(entries.AsSpan(40), 4000);
         WriteGpt(data, 1, sectors - 1, 2, entries);
         WriteGpt(data, sectors - 1, 1, sectors - 33, entries);
-        var grown = new byte[data.Length + MiB];
+        var grown = new byte[data.Length + growth];
         data.CopyTo(grown, 0);
         var disk = new MemoryByteSource(grown);
 
