@@ -127,7 +127,11 @@ public static class SecureEraser
             var options = new EnumerationOptions { AttributesToSkip = FileAttributes.None, IgnoreInaccessible = false };
             // The entries are listed up front because they are deleted during the loop.
             foreach (var file in info.EnumerateFiles("*", options).ToList())
-                await TryEraseFileAsync(file.FullName, state, failed, ct);
+            {
+                // A file link is removed as a link; its target outside the folder is left untouched.
+                if (file.Attributes.HasFlag(FileAttributes.ReparsePoint)) file.Delete();
+                else await TryEraseFileAsync(file.FullName, state, failed, ct);
+            }
             foreach (var sub in info.EnumerateDirectories("*", options).ToList())
                 await EraseFolderAsync(sub.FullName, state, failed, ct);
             // This is non-recursive, so anything a failed erase left behind makes it throw. The

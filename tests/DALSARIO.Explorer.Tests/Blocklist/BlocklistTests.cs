@@ -33,11 +33,15 @@ public class BlocklistTests
         var file = temp.File("geheim.txt", "streng geheim");
         var folder = temp.Folder("ordner");
         temp.File("ordner/unter/noch.txt", "auch geheim");
+        // A link in the folder goes with it; the file it points to outside stays as it is.
+        var outside = temp.File("draussen.txt", "bleibt");
+        File.CreateSymbolicLink(Path.Combine(folder, "verweis.txt"), outside);
 
         var failed = await SecureEraser.EraseAsync([file, folder], null, CancellationToken.None);
 
         Assert.Empty(failed);
         Assert.False(File.Exists(file));
         Assert.False(Directory.Exists(folder));
+        Assert.Equal("bleibt", File.ReadAllText(outside));
     }
 }
