@@ -42,8 +42,9 @@ public static class RtfHtml
             output.Append(Decode(pending.ToArray(), codepage));
             pending.Clear();
         }
-        // Skip wins over everything; an htmltag group shows even under \htmlrtf.
-        bool Visible() => !state.Skip && (state.HtmlTag || !state.Suppress);
+        // Skip wins over everything; for HTML an htmltag group shows even under \htmlrtf, for
+        // plain text htmltag groups are hidden and \htmlrtf text shows.
+        bool Visible() => !state.Skip && (html ? (state.HtmlTag || !state.Suppress) : !state.HtmlTag);
         void Emit(string value)
         {
             if (skipChars > 0) { skipChars--; return; }
