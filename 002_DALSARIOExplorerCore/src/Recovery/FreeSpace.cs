@@ -59,6 +59,7 @@ public static class FreeSpace
         long dataStart = (reserved + fats * fatSize) * bps;
         int clusterSize = bps * spc;
         long clusterCount = (totalSec * bps - dataStart) / clusterSize;
+        if (clusterCount < 0) return null;
         // 32-bit FAT entries; 512 MB cap on the table read (128M clusters — far past any real need).
         long fatBytes = Math.Min(fatSize * bps, (clusterCount + 2) * 4);
         if (fatBytes > 512 * 1024 * 1024) return null;
@@ -97,7 +98,8 @@ public static class FreeSpace
         foreach (var (name, off, len) in partitions.Where(p => p.Length > 0).OrderBy(p => p.Offset))
         {
             ct.ThrowIfCancellationRequested();
-            if (off > cursor) { ranges.Add(new(cursor, off - cursor)); freeTotal += off - cursor; }
+            long gapEnd = Math.Min(off, disk.Length);
+            if (gapEnd > cursor) { ranges.Add(new(cursor, gapEnd - cursor)); freeTotal += gapEnd - cursor; cursor = gapEnd; }
             // Partitions that reach past the end of the disk are cut at the disk end.
             long end = Math.Min(disk.Length, off + len);
             if (end <= off) continue;

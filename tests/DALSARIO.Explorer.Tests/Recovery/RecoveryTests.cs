@@ -112,6 +112,10 @@ public class RecoveryTests
             c => Assert.True(Free(MiB + (long)c * cluster)));
         Assert.All(file.Data!.Runs, run => Assert.False(Free(MiB + run.Lcn!.Value * cluster)));
         Assert.True(ranges.Sum(r => r.Length) < image.Length - 3 * MiB);
+
+        // Partitions listed past the end of the disk add no free space beyond it.
+        var past = FreeSpace.ForDisk(new MemoryByteSource(new byte[MiB]), [("X", 4L * MiB, MiB), ("Y", 8L * MiB, MiB)], CancellationToken.None);
+        Assert.Equal((MiB, MiB), (past.Free, Assert.Single(past.Parts).Free));
     }
 
     [Fact]
