@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 using DALSARIO.Explorer.Core.Hex;
 using DALSARIO.Explorer.Core.Recovery;
@@ -31,6 +32,12 @@ public class RecoveryTests
         // Clearing the in-use flag (record offset 0x16, bit 0) is what deleting does to the record.
         var record = all.Single(f => f.Name == "urlaub.jpg").RecordNumber;
         image[volume.Boot.MftCluster * volume.Boot.ClusterSize + record * volume.Boot.BytesPerRecord + 0x16] &= 0xFE;
+        // A damaged deleted record, whose first attribute claims only 16 bytes, is passed over.
+        var damaged = (int)(volume.Boot.MftCluster * volume.Boot.ClusterSize + all.Single(f => f.Name == "notiz.txt").RecordNumber * volume.Boot.BytesPerRecord);
+        image[damaged + 0x16] &= 0xFE;
+        var attribute = damaged + BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(damaged + 20));
+        BinaryPrimitives.WriteInt32LittleEndian(image.AsSpan(attribute + 4), 16);
+        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(attribute + 16), 0xFFFFFFFF);
         volume = NtfsVolume.TryOpen(new MemoryByteSource(image))!;
         var deleted = Assert.Single(await volume.FindDeletedAsync(null, CancellationToken.None));
         Assert.Equal("urlaub.jpg", deleted.Name);

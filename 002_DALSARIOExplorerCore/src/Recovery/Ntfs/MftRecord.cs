@@ -48,12 +48,13 @@ public sealed record MftRecord(
             var nonResident = attribute[8] != 0;
             var flagsA = attribute[9];
             if (!nonResident &&
+                attribute.Length >= 24 &&
                 (type == TypeStandardInformation || type == TypeFileName || type == TypeData))
             {
                 var valueLength = BinaryPrimitives.ReadInt32LittleEndian(attribute[16..]);
                 var valueOffset = BinaryPrimitives.ReadUInt16LittleEndian(attribute[20..]);
                 // A value running past its attribute skips only that attribute.
-                if (valueOffset + valueLength > attribute.Length) { offset += length; continue; }
+                if (valueLength < 0 || valueOffset + valueLength > attribute.Length) { offset += length; continue; }
                 var value = attribute.Slice(valueOffset, valueLength);
                 switch (type)
                 {
