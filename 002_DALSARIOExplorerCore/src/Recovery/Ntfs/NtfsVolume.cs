@@ -316,6 +316,8 @@ public sealed class NtfsVolume
         // A whole number of records: 4 MiB is 4096 records of 1024 bytes.
         int chunkBytes = ReadChunk / record * record;
         long remaining = RecordCount * record;
+        // Bytes of a record that a run ended in the middle of; they lead the next chunk.
+        byte[] carry = Array.Empty<byte>();
 
         foreach (var run in _mftRuns)
         {
@@ -328,9 +330,19 @@ public sealed class NtfsVolume
                 int count = (int)Math.Min(chunkBytes, runBytes - done);
                 // Sparse runs still yield their length in zeros, so record numbering stays in
                 // step.
-                yield return run.Lcn is { } lcn
+                byte[] data = run.Lcn is { } lcn
                     ? ReadAligned(_source, lcn * Boot.ClusterSize + done, count)
                     : new byte[count];
+                if (carry.Length > 0)
+                {
+                    var joined = new byte[carry.Length + data.Length];
+                    carry.CopyTo(joined, 0);
+                    data.CopyTo(joined, carry.Length);
+                    data = joined;
+                }
+                int whole = data.Length / record * record;
+                carry = data[whole..];
+                yield return whole == data.Length ? data : data[..whole];
             }
             remaining -= runBytes;
             if (remaining <= 0)
