@@ -45,6 +45,7 @@ public static class IsoWriter
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var thread = new Thread(() =>
         {
+            bool existed = File.Exists(isoFile);
             try
             {
                 Write(folder, isoFile, volumeName, progress, ct);
@@ -53,12 +54,12 @@ public static class IsoWriter
             catch (OperationCanceledException)
             {
                 // Deletes the partial file on cancellation or failure.
-                TryDelete(isoFile);
+                if (!existed) TryDelete(isoFile);
                 done.SetCanceled(ct);
             }
             catch (Exception ex)
             {
-                TryDelete(isoFile);
+                if (!existed) TryDelete(isoFile);
                 done.SetException(ex);
             }
         })
