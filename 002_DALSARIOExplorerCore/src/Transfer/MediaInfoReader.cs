@@ -67,7 +67,7 @@ public static partial class MediaInfoReader
                 }
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OverflowException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OverflowException or IndexOutOfRangeException)
         {
             // Damaged headers are normal; the date comes from the name or the modification date instead.
         }
