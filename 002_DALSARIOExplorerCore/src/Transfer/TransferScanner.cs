@@ -118,7 +118,7 @@ public static class TransferScanner
             // never opened.
             var sizes = copyable.Select(e => e.Length).ToHashSet();
             foreach (var file in TargetFiles(targetRoot, ct))
-                if (sizes.Contains(file.Length))
+                if (sizes.Contains(file.Length) && !IsInside(file.FullName, scan.Root))
                 {
                     if (!targetBySize.TryGetValue(file.Length, out var paths))
                         targetBySize[file.Length] = paths = new List<string>();
