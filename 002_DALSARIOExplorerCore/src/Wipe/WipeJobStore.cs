@@ -19,17 +19,25 @@ public sealed class WipeJobStore(string path)
 
     public WipeJobData Load()
     {
-        try
+        for (var attempt = 0; ; attempt++)
         {
-            // Change holds the file open for writing, so reading must share ReadWrite or it fails
-            // while another installation saves.
-            using var stream = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var data = JsonSerializer.Deserialize<WipeJobData>(stream, Json);
-            return new(data?.Customers ?? [], data?.Jobs ?? []);
-        }
-        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
-        {
-            return new([], []);
+            try
+            {
+                // Read-only sharing keeps the file from being read while another installation's
+                // Change rewrites it; that IOException is retried as in Change.
+                using var stream = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                // An empty file holds no data yet, as in Change.
+                var data = stream.Length == 0 ? null : JsonSerializer.Deserialize<WipeJobData>(stream, Json);
+                return new(data?.Customers ?? [], data?.Jobs ?? []);
+            }
+            catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
+            {
+                return new([], []);
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                Thread.Sleep(100); // being written: let the other process finish
+            }
         }
     }
 
@@ -41,22 +49,26 @@ public sealed class WipeJobStore(string path)
         // the 21st failure is thrown.
         for (var attempt = 0; ; attempt++)
         {
+            var writing = false;
             try
             {
-                // Sharing only Read keeps other writers out for the whole read-change-write, while
-                // Load can still read.
+                // Sharing only Read keeps other writers out for the whole read-change-write.
                 using var stream = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
                 // A freshly created file is empty and cannot be parsed.
                 var current = stream.Length == 0 ? null : JsonSerializer.Deserialize<WipeJobData>(stream, Json);
                 var data = new WipeJobData(current?.Customers ?? [], current?.Jobs ?? []);
                 change(data);
-                // Truncating also resets the position to 0, so shorter JSON leaves no old tail. If
-                // change throws, the file stays as it was.
-                stream.SetLength(0);
-                JsonSerializer.Serialize(stream, data, Json);
+                // Grow first so a full disk fails before old content is overwritten; trim afterwards
+                // so shorter JSON leaves no old tail. If change throws, the file stays as it was.
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(data, Json);
+                if (bytes.Length > stream.Length) stream.SetLength(bytes.Length);
+                writing = true;
+                stream.Position = 0;
+                stream.Write(bytes);
+                stream.SetLength(bytes.Length);
                 return data;
             }
-            catch (IOException) when (attempt < 20)
+            catch (IOException) when (attempt < 20 && !writing)
             {
                 Thread.Sleep(100); // data directory lock busy: let the other process finish
             }
