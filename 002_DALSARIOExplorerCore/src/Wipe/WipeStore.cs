@@ -26,20 +26,29 @@ public sealed class WipeStore(string path)
     /// <returns>Eintragungen in der Reihenfolge der Ablage.</returns>
     public IReadOnlyList<WipeRecord> Load()
     {
-        try
+        for (var attempt = 0; ; attempt++)
         {
-            // ReadWrite sharing lets the log be read while Change holds it open. A missing file or
-            // folder reads as an empty log and creates nothing.
-            using var stream = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return JsonSerializer.Deserialize<List<WipeRecord>>(stream, Json) ?? [];
-        }
-        catch (FileNotFoundException)
-        {
-            return [];
-        }
-        catch (DirectoryNotFoundException)
-        {
-            return [];
+            try
+            {
+                // Read-only sharing keeps the log from being read while Change rewrites it; that
+                // IOException is retried as in Change. A missing file or folder reads as an empty
+                // log and creates nothing.
+                using var stream = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                return JsonSerializer.Deserialize<List<WipeRecord>>(stream, Json) ?? [];
+            }
+            catch (FileNotFoundException)
+            {
+                return [];
+            }
+            catch (DirectoryNotFoundException)
+            {
+                return [];
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                // Die Datei wird gerade geschrieben; kurz gewartet und erneut versucht.
+                Thread.Sleep(100);
+            }
         }
     }
 
@@ -123,16 +132,21 @@ public sealed class WipeStore(string path)
             try
             {
                 // Read-only sharing makes a second writer fail with an IOException, which the
-                // retry absorbs, while Load can still read.
+                // retry absorbs.
                 using var stream = new FileStream(Path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
                 // A freshly created file is empty and would not parse as JSON.
                 var list = stream.Length > 0
                     ? JsonSerializer.Deserialize<List<WipeRecord>>(stream, Json) ?? []
                     : [];
                 change(list);
-                // Truncate before writing so shorter output leaves no tail of the old content.
-                stream.SetLength(0);
-                JsonSerializer.Serialize(stream, list, Json);
+                // Grow first so a full disk fails before old content is overwritten; trim afterwards
+                // so shorter output leaves no tail of the old content.
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(list, Json);
+                if (bytes.Length > stream.Length) stream.SetLength(bytes.Length);
+                stream.Position = 0;
+                stream.Write(bytes);
+                stream.SetLength(bytes.Length);
+                stream.Flush(true);
                 break;
             }
             catch (IOException) when (attempt < 20)
