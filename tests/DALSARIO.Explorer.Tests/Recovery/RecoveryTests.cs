@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Text;
 using DALSARIO.Explorer.Core.Hex;
 using DALSARIO.Explorer.Core.Recovery;
@@ -31,6 +32,12 @@ public class RecoveryTests
         // Clearing the in-use flag (record offset 0x16, bit 0) is what deleting does to the record.
         var record = all.Single(f => f.Name == "urlaub.jpg").RecordNumber;
         image[volume.Boot.MftCluster * volume.Boot.ClusterSize + record * volume.Boot.BytesPerRecord + 0x16] &= 0xFE;
+        // A damaged deleted record, whose first attribute claims only 16 bytes, is passed over.
+        var damaged = (int)(volume.Boot.MftCluster * volume.Boot.ClusterSize + all.Single(f => f.Name == "notiz.txt").RecordNumber * volume.Boot.BytesPerRecord);
+        image[damaged + 0x16] &= 0xFE;
+        var attribute = damaged + BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(damaged + 20));
+        BinaryPrimitives.WriteInt32LittleEndian(image.AsSpan(attribute + 4), 16);
+        BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(attribute + 16), 0xFFFFFFFF);
         volume = NtfsVolume.TryOpen(new MemoryByteSource(image))!;
         var deleted = Assert.Single(await volume.FindDeletedAsync(null, CancellationToken.None));
         Assert.Equal("urlaub.jpg", deleted.Name);
@@ -112,6 +119,10 @@ public class RecoveryTests
             c => Assert.True(Free(MiB + (long)c * cluster)));
         Assert.All(file.Data!.Runs, run => Assert.False(Free(MiB + run.Lcn!.Value * cluster)));
         Assert.True(ranges.Sum(r => r.Length) < image.Length - 3 * MiB);
+
+        // Partitions listed past the end of the disk add no free space beyond it.
+        var past = FreeSpace.ForDisk(new MemoryByteSource(new byte[MiB]), [("X", 4L * MiB, MiB), ("Y", 8L * MiB, MiB)], CancellationToken.None);
+        Assert.Equal((MiB, MiB), (past.Free, Assert.Single(past.Parts).Free));
     }
 
     [Fact]
