@@ -1,65 +1,54 @@
-using DALSARIO.Explorer.Core.Smart;
+using System.Text.Json.Serialization;
 
 namespace DALSARIO.Explorer.Core.Wipe;
 
-/// <summary>Die Festplatte, wie sie der Löschvorgang meldet.</summary>
-public sealed record WipeDisk(
-    string Model,
-    string SerialNumber,
-    string Firmware,
-    string Bus,
-    string Media,
-    long Size,
-    int SectorSize,
-    string WindowsSerialNumber = "",
-    DiskFormFactor FormFactor = DiskFormFactor.Unknown,
-    string DiskInterface = "")
+/// <summary>Protokoll einer durchgeführten Löschung.</summary>
+public sealed record WipeRecord(
+    Guid Id,
+    DateTimeOffset Started,
+    DateTimeOffset Finished,
+    string Customer,
+    string Reference,
+    string Operator,
+    string Computer,
+    string Tool,
+    WipeDisk Disk,
+    WipeSmart Smart,
+    string Target,
+    string Method,
+    bool Verified,
+    WipeResult Result,
+    long WrittenBytes,
+    long BadBytes,
+    string Mark,
+    string? Error = null,
+    string Number = "",
+    Guid? JobId = null,
+    WipeCapture? Capture = null)
 {
     /// <summary>
-    /// Host-Adapter: der von Windows gemeldete Bus, sonst der Adapter
-    /// aus der Adapterliste – beim USB‑Speicher der dahinter steckende
-    /// Platten-Bus, nicht USB.
+    /// Computed from the two timestamps and left out of the JSON, so the file never holds a
+    /// duration that disagrees with them. Started 10:00 and Finished 10:42 give 42 minutes. A
+    /// Finished before Started gives a negative span.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
-    public string OwnInterface => DiskInterface.Length > 0
-        ? DiskInterface
-        : (Bus.Equals("USB", StringComparison.OrdinalIgnoreCase) ? "" : Bus);
+    [JsonIgnore] public TimeSpan Duration => Finished - Started;
 
-    /// <summary>Ob die Platte über USB angeschlossen war.</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
-    public bool ViaUsb => Bus.Equals("USB", StringComparison.OrdinalIgnoreCase);
+    /// <summary>Beleg-Nummer für die Anzeige. Fehlt sie, wird ersatzweise die Kennung abgekürzt gezeigt,
+    /// damit niemand eine leere Spalte liest.</summary>
+    [JsonIgnore] public string DisplayNumber => Number.Length > 0 ? Number : Id.ToString("N")[..8].ToUpperInvariant();
 }
 
-/// <summary>Der Zustand der Festplatte zum Zeitpunkt der Löschung.</summary>
-public sealed record WipeSmart(
-    SmartAssessment Assessment,
-    long? PowerOnHours,
-    long? PowerCycles,
-    int? Temperature,
-    int? Wear,
-    long? Reallocated,
-    long? Pending,
-    long? Uncorrectable,
-    IReadOnlyList<SmartIssue> Issues)
-{
-    /// <summary>
-    /// Freezes the report's values at wiping time; PowerCycles is taken from StartStopCycles.
-    /// </summary>
-    public static WipeSmart From(SmartReport report)
-    {
-        // Raw value of the first attribute with that id, or null when the report lacks it, so an
-        // absent count is not recorded as zero.
-        long? Raw(int id) => report.Attributes.FirstOrDefault(a => a.Id == id)?.Raw;
-
-        return new WipeSmart(
-            report.Assessment,
-            report.PowerOnHours,
-            report.StartStopCycles,
-            report.Temperature,
-            report.WearPercent,
-            Raw(5),
-            Raw(197),
-            Raw(198),
-            report.Issues);
-    }
-}
+/// <summary>Ergebnis einer Kontrolle der Löschung.</summary>
+/// <param name="CheckedAt">Wann kontrolliert wurde.</param>
+/// <param name="Share">Ermittelter Anteil.</param>
+/// <param name="Blocks">Blöcke insgesamt.</param>
+/// <param name="DataBlocks">Blöcke mit Nutzdaten.</param>
+/// <param name="Verdict">Ampelurteil.</param>
+/// <param name="Note">Anmerkung des Prüfenden.</param>
+public sealed record WipeCapture(
+    DateTimeOffset CheckedAt,
+    double Share,
+    int Blocks,
+    int DataBlocks,
+    WipeCheckVerdict Verdict,
+    string Note = "");
