@@ -12,7 +12,7 @@ using DALSARIO.Explorer.Core.FileSystem;
 
 namespace DALSARIO.Explorer;
 
-// Der Aufbau des Fensters: die Steuerelemente aus MainWindow.5.xaml.cs an ihrem Platz, ihre
+// Der Aufbau des Fensters: die Steuerelemente aus MainWindow.Elements.cs an ihrem Platz, ihre
 // Beschriftungen aus den Texten (sie folgen dem Sprachwechsel), dann einmal ConnectLayout.
 public partial class MainWindow
 {

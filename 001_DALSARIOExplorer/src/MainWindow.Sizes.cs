@@ -18,7 +18,7 @@ public partial class MainWindow
     /// </summary>
     private readonly ConcurrentDictionary<string, FolderSize> _sizeCache = new(StringComparer.OrdinalIgnoreCase);
     // A second StartSizes over FolderSizer, SizeProgress, ApplyFolderSizesAsync and ShowSizesPartial,
-    // which exist nowhere; the one in MainWindow.4.xaml.cs runs FolderSizeCalculator.
+    // which exist nowhere; the one in MainWindow.RemoteFiles.cs runs FolderSizeCalculator.
 #if false
     private void StartSizes(string path, bool force)
     {

@@ -57,7 +57,7 @@ public class ResourceKeyTests
         Assert.Empty(missing);
     }
 
-    /// The window's own files: its XAML and code, its partial files (MainWindow.3.xaml.cs) and its
+    /// The window's own files: its XAML and code, its partial files (MainWindow.Actions.cs) and its
     /// dictionaries (MainWindow.Templates.xaml), all named after the window in the same folder.
     private static string Siblings(string file) => string.Concat(Sources
         .Where(f => Path.GetDirectoryName(f) == Path.GetDirectoryName(file)
