@@ -174,7 +174,7 @@ public static class AllocationMap
     internal static IEnumerable<(long Offset, long Count)> UsedRuns(byte[] bitmap, long clusters,
         CancellationToken ct)
     {
-        const int StepBytes = 1 << 20;
+        const int PollEveryClusters = 1 << 20;
         long runStart = -1;
         for (long c = 0; c < clusters;)
         {
@@ -189,7 +189,7 @@ public static class AllocationMap
                 if (!full && runStart >= 0) { yield return (runStart, c - runStart); runStart = -1; }
                 c += 8;
                 // Cancellation is polled once per 2^20 clusters rather than on every byte.
-                if ((c & (StepBytes - 1)) == 0) ct.ThrowIfCancellationRequested();
+                if ((c & (PollEveryClusters - 1)) == 0) ct.ThrowIfCancellationRequested();
                 continue;
             }
             // Bits run least significant first: cluster 10 is bit 2 of byte 1.

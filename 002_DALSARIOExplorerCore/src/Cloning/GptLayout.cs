@@ -30,16 +30,16 @@ public static class GptLayout
         if (!IsValidHeader(header)) return false;
 
         // Offset 12 holds the header size; it limits what Seal checksums.
-        int entriesLba = (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(12));
+        int headerSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(12));
         // Offset 32 holds the backup header's LBA.
-        long first = (long)BinaryPrimitives.ReadUInt64LittleEndian(header.AsSpan(32));
+        long backupLba = (long)BinaryPrimitives.ReadUInt64LittleEndian(header.AsSpan(32));
         long entriesStart = (long)BinaryPrimitives.ReadUInt64LittleEndian(header.AsSpan(72));
         uint count = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(80));
         uint entrySize = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(84));
 
         // The backup is already in the last sector.
-        if (first == last) return false;     // schon dort
-        if (first > last)
+        if (backupLba == last) return false;     // schon dort
+        if (backupLba > last)
             throw new InvalidOperationException("Das Ziel ist kleiner als die Partitionstabelle verlangt.");
 
         // Nur die wirklichen Einträge gehören in den Prüfwert.
@@ -73,7 +73,7 @@ public static class GptLayout
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(32), (ulong)last);
         // Offset 48 is the last usable LBA, one before the backup entries.
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(48), (ulong)(newEntries - 1));
-        Seal(header, entriesLba);
+        Seal(header, headerSize);
 
         // Offset 24 names the header's own LBA and offset 32 the other copy's, so the backup swaps
         // them.
@@ -81,7 +81,7 @@ public static class GptLayout
         BinaryPrimitives.WriteUInt64LittleEndian(backup.AsSpan(24), (ulong)last);
         BinaryPrimitives.WriteUInt64LittleEndian(backup.AsSpan(32), 1);
         BinaryPrimitives.WriteUInt64LittleEndian(backup.AsSpan(72), (ulong)newEntries);
-        Seal(backup, entriesLba);
+        Seal(backup, headerSize);
 
         // Erst der Inhalt, dann die zwei Köpfe, die auf ihn zeigen.
         disk.Write(newEntries * sector, table);
@@ -89,7 +89,7 @@ public static class GptLayout
         disk.Write(sector, header);
 
         // Der alte Sicherungskopf wird gelöscht, damit er nicht als drittes Exemplar stehen bleibt.
-        if (first < newEntries) disk.Write(first * sector, new byte[sector]);
+        if (backupLba < newEntries) disk.Write(backupLba * sector, new byte[sector]);
 
         // Die Schutztabelle des MBR nennt weiter das alte Ende.
         var mbr = Read(disk, 0, sector);
