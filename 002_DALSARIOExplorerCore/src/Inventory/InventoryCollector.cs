@@ -37,7 +37,7 @@ public static class InventoryCollector
         {
             var hardware = ReadHardware(problems, out var uuid);
 
-            return new InventoryReport("dalsario-keep-inventory", 1, Environment.MachineName, clock.GetLocalNow(),
+            return new InventoryReport(InventoryReport.ExpectedKind, 1, Environment.MachineName, clock.GetLocalNow(),
                 hardware, [], disks, problems.Count == 0 ? null : problems, uuid);
         }, ct);
     }
@@ -67,12 +67,12 @@ public static class InventoryCollector
         var memory = All("Win32_PhysicalMemory", problems);
         var arrays = All("Win32_PhysicalMemoryArray", problems);
 
-        var bios_version = Str(bios, "SMBIOSBIOSVersion");
-        var smbios = Str(bios, "ReleaseDate");
+        var biosVersion = Str(bios, "SMBIOSBIOSVersion");
+        var releaseDate = Str(bios, "ReleaseDate");
         // Only the first eight digits of the WMI datetime are used, as year-month-day. Anything
         // shorter gives null.
-        string? released = smbios is { Length: >= 8 }
-            ? $"{smbios[..4]}-{smbios[4..6]}-{smbios[6..8]}"
+        string? released = releaseDate is { Length: >= 8 }
+            ? $"{releaseDate[..4]}-{releaseDate[4..6]}-{releaseDate[6..8]}"
             : null;
 
         var manufacturer = Clean(Str(system, "Manufacturer"));
@@ -108,7 +108,7 @@ public static class InventoryCollector
             manufacturer,
             model,
             Serial(Str(bios, "SerialNumber")) ?? Serial(Str(product, "IdentifyingNumber")),
-            Clean(bios_version),
+            Clean(biosVersion),
             released,
             Join(Clean(Str(board, "Manufacturer")), Clean(Str(board, "Product"))),
             cpu is null ? null : (processors.Count > 1 ? $"{processors.Count} × " : "") + cpu,
@@ -124,14 +124,14 @@ public static class InventoryCollector
                 // A missing capacity counts as 0.
                 long size = Long(m, "Capacity") ?? 0;
                 string? make = Vendor(Clean(Str(m, "Manufacturer")));
-                string? p_n = Clean(Str(m, "PartNumber"));
+                string? partNumber = Clean(Str(m, "PartNumber"));
                 // Speed fills in when ConfiguredClockSpeed is missing, and it is also stored on
                 // its own.
                 int? speed = Int(m, "ConfiguredClockSpeed") ?? Int(m, "Speed");
                 string? kind = MemoryFormFactor(Int(m, "FormFactor"));
                 string? serial = Serial(Str(m, "SerialNumber"));
-                int? max_speed = Int(m, "Speed");
-                return new MemoryModule(location, size, make, p_n, speed, kind, serial, max_speed);
+                int? maxSpeed = Int(m, "Speed");
+                return new MemoryModule(location, size, make, partNumber, speed, kind, serial, maxSpeed);
             }).ToList(),
             graphics.Select(g => g.Name).ToList(),
             Network(problems),
@@ -399,9 +399,9 @@ public static class InventoryCollector
             .Select(v =>
             {
                 var name = Clean(Str(v, "Name")) ?? "?";
-                long? wmi_memory = Long(v, "AdapterRAM");
-                string? wmi_driver = Clean(Str(v, "DriverVersion"));
-                string? driver_date = WmiDate(Str(v, "DriverDate"))?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                long? wmiMemory = Long(v, "AdapterRAM");
+                string? wmiDriver = Clean(Str(v, "DriverVersion"));
+                string? driverDate = WmiDate(Str(v, "DriverDate"))?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 // Resolution is set only when both sides are above 0. Refresh rates of 0 and 1 are
                 // dropped.
                 string? resolution = Int(v, "CurrentHorizontalResolution") is > 0 and var w
@@ -410,7 +410,7 @@ public static class InventoryCollector
                     : null;
                 int? refresh = Int(v, "CurrentRefreshRate") is > 1 and var r ? r : null;
 
-                return (name, wmi_memory, wmi_driver, driver_date, resolution, refresh);
+                return (name, wmiMemory, wmiDriver, driverDate, resolution, refresh);
             })
             // Remote-Desktop-Anzeigen und Spiegeltreiber sind keine Hardware.
             .Where(v => !v.name.Contains("Remote", StringComparison.OrdinalIgnoreCase)
@@ -426,14 +426,14 @@ public static class InventoryCollector
                 // Die Registry zählt vor WMI.
                 long? total = shared == true 
                     ? null 
-                    : memory ?? (v.wmi_memory is > 0 ? v.wmi_memory : null);
+                    : memory ?? (v.wmiMemory is > 0 ? v.wmiMemory : null);
 
                 return new GraphicsAdapter(
                     v.name,
                     total,
                     shared,
-                    driver ?? v.wmi_driver,
-                    v.driver_date,
+                    driver ?? v.wmiDriver,
+                    v.driverDate,
                     v.resolution,
                     v.refresh);
             })
@@ -741,7 +741,7 @@ public static class InventoryCollector
         // BitLocker je Laufwerksbuchstabe
         var bitLocker = BitLockerStates();
 
-        var disk_entries = new List<DiskEntry>();
+        var diskEntries = new List<DiskEntry>();
 
         foreach (var disk in disks.OrderBy(d => d.Number))
         {
@@ -760,7 +760,7 @@ public static class InventoryCollector
             // && binds tighter than ||. A partition with a drive letter is always listed. Without
             // a letter it needs a file system, must not be recovery, and must be larger than 1 <<
             // 30 = 1073741824 bytes, so exactly 1 GiB is left out.
-            disk_entries.Add(Disk(disk, identity, smart.FirstOrDefault(r => r.DiskNumber == disk.Number)) with
+            diskEntries.Add(Disk(disk, identity, smart.FirstOrDefault(r => r.DiskNumber == disk.Number)) with
             {
                 // Alles mit Laufwerksbuchstaben, sonst Datenpartitionen über 1 GB außer der Wiederherstellung.
                 Volumes = disk.Partitions
@@ -776,7 +776,7 @@ public static class InventoryCollector
             });
         }
 
-        return disk_entries;
+        return diskEntries;
     }
 
     /// <summary>
@@ -797,9 +797,8 @@ public static class InventoryCollector
                       };
         
         // Wechseldatenträger am Bus erkennen.
-        string? bus = disk.BusType;
         // Only these exact, case-sensitive bus names count as removable.
-        var removable = bus is "USB" or "SD" or "MMC";
+        var removable = disk.BusType is "USB" or "SD" or "MMC";
 
         // Ohne SMART bleibt nur die Einschätzung von Windows.
         DiskState state;
@@ -826,7 +825,7 @@ public static class InventoryCollector
         }
 
         // Nicht korrigierte Lese- und Schreibfehler zusammen.
-        long? read_errors = smart?.ReadErrorsUncorrected is not null || smart?.WriteErrorsUncorrected is not null
+        long? uncorrectedErrors = smart?.ReadErrorsUncorrected is not null || smart?.WriteErrorsUncorrected is not null
             ? (smart.ReadErrorsUncorrected ?? 0) + (smart.WriteErrorsUncorrected ?? 0)
             : null;
 
@@ -846,7 +845,7 @@ public static class InventoryCollector
             smart?.PowerOnHours,
             Rohwert(5),
             Rohwert(197),
-            read_errors,
+            uncorrectedErrors,
             smart?.PredictFailure,
             "explorer",
             Rohwert(198), // offline nicht korrigierbar
