@@ -155,10 +155,10 @@ public static class FileBenchmark
         // The array is pinned so its address, and therefore the alignment, cannot move. The extra
         // 4096 bytes leave room for the offset.
         byte[] storage = GC.AllocateArray<byte>(size + Alignment, pinned: true);
-        long misalign = Marshal.UnsafeAddrOfPinnedArrayElement(storage, 0).ToInt64();
+        long address = Marshal.UnsafeAddrOfPinnedArrayElement(storage, 0).ToInt64();
         // An address 16 bytes past a boundary gives offset 4080. An address already on a boundary
         // gives 0.
-        int offset = (int)((Alignment - misalign % Alignment) % Alignment);
+        int offset = (int)((Alignment - address % Alignment) % Alignment);
         return storage.AsMemory(offset, size);
     }
 }

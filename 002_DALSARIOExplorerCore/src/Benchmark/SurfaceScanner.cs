@@ -123,7 +123,7 @@ public static class SurfaceScanner
             if (progress is null) continue;
             // Relies on ReadClass order: Slow, VerySlow, Critical and Error are all reported at
             // once.
-            if ((int)klass >= (int)ReadClass.Slow
+            if (klass >= ReadClass.Slow
                 // At most every 250 ms in between, so a very large device still updates the counters.
                 || clock.Elapsed - lastReport >= TimeSpan.FromMilliseconds(250)
                 || i + 1 == total)

@@ -87,9 +87,9 @@ public static class BlocklistScanner
                 {
                     // A size match alone is not enough: Find must also match the hash.
                     string sha = await FileHasher.ComputeAsync(file.FullName, ct);
-                    var entry2 = store.Find(sha, length);
-                    if (entry2 is not null)
-                        matches.Add(new BlockedMatch(file.FullName, length, entry2));
+                    var blocked = store.Find(sha, length);
+                    if (blocked is not null)
+                        matches.Add(new BlockedMatch(file.FullName, length, blocked));
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             }

@@ -52,13 +52,13 @@ public static class EmptyFolderFinder
         }
 
         // Ignorable files such as Thumbs.db do not keep a folder.
-        var hasFile = entries.OfType<FileInfo>().Any(f => !CleanupRules.IsIgnorableFile(f.Name));
+        var hasContent = entries.OfType<FileInfo>().Any(f => !CleanupRules.IsIgnorableFile(f.Name));
         var emptyChildren = new List<string>();
         foreach (var sub in entries.OfType<DirectoryInfo>())
         {
             if (isProtected(sub))
             {
-                hasFile = true; // ein geschützter Unterordner hält den Vater
+                hasContent = true; // ein geschützter Unterordner hält den Vater
                 continue;
             }
 
@@ -67,13 +67,13 @@ public static class EmptyFolderFinder
             if (IsEmpty(sub, topMost, ref count, isProtected, ct))
                 emptyChildren.Add(sub.FullName);
             else
-                hasFile = true;
+                hasContent = true;
         }
 
         // Once the folder has content, its empty children become topmost results. Otherwise the
         // folder itself is reported higher up and the children are left out. Example: A holding
         // only empty B and C gives TopMost [A] and FolderCount 3.
-        if (hasFile)
+        if (hasContent)
         {
             topMost.AddRange(emptyChildren);
             return false;

@@ -70,10 +70,10 @@ public static class FreeSpaceFiller
                         ct.ThrowIfCancellationRequested();
                         // The chunk is the smallest of the current block size, the room left in
                         // the file and the room left to the target.
-                        var write = (int)Math.Min(BlockSizes[block], Math.Min(FileLimit - inFile, target - written));
+                        var chunk = (int)Math.Min(BlockSizes[block], Math.Min(FileLimit - inFile, target - written));
                         try
                         {
-                            stream.Write(zeros, 0, write);
+                            stream.Write(zeros, 0, chunk);
                         }
                         catch (IOException ex) when (IsDiskFull(ex))
                         {
@@ -83,8 +83,8 @@ public static class FreeSpaceFiller
                             block++;
                             continue;
                         }
-                        inFile += write;
-                        written += write;
+                        inFile += chunk;
+                        written += chunk;
                         progress?.Report(new FillProgress(written, target));
                     }
                 }

@@ -132,6 +132,6 @@ public sealed class ImageFile : IByteSource
     {
         // Clamped to the last part: with 4 GiB parts, offset 9 GiB gives part 2 at 1 GiB.
         var segment = (int)Math.Min(_handles.Count - 1, offset / _segmentSize);
-        return (segment, offset - (long)segment * _segmentSize);
+        return (segment, offset - segment * _segmentSize);
     }
 }

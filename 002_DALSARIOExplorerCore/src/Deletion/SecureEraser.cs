@@ -71,7 +71,7 @@ public static class SecureEraser
         var length = stream.Length;
         // The buffer is at most 1 MiB and at least 1 byte, so an empty file still gets a valid
         // array. A 300 KiB file gets a 300 KiB buffer.
-        var buffer = new byte[(int)Math.Min(1 << 20, Math.Max(length, 1))];
+        var buffer = new byte[(int)Math.Min(BufferSize, Math.Max(length, 1))];
         long written = 0;
         while (written < length)
         {

@@ -94,10 +94,10 @@ public static class DuplicateDeleter
     {
         try
         {
-            var on = new FileInfo(file.Path);
-            return on.Exists
-                   && on.Length == length
-                   && Math.Abs((on.LastWriteTimeUtc - file.ModifiedAt.UtcDateTime).TotalSeconds) < 2;
+            var current = new FileInfo(file.Path);
+            return current.Exists
+                   && current.Length == length
+                   && Math.Abs((current.LastWriteTimeUtc - file.ModifiedAt.UtcDateTime).TotalSeconds) < 2;
         }
         catch(Exception ex) when(ex is IOException or UnauthorizedAccessException)
         {

@@ -25,8 +25,7 @@ public static class ImagePdf
 
         void Text(string s)
         {
-            byte[] b = System.Text.Encoding.ASCII.GetBytes(s);
-            pdf.Write(b);
+            pdf.Write(System.Text.Encoding.ASCII.GetBytes(s));
         }
 
         // Records each object's byte offset. Begin calls must run in object order 1 to 6, because

@@ -86,11 +86,11 @@ public static class ArticleCode
 		var text = input.Trim();
 
 		// Es zählt nur, was hinter dem letzten "/a/" steht.
-		var group = text.LastIndexOf("/a/", StringComparison.OrdinalIgnoreCase);
-		if (group >= 0)
+		var prefixIndex = text.LastIndexOf("/a/", StringComparison.OrdinalIgnoreCase);
+		if (prefixIndex >= 0)
 		{
 			// The offset 3 skips the "/a/" itself.
-			text = text[(group + 3)..];
+			text = text[(prefixIndex + 3)..];
 		}
 
 		// Sonderzeichen im Text sind fremde Daten, kein Artikelcode, und antworten mit gar nichts
