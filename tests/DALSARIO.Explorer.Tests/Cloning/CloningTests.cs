@@ -34,7 +34,7 @@ public class CloningTests
         var data = new byte[34 * MiB];
         volume.CopyTo(data, MiB);
 
-        var plan = AllocationMap.Build(new MemoryByteSource(data), [(MiB, (long)volume.Length)]);
+        var plan = AllocationMap.Build(new MemoryByteSource(data), [(MiB, volume.Length)]);
 
         var partition = Assert.Single(plan.Partitions);
         Assert.True(partition.UsedOnly);

@@ -21,7 +21,7 @@ public class PstTests
             [
                 [
                     PstProp.Int32(0x67F2, 1), PstProp.Int32(0x67F3, 1), PstProp.Text(0x3001, "Anna"),
-                    PstProp.Text(0x3002, "SMTP"), PstProp.Text(0x3003, "anna@example.org"), PstProp.Int32(0x0C15, 1),
+                    PstProp.Text(0x3002, "SMTP"), PstProp.Text(0x3003, "anna@example.org"), PstProp.Int32(0x0C15, PstRecipientType.To),
                 ],
             ]);
             var content = PstLtpWriter.PropertyContext(builder.Ndb,

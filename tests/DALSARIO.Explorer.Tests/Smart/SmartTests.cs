@@ -24,7 +24,7 @@ public class SmartTests
     [Fact]
     public void ReallocatedSectorsAndTemperatureFromTheAttributeBlock()
     {
-        var attributes = SmartRules.ParseAttributes(VendorBlock((5, 100, 3), (9, 90, 1234), (194, 45, 45)));
+        var attributes = SmartRules.ParseAttributes(VendorBlock((SmartRules.AttributeReallocated, 100, 3), (SmartRules.AttributePowerOnHours, 90, 1234), (SmartRules.AttributeTemperature, 45, 45)));
 
         var report = new SmartReport(0, SmartRules.TemperatureOf(attributes), null,
             SmartRules.CounterOf(attributes, SmartRules.AttributePowerOnHours), null, null, null, null, false, attributes);

@@ -45,7 +45,7 @@ public class WipeCheckerTests
 
         Assert.Equal((1, 1, 1, 1), (result.PatternBlocks, result.RandomBlocks, result.ZeroBlocks, result.UnreadableBlocks));
         Assert.Equal("Sektor nicht lesbar.", result.Error);
-        Assert.Equal([(long)MiB], result.DataOffsets);
+        Assert.Equal([MiB], result.DataOffsets);
     }
 
     [Fact]
