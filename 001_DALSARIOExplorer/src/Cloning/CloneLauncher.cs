@@ -34,13 +34,13 @@ internal static class CloneLauncher
             // survives the round trip.
             var argument = string.Create(CultureInfo.InvariantCulture,
                 $"{Argument} {diskNumber}");
-            var process = new ProcessStartInfo(Environment.ProcessPath!, argument)
+            var startInfo = new ProcessStartInfo(Environment.ProcessPath!, argument)
             {
                 UseShellExecute = true,
                 Verb = "runas"
             };
             // The launcher neither waits for nor tracks the elevated copy.
-            Process.Start(process)?.Dispose();
+            Process.Start(startInfo)?.Dispose();
             return true;
         }
         catch (Win32Exception exception) when (exception.NativeErrorCode == ErrorCancelled)

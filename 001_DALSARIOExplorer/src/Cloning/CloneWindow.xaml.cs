@@ -52,8 +52,8 @@ public partial class CloneWindow
             .Select(d =>
             {
                 var block = CloneRules.CheckClone(source, d);
-                var space = t.Format("Datentraeger.Titel", d.Number, d.FriendlyName) + " · " + ByteSize.Format(d.Size, culture);
-                return new TargetChoice(d, block, block == CloneBlock.None ? space : space + " – " + t["Klon.Sperre." + block]);
+                var display = t.Format("Datentraeger.Titel", d.Number, d.FriendlyName) + " · " + ByteSize.Format(d.Size, culture);
+                return new TargetChoice(d, block, block == CloneBlock.None ? display : display + " – " + t["Klon.Sperre." + block]);
             })
             .ToList();
         TargetBox.ItemsSource = targets;
@@ -70,8 +70,8 @@ public partial class CloneWindow
         SplitBox.ItemsSource = new[]
         {
             new SplitChoice(0, t["Forensik.Teilen.Nein"]),
-            new SplitChoice(2147483648, t["Forensik.Teilen.Zwei"]),
-            new SplitChoice(4293918720, t["Forensik.Teilen.Fat32"]),
+            new SplitChoice(CloneRules.TwoGiB, t["Forensik.Teilen.Zwei"]),
+            new SplitChoice(CloneRules.Fat32SegmentSize, t["Forensik.Teilen.Fat32"]),
         };
         SplitBox.SelectedIndex = 0;
 
@@ -131,10 +131,10 @@ public partial class CloneWindow
             UpdateCloneButton();
             return;
         }
-        var chosen = target.Disk.Partitions.Select(DescribePartition).ToList();
-        TargetLoss.Text = chosen.Count == 0
+        var lost = target.Disk.Partitions.Select(DescribePartition).ToList();
+        TargetLoss.Text = lost.Count == 0
             ? t["Klon.ZielLeer"]
-            : t.Format("Klon.ZielVerlust", string.Join(" · ", chosen));
+            : t.Format("Klon.ZielVerlust", string.Join(" · ", lost));
         TargetLoss.Visibility = Visibility.Visible;
         ConfirmLabel.Text = t.Format("Klon.Bestaetigen", ConfirmWord(target.Disk));
         UpdateCloneButton();
@@ -462,8 +462,7 @@ public partial class CloneWindow
     private static string DescribePartitionShort(PartitionInfo partition)
     {
         var d = DalsarioTexts.Instance.Format("Klon.Partition", partition.Number);
-        if (partition.DriveLetter is not { } letterChar) return d;
-        var letter = letterChar;
+        if (partition.DriveLetter is not { } letter) return d;
         return $"{d} ({letter}:)";
     }
 
@@ -474,8 +473,7 @@ public partial class CloneWindow
     private static bool IsWindowsPartition(PartitionInfo partition)
     {
         if (partition.IsBoot) return true;
-        if (partition.DriveLetter is not { } letterChar) return false;
-        var letter = letterChar;
+        if (partition.DriveLetter is not { } letter) return false;
         // Compares the drive letter with the first character of the system directory.
         return char.ToUpperInvariant(Environment.SystemDirectory[0]) == letter;
     }
@@ -569,7 +567,7 @@ public partial class CloneWindow
             SetPhase(t["Forensik.PhaseVorbereiten"]);
             if (offline) wasOffline = await TakeOfflineAsync(source);
             var started = _clock.GetLocalNow();
-            IReadOnlyList<BadSpot>? disclosure = null;
+            IReadOnlyList<BadSpot>? badSpots = null;
             IReadOnlyList<string> paths;
             CopyResult copy;
             // The disk and the image are closed before the image is deleted or reopened for
@@ -587,9 +585,9 @@ public partial class CloneWindow
                 {
                     SetPhase(t["Klon.PhaseZuordnen"]);
                     var bad = copy.BadRanges;
-                    disclosure = await Task.Run(() => BadSpotLocator.Locate(reader, PartitionsOf(source), bad,
+                    badSpots = await Task.Run(() => BadSpotLocator.Locate(reader, PartitionsOf(source), bad,
                         CancellationToken.None));
-                    ShowBadSpots(disclosure, source);
+                    ShowBadSpots(badSpots, source);
                 }
             }
             // Missing hashes are treated like a cancel: the partial image files are deleted and no
@@ -612,16 +610,15 @@ public partial class CloneWindow
                 // are compared later through record.Verified.
                 verified = (await DiskCopier.CopyAsync(check, null, [new ByteRange(0, check.Length)], new CopyOptions(Hash: true), Progress(), ct)).Hashes;
             }
-            var os = Environment.OSVersion;
             var record = new ForensicRecord("DALSARIO.Explorer",
                 typeof(CloneWindow).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "",
-                Environment.MachineName, os.VersionString, details,
+                Environment.MachineName, Environment.OSVersion.VersionString, details,
                 new ForensicSource(source.Number, source.FriendlyName, source.SerialNumber, source.BusType,
                     copy.BytesDone, source.LogicalSectorSize, source.Style.ToString(), wasOffline || source.IsOffline),
                 Files: [.. paths.Select(Path.GetFileName).OfType<string>()],
                 SegmentSize: paths.Count > 1 ? segment : 0,
                 StartedAt: started, FinishedAt: _clock.GetLocalNow(), Hashes: copy.Hashes, BadRanges: copy.BadRanges,
-                VerifyHashes: verified, BadSpots: disclosure);
+                VerifyHashes: verified, BadSpots: badSpots);
             var basePath = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path));
             // FreePath avoids overwriting earlier reports next to the same image. Example: "x.txt"
             // becomes "x (2).txt".
@@ -781,7 +778,7 @@ public partial class CloneWindow
         var t = DalsarioTexts.Instance;
         var culture = CultureInfo.CurrentCulture;
         var number = t.Format("Klon.Partition", partition.Number);
-        var name = partition.DriveLetter is { } letterChar ? number + $" ({letterChar}:)" : number;
+        var name = partition.DriveLetter is { } letter ? number + $" ({letter}:)" : number;
         if (partition.Label.Length > 0) name += $" „{partition.Label}“";
         if (partition.FileSystem.Length > 0) name += ", " + partition.FileSystem;
         name += ", " + ByteSize.Format(partition.Size, culture);
