@@ -600,20 +600,20 @@ public partial class DiskTestWindow : Window
         // already classified, one block the disk refuses at all.
         var blocks = SurfaceScanner.BlockCount(disk.Size);
         var counts = new long[6];
-        var seed = new Random(4);
+        var random = new Random(4);
         // Paints every seventh block and adds 7 to its class, so the counts match the blocks
         // covered.
         for(long block = 0; block < blocks * 6 / 10; block += 7)
         {
             var cls = block > 30000 && block < 30100 ? ReadClass.VerySlow
                 : block == 41000 ? ReadClass.Error
-                : seed.Next(40) == 0 ? ReadClass.Normal : ReadClass.Fast;
+                : random.Next(40) == 0 ? ReadClass.Normal : ReadClass.Fast;
             Paint(block, blocks, cls);
             counts[(int)cls] += 7;
         }
         for(var i = 0; i < _classes.Count; i++) _classes[i].Count = counts[i];
         for(var i = 1; i <= 60; i++)
-            _curve.Add(new Point(i / 100.0, 66 - i * 0.25 + seed.NextDouble() * 4 - (i is > 37 and < 40 ? 30 : 0)));
+            _curve.Add(new Point(i / 100.0, 66 - i * 0.25 + random.NextDouble() * 4 - (i is > 37 and < 40 ? 30 : 0)));
         // DrawCurve needs the canvas's ActualWidth, which exists only after layout, so drawing
         // waits until Loaded priority.
         Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>

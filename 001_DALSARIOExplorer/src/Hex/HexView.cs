@@ -217,10 +217,10 @@ public sealed class HexView : FrameworkElement
                 var hexBrush = isCaret && !TextSide ? accentText : (changed ? changedBrush : textBrush);
                 // Printable ASCII from 32 to 126 is drawn as a character. Every other byte appears
                 // as a dimmed dot.
-                var affectedBrush = isCaret && TextSide ? accentText : changed ? changedBrush : value is >= 32 and < 127 ? textBrush : mutedBrush;
+                var charBrush = isCaret && TextSide ? accentText : changed ? changedBrush : value is >= 32 and < 127 ? textBrush : mutedBrush;
 
                 dc.DrawText(Text(value.ToString("X2", CultureInfo.InvariantCulture), hexBrush, changed), new Point(x, y + 3));
-                dc.DrawText(Text(value is >= 32 and < 127 ? ((char)value).ToString() : "·", affectedBrush, changed), new Point(tx, y + 3));
+                dc.DrawText(Text(value is >= 32 and < 127 ? ((char)value).ToString() : "·", charBrush, changed), new Point(tx, y + 3));
             }
         }
     }

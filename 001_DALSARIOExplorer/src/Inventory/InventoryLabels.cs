@@ -206,7 +206,7 @@ internal static partial class InventoryLabels
         // would need a fourth is dropped.
         StackPanel? current = null;
         var cutNote = Hint(t["Inventur.Falten"]);
-        bool noteMoved = false;
+        bool rowsDropped = false;
         current = NewPanel();
         foreach (var section in sections)
         {
@@ -232,7 +232,7 @@ internal static partial class InventoryLabels
                 }
                 if (panels.Count == 3)
                 {
-                    noteMoved = true;
+                    rowsDropped = true;
                     break;
                 }
                 current = NewPanel();
@@ -242,7 +242,7 @@ internal static partial class InventoryLabels
                 current.Children.Add(element);
                 onlyHeading = false;
             }
-            if (noteMoved)
+            if (rowsDropped)
             {
                 break;
             }
@@ -250,16 +250,16 @@ internal static partial class InventoryLabels
         // The foot hint must stay the last child. The loop below removes the element just above it
         // until the panel fits, and it stops once only the hint is left.
         var last = (StackPanel)panels[^1];
-        var foot = noteMoved ? Hint(t["Inventur.NichtAlles"] + " " + t["Inventur.Falten"]) : cutNote;
+        var foot = rowsDropped ? Hint(t["Inventur.NichtAlles"] + " " + t["Inventur.Falten"]) : cutNote;
         last.Children.Add(foot);
         while (!Fits(last) && last.Children.Count > 1)
         {
             last.Children.RemoveAt(last.Children.Count - 2);
             // The first removal means rows are lost, so the plain fold hint is swapped once for
             // the "not everything" text.
-            if (!noteMoved)
+            if (!rowsDropped)
             {
-                noteMoved = true;
+                rowsDropped = true;
                 last.Children.Remove(foot);
                 foot = Hint(t["Inventur.NichtAlles"] + " " + t["Inventur.Falten"]);
                 last.Children.Add(foot);
@@ -354,12 +354,12 @@ internal static partial class InventoryLabels
         var hardware = report.Hardware;
 
         bool compact = !format.OnPaper;
-        double pt = compact ? 0.78 : 1;
+        double scale = compact ? 0.78 : 1;
         double pad = Dip(compact ? 2.2 : 3.5);
 
         // Shadows the class-level Pt. Every size in this label is scaled by 0.78 on the roll, so
         // 12 pt becomes 16 DIP × 0.78 = 12.48 DIP.
-        double Pt(double size) => InventoryLabels.Pt(size) * pt;
+        double Pt(double size) => InventoryLabels.Pt(size) * scale;
 
         TextBlock Caption(string text, double size, Brush brush, bool bold = false, bool mono = false) => new()
         {
@@ -488,23 +488,23 @@ internal static partial class InventoryLabels
                 },
             };
             line.Children.Add(Caption(name, 6.8, dim));
-            var value1 = new TextBlock { FontFamily = mono ? Mono : Font, FontSize = Pt(mono ? 6.4 : 6.8), Foreground = valueBrush ?? ink, TextTrimming = TextTrimming.CharacterEllipsis };
+            var valueText = new TextBlock { FontFamily = mono ? Mono : Font, FontSize = Pt(mono ? 6.4 : 6.8), Foreground = valueBrush ?? ink, TextTrimming = TextTrimming.CharacterEllipsis };
             if (strong != null)
             {
-                value1.Inlines.Add(new Run(strong) { FontWeight = FontWeights.SemiBold, Foreground = ink });
+                valueText.Inlines.Add(new Run(strong) { FontWeight = FontWeights.SemiBold, Foreground = ink });
                 // The strong part is bold ink. The rest follows after " · " only when it is not
                 // empty.
                 if (value.Length > 0)
                 {
-                    value1.Inlines.Add(new Run(" · " + value) { Foreground = valueBrush ?? dim });
+                    valueText.Inlines.Add(new Run(" · " + value) { Foreground = valueBrush ?? dim });
                 }
             }
             else
             {
-                value1.Text = value;
+                valueText.Text = value;
             }
-            Grid.SetColumn(value1, 1);
-            line.Children.Add(value1);
+            Grid.SetColumn(valueText, 1);
+            line.Children.Add(valueText);
             if (badge is { } b)
             {
                 var badgeBorder = new Border { Background = color ? b.Back : Brushes.White, BorderBrush = Brushes.Black, BorderThickness = new Thickness(color ? 0 : 0.6), CornerRadius = new CornerRadius(Dip(0.8)), Padding = new Thickness(Dip(1), 0, Dip(1), 0), Margin = new Thickness(Dip(1), 0, 0, 0), Child = Caption(b.Text, 6, color ? b.Fore : Brushes.Black) };
@@ -766,12 +766,11 @@ internal static partial class InventoryLabels
         }
         geometry.Freeze();
         // Drei Module der Ruhezone werden auf jeder Seite abgeschnitten.
-        const int preset = quiet;
         // The QR matrix includes its four-module quiet zone. The whole matrix is drawn at its
         // module size (size/span) and shifted up and left by three modules; the canvas clip then
         // drops three modules on each side. Example: count 29 gives span 23, so with size 100 a
         // module is 4.35 wide and the matrix starts at -13.0.
-        int span = count - 2 * preset;
+        int span = count - 2 * quiet;
         double module = size / span;
         var code = new System.Windows.Shapes.Path
         {
@@ -779,8 +778,8 @@ internal static partial class InventoryLabels
             RenderTransform = new ScaleTransform(module, module),
         };
         var canvas = new Canvas { Width = size, Height = size, ClipToBounds = true };
-        Canvas.SetLeft(code, -preset * module);
-        Canvas.SetTop(code, -preset * module);
+        Canvas.SetLeft(code, -quiet * module);
+        Canvas.SetTop(code, -quiet * module);
         canvas.Children.Add(code);
         return canvas;
     }

@@ -185,8 +185,8 @@ public partial class InventoryWindow : Window
         try
         {
             // Only three parts of the version are sent, for example 1.4.2.
-            var client = typeof(InventoryWindow).Assembly.GetName().Version?.ToString(3) ?? "";
-            var login = await WorkClient.LoginAsync(Http, endpoint, user, WorkPasswordBox.Password, Environment.MachineName, client, CancellationToken.None);
+            var version = typeof(InventoryWindow).Assembly.GetName().Version?.ToString(3) ?? "";
+            var login = await WorkClient.LoginAsync(Http, endpoint, user, WorkPasswordBox.Password, Environment.MachineName, version, CancellationToken.None);
 
             // Settings are reloaded after the await, so that changes saved meanwhile are not
             // overwritten by an older copy.
@@ -372,8 +372,8 @@ public partial class InventoryWindow : Window
         if (_lookup.Targets.Count == 0)
         {
             // The check-character hint is added only when the number is not a goods code.
-            var code = ArticleCode.IsGoodsCode(number) ? "" : " " + t["Inventur.Work.Pruefzeichen"];
-            ArticleHint.Text = t["Inventur.Work.NichtGefunden"] + code;
+            var checkHint = ArticleCode.IsGoodsCode(number) ? "" : " " + t["Inventur.Work.Pruefzeichen"];
+            ArticleHint.Text = t["Inventur.Work.NichtGefunden"] + checkHint;
             return;
         }
 
@@ -462,8 +462,7 @@ public partial class InventoryWindow : Window
         try
         {
             // Die WMI-Abfrage läuft außerhalb des Fensters.
-            var report = await Task.Run(() => InventoryCollector.CollectAsync(TimeProvider.System, CancellationToken.None));
-            _report = report;
+            _report = await Task.Run(() => InventoryCollector.CollectAsync(TimeProvider.System, CancellationToken.None));
 
             // Ein bereits eingetragenes Gerät liest sein Label nach: Änderungen kommen dazu, nicht daneben.
             var uuid = _report.SystemUuid;

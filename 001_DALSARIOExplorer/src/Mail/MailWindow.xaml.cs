@@ -280,7 +280,7 @@ public partial class MailWindow : Window
             // not overwrite the newer preview.
             if (MessageList.SelectedItem != row) return; // zwischenzeitlich weitergeklickt
             PreviewSubject.Text = row.Subject;
-            var to = string.Join(", ", message.Recipients.Where(r => r.Type == 1).Select(r => r.Name));
+            var to = string.Join(", ", message.Recipients.Where(r => r.Type == PstRecipientType.To).Select(r => r.Name));
             PreviewFacts.Text = t.Format("Mail.VorschauFakten",
                 Person(message.SenderName, message.SenderAddress),
                 to.Length == 0 ? "–" : to,

@@ -344,9 +344,9 @@ public partial class PcCleanupWindow
                 ToolRunner runner = new(Path.Combine(Path.GetTempPath(), "DALSARIO-Aufraeumen.log"));
                 // Progress<T> posts to the thread that created it, here the UI thread. A value of
                 // 0.42 shows 42.
-                Progress<double> defenderProgress = new(p =>
+                Progress<double> dismProgress = new(p =>
                     row.SizeText = t.Format("Aufraeumen.Prozent", (int)(p * 100)));
-                await runner.DismAsync("/Online /Cleanup-Image /StartComponentCleanup", defenderProgress, ct);
+                await runner.DismAsync("/Online /Cleanup-Image /StartComponentCleanup", dismProgress, ct);
                 // The space freed is not known, so this area adds zero to the total.
                 return new CleanupResult(row.Area, 0, 0, 0);
 

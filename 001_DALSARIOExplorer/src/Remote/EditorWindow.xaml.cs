@@ -247,10 +247,10 @@ public partial class EditorWindow : Window
         {
             // Permissions and owner come from the baseline, meaning the last load or save, not
             // from a fresh query.
-            string text2 = ex.Error == RemoteError.AccessDenied
+            string errorText = ex.Error == RemoteError.AccessDenied
                 ? t.Format("Editor.KeinSchreibrecht", _baseline.Permissions, _baseline.UserId, _connection.User)
                 : MainWindow.RemoteMessage(ex, _connection);
-            ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Editor.NichtGespeichertTitel"], text2);
+            ShowNotice("Dalsario.Hinweis.Fehler", "Dalsario.Symbol.Fehler", t["Editor.NichtGespeichertTitel"], errorText);
             return false;
         }
         finally

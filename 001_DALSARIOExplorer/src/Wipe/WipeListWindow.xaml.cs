@@ -148,7 +148,7 @@ public partial class WipeListWindow : Window
         var csv = new StringBuilder();
         csv.AppendLine(string.Join(";", new[] { "Nummer", "Datum", "Kunde", "Referenz", "Modell", "Seriennummer",
             "Seriennummer laut Windows", "Firmware", "Größe (Bytes)", "Betriebsstunden", "SMART", "Verfahren",
-            "Ergebnis", "Fehlerstellen (Bytes)", "Kennzeichnung", "Bearbeiter" }.Select(Sp)));
+            "Ergebnis", "Fehlerstellen (Bytes)", "Kennzeichnung", "Bearbeiter" }.Select(CsvCell)));
         // Rows are always written oldest first, whatever order Chosen returns.
         foreach (var r in records.OrderBy(r => r.Started))
         {
@@ -159,7 +159,7 @@ public partial class WipeListWindow : Window
                 r.Disk.Size.ToString(System.Globalization.CultureInfo.InvariantCulture), r.Smart?.PowerOnHours?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "",
                 texts["Smart.Bewertung." + (r.Smart?.Assessment ?? Core.Smart.SmartAssessment.Unknown)], r.Method, WipeReport.ResultText(r),
                 r.BadBytes.ToString(System.Globalization.CultureInfo.InvariantCulture), r.Mark ?? "", r.Operator }
-                .Select(Sp)));
+                .Select(CsvCell)));
         }
         try
         {
@@ -241,5 +241,5 @@ public partial class WipeListWindow : Window
 
     /// Setzt einen Wert als CSV-Zelle in Anführungszeichen und verdoppelt
     /// die darin enthaltenen.
-    internal static string Sp(string v) => "\"" + v.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
+    internal static string CsvCell(string v) => "\"" + v.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
 }
