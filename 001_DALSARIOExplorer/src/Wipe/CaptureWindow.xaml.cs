@@ -77,10 +77,10 @@ public partial class CaptureWindow : Window
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Management.ManagementException)
                     { reports = []; }
                 // The identity is only asked of the disks that are listed.
-                var disks = storage
+                var identityByNumber = storage
                     .Where(d => !d.IsSystem && !d.IsBoot)
                     .ToDictionary(d => d.Number, d => AtaPassThrough.Identify(d.Number));
-                return (storage, reports.ToDictionary(r => r.DiskNumber), disks);
+                return (storage, reports.ToDictionary(r => r.DiskNumber), identityByNumber);
             });
             // Same filter as used for the identity lookup, so every listed disk has an entry
             // there. Disks without SMART data or identity get null.
@@ -162,8 +162,7 @@ public partial class CaptureWindow : Window
             new(t["Erfassen.Smart"], row.SmartLine, row.Smart?.Assessment is SmartAssessment.Bad),
         };
 
-        var report = row.Smart;
-        var attributes = report?.Attributes.Select(a => new SmartAttributeRow(a)).ToList() ?? [];
+        var attributes = row.Smart?.Attributes.Select(a => new SmartAttributeRow(a)).ToList() ?? [];
         SmartGrid.ItemsSource = attributes;
         // The SMART section is hidden when the report is missing or has no attributes.
         SmartTitle.Visibility = SmartGrid.Visibility = attributes.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -324,8 +323,7 @@ public partial class CaptureWindow : Window
         ShowNotice("Dalsario.Hinweis.Erfolg", "Dalsario.Symbol.Erfolg", t["Erfassen.ErfasstTitel"], message);
 
         // The label immediately – the drive goes into the out-tray with exactly this number.
-        var dialog = new LabelPrintWindow([created]) { Owner = this };
-        dialog.ShowDialog();
+        new LabelPrintWindow([created]) { Owner = this }.ShowDialog();
     }
 
     // === Jobs ===================================================================

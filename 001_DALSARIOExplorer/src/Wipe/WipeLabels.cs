@@ -269,7 +269,7 @@ internal static class WipeLabels
 		foreach (var content in document.Pages)
 		{
 			// Each sheet is measured and arranged once at full A4 size before it is returned.
-			var pageElement = (UIElement)content.Child;
+			var pageElement = content.Child;
 			pageElement.Measure(new Size(pageWidth, pageHeight));
 			pageElement.Arrange(new Rect(0, 0, pageWidth, pageHeight));
 		}
@@ -381,7 +381,7 @@ internal static class WipeLabels
 
 		if (failed)
 		{
-			var danger2 = new Border
+			var destroyBand = new Border
 			{
 				Background = color ? DangerLight : Brushes.White,
 				BorderBrush = color ? Danger : Brushes.Black,
@@ -389,14 +389,14 @@ internal static class WipeLabels
 				Padding = new Thickness(pad, pad * 0.35, pad, pad * 0.35),
 				Child = Field(texts["Loeschen.Etikett.Vernichten"].ToUpper(CultureInfo.CurrentCulture), compact ? 8.5 : 10, color ? Danger : Brushes.Black, true)
 			};
-			DockPanel.SetDock(danger2, Dock.Top);
-			root.Children.Add(danger2);
+			DockPanel.SetDock(destroyBand, Dock.Top);
+			root.Children.Add(destroyBand);
 		}
 		else if (color)
 		{
-			var accent2 = new Border { Height = Dip(1.1), Background = Turquoise };
-			DockPanel.SetDock(accent2, Dock.Top);
-			root.Children.Add(accent2);
+			var accentRule = new Border { Height = Dip(1.1), Background = Turquoise };
+			DockPanel.SetDock(accentRule, Dock.Top);
+			root.Children.Add(accentRule);
 		}
 
 		if (!compact)
@@ -414,9 +414,9 @@ internal static class WipeLabels
 			var number = Field(texts.Format("Loeschen.Etikett.Nummer", WipeReport.Number(record)) + (roomy ? " · " + record.Operator : ""), 6.5, weakColor, false);
 			DockPanel.SetDock(number, Dock.Right);
 			head.Children.Add(number);
-			var provenance2 = Field(provenance, 6.5, weakColor, false);
-			provenance2.Margin = new Thickness(0, 0, pad, 0);
-			head.Children.Add(provenance2);
+			var provenanceText = Field(provenance, 6.5, weakColor, false);
+			provenanceText.Margin = new Thickness(0, 0, pad, 0);
+			head.Children.Add(provenanceText);
 
 			var rule = new Border
 			{
@@ -433,7 +433,7 @@ internal static class WipeLabels
 
 		var body = new StackPanel { Margin = new Thickness(pad, pad * 0.6, pad, 0) };
 
-		var top2 = new DockPanel();
+		var diskRow = new DockPanel();
 
 		var size = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
 		var capacity = Field(WipeReport.NominalSize(record.Disk.Size), compact ? 13 : 19, color ? (failed ? Danger : Accent) : Brushes.Black, bold: true); capacity.HorizontalAlignment = HorizontalAlignment.Right;
@@ -448,7 +448,7 @@ internal static class WipeLabels
 		}
 
 		DockPanel.SetDock(size, Dock.Right);
-		top2.Children.Add(size);
+		diskRow.Children.Add(size);
 
 		var serial = new StackPanel { Margin = new Thickness(0, 0, pad, 0) };
 
@@ -456,18 +456,18 @@ internal static class WipeLabels
 		serial.Children.Add(Field(compact ? texts.Format("Loeschen.Etikett.Seriennummer", record.Disk.SerialNumber) : record.Disk.SerialNumber, compact ? 8.5 : 9.5, labelColor, bold: true));
 		var model = roomy && record.Disk.Firmware.Length > 0 ? record.Disk.Model + " · FW " + record.Disk.Firmware : record.Disk.Model;
 		serial.Children.Add(Field(model, 7.5, weakColor, false));
-		top2.Children.Add(serial);
+		diskRow.Children.Add(serial);
 
-		body.Children.Add(top2);
+		body.Children.Add(diskRow);
 
 		// Compact labels have no bottom rule, so the wipe number moves into this line.
 		if (compact)
 		{
 			var health = record.Smart?.Assessment ?? SmartAssessment.Unknown;
 			var line = texts["Smart.Bewertung." + health];
-			if (record.Smart?.PowerOnHours is { } quick)
+			if (record.Smart?.PowerOnHours is { } hours)
 			{
-				line += " · " + texts.Format("Loeschen.Etikett.Stunden", quick);
+				line += " · " + texts.Format("Loeschen.Etikett.Stunden", hours);
 			}
 			line += " · " + texts.Format("Loeschen.Etikett.Nummer", WipeReport.Number(record));
 
@@ -502,11 +502,11 @@ internal static class WipeLabels
 
 		if (options.ShowCustomer && !compact)
 		{
-			var box = string.Join(" · ", new[] { record.Customer, record.Reference }.Where(s => s.Length > 0));
+			var customerLine = string.Join(" · ", new[] { record.Customer, record.Reference }.Where(s => s.Length > 0));
 
-			if (box.Length > 0)
+			if (customerLine.Length > 0)
 			{
-				var row = Field(box, 7.5, labelColor, false);
+				var row = Field(customerLine, 7.5, labelColor, false);
 				row.Margin = new Thickness(0, pad * 0.4, 0, 0);
 				body.Children.Add(row);
 			}

@@ -319,7 +319,7 @@ internal static class WipeReport
     /// <summary>Rendert das HTML mit der bereits vorhandenen Browser-Engine in ein PDF.</summary>
     /// <remarks>Edge läuft ohne Fenster mit eigenem Profil im Temp-Ordner; das PDF gilt als fertig,
     /// sobald seine Größe stabil bleibt, längstens 60 Sekunden lang.</remarks>
-    private static async Task<bool> HtmlToPdfAsync(string html, string pdf)
+    private static async Task<bool> HtmlToPdfAsync(string htmlPath, string pdfPath)
     {
         // The x86 Program Files folder is checked before Program Files. The first existing
         // msedge.exe wins.
@@ -335,12 +335,12 @@ internal static class WipeReport
         {
             // An old PDF is removed so the size polling below cannot accept a file from an earlier
             // run.
-            if (File.Exists(pdf))
-                File.Delete(pdf);
+            if (File.Exists(pdfPath))
+                File.Delete(pdfPath);
             var info = new System.Diagnostics.ProcessStartInfo(browser) { UseShellExecute = false, CreateNoWindow = true };
             // ArgumentList takes care of quoting paths with spaces. AbsoluteUri turns the HTML
             // path into an escaped file URI.
-            foreach (var argument in new[] { "--headless", "--disable-gpu", "--no-first-run", "--no-pdf-header-footer", "--user-data-dir=" + profile, "--print-to-pdf=" + pdf, new Uri(html).AbsoluteUri })
+            foreach (var argument in new[] { "--headless", "--disable-gpu", "--no-first-run", "--no-pdf-header-footer", "--user-data-dir=" + profile, "--print-to-pdf=" + pdfPath, new Uri(htmlPath).AbsoluteUri })
                 info.ArgumentList.Add(argument);
             using var process = System.Diagnostics.Process.Start(info);
             if (process is null)
@@ -353,7 +353,7 @@ internal static class WipeReport
             var last = -1L;
             while (!timeout.IsCancellationRequested)
             {
-                var size = File.Exists(pdf) ? new FileInfo(pdf).Length : 0L;
+                var size = File.Exists(pdfPath) ? new FileInfo(pdfPath).Length : 0L;
                 // The PDF counts as done once two reads 500 ms apart show the same non-zero size.
                 if (size > 0 && size == last)
                     return true;

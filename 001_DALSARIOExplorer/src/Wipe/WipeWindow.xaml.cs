@@ -192,8 +192,8 @@ public partial class WipeWindow : Window
         // with the folder as typed now, since the folder may have been moved onto a chosen disk
         // since then.
         if (chosen.Any(r => WipeRules.Check(r.Disk, BusyPaths()) != WipeBlock.None)) { ShowFieldError(t["Loeschen.Fehler.OrdnerAufPlatte"]); return; }
-        var printEtiketten = LabelBox.IsChecked == true;
-        if (printEtiketten && PrinterBox.SelectedItem is not string) { ShowFieldError(t["Loeschen.Fehler.KeinDrucker"]); return; }
+        var printLabels = LabelBox.IsChecked == true;
+        if (printLabels && PrinterBox.SelectedItem is not string) { ShowFieldError(t["Loeschen.Fehler.KeinDrucker"]); return; }
         var names = string.Join("\n", chosen.Select(r => "• " + r.Title + " · " + t.Format("Loeschen.Seriennummer", r.SerialNumber)));
         // The default answer is No, so pressing Enter does not start the wipe.
         if (MessageBox.Show(this, t.Format("Loeschen.Frage", chosen.Count, names), t["Loeschen.FrageTitel"], MessageBoxButton.YesNo,
@@ -204,7 +204,7 @@ public partial class WipeWindow : Window
         // Options are captured here in one record; Printer is null whenever labels are switched
         // off.
         await RunAsync(chosen, new(CustomerBox.Text.Trim(), ReferenceBox.Text.Trim(), OperatorBox.Text.Trim(), folder,
-            VerifyBox.IsChecked == true, MarkBox.IsChecked == true, printEtiketten ? PrinterBox.SelectedItem as string : null,
+            VerifyBox.IsChecked == true, MarkBox.IsChecked == true, printLabels ? PrinterBox.SelectedItem as string : null,
             LabelFormatBox.SelectedItem as LabelFormat ?? WipeLabels.Formats[0], (JobBox.SelectedItem as JobChoice)?.Job?.Id));
     }
 
@@ -684,7 +684,7 @@ public partial class WipeWindow : Window
         var good = new WipeSmart(SmartAssessment.Good, 41234, 1204, 31, null, 0, 0, 0, []);
         var now = DateTimeOffset.Now;
         int i = 0;
-        WipeRecord ss(string model, string serial, long size, string media, WipeResult result,
+        WipeRecord Sample(string model, string serial, long size, string media, WipeResult result,
             long bad = 0, WipeSmart? smart = null, string? error = null) => new(
             Guid.NewGuid(), now.AddMinutes(-300 + 25 * ++i), now.AddMinutes(-270 + 25 * i), "", "", "Max Beispiel", "WERKSTATT-1",
             "DALSARIO.Explorer 1.2.0", new WipeDisk(model, serial, "", "USB", media, size, 512, "", DiskFormFactor.Unknown, "SATA"),
@@ -692,14 +692,14 @@ public partial class WipeWindow : Window
             result is WipeResult.Erased or WipeResult.ErasedWithErrors ? WipeRules.MarkLabel(now, t["Loeschen.Kennzeichen"]) : null, error, "");
         return
         [
-            ss("WDC WD5000AAKX-00ERMA0", "WD-WCAV2K384712", 500107862016L, "HDD", WipeResult.Erased),
-            ss("ST1000DM003-1CH162", "S2R6NX0H512384", 1000204886016L, "HDD", WipeResult.ErasedWithErrors, 6144, good with { Assessment = SmartAssessment.Warning, Reallocated = 912 }),
-            ss("Samsung SSD 860 EVO 250GB", "S4EWNX0R123456", 250059350016L, "SSD", WipeResult.Erased),
-            ss("ST1000LM035-1RK172", "Z1D4KQ7P", 1000204886016L, "HDD", WipeResult.Failed,
+            Sample("WDC WD5000AAKX-00ERMA0", "WD-WCAV2K384712", 500107862016L, "HDD", WipeResult.Erased),
+            Sample("ST1000DM003-1CH162", "S2R6NX0H512384", 1000204886016L, "HDD", WipeResult.ErasedWithErrors, 6144, good with { Assessment = SmartAssessment.Warning, Reallocated = 912 }),
+            Sample("Samsung SSD 860 EVO 250GB", "S4EWNX0R123456", 250059350016L, "SSD", WipeResult.Erased),
+            Sample("ST1000LM035-1RK172", "Z1D4KQ7P", 1000204886016L, "HDD", WipeResult.Failed,
                 smart: good with { Assessment = SmartAssessment.Bad, Pending = 48 }, error: "Ab Byte 1 234 567 890 nimmt die Platte keine Daten mehr an."),
-            ss("TOSHIBA MQ01ABD050", "X3KDT2NBT", 500107862016L, "HDD", WipeResult.Erased),
-            ss("WDC WD800JD-75MSA3", "WD-WCAV12345678", 80026361856L, "HDD", WipeResult.Erased),
-            ss("Kingston SA400S37240G", "50026B7782A1C3F4", 240057409536L, "SSD", WipeResult.Erased),
+            Sample("TOSHIBA MQ01ABD050", "X3KDT2NBT", 500107862016L, "HDD", WipeResult.Erased),
+            Sample("WDC WD800JD-75MSA3", "WD-WCAV12345678", 80026361856L, "HDD", WipeResult.Erased),
+            Sample("Kingston SA400S37240G", "50026B7782A1C3F4", 240057409536L, "SSD", WipeResult.Erased),
         ];
     }
 
