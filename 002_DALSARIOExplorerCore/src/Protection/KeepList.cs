@@ -120,7 +120,7 @@ public sealed class KeepList
     /// </summary>
     private static string LongName(string full)
     {
-        var dynamicTail = "";
+        var missingTail = "";
         var probe = full;
         // GetLongPathName needs an existing path, so walk up to the deepest part that exists and
         // keep the rest aside.
@@ -128,7 +128,7 @@ public sealed class KeepList
         {
             var parent = Path.GetDirectoryName(probe);
             if (parent is null) break;
-            dynamicTail = Path.Combine(Path.GetFileName(probe), dynamicTail);
+            missingTail = Path.Combine(Path.GetFileName(probe), missingTail);
             probe = parent;
         }
 
@@ -137,7 +137,7 @@ public sealed class KeepList
         // Zero means failure and a length at or above the capacity means the buffer was too small;
         // both keep the input.
         return length > 0 && length < longProbe.Capacity
-            ? Path.Combine(longProbe.ToString(), dynamicTail) : full;
+            ? Path.Combine(longProbe.ToString(), missingTail) : full;
     }
 
     private void Save()

@@ -184,8 +184,7 @@ public sealed class PstFile : IDisposable
     /// <summary>Nutzdaten eines Einzel-Blocks inkl. Verschlüsselung und Deflate-Packung entschlüsselt.</summary>
     public byte[] ReadBlock(ulong bid)
     {
-        var entry = FindBlock(bid) ?? throw new InvalidDataException($"Block {bid:X} fehlt.");
-        var (offset, size) = entry;
+        var (offset, size) = FindBlock(bid) ?? throw new InvalidDataException($"Block {bid:X} fehlt.");
         var stored = (size + BlockTrailerSize + BlockAlignment - 1) / BlockAlignment * BlockAlignment;
         var raw = new byte[stored];
         lock (_lock) ReadAt(_stream, (long)offset, raw);
@@ -194,8 +193,8 @@ public sealed class PstFile : IDisposable
         if (Is4K)
         {
             var trailer = raw.AsSpan(stored - BlockTrailerSize);
-            var header = BinaryPrimitives.ReadUInt16LittleEndian(trailer[18..]);
-            if (header is not 0 and var h && h != size)
+            var inflatedSize = BinaryPrimitives.ReadUInt16LittleEndian(trailer[18..]);
+            if (inflatedSize is not 0 and var h && h != size)
             {
                 try { return Inflate(data, h); }
                 catch (InvalidDataException) when (encoded)

@@ -125,13 +125,13 @@ public sealed class PstBuilder : IDisposable
     {
         // Hierarchy, contents and associated contents table indexes
         // align with the folder's index.
-        var index = NextNid(0x02);
+        var nid = NextNid(0x02);
         // Table derives these table NIDs from the folder index. Raising their counters to the same
         // index keeps NewNid for those types from handing out a NID a folder table already uses.
         _highWater[0x0D] =
         _highWater[0x0E] =
         _highWater[0x0F] = _highWater[0x02];
-        return new PstBuilderFolder(index, name, containerClass, parent);
+        return new PstBuilderFolder(nid, name, containerClass, parent);
     }
 
     /// <summary>

@@ -87,7 +87,7 @@ internal sealed class PstHeapBuilder
         // The 8176 limit counts the map with the new entry included, plus one byte for the
         // possible alignment pad.
         if (entries.Count >= MaxAllocationsPerBlock ||
-            HeaderSize(block) + _used[block] + data.Length + MapSize(entries.Count + 1) + 1 > 8176)
+            HeaderSize(block) + _used[block] + data.Length + MapSize(entries.Count + 1) + 1 > PstNdbWriter.MaxBlockData)
         {
             _blocks.Add(new List<byte[]>());
             _used.Add(0);
@@ -183,7 +183,7 @@ internal sealed class PstHeapBuilder
     {
         // Kopf als erste Allokation – sein Inhalt wird danach ersetzt.
         uint root = Allocate(new byte[8]);
-        uint level = 0;
+        uint topNodeHid = 0;
         int depth = 0;
         if (records.Count > 0)
         {
@@ -207,7 +207,7 @@ internal sealed class PstHeapBuilder
             int perIntermediate = MaxAllocation / (keySize + 4);
             List<(byte[] Key, uint Hid)> levelEntries = level0;
             // The loop stops at one node. Depth counts only intermediate levels, so it stays 0
-            // when all records fit in one leaf. With no records, both the level and the depth
+            // when all records fit in one leaf. With no records, both the top node and the depth
             // remain 0.
             while (levelEntries.Count > 1)
             {
@@ -226,14 +226,14 @@ internal sealed class PstHeapBuilder
                 }
                 levelEntries = next;
             }
-            level = levelEntries[0].Hid;
+            topNodeHid = levelEntries[0].Hid;
         }
         byte[] header = new byte[8];
         header[0] = 0xB5;
         header[1] = (byte)keySize;
         header[2] = (byte)dataSize;
         header[3] = (byte)depth;
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), level);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), topNodeHid);
         Replace(root, header);
         return root;
     }
@@ -326,22 +326,22 @@ internal static class PstLtpWriter
                 row[schema.CebOffset + (col.Value.Bit / 8)] |= (byte)(0x80 >> (col.Value.Bit % 8));
             }
         }
-        uint rows2 = 0;
+        uint hidRows = 0;
         // Rows that fit in one allocation stay in the heap, and the reader then sees a heap ID.
         if (all.Length > 0 && all.Length <= PstHeapBuilder.MaxAllocation)
         {
-            rows2 = heap.Allocate(all);
+            hidRows = heap.Allocate(all);
         }
         else if (all.Length > 0)
         {
             // Zeilen passen nicht auf einen Heap-Block: Datenknoten mit vollständigen Zeilen je Block.
-            int rowsPerBlock = 8176 / rowSize * rowSize;
+            int bytesPerBlock = PstNdbWriter.MaxBlockData / rowSize * rowSize;
             List<byte[]> blocks = new();
-            for (int i = 0; i < all.Length; i += rowsPerBlock)
+            for (int i = 0; i < all.Length; i += bytesPerBlock)
             {
-                blocks.Add(all.AsSpan(i, Math.Min(rowsPerBlock, all.Length - i)).ToArray());
+                blocks.Add(all.AsSpan(i, Math.Min(bytesPerBlock, all.Length - i)).ToArray());
             }
-            rows2 = heap.AddSubnode(ndb.WriteDataBlocks(blocks), 0);
+            hidRows = heap.AddSubnode(ndb.WriteDataBlocks(blocks), 0);
         }
         byte[] root = new byte[22 + (schema.Columns.Count * 8)];
         Span<byte> rootSpan = root.AsSpan();
@@ -354,7 +354,7 @@ internal static class PstLtpWriter
             BinaryPrimitives.WriteUInt16LittleEndian(rootSpan.Slice(2 + (i * 2), 2), schema.Rgib[i]);
         }
         BinaryPrimitives.WriteUInt32LittleEndian(rootSpan[10..], rowIndex);
-        BinaryPrimitives.WriteUInt32LittleEndian(rootSpan[14..], rows2);
+        BinaryPrimitives.WriteUInt32LittleEndian(rootSpan[14..], hidRows);
         for (int i = 0; i < schema.Columns.Count; i++)
         {
             (uint Id, ushort Offset, byte Size, byte Bit) col = schema.Columns[i];

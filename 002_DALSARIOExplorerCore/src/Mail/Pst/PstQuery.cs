@@ -316,11 +316,11 @@ public sealed class PstStore : IDisposable
         // HTML-Rumpf: Property 0x1013 bevorzugt, sonst den komprimierten RTF-Rumpf entpacken.
         byte[]? html = props.GetBinary(HtmlId);
         // Without a stored codepage the HTML is taken as UTF-8 (65001).
-        int hcp = props.GetInt32(InternetCodepage) ?? CpUtf8;
+        int htmlCodepage = props.GetInt32(InternetCodepage) ?? CpUtf8;
         string? body = props.GetString(BodyId);
 
         // RTF is read only when there is no HTML property. HTML from RTF is re-encoded as UTF-8,
-        // so hcp is reset to match. RTF without HTML fills Body only if Body is empty. A
+        // so htmlCodepage is reset to match. RTF without HTML fills Body only if Body is empty. A
         // decompression error leaves both Html and Body unchanged.
         if (html is null && props.GetBinary(RtfCompressed) is { } rtf)
         {
@@ -328,7 +328,7 @@ public sealed class PstStore : IDisposable
             {
                 var raw = CompressedRtf.Decompress(rtf);
                 string? fromRtf = RtfHtml.Extract(raw);
-                if (fromRtf is not null) { html = Encoding.UTF8.GetBytes(fromRtf); hcp = CpUtf8; }
+                if (fromRtf is not null) { html = Encoding.UTF8.GetBytes(fromRtf); htmlCodepage = CpUtf8; }
                 else body ??= RtfHtml.PlainText(raw);
             }
             catch (InvalidDataException) { /* optionaler Rumpf, nicht fatal */ }
@@ -337,7 +337,7 @@ public sealed class PstStore : IDisposable
         // Bit 0x8 of the message flags marks an unsent message. Embedded messages are read at
         // depth + 1. At depth 4 no attachments are read, which caps nesting at four embedded
         // levels.
-        var msg = new PstMessage
+        return new PstMessage
         {
             Properties = props,
             Subject = subject,
@@ -349,7 +349,7 @@ public sealed class PstStore : IDisposable
                    ?? props.GetTime(CreationTime),
             Body = body,
             Html = html,
-            HtmlCodepage = hcp,
+            HtmlCodepage = htmlCodepage,
             TransportHeaders = props.GetString(TransportHeadersId),
             MessageId = props.GetString(InternetMessageId),
             InReplyTo = props.GetString(InReplyToId),
@@ -358,7 +358,6 @@ public sealed class PstStore : IDisposable
             Recipients = ReadRecipients(subnodes),
             Attachments = depth < 4 ? ReadAttachments(subnodes, depth) : [],
         };
-        return msg;
     }
 
     private List<PstRecipient> ReadRecipients(PstSubnodes subnodes)
@@ -380,7 +379,7 @@ public sealed class PstStore : IDisposable
                                 ?? r.GetString(EmailAddress) ?? "";
                 // The display name falls back to the address, and the recipient type defaults to
                 // 1.
-                list.Add(new PstRecipient(r.GetString(DisplayName) ?? email, email, r.GetInt32(RecipientType) ?? 1));
+                list.Add(new PstRecipient(r.GetString(DisplayName) ?? email, email, r.GetInt32(RecipientType) ?? PstRecipientType.To));
             }
         }
         catch (InvalidDataException) { }

@@ -45,7 +45,7 @@ public static class PstTable
         int cols = h[1];
         // Offset 6 gives the position within each row of the bitmap that marks which cells are
         // present. Offset 8 gives the row size in bytes.
-        int idOffset = BinaryPrimitives.ReadUInt16LittleEndian(h.Slice(6));
+        int cebOffset = BinaryPrimitives.ReadUInt16LittleEndian(h.Slice(6));
         int rowSize = BinaryPrimitives.ReadUInt16LittleEndian(h.Slice(8));
         uint hidIndex = BinaryPrimitives.ReadUInt32LittleEndian(h.Slice(10));
         uint hidRows = BinaryPrimitives.ReadUInt32LittleEndian(h.Slice(14));
@@ -117,7 +117,7 @@ public static class PstTable
             {
                 // Bit 0 is the top bit of the first bitmap byte. For example, bit 9 tests byte 1
                 // with mask 0x40. Cells whose bit is clear are left out of the row.
-                if ((row[idOffset + (bit / 8)] & (0x80 >> (bit % 8))) == 0)
+                if ((row[cebOffset + (bit / 8)] & (0x80 >> (bit % 8))) == 0)
                 {
                     continue;
                 }

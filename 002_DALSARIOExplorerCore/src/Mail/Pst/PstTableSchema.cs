@@ -187,11 +187,11 @@ internal sealed class PstTableSchema
         // ends where the previous one ended.
         ushort b8 = (ushort)Columns.Where(c => c.Width >= 4).Select(c => c.Ib + c.Width).DefaultIfEmpty(0).Max();
         ushort b2 = (ushort)System.Math.Max(b8, Columns.Where(c => c.Width == 2).Select(c => c.Ib + c.Width).DefaultIfEmpty(0).Max());
-        ushort b42 = (ushort)System.Math.Max(b2, Columns.Where(c => c.Width == 1).Select(c => c.Ib + c.Width).DefaultIfEmpty(0).Max());
+        ushort b1 = (ushort)System.Math.Max(b2, Columns.Where(c => c.Width == 1).Select(c => c.Ib + c.Width).DefaultIfEmpty(0).Max());
         // The bitmap has one bit per column, rounded up to whole bytes. For Hierarchy, the 4/8
         // group ends at 52, there is no 2-byte group, and the 1-byte column ends at 53. Its 13
         // columns need 2 bytes, so the row size is 55.
-        Rgib = new[] { b8, b2, b42, (ushort)(b42 + (Columns.Count + 7) / 8) };
+        Rgib = new[] { b8, b2, b1, (ushort)(b1 + (Columns.Count + 7) / 8) };
     }
     public IReadOnlyList<(uint Tag, ushort Ib, byte Width, byte CEnd)> Columns { get; }
     public ushort[] Rgib { get; }
