@@ -186,11 +186,11 @@ public abstract class RemoteSession : IDisposable
                 }
 
                 string path = await FreeNameAsync(folder, name, ct).ConfigureAwait(false);
-                await using (var local_ = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true))
+                await using (var localStream = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true))
                 await using (var remote = await OpenWriteCoreAsync(path, true, ct).ConfigureAwait(false))
                 {
                     long before = bytes;
-                    bytes += await CopyAsync(local_, remote, n => progress?.Report(new TransferProgress(before + n, files, path)), ct).ConfigureAwait(false);
+                    bytes += await CopyAsync(localStream, remote, n => progress?.Report(new TransferProgress(before + n, files, path)), ct).ConfigureAwait(false);
                 }
                 await EndTransferAsync(ct).ConfigureAwait(false);
                 // The default SetModifiedCoreAsync does nothing, so the remote time is only kept

@@ -162,11 +162,11 @@ public sealed class SftpSession : RemoteSession
             var status = await _client.GetStatusAsync(path, ct);
             // The fragment size is preferred and the block size is the fallback. For example, 4096
             // × 1,000,000 blocks is 4,096,000,000 bytes, multiplied as long.
-            var block = (long)(status.FileSystemBlockSize > 0 ? status.FileSystemBlockSize : status.BlockSize);
+            var blockSize = (long)(status.FileSystemBlockSize > 0 ? status.FileSystemBlockSize : status.BlockSize);
             // A zero block size would report an empty disk, so it is treated as unknown.
-            if (block <= 0) return null;
-            return new RemoteSpace((long)status.TotalBlocks * block,
-                                   (long)status.AvailableBlocks * block);
+            if (blockSize <= 0) return null;
+            return new RemoteSpace((long)status.TotalBlocks * blockSize,
+                                   (long)status.AvailableBlocks * blockSize);
         }
         catch (Exception e) when (e is Renci.SshNet.Common.SshException or NotSupportedException
                                        or InvalidOperationException)

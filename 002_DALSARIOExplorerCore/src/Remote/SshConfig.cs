@@ -72,8 +72,8 @@ public static class SshConfig
             {
                 // Signs and spaces are rejected; garbage is just the default port.
                 var port = int.TryParse(Get(block, "Port"), System.Globalization.NumberStyles.None,
-                                        System.Globalization.CultureInfo.InvariantCulture, out var ported)
-                    ? ported : 22;
+                                        System.Globalization.CultureInfo.InvariantCulture, out var parsedPort)
+                    ? parsedPort : 22;
                 var identity = Get(block, "IdentityFile") is { } f
                     ? ExpandHome(f.Trim('"'), homeDirectory)
                     : null;

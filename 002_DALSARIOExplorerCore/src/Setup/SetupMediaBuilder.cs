@@ -231,9 +231,9 @@ public sealed partial class SetupMediaBuilder(ToolRunner runner)
                 if (isoFree < isoNeed) throw new SetupSpaceException(isoNeed, isoFree);
             }
 
-            var copier = new ByteCounter(need, progress);
-            foreach (var (full, rel) in files) await CopyAsync(full, Path.Combine(targetRoot, rel), copier, ct);
-            if (bootImage is not null) await CopyAsync(bootImage, Path.Combine(targetRoot, "sources", "boot.wim"), copier, ct);
+            var counter = new ByteCounter(need, progress);
+            foreach (var (full, rel) in files) await CopyAsync(full, Path.Combine(targetRoot, rel), counter, ct);
+            if (bootImage is not null) await CopyAsync(bootImage, Path.Combine(targetRoot, "sources", "boot.wim"), counter, ct);
             if (split)
             {
                 progress.Report(new SetupProgress(SetupPhase.WriteImage, 0));
@@ -244,7 +244,7 @@ public sealed partial class SetupMediaBuilder(ToolRunner runner)
             }
             else
             {
-                await CopyAsync(image, Path.Combine(targetRoot, "sources", "install.wim"), copier, ct);
+                await CopyAsync(image, Path.Combine(targetRoot, "sources", "install.wim"), counter, ct);
             }
 
             // Die ISO-Datei wird aus dem fertigen Ordner erzeugt und der Ordner dann gelöscht.

@@ -58,7 +58,7 @@ public static class PartitionRules
 
     /// <summary>Free manual partition creation from a clicked free block.</summary>
     public static bool CanCreate(DiskInfo disk, FreeRegion region) =>
-        !disk.IsOffline && region.Size >= 16L * 1024 * 1024
+        !disk.IsOffline && region.Size >= DiskLayout.MinimumFreeSize
         && (disk.Style == PartitionStyle.Gpt
             || (disk.Style == PartitionStyle.Mbr && disk.Partitions.Count < 4));
 

@@ -188,7 +188,7 @@ public static class StorageAdmin
         };
         if (disk.Style == PartitionStyle.Gpt) parameters.Add(("GptType", GptBasicData));
         else parameters.Add(("MbrType", (ushort)MbrInstallableFileSystem));
-        if (task.DriveLetter is { } letter1) parameters.Add(("DriveLetter", letter1));
+        if (task.DriveLetter is { } newLetter) parameters.Add(("DriveLetter", newLetter));
 
         var created = Invoke(target, "CreatePartition", parameters.ToArray());
         // With no FileSystem, the partition stays unformatted and the creation result is returned.

@@ -295,11 +295,11 @@ public static partial class MediaInfoReader
         // The entry count is 16-bit in version 0 and 32-bit otherwise, after four bytes of version
         // and flags.
         var countSize = version == 0 ? 2 : 4;
-        var entries = iinfStart + 4 + countSize;
+        var infeAt = iinfStart + 4 + countSize;
 
         // Exif item_ID — searched among the infe entries (version 2 and later) of iinf.
         uint? exifItemId = null;
-        while (FindBox(data, entries, iinfEnd, "infe") is ({ } infeStart, { } infeEnd))
+        while (FindBox(data, infeAt, iinfEnd, "infe") is ({ } infeStart, { } infeEnd))
         {
             var infeVersion = data[infeStart];
             // Entries below version 2 are skipped and the search moves on to the next infe.
@@ -318,7 +318,7 @@ public static partial class MediaInfoReader
                 }
             }
 
-            entries = infeEnd;
+            infeAt = infeEnd;
         }
 
         if (exifItemId is null
@@ -389,14 +389,14 @@ public static partial class MediaInfoReader
             // Exif item: a four-byte offset to the TIFF header, then TIFF/IFD0 as in a JPEG Exif segment.
             var absolute = (long)(baseOffset + extentOffset);
             // An extent length of 0 is read as HeadBytes; any read is capped at 131 072 bytes.
-            var read = (int)Math.Min(extentLength == 0 ? HeadBytes : extentLength, HeadBytes);
+            var readLength = (int)Math.Min(extentLength == 0 ? HeadBytes : extentLength, HeadBytes);
             // A sum over long.MaxValue turns negative; at least 8 bytes must follow the offset.
             if (absolute < 0 || absolute + 8 > stream.Length)
             {
                 return null;
             }
 
-            var header = new byte[(int)Math.Min(read, stream.Length - absolute)];
+            var header = new byte[(int)Math.Min(readLength, stream.Length - absolute)];
             stream.Position = absolute;
             stream.ReadExactly(header);
             // The offset is counted from the end of its own four bytes: an offset of 6 puts the

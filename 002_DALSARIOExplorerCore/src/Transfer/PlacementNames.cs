@@ -1,6 +1,6 @@
 namespace DALSARIO.Explorer.Core.Transfer;
 
-/// <summary>Wie ein nicht zuzuordnender Ast am Ziel heißt (Block 71, Teilblock 1).</summary>
+/// <summary>Wie ein nicht zuzuordnender Ast am Ziel heißt.</summary>
 public sealed record PlacementNames(string NoDate, string NoCamera)
 {
     /// <summary>
@@ -9,7 +9,7 @@ public sealed record PlacementNames(string NoDate, string NoCamera)
     public static readonly PlacementNames German = new("Ohne Datum", "Ohne Kameradaten");
 }
 
-/// Wie ein Ordner am Ziel ankommt (Block 41, aufgeteilt nach Block 67).
+/// Wie ein Ordner am Ziel ankommt.
 /// Ablageart und Ordnernamen getrennt.
 public sealed record FolderPlacement(PlacementMode Mode, bool KeepFolderNames = true)
 {

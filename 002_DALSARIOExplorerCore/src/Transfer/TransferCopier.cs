@@ -3,7 +3,7 @@ using DALSARIO.Explorer.Core.FileSystem;
 namespace DALSARIO.Explorer.Core.Transfer;
 
 /// Kopiert die ausgewählten Dateien: zuerst als <c>.dalsario-umzug</c> ins Ziel,
-/// dann geprüft, erst danach unter den Endnamen (CLAUDE.md Block 66). Beschrieben
+/// dann geprüft, erst danach unter den Endnamen. Beschrieben
 /// wird im Ziel <b>nie</b> eine Datei, die schon dort liegt – ein gleich großer Eintrag
 /// wird gehasht (mitgenommen als „schon da"), alles andere bekommt einen eigenen Namen.
 public static class TransferCopier

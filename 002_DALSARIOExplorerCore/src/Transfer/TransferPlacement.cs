@@ -171,9 +171,9 @@ public sealed partial class TransferPlacement
         // Skips the setting folder and its backslash. With setting "DCIM" (length 4) the label
         // starts at index 5, so "DCIM\Urlaub" gives "Urlaub". An empty setting folder is the
         // source, so nothing is skipped.
-        var depth = settingFolder.Length == 0 ? 0 : settingFolder.Length + 1;
-        if (fileFolder.Length <= depth) return null;
-        var names = fileFolder[depth..].Split('\\')
+        var labelStart = settingFolder.Length == 0 ? 0 : settingFolder.Length + 1;
+        if (fileFolder.Length <= labelStart) return null;
+        var names = fileFolder[labelStart..].Split('\\')
             .Where(n => !Generic().IsMatch(n))
             .Select(SafeName)
             .OfType<string>()

@@ -189,15 +189,15 @@ public static class TransferScanner
     {
         // The leading backslash lets a top-level folder match "\download". Lowercasing lets the
         // ordinal checks ignore case.
-        var sub = ("\\" + entry.RelativePath).ToLowerInvariant();
+        var lowerPath = ("\\" + entry.RelativePath).ToLowerInvariant();
         int score = 0;
         // Each marker found anywhere in the path adds 2, outweighing a name suffix. "Download\bild
         // (1).jpg" scores 2 + 1 = 3.
         foreach (var folder in new[] { "\\download", "whatsapp", "telegram", "\\sent\\", "backup",
                                        "sicherung", "kopie", "\\copy", "temp", "papierkorb", "\\alt\\", "\\old\\" })
-            if (sub.Contains(folder, StringComparison.Ordinal)) score += 2;
+            if (lowerPath.Contains(folder, StringComparison.Ordinal)) score += 2;
 
-        var name = Path.GetFileNameWithoutExtension(sub);
+        var name = Path.GetFileNameWithoutExtension(lowerPath);
         if (name.EndsWith(')') && name.Contains(" (", StringComparison.Ordinal)) score++;
         if (name.Contains(" - kopie", StringComparison.Ordinal) || name.Contains(" - copy", StringComparison.Ordinal)) score++;
         return score;

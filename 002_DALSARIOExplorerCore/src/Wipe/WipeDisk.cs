@@ -57,9 +57,9 @@ public sealed record WipeSmart(
             report.StartStopCycles,
             report.Temperature,
             report.WearPercent,
-            Raw(5),
-            Raw(197),
-            Raw(198),
+            Raw(SmartRules.AttributeReallocated),
+            Raw(SmartRules.AttributePending),
+            Raw(SmartRules.AttributeUncorrectable),
             report.Issues);
     }
 }

@@ -58,9 +58,9 @@ public static class WipeJobFile
             // A missing or wrong checksum does not reject the file. The caller decides via
             // ChecksumOk.
             var checksumOk = root.TryGetProperty("sha256", out var sha) && string.Equals(sha.GetString(), Checksum(payload), StringComparison.OrdinalIgnoreCase);
-            var reader = content.Deserialize<WipeJobContent>(WipeJobStore.Json) ?? throw new InvalidDataException("Auftragsdatei ist leer.");
+            var parsed = content.Deserialize<WipeJobContent>(WipeJobStore.Json) ?? throw new InvalidDataException("Auftragsdatei ist leer.");
             // A file without records yields an empty list.
-            return new(reader with { Records = reader.Records ?? [] }, checksumOk);
+            return new(parsed with { Records = parsed.Records ?? [] }, checksumOk);
         }
         catch (JsonException e)
         {
@@ -122,8 +122,8 @@ public static class WipeJobFile
         var customerName = content.Customer?.Name ?? "";
         // Runs after the job file is saved and outside its lock. Entries point to this
         // installation's job id, and the customer name comes from the file.
-        var records2 = records.Merge(content.Records.Select(r => r with { JobId = job.Id, Customer = customerName, Reference = job.Number }), letter);
-        return new(job, jobAdded, customerAdded, records2.Added.Count, records2.Skipped, records2.DuplicateNumbers);
+        var merged = records.Merge(content.Records.Select(r => r with { JobId = job.Id, Customer = customerName, Reference = job.Number }), letter);
+        return new(job, jobAdded, customerAdded, merged.Added.Count, merged.Skipped, merged.DuplicateNumbers);
     }
 
     /// <summary>

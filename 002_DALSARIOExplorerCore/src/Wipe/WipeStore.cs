@@ -56,7 +56,7 @@ public sealed class WipeStore(string path)
     /// <param name="records">Anzufügende Eintragungen.</param>
     /// <param name="letter">Gerätebuchstabe für die Belegnummern.</param>
     /// <returns>Die um ihre Belegnummern ergänzten, tatsächlich angefügten Eintragungen.</returns>
-    public IReadOnlyList<WipeRecord> Add(IEnumerable<WipeRecord> records, char letter = 'A')
+    public IReadOnlyList<WipeRecord> Add(IEnumerable<WipeRecord> records, char letter = WipeNumbers.DefaultLetter)
     {
         // Change may run the lambda again after a failed attempt, so only the last pass's result
         // is returned.
@@ -75,7 +75,7 @@ public sealed class WipeStore(string path)
     /// <param name="letter">Gerätebuchstabe, den die eingeführten Eintragungen erhalten, wenn sie noch keine
     /// Nummer führen.</param>
     /// <returns>Zusammenfassung der Einführung.</returns>
-    public WipeMergeResult Merge(IEnumerable<WipeRecord> records, char letter = 'A')
+    public WipeMergeResult Merge(IEnumerable<WipeRecord> records, char letter = WipeNumbers.DefaultLetter)
     {
         var result = new WipeMergeResult([], 0, []);
         Change(list =>

@@ -48,7 +48,7 @@ public static partial class FileCarver
     {
         ranges ??= [new ScanRange(0, source.Length)];
         // The progress total is the sum of the range lengths, not the source length.
-        long scanned = ranges.Sum(r => r.Length), done = 0;
+        long total = ranges.Sum(r => r.Length), done = 0;
         var found = new List<CarvedFile>();
         var reader = new Reader(source);
 
@@ -82,7 +82,7 @@ public static partial class FileCarver
                 long position = done + Math.Min(range.Length, scan - range.Start);
                 if (progress is not null)
                 {
-                    progress.Report(new CarveProgress(position, scanned, found.Count)
+                    progress.Report(new CarveProgress(position, total, found.Count)
                     {
                         NewFiles = found.Slice(reported, found.Count - reported),
                         NewBootSectors = boots.ToArray()
@@ -221,11 +221,11 @@ public static partial class FileCarver
             // and a known DIB header size.
             uint size = BinaryPrimitives.ReadUInt32LittleEndian(head[2..]);
             uint reserved = BinaryPrimitives.ReadUInt32LittleEndian(head[6..]);
-            uint data = BinaryPrimitives.ReadUInt32LittleEndian(head[10..]);
-            uint headerBase = BinaryPrimitives.ReadUInt32LittleEndian(head[14..]);
+            uint dataOffset = BinaryPrimitives.ReadUInt32LittleEndian(head[10..]);
+            uint dibHeaderSize = BinaryPrimitives.ReadUInt32LittleEndian(head[14..]);
             // 200 << 20 is 209715200 and still fits in an int.
-            bool plausible = reserved == 0 && size is > 54 and < 200 << 20 && data is >= 54 and < 4096
-                && headerBase is 12 or 40 or 52 or 56 or 108 or 124;
+            bool plausible = reserved == 0 && size is > 54 and < 200 << 20 && dataOffset is >= 54 and < 4096
+                && dibHeaderSize is 12 or 40 or 52 or 56 or 108 or 124;
             return plausible ? Carved("bmp", "BMP", size, start) : null;
         }
         return null;

@@ -46,7 +46,7 @@ public sealed record MftRecord(
             if (length < 16 || offset + length > record.Length) break;
             var attribute = record.AsSpan(offset, length);
             var nonResident = attribute[8] != 0;
-            var flagsA = attribute[9];
+            var attributeNameLength = attribute[9];
             if (!nonResident &&
                 attribute.Length >= 24 &&
                 (type == TypeStandardInformation || type == TypeFileName || type == TypeData))
@@ -80,21 +80,21 @@ public sealed record MftRecord(
                         break;
                     // Byte 9 of an attribute header is its name length, so 0 picks the unnamed
                     // main stream.
-                    case TypeData when flagsA == 0:
+                    case TypeData when attributeNameLength == 0:
                         data = new MftData(value.ToArray(), [], value.Length);
                         break;
                 }
             }
-            else if (nonResident && type == TypeData && flagsA == 0 && attribute.Length >= 64 &&
+            else if (nonResident && type == TypeData && attributeNameLength == 0 && attribute.Length >= 64 &&
                      BinaryPrimitives.ReadInt64LittleEndian(attribute[16..]) == 0)
             {
                 // The first non-resident segment of $DATA carries the full size and the runs.
                 var runsOffset = BinaryPrimitives.ReadUInt16LittleEndian(attribute[32..]);
-                var allocated = BinaryPrimitives.ReadInt64LittleEndian(attribute[48..]);
-                var compression = BinaryPrimitives.ReadUInt16LittleEndian(attribute[12..]);
-                var sparse = (compression & 0x0001) != 0 || (compression & 0x4000) != 0;
+                var dataSize = BinaryPrimitives.ReadInt64LittleEndian(attribute[48..]);
+                var attributeFlags = BinaryPrimitives.ReadUInt16LittleEndian(attribute[12..]);
+                var compressedOrEncrypted = (attributeFlags & 0x0001) != 0 || (attributeFlags & 0x4000) != 0;
                 var runs = runsOffset < attribute.Length ? DataRuns.Decode(attribute[runsOffset..]) : [];
-                data = new MftData(null, runs, allocated, sparse);
+                data = new MftData(null, runs, dataSize, compressedOrEncrypted);
             }
             offset += length;
         }

@@ -197,11 +197,11 @@ public sealed class NtfsVolume
         }
 
         long remaining = file.Data.Size;
-        long cluster = Boot.ClusterSize;
+        long clusterSize = Boot.ClusterSize;
 
         foreach (var run in file.Data.Runs)
         {
-            long runBytes = run.ClusterCount * cluster;
+            long runBytes = run.ClusterCount * clusterSize;
             long done = 0;
             while (done < runBytes && remaining > 0)
             {
@@ -210,7 +210,7 @@ public sealed class NtfsVolume
                 // bytes left and 512-byte sectors, 1024 bytes are read and 1000 are written.
                 int count = (int)Math.Min(Math.Min(ReadChunk, runBytes - done), AlignUp(remaining, _source.SectorSize));
                 // A run without an LCN is sparse, and its bytes are written as zeros.
-                byte[] data = run.Lcn is { } lcn ? ReadAligned(_source, lcn * cluster + done, count) : new byte[count];
+                byte[] data = run.Lcn is { } lcn ? ReadAligned(_source, lcn * clusterSize + done, count) : new byte[count];
                 int write = (int)Math.Min(count, remaining);
                 await output.WriteAsync(data.AsMemory(0, write), ct);
                 remaining -= write;
@@ -249,10 +249,10 @@ public sealed class NtfsVolume
             for (long c = run.Lcn!.Value; c < run.Lcn.Value + run.ClusterCount; c++)
             {
                 total++;
-                long bit = c / 8;
+                long byteIndex = c / 8;
                 // The bitmap is LSB-first: cluster 19 is bit 3 of byte 2. A cluster past the end
                 // of the bitmap counts as reused.
-                if (bit >= _bitmap.Length || (_bitmap[bit] & 1 << (int)(c % 8)) != 0)
+                if (byteIndex >= _bitmap.Length || (_bitmap[byteIndex] & 1 << (int)(c % 8)) != 0)
                 {
                     reused++;
                 }
@@ -312,10 +312,10 @@ public sealed class NtfsVolume
 
     private IEnumerable<byte[]> MftChunks(CancellationToken ct)
     {
-        int record = Boot.BytesPerRecord;
+        int recordSize = Boot.BytesPerRecord;
         // A whole number of records: 4 MiB is 4096 records of 1024 bytes.
-        int chunkBytes = ReadChunk / record * record;
-        long remaining = RecordCount * record;
+        int chunkBytes = ReadChunk / recordSize * recordSize;
+        long remaining = RecordCount * recordSize;
         // Bytes of a record that a run ended in the middle of; they lead the next chunk.
         byte[] carry = Array.Empty<byte>();
 
@@ -340,7 +340,7 @@ public sealed class NtfsVolume
                     data.CopyTo(joined, carry.Length);
                     data = joined;
                 }
-                int whole = data.Length / record * record;
+                int whole = data.Length / recordSize * recordSize;
                 carry = data[whole..];
                 yield return whole == data.Length ? data : data[..whole];
             }
