@@ -77,7 +77,7 @@ public static class ExplorerCommands
         if (gesture.Modifiers.HasFlag(ModifierKeys.Alt)) parts.Add(t["Taste.Alt"]);
         parts.Add(gesture.Key switch
         {
-            >= Key.D0 and <= Key.D9 => ((int)(gesture.Key - Key.D0)).ToString(),
+            >= Key.D0 and <= Key.D9 => (gesture.Key - Key.D0).ToString(),
             Key.Delete => t["Taste.Entf"],
             Key.Enter => t["Taste.Eingabe"],
             Key.Left => t["Taste.Links"],

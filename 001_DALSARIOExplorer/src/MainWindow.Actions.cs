@@ -377,7 +377,7 @@ public partial class MainWindow : Window
                 t.Format("Belassen.Ausgelassen", kept.Count,
                     string.Join(", ", kept.Take(3).Select(System.IO.Path.GetFileName))),
                 actionText: t["Belassen.Anzeigen"],
-                action: () => Navigate(new Location(NavigationKind.Keep, (string)null, (string)null), true, null));
+                action: () => Navigate(new Location(NavigationKind.Keep, null, null), true, null));
         }
 
         return safe;
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
         ShowNotice(NoticeKind.Success, t["Belassen.HinzugefuegtTitel"],
             t.Format("Belassen.Hinzugefuegt", path),
             actionText: t["Belassen.Anzeigen"],
-            action: () => Navigate(new Location(NavigationKind.Keep, (string)null, (string)null), true, null));
+            action: () => Navigate(new Location(NavigationKind.Keep, null, null), true, null));
     }
 
     private void ShowKeepList()
@@ -443,7 +443,7 @@ public partial class MainWindow : Window
         // Only existing folders are opened; file entries and vanished paths are ignored.
         if (KeepEntries.SelectedItem is KeepRow row && Directory.Exists(row.Entry.Path))
         {
-            Navigate(new Location(NavigationKind.Folder, row.Entry.Path, (string)null), true, null);
+            Navigate(new Location(NavigationKind.Folder, row.Entry.Path, null), true, null);
         }
     }
 
@@ -476,7 +476,7 @@ public partial class MainWindow : Window
         }
 
         // Die Partition in der Hexansicht öffnen.
-        if (row.Partition is { } phexPart)
+        if (row.Partition is { } partition)
         {
             // No leading separator when the row allows no actions.
             if (menu.Items.Count > 0)
@@ -485,12 +485,12 @@ public partial class MainWindow : Window
             }
 
             var openHex = new MenuItem { Header = DalsarioTexts.Instance["Hex.Oeffnen"] };
-            openHex.Click += (_, _) => OpenDeviceHex(row.Disk.Number, phexPart);
+            openHex.Click += (_, _) => OpenDeviceHex(row.Disk.Number, partition);
             menu.Items.Add(openHex);
 
             // Dieselbe Partition im Wiederherstellungs-Modus öffnen.
             var openRecover = new MenuItem { Header = DalsarioTexts.Instance["Rettung.Oeffnen"] };
-            openRecover.Click += (_, _) => OpenDeviceHex(row.Disk.Number, phexPart, recovery: true);
+            openRecover.Click += (_, _) => OpenDeviceHex(row.Disk.Number, partition, recovery: true);
             menu.Items.Add(openRecover);
         }
 
@@ -707,20 +707,20 @@ public partial class MainWindow : Window
 
         // Ohne neue Angaben gelten Dateisystem und Größe der Partition.
         string fs = task.FileSystem ?? partition?.FileSystem;
-        long size2 = task.Size ?? partition?.Size ?? 0;
+        long effectiveSize = task.Size ?? partition?.Size ?? 0;
 
         // The format check runs only when a file system was chosen in the panel.
         if (task.FileSystem is not null
-            && PartitionRules.CheckFormat(task.FileSystem, null, size2) is { } bad)
+            && PartitionRules.CheckFormat(task.FileSystem, null, effectiveSize) is { } bad)
         {
             error = t["Speicher.Fat32ZuGross"];
             return false;
         }
 
-        if (PartitionRules.CheckLabel(fs, task.Label) is { } bad2)
+        if (PartitionRules.CheckLabel(fs, task.Label) is { } labelError)
         {
             error = t.Format("Speicher.BezeichnungFalsch",
-                fs?.Contains("FAT", StringComparison.OrdinalIgnoreCase) == true ? 11 : 32);
+                fs?.Contains("FAT", StringComparison.OrdinalIgnoreCase) == true ? PartitionRules.MaxFatLabelLength : PartitionRules.MaxLabelLength);
             return false;
         }
 

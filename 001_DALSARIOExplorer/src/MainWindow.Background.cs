@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// 1 B, 1 KiB, 100 KiB, 1 MiB, 10 MiB.
     /// </summary>
-    private static readonly long[] MinimumSizes = [1, 1024, 100 * 1024, 1024 * 1024, 10L * 1024 * 1024];
+    private static readonly long[] MinimumSizes = [1, 1024, 100 * 1024, MiB, 10 * MiB];
     private static readonly TimeSpan FirstScanDelay = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan ScanInterval = TimeSpan.FromHours(1);
 

@@ -91,8 +91,8 @@ public partial class MainWindow
             ImageSource? icon;
             if (_driveNames.TryGetValue(root, out var named))
             {
-                name = named.Item1;
-                icon = named.Item2;
+                name = named.Name;
+                icon = named.Icon;
             }
             else
             {
@@ -101,11 +101,11 @@ public partial class MainWindow
                 icon = null;
             }
             items.Add(new NavigationItem(NavigationKind.Folder, pc, name, root,
-                icon == null ? "\uEDA2" : "", icon, null));
+                icon == null ? DriveGlyph : "", icon, null));
         }
 
         items.Add(new NavigationItem(NavigationKind.Disks, devices,
-            t["Navigation.Datentraeger"], null, "\uEDA2", null, null));
+            t["Navigation.Datentraeger"], null, DriveGlyph, null, null));
         items.AddRange(RemoteNavigationItems());
 
             items.Add(new NavigationItem(NavigationKind.Duplicates, t["Navigation.Aufraeumen"],

@@ -277,9 +277,9 @@ public partial class MainWindow
                 addToHistory: true);
             return;
         }
-        // 8L * 1024 * 1024 = 8,388,608 bytes. Text-like names up to and including this size open
+        // 8 * MiB = 8,388,608 bytes. Text-like names up to and including this size open
         // in the built-in editor; everything else is downloaded and opened with its program.
-        if (row.Entry.Size <= 8L * 1024 * 1024
+        if (row.Entry.Size <= 8 * MiB
             && DALSARIO.Explorer.Core.Remote.TextFile.LooksLikeTextName(row.Entry.Name))
             OpenEditor(row.Entry);
         else

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         string key = ConnKeyBox.Text.Trim().Trim('"');
         // A checked key option is ignored for protocols without key support. The connection is
         // then saved with password authentication and no key.
-        bool keyRadio = ConnKeyRadio.IsChecked == true
+        bool useKey = ConnKeyRadio.IsChecked == true
                         && RemoteProtocols.SupportsKey(_cardProtocol);
         // The checks run in order and the first failure is shown. NumberStyles.None rejects signs,
         // spaces and group separators, so "+22" and " 22" fail, and the port must lie in 1–65535.
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
                 ? texts["Netz.Feld.FehlerPort"]
                 : user.Length == 0
                     ? texts["Netz.Feld.FehlerBenutzer"]
-                    : keyRadio && !File.Exists(key)
+                    : useKey && !File.Exists(key)
                         ? texts["Netz.Feld.FehlerSchluessel"]
                         : null;
         if (problem is not null)
@@ -55,8 +55,8 @@ public partial class MainWindow : Window
         // This parse cannot fail because the same text, styles and culture passed the check above.
         RemoteConnection connection = new(id, name, _cardProtocol, host,
             int.Parse(ConnPortBox.Text, NumberStyles.None, CultureInfo.CurrentCulture),
-            user, keyRadio ? RemoteAuth.Key : RemoteAuth.Password,
-            keyRadio ? key : null, ConnStartBox.Text.Trim());
+            user, useKey ? RemoteAuth.Key : RemoteAuth.Password,
+            useKey ? key : null, ConnStartBox.Text.Trim());
 
         _connections = _connectionStore.Save(connection);
         // Changed connection data drops the cached session, the next access logs in anew.
@@ -183,12 +183,12 @@ public partial class MainWindow : Window
             return true;
         }
 
-        string url = Uri.UnescapeDataString(uri.AbsolutePath);
+        string path = Uri.UnescapeDataString(uri.AbsolutePath);
         // A bare host address passes no path when the connection has a start path. Any other path,
         // including "/" without a start path, is normalized and opened.
-        bool rootAdress = url is "" or "/";
+        bool isRootPath = path is "" or "/";
         Navigate(new Location(NavigationKind.Remote,
-            rootAdress && known.StartPath.Length > 0 ? null : RemotePath.Normalize(url),
+            isRootPath && known.StartPath.Length > 0 ? null : RemotePath.Normalize(path),
             known.Id));
         return true;
     }
@@ -404,19 +404,19 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            string message;
+            string newPath;
             string? select;
             switch (_remoteEditKind)
             {
                 case RemoteEditKind.NewFolder:
-                    message = await session.CreateFolderAsync(folder, input);
+                    newPath = await session.CreateFolderAsync(folder, input);
                     // The entry to select is taken from the path the server returns, not from the
                     // typed text.
-                    select = RemotePath.Name(message);
+                    select = RemotePath.Name(newPath);
                     break;
                 case RemoteEditKind.Rename:
-                    message = await session.RenameAsync(_remoteEditTarget!.FullPath, input);
-                    select = RemotePath.Name(message);
+                    newPath = await session.RenameAsync(_remoteEditTarget!.FullPath, input);
+                    select = RemotePath.Name(newPath);
                     break;
                 case RemoteEditKind.Mode:
                     // mode is set whenever the kind is Mode, because parsing failed earlier
@@ -499,10 +499,10 @@ public partial class MainWindow : Window
             return;
         }
         // One protected path blocks the whole deletion, and the first one found is named.
-        if (rows.FirstOrDefault(r => RemotePath.IsProtected(r.Entry.FullPath)) is { } closed)
+        if (rows.FirstOrDefault(r => RemotePath.IsProtected(r.Entry.FullPath)) is { } protectedRow)
         {
             ShowNotice(NoticeKind.Error, texts["Netz.FehlerTitel"],
-                texts.Format("Netz.Fehler.Protected", closed.Entry.FullPath));
+                texts.Format("Netz.Fehler.Protected", protectedRow.Entry.FullPath));
             return;
         }
 
@@ -654,8 +654,7 @@ public partial class MainWindow : Window
 
             // The returned entry becomes the new baseline, so the next conflict check compares
             // against this upload rather than against the first download.
-            RemoteEntry baseline = await session.WriteBackAsync(edit.LocalPath, edit.RemotePath);
-            edit.Baseline = baseline;
+            edit.Baseline = await session.WriteBackAsync(edit.LocalPath, edit.RemotePath);
             // This stores the stamp read before the upload, not a fresh one. A save made during
             // the upload then differs from it, and the finally block schedules another write-back.
             edit.Uploaded = local;
@@ -682,8 +681,8 @@ public partial class MainWindow : Window
             edit.Busy = false;
             // A save that arrived while writing back is written back afterwards.
             if (File.Exists(edit.LocalPath)
-                && (File.GetLastWriteTimeUtc(edit.LocalPath), new FileInfo(edit.LocalPath).Length) is var moved
-                && moved != local)
+                && (File.GetLastWriteTimeUtc(edit.LocalPath), new FileInfo(edit.LocalPath).Length) is var current
+                && current != local)
             {
                 ScheduleWriteBack(edit);
             }

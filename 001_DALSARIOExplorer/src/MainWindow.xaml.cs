@@ -220,13 +220,13 @@ public partial class MainWindow : Window
             // a file changed since the scan loses its mark.
             if (!row.Entry.IsDirectory
                 && _duplicateIndex.TryGetValue(row.Entry.FullPath, out var hit)
-                && row.Entry.Size == hit.Item2.Length
-                && row.Entry.ModifiedAt.UtcDateTime == hit.Item1.ModifiedAt.UtcDateTime)
+                && row.Entry.Size == hit.Group.Length
+                && row.Entry.ModifiedAt.UtcDateTime == hit.File.ModifiedAt.UtcDateTime)
             {
                 // The row's own path is left out, and so are copies no longer on disk. If none
                 // remain, the mark is cleared and the row is skipped.
-                List<DuplicateFile> others = hit.Item2.Files
-                    .Where(f => !string.Equals(f.Path, hit.Item1.Path, StringComparison.OrdinalIgnoreCase) && File.Exists(f.Path))
+                List<DuplicateFile> others = hit.Group.Files
+                    .Where(f => !string.Equals(f.Path, hit.File.Path, StringComparison.OrdinalIgnoreCase) && File.Exists(f.Path))
                     .ToList();
                 if (others.Count == 0)
                 {
