@@ -4,14 +4,14 @@ namespace DALSARIO.Explorer.Tests;
 
 /// <summary>
 /// The program's source files that its project compiles: every .cs and .xaml under
-/// 001_DALSARIOExplorer/src but those its <c>Compile Remove</c>/<c>Page Remove</c> items leave out.
+/// DALSARIO.Explorer/src but those its <c>Compile Remove</c>/<c>Page Remove</c> items leave out.
 /// Read as text, so checks over them need no WPF at run time.
 /// </summary>
 public static class ProgramSources
 {
     public static string Root { get; } = FindRoot();
 
-    public static string ProgramFolder => Path.Combine(Root, "001_DALSARIOExplorer");
+    public static string ProgramFolder => Path.Combine(Root, "DALSARIO.Explorer");
 
     /// <summary>Paths relative to the program's folder, with forward slashes.</summary>
     public static IReadOnlyList<string> Files(string extension)
