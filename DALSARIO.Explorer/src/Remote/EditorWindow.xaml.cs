@@ -234,9 +234,11 @@ public partial class EditorWindow : Window
             // mistake this window's own write for someone else's change.
             _baseline = written;
 
-            // After a successful write, the current text counts as unchanged. This clears the dot
-            // in the title and lets the window close without asking.
-            Editor.Document.UndoStack.MarkAsOriginalFile();
+            // After a successful write, the text counts as unchanged if it is still the written
+            // one. This clears the dot in the title and lets the window close without asking; what
+            // was typed during the write stays a change.
+            if (Editor.Text == text)
+                Editor.Document.UndoStack.MarkAsOriginalFile();
             ShowNotice("Dalsario.Hinweis.Erfolg", "Dalsario.Symbol.Erfolg",
                 t["Editor.GespeichertTitel"],
                 t.Format("Editor.Gespeichert", _connection.Address,
@@ -302,8 +304,9 @@ public partial class EditorWindow : Window
         if (!await SaveAsync())
             return;
 
-        // Set before Close so that OnClosing returns at once instead of asking a second time.
-        _closeConfirmed = true;
+        // Set before Close so that OnClosing returns at once instead of asking a second time,
+        // unless text was typed while the file was being written.
+        _closeConfirmed = !IsModified;
         Close();
     }
 
